@@ -1,0 +1,9 @@
+namespace alveLix.Tests
+{
+    public class Program
+    {
+        static void Main(string[] args)
+        {
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace alveLix.Services.Bid
+{
+    public partial class BidService : IBidService
+    {
+    }
+}

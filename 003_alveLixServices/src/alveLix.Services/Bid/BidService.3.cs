@@ -1,0 +1,272 @@
+using alveLix.Core.Domain.Auctions;
+using alveLix.Core.Domain.Biddings;
+using alveLix.Services.Helper;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace alveLix.Services.Bid
+{
+    /// <summary>
+    /// Bid Service
+    /// </summary>
+    public partial class BidService : IBidService
+    {
+        /// <summary>
+        /// Get Top bidding bid on item
+        /// </summary>
+        /// <param name="auctionId"></param>
+        /// <param name="itemId"></param>
+        /// <param name="isPriceList"></param>
+        /// <returns></returns>
+        public virtual decimal GetTopBidOnItem(string auctionId, string itemId, bool isPriceList, string auctionType, int decimalPlaces)
+        {
+            var aId = Guid.Parse(itemId);
+            IEnumerable<BiddingBid> bids = null;
+            if (isPriceList)
+                bids = AuxHelper.GetLastBidsOnItemByPriceList(Guid.Parse(auctionId), Guid.Parse(itemId));
+            else
+                bids = AuxHelper.GetLastBidsOnItemByQuantitativeList(Guid.Parse(auctionId), Guid.Parse(itemId));
+
+
+            if (bids.Count() > 0)
+            {
+                if (isPriceList)
+                {
+                    if (auctionType == AuctionTypeEnum.Forward.ToString())
+                    {
+                        bids = bids.OrderBy(c => c.SumUnitPrice);
+                    }
+                    else if (auctionType == AuctionTypeEnum.Reverse.ToString())
+                    {
+                        bids = bids.OrderByDescending(c => c.Total);
+                    }
+                    else
+                    {
+                        bids = bids.OrderBy(c => c.Total);
+                    }
+                    if (auctionType == AuctionTypeEnum.Forward.ToString())
+                        return decimal.Round(bids.FirstOrDefault().SumUnitPrice, decimalPlaces);
+                    else
+                        return decimal.Round(bids.FirstOrDefault().Total , decimalPlaces);
+                }
+                else
+                {
+                    if (auctionType == AuctionTypeEnum.Reverse.ToString())
+                    {
+                        bids = bids.OrderByDescending(c => c.Total);
+                    }
+                    else
+                    {
+                        bids = bids.OrderBy(c => c.Total);
+                    }
+                    return decimal.Round(bids.FirstOrDefault().Total , decimalPlaces);
+
+                }
+
+            }
+
+            return 0;
+
+        }
+
+
+        /// <summary>
+        /// Get Top bid(Best and Company)on Item
+        /// </summary>
+        /// <param name="auctionId"></param>
+        /// <param name="auctionType"></param>
+        /// <param name="companyCode"></param>
+        /// <returns></returns>
+        public virtual List<BiddingBid> GetTopBidOnItem(string auctionId, string auctionType, string companyCode)
+        {
+            var listOfBid = new List<BiddingBid>();
+            IOrderedEnumerable<BiddingBid> bids, bids1;
+            var bids2 = GetBiddingBids(auctionId);
+
+            IEnumerable<IGrouping<Guid?, BiddingBid>> query;
+            if (bids2.Count(c => c.BiddingPriceListItemId != null) > 0)
+                query = bids2.GroupBy(c => c.BiddingPriceListItemId);
+            else
+                query = bids2.GroupBy(c => c.BiddingQuantitativeItemId);
+
+
+            foreach (var itemBids in query)
+            {
+
+
+                if (auctionType == AuctionTypeEnum.Forward.ToString())
+                {
+                    bids = itemBids.OrderBy(c => c.SumUnitPrice);
+                    //get bidding bid which is related to company
+                    bids1 = itemBids.Where(c => c.CompanyCode == companyCode).OrderBy(c => c.SumUnitPrice);
+
+                }
+                else if (auctionType == AuctionTypeEnum.Reverse.ToString())
+                {
+                    bids = itemBids.OrderByDescending(c => c.Total);
+                    //get bidding bid which is related to company
+                    bids1 = itemBids.Where(c => c.CompanyCode == companyCode).OrderByDescending(c => c.Total);
+
+                }
+                else
+                {
+                    bids = itemBids.OrderBy(c => c.Total);
+                    //get bidding bid which is related to company
+                    bids1 = itemBids.Where(c => c.CompanyCode == companyCode).OrderBy(c => c.Total);
+
+                }
+                int bId = 0;
+                int cbId = 0;
+                if (bids != null && bids.Count() > 0)
+                {
+                    bId = bids.Select(c => c.BidId).FirstOrDefault();
+                    cbId = bids1.Select(c => c.BidId).FirstOrDefault();
+                    listOfBid.Add(bids.FirstOrDefault());
+                }
+
+                if (bids1 != null && bids1.Count() > 0 && cbId != bId)
+                {
+                    listOfBid.Add(bids1.FirstOrDefault());
+                }
+            }
+            return listOfBid;
+        }
+
+
+        /// <summary>
+        /// Get Supplier top bidding bid on lot
+        /// </summary>
+        /// <param name="auctionId"></param>
+        /// <param name="Lots"></param>
+        /// <param name="auctionType"></param>
+        /// <param name="companyCode"></param>
+        /// <returns></returns>
+        public virtual List<BiddingBid> GetSupplierTopBiddingBidOnLot(string auctionId, List<string> Lots, string auctionType, string companyCode)
+        {
+            var listOfBid = new List<BiddingBid>();
+            IOrderedEnumerable<BiddingBid> bids, bids1;
+            foreach (var lotId in Lots)
+            {
+                var supplierBids = GetBiddingBidsOnLot(auctionId, lotId);
+
+                if (auctionType == AuctionTypeEnum.Forward.ToString())
+                {
+                    //get Best Bid and Bidding bid which is related to company
+                    bids = supplierBids.Where(c => c.IsLot).OrderBy(c => c.SumUnitPrice);
+                    bids1 = supplierBids.Where(c => c.IsLot == false && c.CompanyCode == companyCode).OrderBy(c => c.SumUnitPrice);
+
+
+                }
+                else if (auctionType == AuctionTypeEnum.Reverse.ToString())
+                {
+                    bids = supplierBids.Where(c => c.IsLot).OrderByDescending(c => c.Total);
+                    bids1 = supplierBids.Where(c => c.IsLot == false && c.CompanyCode == companyCode).OrderByDescending(c => c.Total);
+
+
+                }
+                else
+                {
+                    bids = supplierBids.Where(c => c.IsLot).OrderBy(c => c.Total);
+                    bids1 = supplierBids.Where(c => c.IsLot == false && c.CompanyCode == companyCode).OrderBy(c => c.Total);
+
+                }
+                //store bidId
+                int bestBidId = 0;
+                int companyBidId = 0;
+                if (bids != null && bids.Count() > 0)
+                {
+                    bestBidId = bids.Select(c => c.BidId).FirstOrDefault();
+                    companyBidId = bids1.Select(c => c.BidId).FirstOrDefault();
+                    listOfBid.AddRange(supplierBids.Where(c => c.IsLot == true));
+                }
+
+                if (bids1 != null && bids1.Count() > 0 && companyBidId != bestBidId)
+                {
+                    listOfBid.AddRange(supplierBids.Where(c => c.IsLot == true));
+                }
+            }
+            return listOfBid;
+        }
+
+        /// <summary>
+        /// Get all suppliers all Bids on lot
+        /// </summary>
+        /// <param name="auctionId"></param>
+        /// <param name="Lots"></param>
+        /// <param name="auctionType"></param>
+        /// <param name="companyCode"></param>
+        /// <returns></returns>
+        public virtual List<BiddingBid> GetSupplierBiddingBidsOnLot(string auctionId, List<string> Lots, string auctionType, string companyCode)
+        {
+            var listOfBid = new List<BiddingBid>();
+
+            foreach (var lotId in Lots)
+            {
+                var supplierBids = GetBiddingBidsOnLot(auctionId, lotId);
+                listOfBid.AddRange(supplierBids);
+            }
+
+            if (auctionType == AuctionTypeEnum.Forward.ToString())
+            {
+
+                return listOfBid.Where(c => c.IsLot == false).OrderBy(c => c.SumUnitPrice).ToList();
+            }
+            else if (auctionType == AuctionTypeEnum.Reverse.ToString())
+            {
+
+                return listOfBid.Where(c => c.IsLot == false).OrderByDescending(c => c.Total).ToList();
+
+            }
+            else
+            {
+                return listOfBid.Where(c => c.IsLot == false).OrderBy(c => c.Total).ToList();
+            }
+        }
+
+        /// <summary>
+        /// Get Top bidding bid on lot
+        /// </summary>
+        /// <param name="auctionId"></param>
+        /// <param name="Lots"></param>
+        /// <param name="auctionType"></param>
+        /// <returns></returns>
+        public virtual List<BiddingBid> GetTopBiddingBidOnLot(string auctionId, List<string> Lots, string auctionType, List<string> suppliers)
+        {
+            var listOfBid = new List<BiddingBid>();
+            IOrderedEnumerable<BiddingBid> bids;
+            foreach (var lotId in Lots)
+            {
+                var supplierBids = GetBiddingBidsOnLot(auctionId, lotId);
+                foreach (var supplier in suppliers)
+                {
+
+                    if (auctionType == AuctionTypeEnum.Forward.ToString())
+                    {
+                        bids = supplierBids.Where(c => c.IsLot == false && c.CompanyCode == supplier).OrderBy(c => c.SumUnitPrice);
+                    }
+                    else if (auctionType == AuctionTypeEnum.Reverse.ToString())
+                    {
+                        bids = supplierBids.Where(c => c.IsLot == false && c.CompanyCode == supplier).OrderByDescending(c => c.Total);
+
+                    }
+                    else
+                    {
+                        bids = supplierBids.Where(c => c.IsLot == false && c.CompanyCode == supplier).OrderBy(c => c.Total);
+                    }
+                    if (bids != null)
+                    {
+                        foreach (var bid in bids)
+                        {
+                            listOfBid.AddRange(supplierBids.Where(c => c.IsLot && c.LotId == bid.LotId));
+                        }
+                    }
+                }
+
+            }
+
+            return listOfBid;
+        }
+
+    }
+}
