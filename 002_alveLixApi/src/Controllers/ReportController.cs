@@ -1,10 +1,4 @@
 using alveLix.Api.Helpers;
-using alveLix.Api.Models;
-using alveLix.Core.Enums;
-using alveLix.Data.DataContext;
-using alveLix.Data.Repository;
-using alveLix.Data.UnitOfWork;
-using alveLix.Domain.Filtering;
 using alveLix.Services;
 using alveLix.Services.Audit;
 using alveLix.Services.Models;

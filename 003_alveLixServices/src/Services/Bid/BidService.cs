@@ -6,19 +6,9 @@ using Autofac;
 using alveLix.Services.Helpers;
 using alveLix.Core.Domain.Auctions;
 using alveLix.Core.Domain.Biddings;
-using alveLix.Core.Domain.Lookups;
-using alveLix.Core.Domain.Suppliers;
-using alveLix.Core.Domain.Tenders;
 using alveLix.Core.Domain.Bidders;
-using alveLix.Core.Domain.Client;
 using alveLix.Services.Models;
 using alveLix.Services.Auctions;
-using alveLix.Services.Communication;
-using alveLix.Services.Clients;
-using alveLix.Services.Container;
-using alveLix.Services.DocumentAuditRecords;
-using alveLix.Services.Suppliers;
-using alveLix.Services.Exceptions;
 
 
 namespace alveLix.Services.Bid

@@ -1,10 +1,9 @@
 using alveLix.Core.Domain.Audit;
-using alveLix.Core.Extensions;
 using alveLix.Services.Localization;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Web;
 
 

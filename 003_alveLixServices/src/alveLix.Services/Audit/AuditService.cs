@@ -1,5 +1,4 @@
 using alveLix.Core.Data;
-using alveLix.Core.Domain;
 using alveLix.Core.Domain.Audit;
 using alveLix.Core.Domain.Auctions;
 using alveLix.Core.Domain.Bidders;

@@ -6,25 +6,13 @@ using alveLix.Core.Domain.Biddings;
 using alveLix.Core.Data;
 using alveLix.Core.Domain.Bidders;
 using alveLix.Services.Models;
-using alveLix.Services.Sender;
-using alveLix.Services.Enumarables;
 using alveLix.Data;
 using OfficeOpenXml;
 using Newtonsoft.Json;
-using alveLix.Core.Domain.FileManager;
-using alveLix.Core;
 using alveLix.Services.Cache;
-using ServiceStack;
 
 
-using alveLix.Core.Email;
-using alveLix.Services.Email;
-using alveLix.Services.SignalR;
 using Newtonsoft.Json.Linq;
-using alveLix.Services.List;
-using alveLix.Core.Domain.Notifications.Model;
-using alveLix.Core.Domain.Notifications;
-using alveLix.Services.Notification;
 
 namespace alveLix.Services.Bid
 {

@@ -2,21 +2,17 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
-using alveLix.Core;
 using alveLix.Core.Data;
 using alveLix.Core.Domain.Auctions;
 using alveLix.Core.Domain.Chat;
-using alveLix.Core.Domain.Job;
 using alveLix.Services.Auctions;
 using alveLix.Services.Cache;
 using alveLix.Services.Models;
-using alveLix.Core.Infrastructure;
 using alveLix.Services.Report;
-using alveLix.Services.Security;
 using alveLix.Services.Users;
 using alveLix.Services.Localization;
 using alveLix.Core.Domain.Bidders;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 
 namespace alveLix.Services.Chat
 {

@@ -1,6 +1,5 @@
 using Autofac;
 using alveLix.Api.Helpers;
-using alveLix.Core;
 using alveLix.Core.Domain.Audit;
 using alveLix.Core.Domain.Users;
 using alveLix.Core.Helpers;

@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Net.Http;
 using System.Security.Claims;
 using System.Threading;
@@ -25,7 +25,6 @@ using alveLix.Services.Common;
 using alveLix.Services.Helpers;
 using alveLix.Services.Models;
 using alveLix.Services.Wcf;
-using ExceptionExtensions = System.ExceptionExtensions;
 
 namespace alveLix.Services.Auctions
 {

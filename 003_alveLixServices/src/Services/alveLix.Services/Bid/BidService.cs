@@ -1,29 +1,17 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
-using System.Data.Entity.Infrastructure;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Transactions;
-using alveLix.Core;
 using alveLix.Core.Data;
 using alveLix.Core.Domain.Auctions;
 using alveLix.Core.Domain.Biddings;
 using alveLix.Data;
-using alveLix.Services.Exceptions;
 using alveLix.Services.Helper;
 using alveLix.Services.Auctions;
-using alveLix.Services.Boards;
-using alveLix.Services.Companies;
-using alveLix.Services.Generics;
-using alveLix.Services.Logging;
 using alveLix.Services.Models;
-using alveLix.Services.Models.Auctions;
-using alveLix.Services.SignalR;
-using alveLix.Services.Stage;
 using alveLix.Services.Users;
-using alveLix.Services.Notifications;
-using IBidService = alveLix.Services.Models.IBidService;
 
 namespace alveLix.Services.Bid
 {

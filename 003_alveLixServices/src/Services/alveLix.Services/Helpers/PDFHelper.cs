@@ -1,5 +1,4 @@
 using alveLix.Core.Domain.Auctions;
-using alveLix.Core.Resources;
 using alveLix.Services.Models;
 using Microsoft.Reporting.WebForms;
 using System;
@@ -11,8 +10,6 @@ using System.Reflection;
 // IText 
 
 using iTextSharp.text;
-using iTextSharp.text.html.simpleparser;
-using iTextSharp.text.xml.simpleparser;
 using iTextSharp.text.pdf;
 
 // IText XMLWorker

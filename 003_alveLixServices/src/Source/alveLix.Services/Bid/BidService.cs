@@ -3,17 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Transactions;
-using alveLix.Core.Domain;
-using alveLix.Core.Domain.Attendants;
-using alveLix.Core.Domain.Bidding;
 using alveLix.Core.Domain.Auctions;
-using alveLix.Core.Domain.Catalogs;
 using alveLix.Core.Domain.Biddings;
 using alveLix.Core.Helper;
-using alveLix.Core.Domain.Events;
-using alveLix.Core.Security;
 using alveLix.Data;
-using alveLix.Data.Helper;
 using alveLix.Services;
 using alveLix.Services.Helper;
 

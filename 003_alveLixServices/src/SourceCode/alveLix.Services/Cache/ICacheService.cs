@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ServiceStack.Redis.Generic;
 using alveLix.Core.Data;
 
 namespace alveLix.Services.Cache

@@ -4,7 +4,6 @@ using ServiceStack.Redis;
 
 namespace alveLix.Services.Hub
 {
-    using Services;
     using Models;
 
     public class HubService : IHubService

@@ -2,7 +2,6 @@ using Autofac;
 using Newtonsoft.Json;
 using alveLix.Core.Data;
 using alveLix.Core.Domain.Chat;
-using alveLix.SubscriberLib.Subscriber;
 
 namespace alveLix.Services.Chat.Subscribers
 {

@@ -2,7 +2,6 @@ using Autofac;
 using Newtonsoft.Json;
 using alveLix.Core.Data;
 using alveLix.Core.Domain.Users;
-using alveLix.SubscriberLib.Subscriber;
 
 namespace alveLix.Services.Users.Subscribers
 {
