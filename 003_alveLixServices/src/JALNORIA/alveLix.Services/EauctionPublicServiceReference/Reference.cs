@@ -216,6 +216,72 @@ namespace alveLix.Services.EauctionPublicServiceReference {
     }
 
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
+    [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ServiceModel.MessageContractAttribute(WrapperName = "PingRequestMessage", WrapperNamespace = "http://tempuri.org/", IsWrapped = true)]
+    public partial class PingRequestMessage {
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace = "http://tempuri.org/", Order = 0)]
+        public System.Nullable<int> BESleep;
+
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace = "http://tempuri.org/", Order = 1)]
+        public System.Nullable<int> DBSleep;
+
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace = "http://tempuri.org/", Order = 2)]
+        public System.Nullable<bool> GoToDB;
+
+        public PingRequestMessage() {
+        }
+    }
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
+    [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ServiceModel.MessageContractAttribute(WrapperName = "PingResponse", WrapperNamespace = "http://tempuri.org/", IsWrapped = true)]
+    public partial class PingResponse {
+        public PingResponse() {
+        }
+    }
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
+    [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ServiceModel.MessageContractAttribute(WrapperName = "PingWithError", WrapperNamespace = "http://tempuri.org/", IsWrapped = true)]
+    public partial class PingWithErrorRequest {
+        public PingWithErrorRequest() {
+        }
+    }
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
+    [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ServiceModel.MessageContractAttribute(WrapperName = "PingWithErrorResponse", WrapperNamespace = "http://tempuri.org/", IsWrapped = true)]
+    public partial class PingWithErrorResponse {
+        public PingWithErrorResponse() {
+        }
+    }
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
+    [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ServiceModel.MessageContractAttribute(WrapperName = "IntegrationTest", WrapperNamespace = "http://tempuri.org/", IsWrapped = true)]
+    public partial class IntegrationTestRequest {
+        public IntegrationTestRequest() {
+        }
+    }
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
+    [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ServiceModel.MessageContractAttribute(WrapperName = "IntegrationTestResponse", WrapperNamespace = "http://tempuri.org/", IsWrapped = true)]
+    public partial class IntegrationTestResponse {
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace = "http://tempuri.org/", Order = 0)]
+        public IntegrationTestResultDataContractCollection IntegrationTestResult;
+
+        public IntegrationTestResponse() {
+        }
+    }
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     public partial class AlvelixdsPublicServiceClient : System.ServiceModel.ClientBase<IAlvelixdsPublicService>, IAlvelixdsPublicService {
 

@@ -4,8 +4,6 @@ namespace alveLix.Services.EauctionPublicServiceReference {
     /// <remarks/>
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
     [System.SerializableAttribute()]
-    [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.ComponentModel.DesignerCategoryAttribute("code")]
     [System.Runtime.Serialization.DataContractAttribute(Name="ApplicationNamesEnum", Namespace="http://schemas.datacontract.org/2004/07/Fenlalio.CommonLibrary.Common")]
     public enum ApplicationNamesEnum : int {
         [System.Runtime.Serialization.EnumMemberAttribute()]
@@ -127,5 +125,42 @@ namespace alveLix.Services.EauctionPublicServiceReference {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
         AnyTester = 39,
+    }
+    
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
+    [System.Runtime.Serialization.DataContractAttribute(Name="RequestMessageInfo", Namespace="http://www.vendor.example/externalintegration/Alvelixds")]
+    [System.SerializableAttribute()]
+    public partial class RequestMessageInfo : object {
+        
+        private string CompanyCodeField;
+        
+        private string UserCodeField;
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public string CompanyCode {
+            get {
+                return this.CompanyCodeField;
+            }
+            set {
+                this.CompanyCodeField = value;
+            }
+        }
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public string UserCode {
+            get {
+                return this.UserCodeField;
+            }
+            set {
+                this.UserCodeField = value;
+            }
+        }
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
+    [System.Runtime.Serialization.CollectionDataContractAttribute(Name="IntegrationTestResultDataContractCollection", Namespace="http://www.vendor.example/externalintegration/Alvelixds", ItemName="IntegrationTestResult")]
+    [System.SerializableAttribute()]
+    public class IntegrationTestResultDataContractCollection : System.Collections.Generic.List<string> {
     }
 }
