@@ -7,14 +7,14 @@ namespace alveLix.Api.Helpers
     /// <summary>
     /// Implements a common helper
     /// </summary>
-    public class CommonHelper
+    public static class CommonHelper
     {
         /// <summary>
         /// Gets current user code
         /// </summary>
         /// <param name="request">Request</param>
         /// <returns>User code</returns>
-        public static string GetCurrentUserCode(HttpRequestMessage request)
+        public static string GetCurrentUserCode(this HttpRequestMessage request)
         {
             var principal = request.GetRequestContext().Principal as ClaimsPrincipal;
             return principal.Claims.FirstOrDefault(c => c.Type ==
@@ -26,7 +26,7 @@ namespace alveLix.Api.Helpers
         /// </summary>
         /// <param name="request">Request</param>
         /// <returns>Current company code</returns>
-        public static string GetCurrentCompanyCode(HttpRequestMessage request)
+        public static string GetCurrentCompanyCode(this HttpRequestMessage request)
         {
             var principal = request.GetRequestContext().Principal as ClaimsPrincipal;
             return principal.Claims.FirstOrDefault(c => c.Type ==

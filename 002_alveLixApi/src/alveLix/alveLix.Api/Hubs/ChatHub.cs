@@ -106,7 +106,8 @@ namespace alveLix.Api.Hubs
                 user1.Username = identity.Claims.FirstOrDefault(c => c.Type == ClaimLoggedInUserNameAttribute).Value;
                 user1.CompanyName = identity.Claims.FirstOrDefault(c => c.Type == ClaimLoggedInCompanyNameAttribute).Value;
 
-                newUser = _userService.CreateUser(user1);
+                _userService.CreateUser(user1);
+                newUser = true;
             }
 
             if (RedisHelper.IsOnline(redisUri))
