@@ -47,7 +47,7 @@ namespace alveLix.Services.Helpers
 
             string folderPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bin");
            
-            var assembly = Assembly.Load(File.ReadAllBytes(folderPath + "\\alveLix.Services.dll"));
+            var assembly = Assembly.Load(File.ReadAllBytes(Path.Combine(folderPath, "alveLix.Services.dll")));
 
             string ReportAuctionTemplate = string.Empty;
 
