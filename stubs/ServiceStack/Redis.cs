@@ -124,7 +124,7 @@ namespace ServiceStack.Redis
 
         private static string IdOf(T entity)
         {
-            return Convert.ToString(typeof(T).GetProperty("Id")?.GetValue(entity, null));
+            return Convert.ToString((typeof(T).GetProperty("Id") ?? typeof(T).GetProperty("Code"))?.GetValue(entity, null));
         }
 
         private static T Read(RedisValue value)

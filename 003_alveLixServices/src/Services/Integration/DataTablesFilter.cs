@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Dynamic.Core;
+using System.Reflection;
 using System.Web;
 
 
@@ -33,11 +34,13 @@ namespace alveLix.Services.Models
 
                         if (types[i] == DataType.tInt)
                             filterForWhere += value + ".ToString().StartsWith(@0)";
+                        else if (data.ElementType.GetProperty(value, BindingFlags.IgnoreCase | BindingFlags.Public | BindingFlags.Instance)?.PropertyType == typeof(string))
+                            filterForWhere += value + ".Contains(@0)";
                         else
                             filterForWhere += value + ".ToString().Contains(@0)";
                     }
                 }
-                data = data.Where(filterForWhere, DTParams.sSearch);
+                data = data.Where(new ParsingConfig { AllowEqualsAndToStringMethodsOnObject = true }, filterForWhere, DTParams.sSearch);
             }
 
             #endregion Search and filtering

@@ -137,6 +137,36 @@ namespace alveLix.Services.Audit
             return viewModel;
         }
 
+        /// <summary>
+        /// Gets the error logs registered between two dates, the newest first
+        /// </summary>
+        public virtual List<LogModel> GetErrorLogsByDate(DateTime startDate, DateTime endDate)
+        {
+            string error = LogLevelEnum.Error.ToString();
+            return _logRepository.TableNoTracking
+                .Where(l => l.LogLevel == error && l.CreatedOnUtc >= startDate && l.CreatedOnUtc <= endDate)
+                .OrderByDescending(l => l.CreatedOnUtc)
+                .Select(l => new LogModel
+                {
+                    LogLevel = l.LogLevel,
+                    RegisterDate = l.CreatedOnUtc,
+                    IpAddress = l.IpAddress,
+                    Message = l.Message,
+                    FullMessage = l.FullMessage
+                }).ToList();
+        }
+
+        /// <summary>
+        /// Gets the refused bids of an auction whose bidders were shown a warning message (BidErr, BidErrMin), the newest first
+        /// </summary>
+        public virtual List<EventHistory> GetAcknowledgeMessageWarningBids(Guid auctionId)
+        {
+            string bidRefused = EventHistorySubTypeEnum.BidRefused.ToString();
+            return _eventHistoryRepository.TableNoTracking
+                .Where(c => c.AuctionId == auctionId && c.EventHistorySubTypeCode == bidRefused && c.Description.StartsWith("BidErr"))
+                .OrderByDescending(c => c.RegisterDate).ToList();
+        }
+
         public virtual void CreateEventLog(EventHistoryTypeEnum eventType, EventHistorySubTypeEnum eventSubType, Guid auctionId, string companyCode, string userCode, string ipAddress, string description)
         {
             try
@@ -217,7 +247,7 @@ namespace alveLix.Services.Audit
                 if (isDutchAuction)
                     query = GetSupplierEventHistory(auctionId, companyCode);
                 else
-                    query = _eventHistoryRepository.TableNoTracking.Where(c => c.AuctionId.ToString() == auctionId && c.CreatedBy.Equals(companyCode, StringComparison.InvariantCultureIgnoreCase));
+                    query = _eventHistoryRepository.TableNoTracking.Where(c => c.AuctionId.ToString() == auctionId && c.CreatedBy.ToLower() == companyCode.ToLower());
             }
 
             int totalRecords = query.Count();
@@ -272,6 +302,41 @@ namespace alveLix.Services.Audit
             return viewModel;
         }
 
+        /// <summary>
+        /// Gets the event logs of all auctions for a DataTables grid
+        /// </summary>
+        public virtual object GetEventLogs(DataTablesParam param)
+        {
+            string[] arrSelectedCols = new string[] { "auctionId", "registerDate", "eventHistoryTypeCode", "eventHistorySubTypeCode", "description", "createdBy", "ipAddress" };
+            DataType[] arrDataTypeCols = new DataType[] { DataType.tString, DataType.tString, DataType.tString, DataType.tString, DataType.tString, DataType.tString, DataType.tString };
+
+            int totalRecords = _eventHistoryRepository.TableNoTracking.Count();
+            int totalFilteredRecords = 0;
+            var query = (IQueryable<EventHistory>)new DataTableFilter().FilterPagingSortingSearch(param, _eventHistoryRepository.TableNoTracking, out totalFilteredRecords, arrSelectedCols, arrDataTypeCols);
+            List<EventHistory> objEventHistoryList = query.ToList();
+
+            dynamic viewModel = new JObject();
+            viewModel.draw = Convert.ToInt32(param.sEcho);
+            viewModel.recordsTotal = totalRecords;
+            viewModel.recordsFiltered = totalFilteredRecords;
+            viewModel.data = new JArray();
+
+            foreach (var item in objEventHistoryList)
+            {
+                dynamic eventHistory = new JObject();
+                eventHistory.auctionId = item.AuctionId;
+                eventHistory.registerDate = item.RegisterDate;
+                eventHistory.eventHistoryTypeCode = EventHistoryHelpers.GetEventHistoryTypeKey(item.EventHistoryTypeCode);
+                eventHistory.eventHistorySubTypeCode = EventHistoryHelpers.GetEventHistorySubTypeKey(item.EventHistorySubTypeCode);
+                eventHistory.description = item.Description;
+                eventHistory.userCode = item.CreatedBy;
+                eventHistory.ipAddress = item.IpAddress;
+
+                ((JArray)viewModel.data).Add(eventHistory);
+            }
+
+            return viewModel;
+        }
 
         public object GetEventLogs(string auctionId, bool isOwner, string userCode, string languageCode, DataTablesParam param, AdvancedFilterModel filters)
         {
@@ -295,7 +360,7 @@ namespace alveLix.Services.Audit
                 query = _eventHistoryRepository.TableNoTracking.Where(c => c.AuctionId.ToString() == auctionId);
             else
                 query = _eventHistoryRepository.TableNoTracking.Where(c => c.AuctionId.ToString() == auctionId
-                    && c.CreatedBy.Equals(userCode, StringComparison.InvariantCultureIgnoreCase));
+                    && c.CreatedBy.ToLower() == userCode.ToLower());
 
 
             if (filters.StartDate != null)
@@ -314,11 +379,11 @@ namespace alveLix.Services.Audit
 
             if (filters.Events != null && filters.Events.Count > 0)
             {
-                query = query.Join(filters.Events, d => d.EventHistoryTypeCode, e => e, (d, e) => new { d = d, e = e }).Where(h => filters.Events.Contains(h.d.EventHistoryTypeCode)).Select(h => h.d);
+                query = query.Where(d => filters.Events.Contains(d.EventHistoryTypeCode));
             }
             if (filters.SubEvents != null && filters.SubEvents.Count > 0)
             {
-                query = query.Join(filters.SubEvents, d => d.EventHistorySubTypeCode, e => e, (d, e) => new { d = d, e = e }).Where(h => filters.SubEvents.Contains(h.d.EventHistorySubTypeCode)).Select(h => h.d);
+                query = query.Where(d => filters.SubEvents.Contains(d.EventHistorySubTypeCode));
             }
 
 
@@ -418,11 +483,11 @@ namespace alveLix.Services.Audit
 
                 if (filters.Events != null && filters.Events.Count > 0)
                 {
-                    query = query.Join(filters.Events, d => d.EventHistoryTypeCode, e => e, (d, e) => new { d = d, e = e }).Where(h => filters.Events.Contains(h.d.EventHistoryTypeCode)).Select(h => h.d);
+                    query = query.Where(d => filters.Events.Contains(d.EventHistoryTypeCode));
                 }
                 if (filters.SubEvents != null && filters.SubEvents.Count > 0)
                 {
-                    query = query.Join(filters.SubEvents, d => d.EventHistorySubTypeCode, e => e, (d, e) => new { d = d, e = e }).Where(h => filters.SubEvents.Contains(h.d.EventHistorySubTypeCode)).Select(h => h.d);
+                    query = query.Where(d => filters.SubEvents.Contains(d.EventHistorySubTypeCode));
                 }
             }
 
@@ -473,7 +538,7 @@ namespace alveLix.Services.Audit
         {
             return _eventHistoryRepository.TableNoTracking.Where(c =>
                 c.AuctionId.ToString() == auctionId && (
-                    c.CreatedBy.Equals(idCode, StringComparison.InvariantCultureIgnoreCase) ||
+                    c.CreatedBy.ToLower() == idCode.ToLower() ||
                     c.EventHistorySubTypeCode == EventHistorySubTypeEnum.Suspension.ToString() ||
                     c.EventHistorySubTypeCode == EventHistorySubTypeEnum.Start.ToString() ||
                     c.EventHistorySubTypeCode == EventHistorySubTypeEnum.End.ToString() ||

@@ -123,6 +123,7 @@ namespace alveLix.Services.Bid
                 result.Company = companyCode;
                 result.Date = now;
                 result.TotalScore = CalculateScore(auction, bidData, companyCode);
+                result.PriceListScore = result.TotalScore;
                 result.TotalValue = CalculateTotal(auction.AuctionVersionCode, bidData, biddingPriceListItems);
                 result.TotalSumUnitPrice = CalculateUnitPriceTotal(auction, bidData, biddingPriceListItems);
                 result.Items = new List<BidNotificationItemModel>();
@@ -292,6 +293,38 @@ namespace alveLix.Services.Bid
 
             #endregion
         }       
+
+        /// <summary>
+        /// Gets the bid notifications of an auction placed after the bid lastBidId (all of them when it is not a bid id of the auction)
+        /// </summary>
+        public virtual List<BidNotificationModel> GetBids(string auctionId, string lastBidId)
+        {
+            return GetBidsAfter(auctionId, lastBidId, GetAllBids(auctionId));
+        }
+
+        /// <summary>
+        /// Gets the bid notifications of a supplier placed after the bid lastBidId (all of them when it is not a bid id of the auction)
+        /// </summary>
+        public virtual List<BidNotificationModel> GetSupplierBids(string auctionId, string companyCode, string lastBidId)
+        {
+            return GetBidsAfter(auctionId, lastBidId, GetSupplierBids(auctionId, companyCode));
+        }
+
+        /// <summary>
+        /// Gets the bid notifications of an auction for its bids graph
+        /// </summary>
+        public virtual List<BidNotificationModel> GetGraphBids(string auctionId)
+        {
+            return GetAllBids(auctionId);
+        }
+
+        private List<BidNotificationModel> GetBidsAfter(string auctionId, string lastBidId, List<BidNotificationModel> notifications)
+        {
+            int bidId;
+            var lastBid = int.TryParse(lastBidId, out bidId) ? GetBiddingBids(auctionId).FirstOrDefault(c => c.BidId == bidId) : null;
+
+            return lastBid == null ? notifications : notifications.Where(c => c.Date > lastBid.Date).ToList();
+        }
 
         public virtual MinBidModel GetMinBid(Auction auction, BidModel bidData, int decimalPlaces, string companyCode)
         {

@@ -262,7 +262,7 @@ namespace alveLix.Services.Bid
             }
         }
 
-        private void SetPriceListItemBid(Core.Domain.Auctions.Auction auction, BidModel bidData, BidItemModel bidItem, string companyCode, string userCode, int bidId, DateTime now, string lotInternalId, List<BiddingPriceListItem> biddingPriceListItems, bool bidAll)
+        private void SetPriceListItemBid(Core.Domain.Auctions.Auction auction, BidModel bidData, BidItemModel bidItem, string companyCode, string userCode, int bidId, DateTime now, string lotInternalId, List<BiddingPriceListItem> biddingPriceListItems, bool bidAll = false)
         {
             BiddingPriceListItem biddingPriceListItem = biddingPriceListItems.FirstOrDefault(item => item.ItemId == bidItem.ItemId.ToString());
 
@@ -300,7 +300,7 @@ namespace alveLix.Services.Bid
             }
         }
 
-        private void SetQuantitativeItemBid(Core.Domain.Auctions.Auction auction, BidModel bidData, BidItemModel bidItem, string companyCode, string userCode, int bidId, DateTime now, string lotInternalId, List<BiddingQuantitativeItem> biddingQuantitativeItems, bool bidAll)
+        private void SetQuantitativeItemBid(Core.Domain.Auctions.Auction auction, BidModel bidData, BidItemModel bidItem, string companyCode, string userCode, int bidId, DateTime now, string lotInternalId, List<BiddingQuantitativeItem> biddingQuantitativeItems, bool bidAll = false)
         {
             BiddingQuantitativeItem biddingQuantitativeItem = biddingQuantitativeItems.FirstOrDefault(item => item.ItemId == bidItem.ItemId.ToString());
 

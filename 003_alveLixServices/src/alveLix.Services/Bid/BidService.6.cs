@@ -27,7 +27,7 @@ namespace alveLix.Services.Bid
             if (!Guid.TryParse(auctionId, out auctionGuid)) throw new ArgumentException("Couldn't parse the guid", "auctionGuid");
             
             if (!string.IsNullOrEmpty(companyCode))
-                return _biddingBidRepository.TableNoTracking.Where(c => c.AuctionId == auctionGuid && c.IsGlobal && c.CompanyCode.Equals(companyCode, StringComparison.InvariantCultureIgnoreCase)).ToList();
+                return _biddingBidRepository.TableNoTracking.Where(c => c.AuctionId == auctionGuid && c.IsGlobal && c.CompanyCode.ToLower() == companyCode.ToLower()).ToList();
             else
                 return _biddingBidRepository.TableNoTracking.Where(c => c.AuctionId == auctionGuid && c.IsGlobal).ToList();
             
@@ -44,7 +44,7 @@ namespace alveLix.Services.Bid
             if (!Guid.TryParse(itemId, out itemGuid)) throw new ArgumentException("Couldn't parse the guid", "itemGuid");
             
             if (!string.IsNullOrEmpty(companyCode))
-                return _biddingBidRepository.TableNoTracking.Where(c => c.AuctionId == auctionGuid && c.BiddingPriceListItemId == itemGuid && c.CompanyCode.Equals(companyCode, StringComparison.InvariantCultureIgnoreCase)).ToList();
+                return _biddingBidRepository.TableNoTracking.Where(c => c.AuctionId == auctionGuid && c.BiddingPriceListItemId == itemGuid && c.CompanyCode.ToLower() == companyCode.ToLower()).ToList();
             else
                 return _biddingBidRepository.TableNoTracking.Where(c => c.AuctionId == auctionGuid && c.BiddingPriceListItemId == itemGuid).ToList();
             
@@ -62,7 +62,7 @@ namespace alveLix.Services.Bid
             if (!Guid.TryParse(itemId, out itemGuid)) throw new ArgumentException("Couldn't parse the guid", "itemGuid");
             
             if (!string.IsNullOrEmpty(companyCode))
-                return _biddingBidRepository.TableNoTracking.Where(c => c.AuctionId == auctionGuid && c.BiddingQuantitativeItemId == itemGuid && c.CompanyCode.Equals(companyCode, StringComparison.InvariantCultureIgnoreCase)).ToList();
+                return _biddingBidRepository.TableNoTracking.Where(c => c.AuctionId == auctionGuid && c.BiddingQuantitativeItemId == itemGuid && c.CompanyCode.ToLower() == companyCode.ToLower()).ToList();
             else
                 return _biddingBidRepository.TableNoTracking.Where(c => c.AuctionId == auctionGuid && c.BiddingQuantitativeItemId == itemGuid).ToList();
             

@@ -98,12 +98,12 @@ namespace alveLix.Services.Bid
 
                     model.AuctionId = auctionid;
                     model.BidderId = bidder.InternalId.ToString();
-                    var globalRanking = globalItemList.FirstOrDefault(x => x.TenderPartId.Equals(bidder.InternalId.ToString()));
+                    var globalRanking = globalItemList.FirstOrDefault(x => x.CompanyCode.Equals(bidder.CompanyCode));
 
                     if (globalRanking != null) model.Rank = globalRanking.Position; else model.Rank = 0;
 
                     model.BiddingId = biditem.InternalId.ToString();
-                    var itemRanking = itemList.FirstOrDefault(x => x.TenderPartId.Equals(bidder.InternalId.ToString()));
+                    var itemRanking = itemList.FirstOrDefault(x => x.CompanyCode.Equals(bidder.CompanyCode));
 
                     if (itemRanking != null) model.BiddingRank = itemRanking.Position; else model.BiddingRank = 0;
 
@@ -125,12 +125,12 @@ namespace alveLix.Services.Bid
 
                     model.AuctionId = auctionid;
                     model.BidderId = bidder.InternalId.ToString();
-                    var globalRanking = globalItemList.FirstOrDefault(x => x.TenderPartId.Equals(bidder.InternalId.ToString()));
+                    var globalRanking = globalItemList.FirstOrDefault(x => x.CompanyCode.Equals(bidder.CompanyCode));
 
                     if (globalRanking != null) model.Rank = globalRanking.Position; else model.Rank = 0;
 
                     model.BiddingId = biditem.InternalId.ToString();
-                    var itemRanking = itemList.FirstOrDefault(x => x.TenderPartId.Equals(bidder.InternalId.ToString()));
+                    var itemRanking = itemList.FirstOrDefault(x => x.CompanyCode.Equals(bidder.CompanyCode));
 
                     if (itemRanking != null) model.BiddingRank = itemRanking.Position; else model.BiddingRank = 0;
 

@@ -179,7 +179,7 @@ namespace alveLix.Services.Chat
 
 
 			chatHistoryRecords = _chatHistoryRepository.TableNoTracking
-				.Where(c => c.AuctionId == lookupGuid && c.CompanyCode.Equals(companyCode, StringComparison.InvariantCultureIgnoreCase))
+				.Where(c => c.AuctionId == lookupGuid && c.CompanyCode.ToLower() == companyCode.ToLower())
 				.OrderByDescending(c => c.SendDate).ToList();
 			if (chatHistoryRecords.Count() > 0)
 				_cacheService.SetAll(chatHistoryRecords, "hash:chathistory:id>auctionid", auctionId, "Id");
@@ -236,8 +236,8 @@ namespace alveLix.Services.Chat
 					    .Where(
 					    	c =>
 					    	c.Key.Equals(key) &&
-					    	(c.CompanyCode.Equals(companyCode, StringComparison.InvariantCultureIgnoreCase)
-					    	|| c.ChatHistoryRecipients.Any(r => r.CompanyCode.Equals(companyCode, StringComparison.InvariantCultureIgnoreCase))))
+					    	(c.CompanyCode.ToLower() == companyCode.ToLower()
+					    	|| c.ChatHistoryRecipients.Any(r => r.CompanyCode.ToLower() == companyCode.ToLower())))
 					    .OrderByDescending(c => c.SendDate).ToList();
 
 			if (chatHistoryRecords.Count() > 0)
@@ -408,8 +408,8 @@ namespace alveLix.Services.Chat
 			{
 				queryChatHistory = _chatHistoryRepository.TableNoTracking
 				.Where(c => c.AuctionId == lookupGuid &&
-					   (c.CompanyCode.Equals(companyCode, StringComparison.InvariantCultureIgnoreCase) ||
-						  c.ChatHistoryRecipients.Any(r => r.CompanyCode.Equals(companyCode, StringComparison.InvariantCultureIgnoreCase))));
+					   (c.CompanyCode.ToLower() == companyCode.ToLower() ||
+						  c.ChatHistoryRecipients.Any(r => r.CompanyCode.ToLower() == companyCode.ToLower())));
 			}
 			
 			//Only create the paged list in case of getting results
@@ -485,6 +485,37 @@ namespace alveLix.Services.Chat
 				return ChatModelList;
 			}
 		}
+
+        /// <summary>
+        /// Gets the last message of each conversation (key) of a company, the keys ordered by send date descending.
+        /// </summary>
+        public virtual List<ChatModel> GetCompanyLastMessagesAndKeys(string auctionId, string companyCode, int pageIndex, int pageSize)
+        {
+            var chatModelList = new List<ChatModel>();
+            var companyKeys = GetCompanyMessagesKeys(auctionId, companyCode, pageIndex, pageSize);
+            if (companyKeys == null)
+                return chatModelList;
+
+            foreach (var key in companyKeys.Distinct())
+            {
+                var chat = GetLastMessageByKey(key);
+                if (chat == null)
+                    continue;
+
+                chatModelList.Add(new ChatModel
+                {
+                    Key = key,
+                    AuctionId = auctionId,
+                    Content = chat.Content,
+                    SendDate = chat.SendDate,
+                    RecipientsCode = chat.ChatHistoryRecipients.Select(c => c.CompanyCode).ToList(),
+                    CompanyName = chat.CompanyName,
+                    CompanyCode = chat.CompanyCode
+                });
+            }
+
+            return chatModelList;
+        }
 
 		private List<string> GetCompaniesFromConversationByKey(string key)
 		{

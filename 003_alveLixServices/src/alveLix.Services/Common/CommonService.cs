@@ -38,7 +38,7 @@ namespace alveLix.Services.Common
             _tmp = _cacheService.Get<Color>(code);
             if (_tmp == null)
             {
-                _tmp = _colorRepository.TableNoTracking.FirstOrDefault(c => c.Code.Equals(code, StringComparison.InvariantCultureIgnoreCase));
+                _tmp = _colorRepository.TableNoTracking.FirstOrDefault(c => c.Code.ToLower() == code.ToLower());
                 if (_tmp != null)
                     _cacheService.Set<Color>(_tmp);
             }
@@ -138,7 +138,7 @@ namespace alveLix.Services.Common
             _tmp = _cacheService.Get<Currency>(code);
             if (_tmp == null)
             {
-                _tmp = _currencyRepository.TableNoTracking.FirstOrDefault(c => c.Code.Equals(code, StringComparison.InvariantCultureIgnoreCase));
+                _tmp = _currencyRepository.TableNoTracking.FirstOrDefault(c => c.Code.ToLower() == code.ToLower());
                 if (_tmp != null)
                     _cacheService.Set<Currency>(_tmp);
             }
@@ -158,7 +158,7 @@ namespace alveLix.Services.Common
             if (_tmp == null)
             {
                 // Search in database only
-                _tmp = _timesZoneRepository.TableNoTracking.FirstOrDefault(c => c.Code.Equals(code, StringComparison.InvariantCultureIgnoreCase));
+                _tmp = _timesZoneRepository.TableNoTracking.FirstOrDefault(c => c.Code.ToLower() == code.ToLower());
                 if (_tmp != null)
                 {
                     // Caching result

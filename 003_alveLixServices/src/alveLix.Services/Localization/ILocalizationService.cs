@@ -22,6 +22,8 @@ namespace alveLix.Services.Localization
 
         Task UploadResourceExcel(List<FileInfo> fileList);
 
+        Task LoadResourcesFromExcelAsync(string account, string fileName, Stream content);
+
         void CreateResource(ResourceLocaleString resource);
 
         void UpdateResource(ResourceLocaleString resource);

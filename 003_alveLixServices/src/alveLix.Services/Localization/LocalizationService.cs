@@ -72,7 +72,7 @@ namespace alveLix.Services.Localization
 
             if (language == null)
             {
-                language = _languageRepository.TableNoTracking.FirstOrDefault(c => c.Code.Equals(code, StringComparison.InvariantCultureIgnoreCase));
+                language = _languageRepository.TableNoTracking.FirstOrDefault(c => c.Code.ToLower() == code.ToLower());
 
                 //insert the found item in cache
                 if (language != null)
@@ -111,7 +111,7 @@ namespace alveLix.Services.Localization
 
             if (res == null)
             {
-                res = _resourceMarketRepository.TableNoTracking.FirstOrDefault(c => c.Code.Equals(code, StringComparison.InvariantCultureIgnoreCase));
+                res = _resourceMarketRepository.TableNoTracking.FirstOrDefault(c => c.Code.ToLower() == code.ToLower());
 
                 //insert the found item in cache
                 if (res != null)
@@ -428,7 +428,7 @@ namespace alveLix.Services.Localization
 
                 DataTable dataTable = ConvertToDataTable(result);
 
-                excel.GetResourcesExcelReport(dataTable, filePath);
+                excel.GenerateResourceXLS(dataTable, filePath);
             });
 
         }
@@ -522,6 +522,20 @@ namespace alveLix.Services.Localization
 
                 return fileList;
             });
+        }
+
+        /// <summary>
+        /// Loads the resources of an uploaded Excel file: saves it to a temporary file and uploads it as UploadResourceExcel does
+        /// </summary>
+        public virtual Task LoadResourcesFromExcelAsync(string account, string fileName, Stream content)
+        {
+            var file = new FileInfo(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + Path.GetExtension(fileName)));
+            using (var fileStream = file.Create())
+            {
+                content.CopyTo(fileStream);
+            }
+
+            return UploadResourceExcel(new List<FileInfo> { file });
         }
 
         public string GetResource(string resourceCode, string languageCode)

@@ -1,5 +1,6 @@
 using alveLix.Core.Domain.Biddings;
 using alveLix.Services.Auctions;
+using alveLix.Services.Audit;
 using alveLix.Services.Bid;
 using alveLix.Services.Helpers;
 using alveLix.Services.Localization;
@@ -12,6 +13,7 @@ using System.Data;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 using alveLix.Core.Domain.Auctions;
 
 namespace alveLix.Services.Report
@@ -24,13 +26,15 @@ namespace alveLix.Services.Report
         private readonly IBidService _bidService;
         private readonly IUserService _userService;
         private readonly ILocalizationService _localizationService;
+        private readonly IAuditService _auditService;
 
-        public ReportService(IAuctionService auctionService, IBidService bidService, IUserService userService, ILocalizationService localizationService)
+        public ReportService(IAuctionService auctionService, IBidService bidService, IUserService userService, ILocalizationService localizationService, IAuditService auditService)
         {
             _auctionService = auctionService;
             _bidService = bidService;
             _userService = userService;
             _localizationService = localizationService;
+            _auditService = auditService;
         }
 
         #endregion
@@ -38,6 +42,28 @@ namespace alveLix.Services.Report
         #region Methods
 
         public virtual Task GetAuctionPDFReport(string auctionId, string filePath, string languageCode)
+        {
+            return GetAuctionPDFReport(auctionId, filePath, languageCode, null);
+        }
+
+        /// <summary>
+        /// Writes the auction PDF report with the additional information the administrator adds
+        /// </summary>
+        public virtual Task GetAuctionAdminPDFReport(string auctionId, string filePath, string languageCode, string reportAdditionalInfo)
+        {
+            return GetAuctionPDFReport(auctionId, filePath, languageCode, reportAdditionalInfo);
+        }
+
+        /// <summary>
+        /// Exports the event logs of an auction, filtered by the advanced filter, to an Excel file
+        /// </summary>
+        public virtual Task GetEventLogsToExport(string auctionId, string filePath, string languageCode, string marketCode, string rightsHolderCode, JArray sports, FilterModel filter, AdvancedFilterModel advancedFilter)
+        {
+            var data = _auditService.GetDataEventLogsToExport(auctionId, languageCode, advancedFilter);
+            return _auditService.GetEventLogsToExport(data, auctionId, languageCode, advancedFilter, filePath);
+        }
+
+        private Task GetAuctionPDFReport(string auctionId, string filePath, string languageCode, string reportAdditionalInfo)
         {
             var languages = _localizationService.GetResourcesLocaleString(languageCode);
             if (string.IsNullOrEmpty(auctionId))
@@ -149,6 +175,7 @@ namespace alveLix.Services.Report
                     TotalItems = auctionItems.Count,
                     BiddersCount = auction.Bidders.Count(b => !b.IsOwner),
                     BidsCount = biddingBids.GroupBy(c => c.BidId).Count(),
+                    AdditionalInfo = reportAdditionalInfo,
                 };
 
                 reportCabinetList.Add(reportCabinet);

@@ -4,6 +4,7 @@ using alveLix.Core.Domain.Auctions;
 using alveLix.Services.Auctions;
 using System;
 using System.Linq;
+using System.Net.Http;
 using System.Web.Http;
 using alveLix.Services.Bid;
 using alveLix.Services.Models;

@@ -3,6 +3,7 @@ using alveLix.Services.Auctions;
 using alveLix.Services.Audit;
 using alveLix.Services.Wcf;
 using System;
+using System.Net.Http;
 using System.Web.Http;
 
 

@@ -498,10 +498,10 @@ namespace alveLix.Services.Auctions
             var auction = _auctionRepository.TableNoTracking
                                             .Include(c => c.Bidders)
                                             .Include(c => c.BiddingsList)
-                                            .Include(c => c.ChatHistories.Select(i => i.ChatHistoryRecipients))
-                                            .Include(c => c.BiddingsList.Select(i => i.BiddingPriceListItems))
-                                            .Include(c => c.BiddingsList.Select(i => i.BiddingQuantitativeItems))
-                                            .Include(c => c.EvaluationRules.Select(i => i.EvaluationItemRules))
+                                            .Include(c => c.ChatHistories).ThenInclude(i => i.ChatHistoryRecipients)
+                                            .Include(c => c.BiddingsList).ThenInclude(i => i.BiddingPriceListItems)
+                                            .Include(c => c.BiddingsList).ThenInclude(i => i.BiddingQuantitativeItems)
+                                            .Include(c => c.EvaluationRules).ThenInclude(i => i.EvaluationItemRules)
                                             .Include(c => c.AuctionBidderLots)
                                             .FirstOrDefault(c => c.Id == lookupGuid);
 
@@ -552,10 +552,10 @@ namespace alveLix.Services.Auctions
                 auction = _auctionRepository.TableNoTracking
                                             .Include(c => c.Bidders)
                                             .Include(c => c.BiddingsList)
-                                            .Include(c => c.BiddingsList.Select(i => i.BiddingPriceListItems))
-                                            .Include(c => c.BiddingsList.Select(i => i.BiddingQuantitativeItems))
+                                            .Include(c => c.BiddingsList).ThenInclude(i => i.BiddingPriceListItems)
+                                            .Include(c => c.BiddingsList).ThenInclude(i => i.BiddingQuantitativeItems)
                                             .Include(c => c.EvaluationRules)
-                                            .Include(c => c.EvaluationRules.Select(i => i.EvaluationItemRules))
+                                            .Include(c => c.EvaluationRules).ThenInclude(i => i.EvaluationItemRules)
                                             .Include(c => c.AuctionBidderLots)
                                             .FirstOrDefault(c => c.Id == lookupGuid);
 
@@ -833,11 +833,11 @@ namespace alveLix.Services.Auctions
 
             if (state.HasValue)
                 auctions = _auctionRepository.TableNoTracking.Where(c =>
-                                      c.AuctionStateCode.Equals(state.ToString(), StringComparison.InvariantCultureIgnoreCase) &&
+                                      c.AuctionStateCode.ToLower() == state.ToString().ToLower() &&
                                       c.StartDate <= DateTime.UtcNow).ToList();
             else if (executionState.HasValue)
                 auctions = _auctionRepository.TableNoTracking.Where(c =>
-                                      c.AuctionExecutionStateCode.Equals(executionState.ToString(), StringComparison.InvariantCultureIgnoreCase) &&
+                                      c.AuctionExecutionStateCode.ToLower() == executionState.ToString().ToLower() &&
                                       c.StartDate <= DateTime.UtcNow &&
                                       !c.PauseOptions.Equals("None")).ToList();
             else
@@ -868,13 +868,13 @@ namespace alveLix.Services.Auctions
             {
                 //This will also finish auctions that have a paused executionState
                 auctions = _auctionRepository.TableNoTracking.Where(c =>
-                                      c.AuctionStateCode.Equals(AuctionStateEnum.Opened.ToString(), StringComparison.InvariantCultureIgnoreCase) &&
+                                      c.AuctionStateCode.ToLower() == AuctionStateEnum.Opened.ToString().ToLower() &&
                                       c.EndDate <= DateTime.UtcNow).ToList();
             }
             else
             {
                 auctions = _auctionRepository.TableNoTracking.Where(c =>
-                                      c.AuctionStateCode.Equals(AuctionStateEnum.Opened.ToString(), StringComparison.InvariantCultureIgnoreCase) &&
+                                      c.AuctionStateCode.ToLower() == AuctionStateEnum.Opened.ToString().ToLower() &&
                                       c.EndDate <= DateTime.UtcNow &&
                                       !c.AuctionExecutionStateCode.Equals("Paused")).ToList();
             }
@@ -929,6 +929,16 @@ namespace alveLix.Services.Auctions
             }
 
             auditAuctionState(auction.Id, state, comments, ipAddress, auction.EndDate, auditService);
+        }
+
+        /// <summary>
+        /// Ends the participation of a bidder: Next is told (finish notification for the company), which notifies the buyer, and the event is audited
+        /// </summary>
+        public virtual void FinishParticipationAndNotifyBuyer(Auction auction, string companyCode, string comments, string ipAddress, IAuditService auditService)
+        {
+            CommunicateWithNext.NotifyNext_FinishNotification(auction.Id, 0, companyCode, "System");
+
+            auditService.CreateEventLog(EventHistoryTypeEnum.Bidder, EventHistorySubTypeEnum.End, auction.Id, companyCode, string.Empty, ipAddress, comments);
         }
 
         public virtual void UpdatalveLixtate(Auction auction, AuctionStateEnum state, string comments, string ipAddress, IAuditService auditService)
@@ -1283,7 +1293,7 @@ namespace alveLix.Services.Auctions
             var auctionState = _cacheService.Get<AuctionState>(code);
             if (auctionState == null)
             {
-                auctionState = _auctionStateRepository.TableNoTracking.FirstOrDefault(c => c.Code.ToString().Equals(code, StringComparison.InvariantCultureIgnoreCase));
+                auctionState = _auctionStateRepository.TableNoTracking.FirstOrDefault(c => c.Code.ToLower() == code.ToLower());
                 if (auctionState != null)
                 {
                     _cacheService.Set<AuctionState>(auctionState);
@@ -1300,7 +1310,7 @@ namespace alveLix.Services.Auctions
             var auctionType = _cacheService.Get<AuctionType>(code);
             if (auctionType == null)
             {
-                auctionType = _auctionTypeRepository.TableNoTracking.FirstOrDefault(c => c.Code.ToString().Equals(code, StringComparison.InvariantCultureIgnoreCase));
+                auctionType = _auctionTypeRepository.TableNoTracking.FirstOrDefault(c => c.Code.ToLower() == code.ToLower());
                 if (auctionType != null)
                 {
                     _cacheService.Set<AuctionType>(auctionType);
@@ -1317,7 +1327,7 @@ namespace alveLix.Services.Auctions
             var auctionEvaluationType = _cacheService.Get<AuctionEvaluationType>(code);
             if (auctionEvaluationType == null)
             {
-                auctionEvaluationType = _auctionEvaluationTypeRepository.TableNoTracking.FirstOrDefault(c => c.Code.ToString().Equals(code, StringComparison.InvariantCultureIgnoreCase));
+                auctionEvaluationType = _auctionEvaluationTypeRepository.TableNoTracking.FirstOrDefault(c => c.Code.ToLower() == code.ToLower());
                 if (auctionEvaluationType != null)
                 {
                     _cacheService.Set<AuctionEvaluationType>(auctionEvaluationType);
@@ -1333,7 +1343,7 @@ namespace alveLix.Services.Auctions
             var auctionVersion = _cacheService.Get<AuctionVersion>(code);
             if (auctionVersion == null)
             {
-                auctionVersion = _auctionVersionRepository.TableNoTracking.FirstOrDefault(c => c.Code.ToString().Equals(code, StringComparison.InvariantCultureIgnoreCase));
+                auctionVersion = _auctionVersionRepository.TableNoTracking.FirstOrDefault(c => c.Code.ToLower() == code.ToLower());
                 if (auctionVersion != null)
                 {
                     _cacheService.Set<AuctionVersion>(auctionVersion);
@@ -1350,7 +1360,7 @@ namespace alveLix.Services.Auctions
             if (!Guid.TryParse(auctionId, out lookupGuid)) throw new ArgumentException("Could not parse the guid", "lookupGuid");
             if (string.IsNullOrEmpty(userCode)) throw new ArgumentException("UserCode not exists");
 
-            User user = _userRepository.TableNoTracking.FirstOrDefault(c => c.UserCode.Equals(userCode, StringComparison.InvariantCultureIgnoreCase) && c.AuctionId == lookupGuid);
+            User user = _userRepository.TableNoTracking.FirstOrDefault(c => c.UserCode.ToLower() == userCode.ToLower() && c.AuctionId == lookupGuid);
 
             if (user != null)
             {

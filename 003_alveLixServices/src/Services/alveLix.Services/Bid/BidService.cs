@@ -135,7 +135,8 @@ namespace alveLix.Services.Bid
                         ItemId = bidItem.ItemId,
                         Value = bidItem.BidValue,
                         IsPriceListItem = bidItem.IsPriceListItem,
-                        SupplierTotalBids = AuxHelper.GetBidderItemBidsCount(auction.Id, Guid.Parse(bidItem.ItemId), companyCode)
+                        SupplierTotalBids = AuxHelper.GetBidderItemBidsCount(auction.Id, Guid.Parse(bidItem.ItemId), companyCode),
+                        Score = CalculateScore(auction, new BidModel { AuctionId = bidData.AuctionId, Items = new List<BidItemModel> { bidItem } }, _auctionService.GetEvaluationRulesList(bidData.AuctionId), null)
                     };
 
                     var item = lotItems.FirstOrDefault(i => i.Id.Equals(Guid.Parse(bidItem.ItemId)));

@@ -91,6 +91,11 @@ namespace alveLix.Services.Models
         public string ErrorMessageLocale { get; set; }
         public string MinBid { get; set; }
         public string ErrorType { get; set; }
+
+        /// <summary>
+        /// Score of the price list items of the bid
+        /// </summary>
+        public decimal PriceListScore { get; set; }
     }
 
     public class BidNotificationLotModel
@@ -125,6 +130,11 @@ namespace alveLix.Services.Models
         public decimal ItemInitialPrice { get; set; }
         public int CurrentRankingPosition { get; set; }
         public int SupplierTotalBids { get; set; }
+
+        /// <summary>
+        /// Score of the item bid
+        /// </summary>
+        public decimal Score { get; set; }
 
         public string ValueStr
         {

@@ -27,6 +27,8 @@ namespace alveLix.Services.Auctions
 
         void UpdatalveLixtateAndNotifyNext(Auction auction, AuctionStateEnum auctionState, string comments, string ipAddress, IAuditService auditService);
 
+        void FinishParticipationAndNotifyBuyer(Auction auction, string companyCode, string comments, string ipAddress, IAuditService auditService);
+
         void UpdatalveLixtate(Auction auction, AuctionStateEnum auctionState, String comments, String ipAddress, IAuditService auditService);
 
         void UpdateAuctionExecutionState(Auction auction, AuctionExecutionStateEnum state, DateTime? startDateTime, DateTime? endDateTime, string comments);

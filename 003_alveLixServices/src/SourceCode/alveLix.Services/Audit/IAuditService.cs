@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using alveLix.Core.Domain.Audit;
@@ -11,6 +12,10 @@ namespace alveLix.Services.Audit
         void CreateLog(LogLevelEnum logLevel, Guid customerId, Guid auctionId, String ipAddress, String message, Exception exception);
 
         object GetLogs(DataTablesParam param);
+
+        List<LogModel> GetErrorLogsByDate(DateTime startDate, DateTime endDate);
+
+        List<EventHistory> GetAcknowledgeMessageWarningBids(Guid auctionId);
 
         void CreateEventLog(EventHistoryTypeEnum eventType, EventHistorySubTypeEnum eventSubType, Guid auctionId, string companyCode, string userCode, string ipAddress,
             string description);

@@ -27,6 +27,12 @@ namespace alveLix.Services.Bid
 
         List<BidNotificationModel> GetSupplierBids(String auctionId, string companyCode);
 
+        List<BidNotificationModel> GetBids(string auctionId, string lastBidId);
+
+        List<BidNotificationModel> GetSupplierBids(string auctionId, string companyCode, string lastBidId);
+
+        List<BidNotificationModel> GetGraphBids(string auctionId);
+
         IQueryable<BiddingList> GetBiddingList(String auctionId);
 
         List<BiddingBid> GetBiddingBids(String auctionId);

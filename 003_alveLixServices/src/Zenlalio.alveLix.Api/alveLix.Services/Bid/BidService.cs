@@ -273,7 +273,7 @@ namespace alveLix.Services.Bid
             var auction = _auctionService.GetAuctionSimpleById(auctionId);
 
             var rankings = CalculateGlobalRanking(auction, lotId, null);
-            var myRank = rankings.FirstOrDefault(c => c.BidConfirmed == true && c.Company == companyCode);
+            var myRank = rankings.FirstOrDefault(c => c.CompanyCode == companyCode);
 
             if (myRank == null)
             {
@@ -286,7 +286,7 @@ namespace alveLix.Services.Bid
         public int CalculateCompanyItemRanking(string companyCode, string auctionId, string auctionVersion, string auctionType, string itemId, bool isPriceListItem)
         {
             var rankings = CalculateItemRanking(auctionId, auctionVersion, auctionType, itemId, isPriceListItem);
-            var myRank = rankings.FirstOrDefault(c => c.BidConfirmed == true && c.Company == companyCode);
+            var myRank = rankings.FirstOrDefault(c => c.CompanyCode == companyCode);
 
             if (myRank == null)
             {

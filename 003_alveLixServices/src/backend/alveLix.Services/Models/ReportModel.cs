@@ -131,6 +131,11 @@ namespace alveLix.Services.Models
             set { bidsCount = value; }
         }
 
+        /// <summary>
+        /// Additional information the administrator adds to the report
+        /// </summary>
+        public string AdditionalInfo { get; set; }
+
         private List<ReportBidderModel> Bidders
         {
             get { return bidders; }
