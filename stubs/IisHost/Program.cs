@@ -57,7 +57,7 @@ public class Host : MarshalByRefObject
 }
 
 /// <summary>
-/// One HttpListener request as System.Web sees it; the response is sent whole at its end.
+/// One HttpListener request as System.Web sees it; the response is sent whole at the final flush.
 /// </summary>
 public class ListenerWorkerRequest : HttpWorkerRequest
 {
@@ -87,12 +87,12 @@ public class ListenerWorkerRequest : HttpWorkerRequest
     public override int GetRemotePort() => _request.RemoteEndPoint.Port;
     public override string GetLocalAddress() => _request.LocalEndPoint.Address.ToString();
     public override int GetLocalPort() => _request.LocalEndPoint.Port;
+    public override string GetFilePath() => GetUriPath();
     public override string GetAppPath() => HttpRuntime.AppDomainAppVirtualPath;
     public override string GetAppPathTranslated() => HttpRuntime.AppDomainAppPath;
     public override string GetFilePathTranslated() => MapPath(GetFilePath());
     public override string MapPath(string virtualPath) => Path.Combine(HttpRuntime.AppDomainAppPath, virtualPath.TrimStart('~', '/'));
     public override string GetKnownRequestHeader(int index) => _request.Headers[GetKnownRequestHeaderName(index)];
-    public override string GetUnknownRequestHeader(string name) => _request.Headers[name];
     public override string[][] GetUnknownRequestHeaders() => _request.Headers.AllKeys
         .Where(name => GetKnownRequestHeaderIndex(name) < 0).Select(name => new[] { name, _request.Headers[name] }).ToArray();
     public override byte[] GetPreloadedEntityBody() => _body;
@@ -127,12 +127,15 @@ public class ListenerWorkerRequest : HttpWorkerRequest
     }
     public override void FlushResponse(bool finalFlush)
     {
+        if (finalFlush)
+        {
+            _response.ContentLength64 = _output.Length;
+            _output.WriteTo(_response.OutputStream);
+            _response.Close();
+        }
     }
     public override void EndOfRequest()
     {
-        _response.ContentLength64 = _output.Length;
-        _output.WriteTo(_response.OutputStream);
-        _response.Close();
     }
 
     private void SendResponseFromStream(Stream stream, long offset, long length)

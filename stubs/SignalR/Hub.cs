@@ -5,7 +5,6 @@ using System.Dynamic;
 using System.Linq;
 using System.Security.Principal;
 using System.Threading.Tasks;
-using Microsoft.AspNet.SignalR.Hubs;
 using Newtonsoft.Json.Linq;
 
 namespace Microsoft.AspNet.SignalR
