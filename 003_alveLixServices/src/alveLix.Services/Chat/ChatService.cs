@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Web;
 using alveLix.Core.Data;
@@ -178,7 +179,7 @@ namespace alveLix.Services.Chat
 			var chatHistoryRecords = new List<ChatHistory>();
 
 
-			chatHistoryRecords = _chatHistoryRepository.TableNoTracking
+			chatHistoryRecords = _chatHistoryRepository.TableNoTracking.Include(c => c.ChatHistoryRecipients)
 				.Where(c => c.AuctionId == lookupGuid && c.CompanyCode.ToLower() == companyCode.ToLower())
 				.OrderByDescending(c => c.SendDate).ToList();
 			if (chatHistoryRecords.Count() > 0)
@@ -232,7 +233,7 @@ namespace alveLix.Services.Chat
 
 			var chatHistoryRecords = new List<ChatHistory>();
 
-			chatHistoryRecords = _chatHistoryRepository.TableNoTracking
+			chatHistoryRecords = _chatHistoryRepository.TableNoTracking.Include(c => c.ChatHistoryRecipients)
 					    .Where(
 					    	c =>
 					    	c.Key.Equals(key) &&
@@ -643,6 +644,7 @@ namespace alveLix.Services.Chat
 			}
 			conversationRow += "</div>";
 
+			Directory.CreateDirectory(Path.GetDirectoryName(filePath));
 			_reportService.GetConversationReport(conversationRow, filePath);
 		}
 
