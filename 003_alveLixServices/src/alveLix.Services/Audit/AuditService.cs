@@ -102,6 +102,8 @@ namespace alveLix.Services.Audit
             int totalRecords = _logRepository.TableNoTracking.Count();
             var query = _logRepository.TableNoTracking.Select(l => new LogModel
             {
+                Customer = null,
+                AuctionId = null,
                 LogLevel = l.LogLevel,
                 RegisterDate = l.CreatedOnUtc,
                 IpAddress = l.IpAddress,
