@@ -281,7 +281,7 @@ namespace alveLix.Services.Localization
 
             if (!string.IsNullOrEmpty(scope) && scope.ToLower() == LocalizationScope.Home.ToString().ToLower())
             {
-                resources = _cacheService.GetAll<ResourceLocaleString>().Where(c => c.LanguageCode == languageCode).ToList();
+                resources = _cacheService.GetAll<ResourceLocaleString>().Where(c => c.LanguageCode == languageCode && homeResourceItems.Contains(c.ResourceName)).ToList();
 
                 if (resources.Count() == 0)
                 {
@@ -427,6 +427,8 @@ namespace alveLix.Services.Localization
                 }
 
                 DataTable dataTable = ConvertToDataTable(result);
+
+                Directory.CreateDirectory(Path.GetDirectoryName(filePath));
 
                 excel.GenerateResourceXLS(dataTable, filePath);
             });
