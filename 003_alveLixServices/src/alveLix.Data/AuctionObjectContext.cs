@@ -64,7 +64,7 @@ namespace alveLix.Data
             modelBuilder.Entity<Language>().HasKey(c => c.Code);
             modelBuilder.Entity<Language>().HasData(new Language { Code = "en", LocaleFile = "en.json" }, new Language { Code = "pt", LocaleFile = "pt.json" });
             modelBuilder.Entity<ResourceMarket>().HasKey(c => c.Code);
-            modelBuilder.Entity<ResourceMarket>().HasData(new ResourceMarket { Code = "FenlalioGov" });
+            modelBuilder.Entity<ResourceMarket>().HasData(new ResourceMarket { Code = "FenlalioGov" }, new ResourceMarket { Code = "FenlalioPrivate" });
             modelBuilder.Entity<Currency>().HasKey(c => c.Code);
             modelBuilder.Entity<Currency>().HasData(new Currency { Code = "EUR" }, new Currency { Code = "USD" });
             modelBuilder.Entity<TimesZone>().HasKey(c => c.Code);
