@@ -25,7 +25,9 @@ namespace alveLix.Api.Helpers
                 dynamic exceptionData = exception.ErrorData;
                 if (exceptionData != null)
                 {
-                    Logger.LogError(Guid.Empty, Guid.Parse(exceptionData.auctionId), exception.Message,
+                    Guid auctionId;
+                    Guid.TryParse((string)exceptionData.AuctionId, out auctionId);
+                    Logger.LogError(Guid.Empty, auctionId, exception.Message,
                     exception);
                 }
             }
