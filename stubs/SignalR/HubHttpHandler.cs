@@ -4,6 +4,7 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Security.Principal;
 using System.Threading;
 using System.Web;
 using Microsoft.AspNet.SignalR.Hubs;
@@ -36,7 +37,7 @@ namespace Microsoft.AspNet.SignalR
             if (operation == "connect")
             {
                 var hubType = HubConnection.FindHub(request.QueryString["hub"]);
-                connection = new HubConnection { Id = Guid.NewGuid().ToString(), HubType = hubType, HubName = HubConnection.NameOf(hubType) };
+                connection = new HubConnection { Id = Guid.NewGuid().ToString(), HubType = hubType, HubName = HubConnection.NameOf(hubType), User = context.User };
                 HubConnection.All[connection.Id] = connection;
                 answer = Run(connection, context, hub => hub.OnConnected().Wait()) ?? new { ConnectionId = connection.Id };
             }
@@ -73,13 +74,14 @@ namespace Microsoft.AspNet.SignalR
         }
 
         /// <summary>
-        /// Runs the call on a new hub instance as the request's user; gives null, or the error answer after the pipeline modules saw it.
+        /// Runs the call on a new hub instance as the connection's user (a SignalR connection keeps the user it started with);
+        /// gives null, or the error answer after the pipeline modules saw it.
         /// </summary>
         private static object Run(HubConnection connection, HttpContext context, Action<Hub> call)
         {
-            Thread.CurrentPrincipal = context.User;
+            Thread.CurrentPrincipal = connection.User;
             var hub = (Hub)GlobalHost.DependencyResolver.GetService(connection.HubType);
-            hub.Context = new HubCallerContext(connection.Id, context.User);
+            hub.Context = new HubCallerContext(connection.Id, connection.User);
             hub.Clients = new HubConnectionContext(connection.HubName, connection.Id);
             try
             {
@@ -123,6 +125,7 @@ namespace Microsoft.AspNet.SignalR
         public string Id;
         public string HubName;
         public Type HubType;
+        public IPrincipal User;
         public readonly ConcurrentQueue<JToken> Calls = new ConcurrentQueue<JToken>();
 
         public static string NameOf(Type hubType)
