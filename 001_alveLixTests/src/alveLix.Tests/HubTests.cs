@@ -149,8 +149,9 @@ namespace alveLix.Tests
         {
             var customerId = Guid.NewGuid();
             Send(HttpMethod.Post, "v1/Common/CreateCustomer", _t1, "{\"Id\":\"" + customerId + "\",\"Name\":\"Hub customer\"}");
-            var start = DateTime.UtcNow.AddMinutes(-1).ToString("o");
-            var end = DateTime.UtcNow.AddHours(1).ToString("o");
+            // starts later, so the timer leaves its state to the test
+            var start = DateTime.UtcNow.AddMinutes(30).ToString("o");
+            var end = DateTime.UtcNow.AddHours(2).ToString("o");
             return JToken.Parse(Send(HttpMethod.Post, "v1/Auction/CreateAuction", _t1, "{\"CustomerId\":\"" + customerId +
                 "\",\"AuctionVersionCode\":\"Global\",\"AuctionTypeCode\":\"Descending\",\"AuctionEvaluationTypeCode\":\"Price\",\"AuctionStateCode\":\"Pending\"," +
                 "\"Title\":\"Hub auction\",\"StartDate\":\"" + start + "\",\"EndDate\":\"" + end + "\",\"StartPrice\":\"1000\",\"TestAuction\":false," +
