@@ -26,7 +26,7 @@ namespace alveLix.Api.Helpers
             while (currentEx.InnerException != null)
                 currentEx = currentEx.InnerException;
             string message = string.IsNullOrEmpty(currentEx.Message) ? context.Exception.Message :
-                currentEx.Message.Replace("\r\n", "");
+                currentEx.Message.Replace(Environment.NewLine, "");
             Logger.LogError(Guid.Empty, Guid.Empty, message, currentEx);
             if (currentEx is ArgumentNullException)
             {
