@@ -232,6 +232,14 @@ namespace alveLix.Tests
                 Assert.Equal(1L, ApiFixture.Scalar("select count(*) from \"BiddingBid\" where \"UserCode\" = '" + tag + "'"));
                 Assert.Equal(1L, ApiFixture.Scalar("select count(*) from \"ResourceLocaleString\" where \"ResourceName\" = '" + tag + "'"));
                 Assert.Equal(1L, ApiFixture.Scalar("select count(*) from \"ChatHistoryRecipient\" r join \"ChatHistory\" c on c.\"Id\" = r.\"ChatHistoryId\" where c.\"Content\" = '" + tag + "'"));
+
+                // These bare rows would break the other jobs' listings of the shared database
+                using (var connection = new NpgsqlConnection(ApiFixture.ConnectionString))
+                {
+                    connection.Open();
+                    new NpgsqlCommand("delete from \"Auction\" where \"Id\" = '" + auction.Id + "'; delete from \"BiddingBid\" where \"UserCode\" = '" + tag +
+                        "'; delete from \"ResourceLocaleString\" where \"ResourceName\" = '" + tag + "'", connection).ExecuteNonQuery();
+                }
             }
         }
     }
