@@ -190,7 +190,7 @@ namespace alveLix.Services.Report
                     ReportBidderModel reportBidderModel = null;
                     ReportBidderModel1 reportBidderModel1 = null;
 
-                    if (auction.AuctionVersionCode == ((int) AuctionVersionEnum.Global).ToString())
+                    if (auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString())
                     {
                         reportBidderModel = new ReportBidderModel();
 
@@ -242,8 +242,8 @@ namespace alveLix.Services.Report
                         }
                         bidderReportRegular.Add(reportBidderModel);
                     }
-                    else if (auction.AuctionVersionCode == ((int) AuctionVersionEnum.Regulated).ToString() ||
-                             auction.AuctionVersionCode == ((int) AuctionVersionEnum.International).ToString())
+                    else if (auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString() ||
+                             auction.AuctionVersionCode == AuctionVersionEnum.International.ToString())
                     {
                         var uniqueLots =
                             biddingBids.Where(c => (c.CompanyCode == bidder.CompanyCode && c.IsLot))
@@ -301,7 +301,7 @@ namespace alveLix.Services.Report
                                         if (bidInfo.BiddingPriceListItemId != null)
                                         {
                                             var item = _bidService.GetBiddingPriceListItems(auctionId, bidInfo.BiddingPriceListItemId.ToString());
-                                            startBid += auction.AuctionTypeCode != ((int) AuctionTypeEnum.AscendingMultiService).ToString() ? bidInfo.Total*item.Quantity : bidInfo.SumUnitPrice;
+                                            startBid += auction.AuctionTypeCode != AuctionTypeEnum.AscendingMultiService.ToString() ? bidInfo.Total*item.Quantity : bidInfo.SumUnitPrice;
                                         }
                                     }
                                     reportBidderBidModel.StartBid = AuxHelper.FormatCurrency(startBid, auction.CurrencyCode);
@@ -312,19 +312,19 @@ namespace alveLix.Services.Report
                                     {
                                         var bidInfo = lastBidInfo;
                                         var item = _bidService.GetBiddingPriceListItems(auctionId, bidInfo.BiddingPriceListItemId.ToString());
-                                        endBid += auction.AuctionTypeCode != ((int)AuctionTypeEnum.AscendingMultiService).ToString() ? bidInfo.Total*item.Quantity : bidInfo.SumUnitPrice;
+                                        endBid += auction.AuctionTypeCode != AuctionTypeEnum.AscendingMultiService.ToString() ? bidInfo.Total*item.Quantity : bidInfo.SumUnitPrice;
                                     }
                                     reportBidderBidModel.EndBid = AuxHelper.FormatCurrency(endBid, auction.CurrencyCode);
 
 
                                     //get saving
                                     var saving = 0.0M;
-                                    if (auction.AuctionVersionCode == ((int)AuctionVersionEnum.Regulated).ToString())
+                                    if (auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString())
                                         saving = (endBid * 100) / lotCurrentValue[lotId];
                                     else
                                         saving = (endBid * 100) / auctionInicialPrice;
-                                    if(auction.AuctionTypeCode == ((int) AuctionTypeEnum.Ascending).ToString()) saving -= 100;
-                                    if(auction.AuctionTypeCode == ((int) AuctionTypeEnum.Descending).ToString()) saving = 100 - saving;
+                                    if(auction.AuctionTypeCode == AuctionTypeEnum.Ascending.ToString()) saving -= 100;
+                                    if(auction.AuctionTypeCode == AuctionTypeEnum.Descending.ToString()) saving = 100 - saving;
 
                                     reportBidderBidModel.Saving = saving.ToString("0.00");
                                     reportBidderBidModel.Ranking =
@@ -362,7 +362,7 @@ namespace alveLix.Services.Report
                                         if (bidInfo.BiddingQuantitativeItemId != null)
                                         {
                                             var item = _bidService.GetBiddingQuantitativeItems(auctionId, bidInfo.BiddingQuantitativeItemId.ToString());
-                                            startBid += auction.AuctionTypeCode != ((int)AuctionTypeEnum.AscendingMultiService).ToString() ? bidInfo.Total : bidInfo.SumUnitPrice;
+                                            startBid += auction.AuctionTypeCode != AuctionTypeEnum.AscendingMultiService.ToString() ? bidInfo.Total : bidInfo.SumUnitPrice;
                                         }
                                     }
                                     reportBidderBidModel.StartBid = startBid.ToString("0.00");
@@ -373,15 +373,15 @@ namespace alveLix.Services.Report
                                     {
                                         var bidInfo = lastBidInfo;
                                         var item = _bidService.GetBiddingQuantitativeItems(auctionId, bidInfo.BiddingQuantitativeItemId.ToString());
-                                        endBid += auction.AuctionTypeCode != ((int)AuctionTypeEnum.AscendingMultiService).ToString() ? bidInfo.Total : bidInfo.SumUnitPrice;
+                                        endBid += auction.AuctionTypeCode != AuctionTypeEnum.AscendingMultiService.ToString() ? bidInfo.Total : bidInfo.SumUnitPrice;
                                     }
                                     reportBidderBidModel.EndBid = endBid.ToString("0.00");
 
                                     //get saving
                                     var saving = 0.0M;
                                     saving = (endBid * 100) / lotCurrentValue[lotId];
-                                    if (auction.AuctionTypeCode == ((int) AuctionTypeEnum.Ascending).ToString()) saving -= 100;
-                                    if (auction.AuctionTypeCode == ((int) AuctionTypeEnum.Descending).ToString()) saving = 100 - saving;
+                                    if (auction.AuctionTypeCode == AuctionTypeEnum.Ascending.ToString()) saving -= 100;
+                                    if (auction.AuctionTypeCode == AuctionTypeEnum.Descending.ToString()) saving = 100 - saving;
 
                                     reportBidderBidModel.Saving = saving.ToString("0.00");
                                     reportBidderBidModel.Ranking =
@@ -411,7 +411,7 @@ namespace alveLix.Services.Report
 
                 var bidModelList = new List<ReportBidModel>();
 
-                if (auction.AuctionVersionCode == ((int) AuctionVersionEnum.Global).ToString())
+                if (auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString())
                 {
                     foreach (var bidding in biddingBids.Where(c => !c.IsGlobal && !c.IsLot))
                     {
@@ -425,14 +425,14 @@ namespace alveLix.Services.Report
                             reportBidModel.CompanyCode =
                                 auction.Bidders.FirstOrDefault(c => c.CompanyCode == bidding.CompanyCode).CompanyName;
                             reportBidModel.DateTime = bidding.Date.AddHours(timeSpan);
-                            reportBidModel.TotalValue = auction.AuctionTypeCode != ((int)AuctionTypeEnum.AscendingMultiService).ToString() ? priceItem.Quantity * bidding.Total : bidding.SumUnitPrice;
+                            reportBidModel.TotalValue = auction.AuctionTypeCode != AuctionTypeEnum.AscendingMultiService.ToString() ? priceItem.Quantity * bidding.Total : bidding.SumUnitPrice;
                             reportBidModel.LotName = "";
 
                             bidModelList.Add(reportBidModel);
                         }
                     }
                 }
-                else if (auction.AuctionVersionCode == ((int) AuctionVersionEnum.International).ToString())
+                else if (auction.AuctionVersionCode == AuctionVersionEnum.International.ToString())
                 {
                     foreach (var bidding in biddingBids.Where(c => c.IsGlobal && !c.IsLot))
                     {
@@ -441,7 +441,7 @@ namespace alveLix.Services.Report
                         reportBidModel.CompanyCode =
                             auction.Bidders.FirstOrDefault(c => c.CompanyCode == bidding.CompanyCode).CompanyName;
                         reportBidModel.DateTime = bidding.Date.AddHours(timeSpan);
-                        reportBidModel.TotalValue = auction.AuctionTypeCode != ((int)AuctionTypeEnum.AscendingMultiService).ToString() ? bidding.Total : bidding.SumUnitPrice;
+                        reportBidModel.TotalValue = auction.AuctionTypeCode != AuctionTypeEnum.AscendingMultiService.ToString() ? bidding.Total : bidding.SumUnitPrice;
                         reportBidModel.LotName = "";
 
                         bidModelList.Add(reportBidModel);
@@ -456,7 +456,7 @@ namespace alveLix.Services.Report
                         reportBidModel.CompanyCode =
                             auction.Bidders.FirstOrDefault(c => c.CompanyCode == bidding.CompanyCode).CompanyName;
                         reportBidModel.DateTime = bidding.Date.AddHours(timeSpan);
-                        reportBidModel.TotalValue = auction.AuctionTypeCode != ((int)AuctionTypeEnum.AscendingMultiService).ToString() ? bidding.Total : bidding.SumUnitPrice;
+                        reportBidModel.TotalValue = auction.AuctionTypeCode != AuctionTypeEnum.AscendingMultiService.ToString() ? bidding.Total : bidding.SumUnitPrice;
                         reportBidModel.LotName =
                             auction.BiddingList.FirstOrDefault(c => c.InternalId == bidding.LotInternalId).LotName;
 
@@ -466,7 +466,7 @@ namespace alveLix.Services.Report
 
                 var auctionStatsList = new List<ReportAuctionStatsModel>();
 
-                if (auction.AuctionVersionCode == ((int) AuctionVersionEnum.Regulated).ToString())
+                if (auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString())
                 {
                     foreach (var lot in
                         auction.BiddingList.Where(w => (w.LotName != "" || w.LotInternalId != ""))
@@ -487,7 +487,7 @@ namespace alveLix.Services.Report
                                                                                                   lot.InternalId]) *
                                                                                              100).ToString("0.00"));
 
-                        if (auction.AuctionTypeCode == ((int) AuctionTypeEnum.AscendingMultiService).ToString())
+                        if (auction.AuctionTypeCode == AuctionTypeEnum.AscendingMultiService.ToString())
                         {
                             decimal lotTotal = 0;
                             foreach (var itemLot in lot.BiddingPriceListItems)
@@ -539,8 +539,8 @@ namespace alveLix.Services.Report
                 {
                     reportBidderBidModel.EndBid = biggerBid.Total.ToString("0.00");
                     var saving = (biggerBid.Total * 100) / item.QuestionValue;
-                    if (auction.AuctionTypeCode == ((int)AuctionTypeEnum.Ascending).ToString()) saving -= 100;
-                    if (auction.AuctionTypeCode == ((int)AuctionTypeEnum.Descending).ToString()) saving = 100 - saving;
+                    if (auction.AuctionTypeCode == AuctionTypeEnum.Ascending.ToString()) saving -= 100;
+                    if (auction.AuctionTypeCode == AuctionTypeEnum.Descending.ToString()) saving = 100 - saving;
                     reportBidderBidModel.Saving = saving == 0 ? 0.ToString("0.00") : saving.ToString("0.00");
                     reportBidderBidModel.Ranking = _bidService.CalculateCompanyItemRanking(bidder.CompanyCode, auction.Id.ToString(), auction.AuctionVersionCode, auction.AuctionTypeCode, item.Id.ToString(), false);
                 }
@@ -578,8 +578,8 @@ namespace alveLix.Services.Report
                 {
                     reportBidderBidModel.EndBid = AuxHelper.FormatCurrency(biggerBid.Total * item.Quantity, auction.CurrencyCode);
                     var saving = (biggerBid.Total * item.Quantity * 100) / item.InitialPrice;
-                    if (auction.AuctionTypeCode == ((int)AuctionTypeEnum.Ascending).ToString()) saving -= 100;
-                    if (auction.AuctionTypeCode == ((int)AuctionTypeEnum.Descending).ToString()) saving = 100 - saving;
+                    if (auction.AuctionTypeCode == AuctionTypeEnum.Ascending.ToString()) saving -= 100;
+                    if (auction.AuctionTypeCode == AuctionTypeEnum.Descending.ToString()) saving = 100 - saving;
                     reportBidderBidModel.Saving = saving == 0 ? 0.ToString("0.00") : saving.ToString("0.00");
                     reportBidderBidModel.Ranking = _bidService.CalculateCompanyItemRanking(bidder.CompanyCode, auction.Id.ToString(), auction.AuctionVersionCode, auction.AuctionTypeCode, item.Id.ToString(), true);
                 }
