@@ -386,7 +386,7 @@ namespace alveLix.Services.Helpers
                 decimal bestBid_lotSumUnitPrice = 0;
                 decimal lotInitialPrice = 0;
 
-                BiddingBid bestBidBidding = null;
+                BiddingBid bestBidBidding = firstBid;
                 if (firstBid != null)
                 {
                     foreach (var bid in GetLotBids(auction, biddingBids, lot, firstBid.BidId))
@@ -445,7 +445,7 @@ namespace alveLix.Services.Helpers
                     ws2.Cells[line, 5 + senderNumber].Value = AuxHelper.FormatCurrency(bestBid_lotSumUnitPrice, auction.CurrencyCode);
                     ws2.Cells[line, 6 + senderNumber].Value = bidders.Where(c => c.CompanyCode == bestBidBidding.CompanyCode).FirstOrDefault().CompanyName;
                     ws2.Cells[line, 7 + senderNumber].Value = AuxHelper.FormatCurrency(lotSavings, auction.CurrencyCode);
-                    ws2.Cells[line, 8 + senderNumber].Value = (Math.Abs(lotSavings / lotInitialPrice)).ToString("0.00 %");
+                    ws2.Cells[line, 8 + senderNumber].Value = lotInitialPrice == 0 ? lotInitialPrice.ToString("0.00 %") : (Math.Abs(lotSavings / lotInitialPrice)).ToString("0.00 %");
                 }
                 else
                 {
@@ -806,7 +806,7 @@ namespace alveLix.Services.Helpers
                         ws3.Cells[line, 10].Value = AuxHelper.FormatCurrency(bestBid_lotSumUnitPrice, auction.CurrencyCode);
                         ws3.Cells[line, 11].Value = AuxHelper.FormatCurrency(lotSavings, auction.CurrencyCode);
                         ws3.Cells[line, 12].Value = AuxHelper.FormatCurrency(lotSavings, auction.CurrencyCode);
-                        ws3.Cells[line, 13].Value = (Math.Abs(lotSavings / lotInitialPrice)).ToString("0.00 %");
+                        ws3.Cells[line, 13].Value = lotInitialPrice == 0 ? lotInitialPrice.ToString("0.00 %") : (Math.Abs(lotSavings / lotInitialPrice)).ToString("0.00 %");
                         ws3.Cells[line, 14].Value = AuxHelper.FormatCurrency(lotSumUnitPrice, auction.CurrencyCode);
                         ws3.Cells[line, 15].Value = AuxHelper.FormatCurrency(lotDelta, auction.CurrencyCode);
                         ws3.Cells[line, 16].Value = AuxHelper.FormatCurrency(lotDelta, auction.CurrencyCode);
@@ -886,7 +886,7 @@ namespace alveLix.Services.Helpers
                         ws3.Cells[line, 10].Value = AuxHelper.FormatCurrency(bestBid_lotSumUnitPrice, auction.CurrencyCode);
                         ws3.Cells[line, 11].Value = AuxHelper.FormatCurrency(lotSavings, auction.CurrencyCode);
                         ws3.Cells[line, 12].Value = AuxHelper.FormatCurrency(lotSavings, auction.CurrencyCode);
-                        ws3.Cells[line, 13].Value = (Math.Abs(lotSavings / lotInitialPrice)).ToString("0.00 %");
+                        ws3.Cells[line, 13].Value = lotInitialPrice == 0 ? lotInitialPrice.ToString("0.00 %") : (Math.Abs(lotSavings / lotInitialPrice)).ToString("0.00 %");
                         ws3.Cells[line, 14].Value = AuxHelper.FormatCurrency(lotSumUnitPrice, auction.CurrencyCode);
                         ws3.Cells[line, 15].Value = AuxHelper.FormatCurrency(lotDelta, auction.CurrencyCode);
                         ws3.Cells[line, 16].Value = AuxHelper.FormatCurrency(lotDelta, auction.CurrencyCode);
