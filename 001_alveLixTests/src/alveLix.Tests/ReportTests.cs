@@ -1,0 +1,283 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using OfficeOpenXml;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace alveLix.Tests
+{
+    /// <summary>
+    /// Reports (PDF, admin PDF, Excel, event log export, HTML table PDF) on a global and a lot auction with bids from two companies
+    /// </summary>
+    [Collection("api")]
+    public class ReportTests
+    {
+        private static readonly object _lock = new object();
+        private static string _global, _lot, _owner, _alpha, _beta;
+        private readonly ApiFixture _api;
+
+        public ReportTests(ApiFixture api)
+        {
+            _api = api;
+            lock (_lock)
+            {
+                if (_global == null)
+                    MakeAuctions();
+            }
+        }
+
+        private void MakeAuctions()
+        {
+            var suffix = Guid.NewGuid().ToString("N").Substring(0, 8);
+            _owner = "rown" + suffix;
+            _alpha = "Alpha " + suffix;
+            _beta = "Beta " + suffix;
+            var customer = JObject.Parse(Post("v1/Common/CreateCustomer", new { Name = "Report customer " + suffix }, ApiFixture.Token(_owner)));
+            _global = CreateAuction("Global", (string)customer["Id"], suffix);
+            _lot = CreateAuction("Lot", (string)customer["Id"], suffix);
+
+            Bid(_global, "ra" + suffix, 45, null);
+            Bid(_global, "rb" + suffix, 44, null);
+            Bid(_global, "ra" + suffix, 43, null);
+            Bid(_lot, "ra" + suffix, 45, "L1");
+            Bid(_lot, "rb" + suffix, 44, "L1");
+            Bid(_lot, "rb" + suffix, 40, "L2");
+        }
+
+        private string CreateAuction(string version, string customerId, string suffix)
+        {
+            var lot = version == "Lot";
+            var now = DateTime.UtcNow;
+            var auction = new
+            {
+                CustomerId = customerId,
+                AuctionVersionCode = version,
+                AuctionTypeCode = "ReverseAuction",
+                AuctionEvaluationTypeCode = "Price",
+                AuctionStateCode = "InProgress",
+                RoundTypeCode = "Round",
+                CurrencyCode = "EUR",
+                Title = version + " report auction " + suffix,
+                StartDate = now.AddMinutes(-1),
+                EndDate = now.AddHours(1),
+                StartPrice = "200",
+                TimeZoneCode = "Europe/Lisbon",
+                DecimalNum = 2,
+                TestAuction = false,
+                TestAuctionRealValues = true,
+                ExtraTimeAutomaticAllow = false,
+                AllowBidsBellowBestBid = true,
+                Bidders = new[]
+                {
+                    new { CompanyCode = _owner, CompanyName = "Owner " + suffix, LanguageCode = "en", IsOwner = true },
+                    new { CompanyCode = "ra" + suffix, CompanyName = _alpha, LanguageCode = "en", IsOwner = false },
+                    new { CompanyCode = "rb" + suffix, CompanyName = _beta, LanguageCode = "en", IsOwner = false }
+                },
+                BiddingList = (lot ? new[] { 1, 2 } : new[] { 1 }).Select(i => new
+                {
+                    InternalId = "L" + i,
+                    Id = "L" + i,
+                    DisplayOrder = i,
+                    ContaintItems = true,
+                    IsChapter = false,
+                    LotInternalId = lot ? "L" + i : "",
+                    LotName = lot ? "Lot " + i : "",
+                    LotDescription = lot ? "Lot description " + i : "",
+                    BiddingPriceListItems = new[]
+                    {
+                        new { InternalId = "I" + i, ItemInternalReference = "REF" + i, ItemDescription = "Item " + i, ItemUnit = "un",
+                              ItemQuantity = 2, ItemInitialUnitPrice = 50, ItemInitialPrice = 100 }
+                    }
+                }),
+                AuctionSuppliersLots = new object[0]
+            };
+            return JsonConvert.DeserializeObject<string>(Post("v1/Auction/CreateAuction", auction, ApiFixture.Token(_owner)));
+        }
+
+        // A bid of the company on the (lot's) price-list item: unit value for the item's quantity of 2
+        private void Bid(string auctionId, string companyCode, decimal value, string lotId)
+        {
+            var auction = JObject.Parse(Post("v1/Auction/EditAuction?auctionId=" + auctionId, new { }, ApiFixture.Token(_owner)));
+            var list = auction["BiddingList"].First(l => lotId == null || (string)l["LotInternalId"] == lotId);
+            var lotName = (string)list["LotName"];
+            var bid = new
+            {
+                AuctionId = auctionId,
+                LanguageCode = "en",
+                Currency = "EUR",
+                LotInternalId = lotId ?? "",
+                LotName = lotName,
+                TotalValue = value * 2,
+                Items = new[] { new { ItemId = (string)list["BiddingPriceListItems"][0]["Id"], IsPriceListItem = true, IsChanged = true, BidValue = value, LotInternalId = lotId ?? "", LotName = lotName } }
+            };
+            var answer = JObject.Parse(Post("v1/Bid/CreateBid", bid, ApiFixture.Token(companyCode)));
+            Assert.True((bool)answer["IsValid"], answer.ToString());
+        }
+
+        private string Post(string path, object body, string token)
+        {
+            var response = _api.Send(HttpMethod.Post, path, token, JsonConvert.SerializeObject(body));
+            var text = response.Content.ReadAsStringAsync().Result;
+            Assert.True(response.IsSuccessStatusCode, path + ": " + response.StatusCode + " " + text);
+            return text;
+        }
+
+        // Sends the request and returns the attachment's bytes
+        private byte[] File(HttpRequestMessage request, string fileName)
+        {
+            var response = _api.Client.SendAsync(request).Result;
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal("attachment", response.Content.Headers.ContentDisposition.DispositionType);
+            Assert.Equal(fileName, response.Content.Headers.ContentDisposition.FileName);
+            return response.Content.ReadAsByteArrayAsync().Result;
+        }
+
+        private static HttpRequestMessage Request(HttpMethod method, string path, string token = null, object body = null, string referrer = null)
+        {
+            var request = new HttpRequestMessage(method, path);
+            if (token != null)
+                request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+            if (body != null)
+                request.Content = new StringContent(JsonConvert.SerializeObject(body), System.Text.Encoding.UTF8, "application/json");
+            if (referrer != null)
+                request.Headers.Referrer = new Uri(referrer);
+            return request;
+        }
+
+        private HttpStatusCode Status(HttpRequestMessage request)
+        {
+            return _api.Client.SendAsync(request).Result.StatusCode;
+        }
+
+        // Text of a PDF as pdftotext reads it, white space made single spaces
+        private static string PdfText(byte[] pdf)
+        {
+            var file = Path.GetTempFileName();
+            System.IO.File.WriteAllBytes(file, pdf);
+            var process = Process.Start(new ProcessStartInfo("pdftotext", file + " -") { UseShellExecute = false, RedirectStandardOutput = true });
+            var text = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            System.IO.File.Delete(file);
+            return Regex.Replace(text, @"\s+", " ");
+        }
+
+        // Rows of each worksheet, cells joined with " | "
+        private static Dictionary<string, List<string>> Workbook(byte[] xlsx)
+        {
+            using (var package = new ExcelPackage(new MemoryStream(xlsx)))
+            {
+                return package.Workbook.Worksheets.ToDictionary(ws => ws.Name, ws => ws.Dimension == null ? new List<string>() :
+                    Enumerable.Range(1, ws.Dimension.End.Row).Select(r => string.Join(" | ", Enumerable.Range(1, ws.Dimension.End.Column).Select(c => ws.Cells[r, c].Text))).ToList());
+            }
+        }
+
+        [Fact]
+        public void GlobalAuctionPdfReportHoldsBiddersBidsRankingAndTotals()
+        {
+            var text = PdfText(File(Request(HttpMethod.Get, "v1/Report/GetAuctionPDFReport/" + _global + "/en"), "PDF_" + _global + ".pdf"));
+
+            Assert.Contains("Title: Global report auction", text);
+            Assert.Contains("InicialPrice: 100.00 EUR;", text);
+            Assert.Contains("GlobalBestBid: 86.00 EUR; Saving: 14.00 EUR; SavingPercentage: 14;", text);
+            Assert.Contains("BiddersCount: 2;", text);
+            Assert.Contains("Company: " + _alpha + "; LotName: ; ItemReference: REF1; StartBid: 90.00 EUR; EndBid: 86.00 EUR;", text);
+            Assert.Matches("Company: " + _alpha + "; LotName: ; ItemReference: REF1;[^;]*;[^;]*;[^;]*; TotalBids: 2; Ranking: 1", text);
+            Assert.Matches("Company: " + _beta + "; LotName: ; ItemReference: REF1; StartBid: 88.00 EUR; EndBid: 88.00 EUR;[^;]*; TotalBids: 1; Ranking: 2", text);
+            Assert.Matches("CompanyCode: " + _beta + "; TotalValue: 88", text);
+            Assert.Matches("CompanyCode: " + _alpha + "; TotalValue: 86", text);
+        }
+
+        [Fact]
+        public void LotAuctionPdfReportHoldsLotBidsAndLotTotals()
+        {
+            var text = PdfText(File(Request(HttpMethod.Get, "v1/Report/GetAuctionPDFReport/" + _lot + "/en"), "PDF_" + _lot + ".pdf"));
+
+            Assert.Contains("Title: Lot report auction", text);
+            Assert.Contains("Company: " + _alpha + "; CompanyUser: " + _alpha + "; BidOnItemDescription: ; Currency: EUR; LotName: Lot 1;", text);
+            Assert.Contains("Company: " + _beta + "; CompanyUser: " + _beta + "; BidOnItemDescription: ; Currency: EUR; LotName: Lot 2;", text);
+            Assert.Matches("CompanyCode: " + _beta + "; TotalValue: 80[.0]*; DateTime: [^;]*; LotName: Lot 2", text);
+            Assert.Contains("LotName: Lot 1; Saving: 12.00 EUR; SavingPercentage: 12.00; InitialPrice: 100.00 EUR; BestBid: 88.00 EUR;", text);
+            Assert.Contains("LotName: Lot 2; Saving: 20.00 EUR; SavingPercentage: 20.00; InitialPrice: 100.00 EUR; BestBid: 80.00 EUR;", text);
+            Assert.Contains("GlobalBestBid: 168.00 EUR; Saving: 32.00 EUR;", text);
+        }
+
+        [Fact]
+        public void AdminPdfReportHoldsTheAdditionalInformation()
+        {
+            var body = new { auctionId = _global, languageCode = "en", reportAdditionalInfo = "Approved by the board" };
+            var text = PdfText(File(Request(HttpMethod.Post, "v1/Report/GetAuctionAdminPDFReport", ApiFixture.Token(_owner), body), "Report_PDF_" + _global + ".pdf"));
+
+            Assert.Contains("AdditionalInfo: Approved by the board", text);
+            Assert.Contains("Company: " + _beta, text);
+        }
+
+        [Fact]
+        public void ExcelReportHoldsTheBidsAndTheReferrersMarket()
+        {
+            var referrer = "http://127.0.0.1/auction?languageCode=en&marketCode=MarketR";
+            var global = Workbook(File(Request(HttpMethod.Get, "v1/Report/GetAuctionExcelReport/" + _global + "/en", referrer: referrer), "XLS_" + _global + ".xlsx"));
+            var lot = Workbook(File(Request(HttpMethod.Get, "v1/Report/GetAuctionExcelReport/" + _lot + "/en", referrer: referrer), "XLS_" + _lot + ".xlsx"));
+
+            Assert.Contains("Settings_Market_Code | MarketR", global["Excel_Setup"]);
+            var bids = global["Excel_Bid_Data_Items"];
+            Assert.Contains(bids, r => r.Contains(_alpha) && r.Contains("| 86.00 EUR | 14.00 EUR |"));
+            Assert.Contains(bids, r => r.Contains(_beta) && r.Contains("| 88.00 EUR | 12.00 EUR |"));
+            Assert.Contains(global["Excel_Final_Bid"], r => r.StartsWith("Item 1 |") && r.Contains("| 86.00 EUR | " + _alpha + " |"));
+            Assert.Equal(3, lot["Excel_Bid_Data"].Count(r => r.StartsWith("Lot 1 |")));
+            Assert.Contains(lot["Excel_Bid_Data"], r => r.StartsWith("Lot 2 |") && r.Contains(_beta));
+        }
+
+        [Fact]
+        public void EventLogExportHoldsTheAuctionsEventLogs()
+        {
+            var referrer = "http://127.0.0.1/logs?languageCode=en&marketCode=MarketR&rightsHolderCode=R&sports=%5B%5D";
+            var logs = Workbook(File(Request(HttpMethod.Get, "v1/Report/GetEventLogsToExport/" + _global + "/en/%7B%7D", ApiFixture.Token(_owner), referrer: referrer), "EventLogs_" + _global + ".xlsx"))["Logs"];
+
+            Assert.Equal("Logs_Date | Logs_Type | Logs_Event | Logs_Description | Logs_User | Logs_IP", logs[0]);
+            Assert.Contains(logs, r => r.Contains("| Logs_Type_Auction | Logs_Event_CreateAuction |"));
+        }
+
+        [Fact]
+        public void HtmlTableReportHoldsTheTableCells()
+        {
+            var html = "<table class='table'><thead><tr><th>Bidder</th><th>Best bid</th></tr></thead><tbody><tr><td>" + _alpha + "</td><td>86.00 EUR</td></tr></tbody></table>";
+            var body = new { auctionId = _global, htmlStream = html };
+            var text = PdfText(File(Request(HttpMethod.Post, "v1/Report/GetAuctionTableReport", ApiFixture.Token(_owner), body), "AuctionHtmlTable_" + _global + ".pdf"));
+
+            Assert.Contains("Bidder Best bid " + _alpha + " 86.00 EUR", text);
+        }
+
+        [Fact]
+        public void UnknownOrMalformedAuctionIdAnswersTheErrorThroughTheExceptionFilter()
+        {
+            var unknown = Guid.NewGuid().ToString();
+            var referrer = "http://127.0.0.1/auction?languageCode=en&marketCode=MarketR";
+
+            Assert.Equal(HttpStatusCode.InternalServerError, Status(Request(HttpMethod.Get, "v1/Report/GetAuctionPDFReport/" + unknown + "/en")));
+            Assert.Equal(HttpStatusCode.InternalServerError, Status(Request(HttpMethod.Get, "v1/Report/GetAuctionExcelReport/" + unknown + "/en", referrer: referrer)));
+            var malformed = new { auctionId = "not-a-guid", htmlStream = "<p>x</p>" };
+            Assert.Equal(HttpStatusCode.InternalServerError, Status(Request(HttpMethod.Post, "v1/Report/GetAuctionTableReport", ApiFixture.Token(_owner), malformed)));
+            Assert.NotEqual(0L, ApiFixture.Scalar("select count(*) from \"Log\" where \"Message\" like 'Couldn''t parse the guid%' and \"FullMessage\" like '%ReportService.GetAuctionTableReport%'"));
+        }
+
+        [Fact]
+        public void ReportLabelsAndAuctionVersionComeFromTheLanguagesResources()
+        {
+            Post("v1/Localization/CreateResource", new { LanguageCode = "pt", ResourceName = "Pdf_Auction_Report", ResourceValue = "Relatorio do leilao" }, ApiFixture.Token(_owner));
+            Post("v1/Localization/CreateResource", new { LanguageCode = "pt", ResourceName = "Settings_Auction_Version_Global", ResourceValue = "Versao global" }, ApiFixture.Token(_owner));
+
+            var text = PdfText(File(Request(HttpMethod.Get, "v1/Report/GetAuctionPDFReport/" + _global + "/pt"), "PDF_" + _global + ".pdf"));
+
+            Assert.Contains("AuctionReport: Relatorio do leilao;", text);
+            Assert.Contains("AuctionVersion: Versao global;", text);
+            Assert.Contains("Bidder: Excel_Bidder;", text);
+        }
+    }
+}
