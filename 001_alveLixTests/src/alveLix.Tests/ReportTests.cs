@@ -226,6 +226,7 @@ namespace alveLix.Tests
             var lot = Workbook(File(Request(HttpMethod.Get, "v1/Report/GetAuctionExcelReport/" + _lot + "/en", referrer: referrer), "XLS_" + _lot + ".xlsx"));
 
             Assert.Contains("Settings_Market_Code | MarketR", global["Excel_Setup"]);
+            Assert.Contains(global["Excel_Setup"], r => r.StartsWith("Header_End_Date |") && r.EndsWith(" (UTC)"));
             var bids = global["Excel_Bid_Data_Items"];
             Assert.Contains(bids, r => r.Contains(_alpha) && r.Contains("| 86.00 EUR | 14.00 EUR |"));
             Assert.Contains(bids, r => r.Contains(_beta) && r.Contains("| 88.00 EUR | 12.00 EUR |"));

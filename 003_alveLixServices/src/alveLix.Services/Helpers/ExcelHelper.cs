@@ -240,8 +240,8 @@ namespace alveLix.Services.Helpers
             ws.Cells[++position, 2].Value = auction.Bidders.FirstOrDefault(c => c.IsOwner).CompanyName; //customer
             ws.Cells[++position, 2].Value = _marketCode;
             ws.Cells[++position, 2].Value = _languageCode;
-            ws.Cells[++position, 2].Value = auction.StartDate.AddHours(_timeZoneDiff).ToString("dd/MM/yyyy HH:mm:ss") + " (UTC" + ((_timeZoneDiff.ToString().Equals("0")) ? "" : ((_timeZoneDiff > 0) ? " +" + offset.ToString() : " " + offset.ToString()) + ")");
-            ws.Cells[++position, 2].Value = auction.EndDate.AddHours(_timeZoneDiff).ToString("dd/MM/yyyy HH:mm:ss") + " (UTC" + ((_timeZoneDiff.ToString().Equals("0")) ? "" : ((_timeZoneDiff > 0) ? " +" + offset.ToString() : " " + offset.ToString()) + ")");
+            ws.Cells[++position, 2].Value = auction.StartDate.AddHours(_timeZoneDiff).ToString("dd/MM/yyyy HH:mm:ss") + " (UTC" + ((_timeZoneDiff.ToString().Equals("0")) ? "" : ((_timeZoneDiff > 0) ? " +" + offset.ToString() : " " + offset.ToString())) + ")";
+            ws.Cells[++position, 2].Value = auction.EndDate.AddHours(_timeZoneDiff).ToString("dd/MM/yyyy HH:mm:ss") + " (UTC" + ((_timeZoneDiff.ToString().Equals("0")) ? "" : ((_timeZoneDiff > 0) ? " +" + offset.ToString() : " " + offset.ToString())) + ")";
             ws.Cells[++position, 2].Value = auction.CurrencyCode;
             ws.Cells[++position, 2].Value = AuxHelper.GetAuctionTypeResource(translations, auction.AuctionTypeCode);
             ws.Cells[++position, 2].Value = AuxHelper.GetAuctionVersionResource(translations, auction.AuctionVersionCode);
