@@ -51,7 +51,18 @@ public class Host : MarshalByRefObject
         while (true)
         {
             var context = listener.GetContext();
-            ThreadPool.QueueUserWorkItem(_ => HttpRuntime.ProcessRequest(new ListenerWorkerRequest(context)));
+            ThreadPool.QueueUserWorkItem(_ =>
+            {
+                try
+                {
+                    HttpRuntime.ProcessRequest(new ListenerWorkerRequest(context));
+                }
+                catch (Exception)
+                {
+                    context.Response.StatusCode = 400;
+                    context.Response.Close();
+                }
+            });
         }
     }
 }
