@@ -230,9 +230,11 @@ namespace alveLix.Tests
         public void GetEventLogsTranslatesAndSearchesLogDescriptions()
         {
             var language = "l" + Run;
+            var customerId = Guid.NewGuid();
+            Post("v1/Common/CreateCustomer", AOwner, new { Id = customerId, Name = "Translations " + Run });
             foreach (var name in new[] { "Logs_Type_Auction", "Logs_Type_Bid", "Logs_Event_CreateAuction", "Logs_Event_StartBidding", "Logs_Event_SubmitBidding", "Logs_Event_BidRefused", "Log_Message_SubmitBidding" })
-                Post("v1/Localization/CreateResource", AOwner, new { LanguageCode = language, ResourceName = name, ResourceValue = name + " text" });
-            Post("v1/Localization/CreateResource", AOwner, new { LanguageCode = language, ResourceName = "Log_Message_StartBidding", ResourceValue = "Began bidding " + Run });
+                Post("v1/Localization/CreateResource", AOwner, new { CustomerId = customerId, LanguageCode = language, ResourceName = name, ResourceValue = name + " text" });
+            Post("v1/Localization/CreateResource", AOwner, new { CustomerId = customerId, LanguageCode = language, ResourceName = "Log_Message_StartBidding", ResourceValue = "Began bidding " + Run });
             var found = EventLogs(AOwner, true, "{}", Dt(6, "began BIDDING"), language);
             Assert.Equal(new[] { "Began bidding " + Run }, Values(found["data"], "description"));
         }
