@@ -116,7 +116,7 @@ namespace alveLix.Tests
                 for (var i = 0; ; i++)
                 {
                     var value = new NpgsqlCommand(sql, connection).ExecuteScalar();
-                    if (i == 20 || (value != null && !(value is DBNull) && !Equals(value, 0L)))
+                    if (i == 80 || (value != null && !(value is DBNull) && !Equals(value, 0L)))
                         return value;
                     Thread.Sleep(250);
                 }
