@@ -134,7 +134,7 @@ namespace alveLix.Api.Controllers
                 return Request.CreateResponse(HttpStatusCode.Created, string.Format("{0}|||Wrong Auction", auctionId));
             }
             //Buyer cannot be Canceled!
-            if (auctionState == AuctionStateEnum.Canceled && model.AuctionStateCode != AuctionStateEnum.Open.ToString())
+            if (auctionState == AuctionStateEnum.Canceled && model.AuctionStateCode != AuctionStateEnum.Opened.ToString())
                 return Request.CreateResponse(HttpStatusCode.Created, string.Format("{0}|||Settings_Operation", auctionId));
 
             if (model.AuctionStateCode == AuctionStateEnum.Closed.ToString() || model.EndDate <= DateTime.UtcNow)
@@ -168,7 +168,7 @@ namespace alveLix.Api.Controllers
                     {
                         //user wants to Open(Start) auction, if the old state was pending, it will be replaced with Create, Else stays as it is!
                         var oldState = model.AuctionStateCode;
-                        this._auctionService.UpdatalveLixtateAndExecutionState(model,AuctionStateEnum.Open, auctionExecutionState, startDateTime, endDateTime, comments);
+                        this._auctionService.UpdatalveLixtateAndExecutionState(model,AuctionStateEnum.Opened, AuctionExecutionStateEnum.Opened, startDateTime, endDateTime, comments);
 
                         if (oldState == AuctionStateEnum.Pending.ToString())
                         {
@@ -186,7 +186,7 @@ namespace alveLix.Api.Controllers
                     {
                         //Notify all Buyers and Bidders to Pause the Auction
                         //Maybe we shouldn't update the auction state to pause!
-                        this._auctionService.UpdatalveLixtateAndExecutionState(model, AuctionStateEnum.Pending, auctionExecutionState, startDateTime, endDateTime, comments);
+                        this._auctionService.UpdatalveLixtateAndExecutionState(model, AuctionStateEnum.Paused, AuctionExecutionStateEnum.Paused, startDateTime, endDateTime, comments);
 
                         if (model.PauseOptions == AuctionPauseOptionEnum.TimeSet.ToString())
                         {
