@@ -547,7 +547,7 @@ namespace alveLix.Services.Auctions
 
             auction = _cacheService.Get<Auction>(auctionId);
 
-            if (auction == null)
+            if (auction == null || auction.Bidders.Count == 0)
             {
                 auction = _auctionRepository.TableNoTracking
                                             .Include(c => c.Bidders)
@@ -1079,7 +1079,7 @@ namespace alveLix.Services.Auctions
 
             if (executionState == AuctionExecutionStateEnum.Paused)
             {
-                if (auction.PauseOptions == AuctionPauseOptionEnum.Individual.ToString() || auction.PauseOptions == AuctionPauseOptionEnum.Global.ToString())
+                if (auction.PauseOptions == AuctionPauseOptionEnum.TimeSet.ToString() || auction.PauseOptions == AuctionPauseOptionEnum.Comment.ToString())
                 {
                     auction.StartDate = startDateTime.Value.ToUniversalTime();
                     auction.EndDate = endDateTime.Value.ToUniversalTime();
