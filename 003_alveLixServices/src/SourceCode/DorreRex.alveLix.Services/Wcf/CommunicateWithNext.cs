@@ -29,8 +29,8 @@ namespace alveLix.Services.Wcf
                         if (state.Equals("ReadyToStart", StringComparison.InvariantCultureIgnoreCase)) auctionState = (int)Fenlalio.BLine.BusinessLogic.AuctionIntegrationService.AuctionIntegrationService.AlveLixDSState.ReadyToStart;
                         if (state.Equals("Started", StringComparison.InvariantCultureIgnoreCase)) auctionState = (int)Fenlalio.BLine.BusinessLogic.AuctionIntegrationService.AuctionIntegrationService.AlveLixDSState.Starting;
                         if (state.Equals("Paused", StringComparison.InvariantCultureIgnoreCase)) auctionState = (int)Fenlalio.BLine.BusinessLogic.AuctionIntegrationService.AuctionIntegrationService.AlveLixDSState.Waiting;
-                        if (state.Equals("Running", StringComparison.InvariantCultureIgnoreCase)) auctionState = (int)Fenlalio.BLine.BusinessLogic.AuctionIntegrationService.AuctionIntegrationService.AlveLixDSState.Running;
-                        if (state.Equals("Finished", StringComparison.InvariantCultureIgnoreCase)) auctionState = (int)Fenlalio.BLine.BusinessLogic.AuctionIntegrationService.AuctionIntegrationService.AlveLixDSState.Finished;
+                        if (state.Equals("Running", StringComparison.InvariantCultureIgnoreCase) || state.Equals("Opened", StringComparison.InvariantCultureIgnoreCase)) auctionState = (int)Fenlalio.BLine.BusinessLogic.AuctionIntegrationService.AuctionIntegrationService.AlveLixDSState.Running;
+                        if (state.Equals("Finished", StringComparison.InvariantCultureIgnoreCase) || state.Equals("Terminated", StringComparison.InvariantCultureIgnoreCase)) auctionState = (int)Fenlalio.BLine.BusinessLogic.AuctionIntegrationService.AuctionIntegrationService.AlveLixDSState.Finished;
                         if (state.Equals("Canceled", StringComparison.InvariantCultureIgnoreCase)) auctionState = (int)Fenlalio.BLine.BusinessLogic.AuctionIntegrationService.AuctionIntegrationService.AlveLixDSState.Cancelled;
 
                         var resultAuctionState =
