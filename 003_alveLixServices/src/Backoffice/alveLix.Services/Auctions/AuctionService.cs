@@ -1478,7 +1478,7 @@ namespace alveLix.Services.Auctions
                 auction.AuctionExecutionStateCode = AuctionExecutionStateEnum.Extra.ToString();
             }
 
-            var minutesLeft = auction.EndDate.Subtract(DateTime.UtcNow).Minutes;
+            var minutesLeft = auction.EndDate.Subtract(DateTime.UtcNow).TotalMinutes;
             var secondsToBeAdded = (auction.ExtraTimeLastMinutesStartPeriod ?? 2) > minutesLeft
                                        ? ((auction.ExtraTimePeriod > 0 && auction.ExtraTimePeriod != null)
                                               ? (auction.ExtraTimePeriod * 60): 120)
