@@ -320,8 +320,10 @@ namespace alveLix.Tests
 
                 // automatic extra time only in the last minutes (default 2), by the period (default 2 minutes), counting down the bids
                 var auction = service.GetAuctionById(id);
+                auction.EndDate = DateTime.UtcNow.AddHours(1).AddSeconds(30);
+                service.UpdateAuctionExecutionState(auction, AuctionExecutionStateEnum.Running, null, null, "");
                 var first = service.AutomaticExtraTime(auction.Id, audit);
-                Assert.Equal(Jan2030.AddMinutes(61), first.EndDate);
+                Assert.Equal(Iso(auction.EndDate), Iso(first.EndDate));
                 Assert.Equal("Extra", first.AuctionExecutionStateCode);
                 auction.EndDate = DateTime.UtcNow.AddSeconds(30);
                 auction.ExtraTimeMaximumBids = 3;
