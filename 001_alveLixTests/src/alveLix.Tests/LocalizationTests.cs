@@ -1,6 +1,6 @@
 using alveLix.Api;
 using alveLix.Core.Domain.Auctions;
-using alveLix.Services.Cache;
+using alveLix.Core.Data;
 using Autofac;
 using Newtonsoft.Json.Linq;
 using OfficeOpenXml;
@@ -46,7 +46,7 @@ namespace alveLix.Tests
         {
             var auction = new Auction { Id = Guid.NewGuid(), CustomerId = customerId, AuctionTypeCode = "Descending", AuctionEvaluationTypeCode = "Price" };
             using (var scope = WebApiApplication.BuildContainer().BeginLifetimeScope("AutofacWebRequest"))
-                scope.Resolve<ICacheService>().Set(auction);
+                scope.Resolve<IRepository<Auction>>().Insert(auction);
             return auction.Id;
         }
 
