@@ -1,7 +1,9 @@
 using alveLix.Api.Helpers;
+using alveLix.Api.Hubs;
 using alveLix.Core.Data;
 using alveLix.Core.Domain.Auctions;
 using alveLix.Data;
+using alveLix.Services;
 using alveLix.Services.Auctions;
 using alveLix.Services.Auctions.Subscribers;
 using alveLix.Services.Audit;
@@ -15,6 +17,7 @@ using Autofac;
 using Autofac.Integration.SignalR;
 using Autofac.Integration.WebApi;
 using Microsoft.AspNet.SignalR;
+using Newtonsoft.Json;
 using ServiceStack.Redis;
 using System;
 using System.Configuration;
@@ -46,6 +49,7 @@ namespace alveLix.Api
             new ChatSubscribers().Start();
             new UserSubscribers().Start();
             new LocalizationSubscribers().Start();
+            NotifyAuctionHub();
 
             _auctionsTimer = new Timer(RunAuctions, null, TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(10));
         }
@@ -82,6 +86,27 @@ namespace alveLix.Api
                 .Where(t => t.Name.EndsWith("Service")).AsImplementedInterfaces().InstancePerLifetimeScope();
 
             return builder.Build();
+        }
+
+        /// <summary>
+        /// Tells the auction hub's clients of each auction change published on the Auction channel (timer, extra time)
+        /// </summary>
+        private static void NotifyAuctionHub()
+        {
+            ThreadPool.QueueUserWorkItem(x =>
+            {
+                using (var redis = new PooledRedisClientManager(ConfigurationManager.AppSettings["RedisUri"]).GetClient())
+                using (var subscription = redis.CreateSubscription())
+                {
+                    subscription.OnMessage = (channel, message) =>
+                    {
+                        var auction = JsonConvert.DeserializeObject<Auction>(message);
+                        using (var scope = GlobalConfiguration.Configuration.DependencyResolver.BeginScope())
+                            ((AuctionHub)scope.GetService(typeof(AuctionHub))).NotifyClients(auction.Id.ToString(), false, true, true);
+                    };
+                    subscription.SubscribeToChannels(SubscribersChannel.AUCTION);
+                }
+            });
         }
 
         private static void RunAuctions(object state)
