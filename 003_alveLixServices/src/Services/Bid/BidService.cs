@@ -51,16 +51,16 @@ namespace alveLix.Services.Bid
                 else
                     priceListItem = GetBiddingPriceListItems(bidData.AuctionId, bidDataPriceListItem.ItemId);
 
-                if (auction.AuctionVersionCode == AuctionVersionEnum.SPES.ToString())
+                if (auction.AuctionVersionCode == AuctionVersionEnum.Item.ToString())
                 {
-                    if (auction.AuctionTypeCode != AuctionTypeEnum.BOTH_NO_DEADLINE.ToString())
+                    if (auction.AuctionTypeCode != AuctionTypeEnum.AscendingMultiService.ToString())
                         UnitPriceTotal += bidDataPriceListItem.BidValue;
                     else
                         UnitPriceTotal += priceListItem.InitialPrice / bidDataPriceListItem.BidValue;
                 }
                 else
                 {
-                    if (auction.AuctionTypeCode != AuctionTypeEnum.BOTH_NO_DEADLINE.ToString())
+                    if (auction.AuctionTypeCode != AuctionTypeEnum.AscendingMultiService.ToString())
                         UnitPriceTotal += priceListItem.Quantity * bidDataPriceListItem.BidValue;
                     else
                         UnitPriceTotal += priceListItem.InitialPrice / bidDataPriceListItem.BidValue;
@@ -98,7 +98,7 @@ namespace alveLix.Services.Bid
                     else
                         priceListItem = GetBiddingPriceListItems(bidData.AuctionId, bidDataPriceListItem.ItemId);
 
-                    if (auction.AuctionTypeCode != AuctionTypeEnum.BOTH_NO_DEADLINE.ToString())
+                    if (auction.AuctionTypeCode != AuctionTypeEnum.AscendingMultiService.ToString())
                         UnitPriceTotal += priceListItem.Quantity * bidDataPriceListItem.BidValue;
                     else
                         UnitPriceTotal += priceListItem.InitialPrice / bidDataPriceListItem.BidValue;
@@ -120,7 +120,7 @@ namespace alveLix.Services.Bid
                     else
                         priceListItem = GetBiddingPriceListItems(bidData.AuctionId, bidDataPriceListItem.ItemId);
 
-                    if (auction.AuctionTypeCode != AuctionTypeEnum.BOTH_NO_DEADLINE.ToString())
+                    if (auction.AuctionTypeCode != AuctionTypeEnum.AscendingMultiService.ToString())
                         UnitPriceTotal += priceListItem.Quantity * bidDataPriceListItem.BidValue;
                     else
                         UnitPriceTotal += priceListItem.InitialPrice / bidDataPriceListItem.BidValue;
@@ -161,7 +161,7 @@ namespace alveLix.Services.Bid
 
             decimal bidValue = 0;
 
-            if ((auction.AuctionVersionCode == AuctionVersionEnum.SERVICE_PROVISION.ToString() || auction.AuctionVersionCode == AuctionVersionEnum.ENGINEERING_MANAGEMEN.ToString()) && auction.AuctionTypeCode != AuctionTypeEnum.BOTH_NO_DEADLINE.ToString())
+            if ((auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString() || auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString()) && auction.AuctionTypeCode != AuctionTypeEnum.AscendingMultiService.ToString())
             {
                 if (bidder != null)
                     score += bidder.InitialScore;
@@ -222,7 +222,7 @@ namespace alveLix.Services.Bid
 
             decimal bidValue = 0;
 
-            if (auction.AuctionVersionCode == AuctionVersionEnum.SERVICE_PROVISION.ToString())
+            if (auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString())
             {
                 if (bidder != null)
                     score += bidder.InitialScore;
@@ -267,24 +267,24 @@ namespace alveLix.Services.Bid
         {
             int position = 1;
 
-            if (auction.AuctionVersionCode == AuctionVersionEnum.SERVICE_PROVISION.ToString())
+            if (auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString())
             {
                 var ranking = CalculateNextGlobalRanking(auction, bidData, companyCode);
                 for (var i = 0; i < ranking.Count; i++)
                 {
-                    if (auction.AuctionTypeCode == AuctionTypeEnum.ITEM.ToString()
+                    if (auction.AuctionTypeCode == AuctionTypeEnum.Ascending.ToString()
                         && ranking[i].Value <= bidData.TotalValue && ranking[i].CompanyCode == companyCode)
                     {
                         return ranking[i].Position;
                     }
 
-                    if (auction.AuctionTypeCode == AuctionTypeEnum.PRICE_LIST_ITEM.ToString()
+                    if (auction.AuctionTypeCode == AuctionTypeEnum.Descending.ToString()
                         && ranking[i].Value >= bidData.TotalValue && ranking[i].CompanyCode == companyCode)
                     {
                         return ranking[i].Position;
                     }
 
-                    if (auction.AuctionTypeCode == AuctionTypeEnum.BOTH_NO_DEADLINE.ToString()
+                    if (auction.AuctionTypeCode == AuctionTypeEnum.AscendingMultiService.ToString()
                         && ranking[i].SumUnitPrice >= CalculateGlobalLotUnitPriceTotal(auction, "", bidData, companyCode) && ranking[i].CompanyCode == companyCode)
                     {
                         return ranking[i].Position;
@@ -292,24 +292,24 @@ namespace alveLix.Services.Bid
                 }
                 return ranking.Count + 1;
             }
-            else if (auction.AuctionVersionCode == AuctionVersionEnum.ENGINEERING_MANAGEMEN.ToString())
+            else if (auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString())
             {
                 var ranking = CalculateNextGlobalRanking(auction, bidData, companyCode);
                 for (var i = 0; i < ranking.Count; i++)
                 {
-                    if (auction.AuctionTypeCode == AuctionTypeEnum.ITEM.ToString()
+                    if (auction.AuctionTypeCode == AuctionTypeEnum.Ascending.ToString()
                         && ranking[i].Value <= bidData.TotalValue && ranking[i].CompanyCode == companyCode)
                     {
                         return ranking[i].Position;
                     }
 
-                    if (auction.AuctionTypeCode == AuctionTypeEnum.PRICE_LIST_ITEM.ToString()
+                    if (auction.AuctionTypeCode == AuctionTypeEnum.Descending.ToString()
                         && ranking[i].Value >= bidData.TotalValue && ranking[i].CompanyCode == companyCode)
                     {
                         return ranking[i].Position;
                     }
 
-                    if (auction.AuctionTypeCode == AuctionTypeEnum.BOTH_NO_DEADLINE.ToString()
+                    if (auction.AuctionTypeCode == AuctionTypeEnum.AscendingMultiService.ToString()
                         && ranking[i].SumUnitPrice >= CalculateGlobalLotUnitPriceTotal(auction, "", bidData, companyCode) && ranking[i].CompanyCode == companyCode)
                     {
                         return ranking[i].Position;
@@ -317,7 +317,7 @@ namespace alveLix.Services.Bid
                 }
                 return ranking.Count + 1;
             }
-            else if (auction.AuctionVersionCode == AuctionVersionEnum.SPES.ToString())
+            else if (auction.AuctionVersionCode == AuctionVersionEnum.Item.ToString())
             {
                 //Apenas um item na proposta.
                 BidItemModel itemModel = bidData.Items.FirstOrDefault();
@@ -326,19 +326,19 @@ namespace alveLix.Services.Bid
 
                 for (var i = 0; i < ranking.Count; i++)
                 {
-                    if (auction.AuctionTypeCode == AuctionTypeEnum.ITEM.ToString()
+                    if (auction.AuctionTypeCode == AuctionTypeEnum.Ascending.ToString()
                         && ranking[i].Value <= bidData.TotalValue && ranking[i].CompanyCode == companyCode)
                     {
                         return ranking[i].Position;
                     }
 
-                    if (auction.AuctionTypeCode == AuctionTypeEnum.PRICE_LIST_ITEM.ToString()
+                    if (auction.AuctionTypeCode == AuctionTypeEnum.Descending.ToString()
                         && ranking[i].Value >= bidData.TotalValue && ranking[i].CompanyCode == companyCode)
                     {
                         return ranking[i].Position;
                     }
 
-                    if (auction.AuctionTypeCode == AuctionTypeEnum.BOTH_NO_DEADLINE.ToString()
+                    if (auction.AuctionTypeCode == AuctionTypeEnum.AscendingMultiService.ToString()
                         && ranking[i].Value <= bidData.TotalValue && ranking[i].CompanyCode == companyCode)
                     {
                         return ranking[i].Position;
@@ -361,36 +361,36 @@ namespace alveLix.Services.Bid
         {
             int position = 1;
 
-            if (auction.AuctionVersionCode == AuctionVersionEnum.SERVICE_PROVISION.ToString())
+            if (auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString())
             {
                 var ranking = CalculateNextGlobalRanking(auction, bidData, companyCode);
                 for (var i = 0; i < ranking.Count; i++)
                 {
-                    if (auction.AuctionTypeCode == AuctionTypeEnum.ITEM.ToString() && ranking[i].Value < bidData.TotalValue)
+                    if (auction.AuctionTypeCode == AuctionTypeEnum.Ascending.ToString() && ranking[i].Value < bidData.TotalValue)
                     {
                         return ranking[i].Position;
                     }
 
-                    if (auction.AuctionTypeCode == AuctionTypeEnum.PRICE_LIST_ITEM.ToString() && ranking[i].Value > bidData.TotalValue)
+                    if (auction.AuctionTypeCode == AuctionTypeEnum.Descending.ToString() && ranking[i].Value > bidData.TotalValue)
                     {
                         return ranking[i].Position;
                     }
 
-                    if (auction.AuctionTypeCode == AuctionTypeEnum.BOTH_NO_DEADLINE.ToString() && ranking[i].SumUnitPrice > CalculateGlobalLotUnitPriceTotal(auction, "", bidData, companyCode))
+                    if (auction.AuctionTypeCode == AuctionTypeEnum.AscendingMultiService.ToString() && ranking[i].SumUnitPrice > CalculateGlobalLotUnitPriceTotal(auction, "", bidData, companyCode))
                     {
                         return ranking[i].Position;
                     }
                 }
                 return ranking.Count + 1;
             }
-            else if (auction.AuctionVersionCode == AuctionVersionEnum.ENGINEERING_MANAGEMEN.ToString())
+            else if (auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString())
             {
                 var ranking = CalculateNextGlobalRanking(auction, bidData, companyCode);
                 var rankingItem = ranking.FirstOrDefault(c => c.CompanyCode == companyCode);
 
                 return rankingItem != null ? rankingItem.Position : 0;
             }
-            else if (auction.AuctionVersionCode == AuctionVersionEnum.SPES.ToString())
+            else if (auction.AuctionVersionCode == AuctionVersionEnum.Item.ToString())
             {
                 //Apenas um item na proposta.
                 BidItemModel itemModel = bidData.Items.FirstOrDefault();
@@ -399,17 +399,17 @@ namespace alveLix.Services.Bid
 
                 for (var i = 0; i < ranking.Count; i++)
                 {
-                    if (auction.AuctionTypeCode == AuctionTypeEnum.ITEM.ToString() && ranking[i].Value < bidData.TotalValue)
+                    if (auction.AuctionTypeCode == AuctionTypeEnum.Ascending.ToString() && ranking[i].Value < bidData.TotalValue)
                     {
                         return ranking[i].Position;
                     }
 
-                    if (auction.AuctionTypeCode == AuctionTypeEnum.PRICE_LIST_ITEM.ToString() && ranking[i].Value > bidData.TotalValue)
+                    if (auction.AuctionTypeCode == AuctionTypeEnum.Descending.ToString() && ranking[i].Value > bidData.TotalValue)
                     {
                         return ranking[i].Position;
                     }
 
-                    if (auction.AuctionTypeCode == AuctionTypeEnum.BOTH_NO_DEADLINE.ToString() && ranking[i].Value < bidData.TotalValue)
+                    if (auction.AuctionTypeCode == AuctionTypeEnum.AscendingMultiService.ToString() && ranking[i].Value < bidData.TotalValue)
                     {
                         return ranking[i].Position;
                     }
@@ -423,36 +423,36 @@ namespace alveLix.Services.Bid
         {
             int position = 1;
 
-            if (auction.AuctionVersionCode == AuctionVersionEnum.SERVICE_PROVISION.ToString())
+            if (auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString())
             {
                 var ranking = GlobalRanking;
                 for (var i = 0; i < ranking.Count; i++)
                 {
-                    if (auction.AuctionTypeCode == AuctionTypeEnum.ITEM.ToString() && ranking[i].Value < bidData.TotalValue)
+                    if (auction.AuctionTypeCode == AuctionTypeEnum.Ascending.ToString() && ranking[i].Value <= bidData.TotalValue)
                     {
                         return ranking[i].Position;
                     }
 
-                    if (auction.AuctionTypeCode == AuctionTypeEnum.PRICE_LIST_ITEM.ToString() && ranking[i].Value > bidData.TotalValue)
+                    if (auction.AuctionTypeCode == AuctionTypeEnum.Descending.ToString() && ranking[i].Value >= bidData.TotalValue)
                     {
                         return ranking[i].Position;
                     }
 
-                    if (auction.AuctionTypeCode == AuctionTypeEnum.BOTH_NO_DEADLINE.ToString() && ranking[i].SumUnitPrice > CalculateGlobalLotUnitPriceTotal(auction, "", bidData, companyCode))
+                    if (auction.AuctionTypeCode == AuctionTypeEnum.AscendingMultiService.ToString() && ranking[i].SumUnitPrice > CalculateGlobalLotUnitPriceTotal(auction, "", bidData, companyCode))
                     {
                         return ranking[i].Position;
                     }
                 }
                 return ranking.Count + 1;
             }
-            else if (auction.AuctionVersionCode == AuctionVersionEnum.ENGINEERING_MANAGEMEN.ToString())
+            else if (auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString())
             {
                 var ranking = GlobalRanking;
                 var rankingItem = ranking.FirstOrDefault(c => c.CompanyCode == companyCode);
 
                 return rankingItem != null ? rankingItem.Position : 0;
             }
-            else if (auction.AuctionVersionCode == AuctionVersionEnum.SPES.ToString())
+            else if (auction.AuctionVersionCode == AuctionVersionEnum.Item.ToString())
             {
                 //Apenas um item na proposta.
                 BidItemModel itemModel = bidData.Items.FirstOrDefault();
@@ -461,17 +461,17 @@ namespace alveLix.Services.Bid
 
                 for (var i = 0; i < ranking.Count; i++)
                 {
-                    if (auction.AuctionTypeCode == AuctionTypeEnum.ITEM.ToString() && ranking[i].Value < bidData.TotalValue)
+                    if (auction.AuctionTypeCode == AuctionTypeEnum.Ascending.ToString() && ranking[i].Value < bidData.TotalValue)
                     {
                         return ranking[i].Position;
                     }
 
-                    if (auction.AuctionTypeCode == AuctionTypeEnum.PRICE_LIST_ITEM.ToString() && ranking[i].Value > bidData.TotalValue)
+                    if (auction.AuctionTypeCode == AuctionTypeEnum.Descending.ToString() && ranking[i].Value > bidData.TotalValue)
                     {
                         return ranking[i].Position;
                     }
 
-                    if (auction.AuctionTypeCode == AuctionTypeEnum.BOTH_NO_DEADLINE.ToString() && ranking[i].Value < bidData.TotalValue)
+                    if (auction.AuctionTypeCode == AuctionTypeEnum.AscendingMultiService.ToString() && ranking[i].Value < bidData.TotalValue)
                     {
                         return ranking[i].Position;
                     }

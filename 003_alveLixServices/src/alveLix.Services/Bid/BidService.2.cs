@@ -29,9 +29,9 @@ namespace alveLix.Services.Bid
         {
             #region Variables
 
-            bool isComercialAuction = auction.AuctionVersionCode == AuctionVersionEnum.Comercial.ToString();
-            bool isTechnicalAuction = auction.AuctionVersionCode == AuctionVersionEnum.Technical.ToString();
-            bool isFinancialAuction = auction.AuctionVersionCode == AuctionVersionEnum.Financial.ToString();
+            bool isComercialAuction = auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString();
+            bool isTechnicalAuction = auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString();
+            bool isFinancialAuction = auction.AuctionVersionCode == AuctionVersionEnum.Item.ToString();
 
             var ModelAux = new BidModel();
 
@@ -225,9 +225,9 @@ namespace alveLix.Services.Bid
             #region Obtain top supplier bids            
 
             List<BiddingBid> bidOut;
-            if (auction.AuctionVersionCode == AuctionVersionEnum.Technical.ToString())
+            if (auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString())
                 bidOut = GetTopBiddingBidOnLot(auctionId, GetBiddingIdsList(auctionId), auction.AuctionTypeCode.ToString(), biders);
-            else if (auction.AuctionVersionCode == AuctionVersionEnum.Comercial.ToString())
+            else if (auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString())
                 bidOut = GetTopBiddingBidOnProposal(auctionId, auction.AuctionTypeCode.ToString(), biders);
             else
                 bidOut = GetTopBiddingBidOnItems(auctionId, auction.AuctionTypeCode.ToString());
@@ -266,9 +266,9 @@ namespace alveLix.Services.Bid
             #region Obtain Bids
 
             List<BiddingBid> bidOut;  
-            if (auction.AuctionVersionCode == AuctionVersionEnum.Technical.ToString())
+            if (auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString())
                 bidOut = GetSupplierBiddingBidsOnLot(auctionId, GetBiddingIdsList(auctionId), auction.AuctionTypeCode.ToString(), companyCode);
-            else if (auction.AuctionVersionCode == AuctionVersionEnum.Comercial.ToString())
+            else if (auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString())
                 bidOut = GetSupplierBiddingBidsOnProposal(auctionId, auction.AuctionTypeCode.ToString(), companyCode);
             else
                 bidOut = GetSupplierTopBiddingBidOnItems(auctionId, auction.AuctionTypeCode.ToString(), companyCode);
@@ -354,7 +354,7 @@ namespace alveLix.Services.Bid
 
                     if (itemPL.MinBidDiference.HasValue && itemPL.MinBidDiference.Value > 0)
                     {
-                        if (auction.MinimumBidType == MinimumBidTypeEnum.Monetary)
+                        if (auction.MinimumBidType == MinimumBidTypeEnum.Value)
                         {
                             value += decimal.Round(itemPL.MinBidDiference.Value * itemPL.Quantity, decimalPlaces, MidpointRounding.AwayFromZero);
                         }
@@ -368,7 +368,7 @@ namespace alveLix.Services.Bid
                             {
                                 //First Bid is different on Quantitative and Price List kind of Auctions
                                 //On PriceList First Bid, Unit Price is Equal to Quantity
-                                if (auction.AuctionTypeCode == AuctionTypeEnum.PriceList.ToString())
+                                if (auction.AuctionTypeCode == AuctionTypeEnum.AscendingMultiService.ToString())
                                 {
                                     value += decimal.Round(((itemPL.Quantity * itemPL.MinBidDiference.Value / 100) * itemPL.Quantity), decimalPlaces, MidpointRounding.AwayFromZero);
                                 }

@@ -33,11 +33,11 @@ namespace alveLix.Services.Bid
             {
                 if (isPriceList)
                 {
-                    if (auctionType == AuctionTypeEnum.Forward.ToString())
+                    if (auctionType == AuctionTypeEnum.AscendingMultiService.ToString())
                     {
                         bids = bids.OrderBy(c => c.SumUnitPrice);
                     }
-                    else if (auctionType == AuctionTypeEnum.Reverse.ToString())
+                    else if (auctionType == AuctionTypeEnum.Ascending.ToString())
                     {
                         bids = bids.OrderByDescending(c => c.Total);
                     }
@@ -45,14 +45,14 @@ namespace alveLix.Services.Bid
                     {
                         bids = bids.OrderBy(c => c.Total);
                     }
-                    if (auctionType == AuctionTypeEnum.Forward.ToString())
+                    if (auctionType == AuctionTypeEnum.AscendingMultiService.ToString())
                         return decimal.Round(bids.FirstOrDefault().SumUnitPrice, decimalPlaces);
                     else
                         return decimal.Round(bids.FirstOrDefault().Total , decimalPlaces);
                 }
                 else
                 {
-                    if (auctionType == AuctionTypeEnum.Reverse.ToString())
+                    if (auctionType == AuctionTypeEnum.Ascending.ToString())
                     {
                         bids = bids.OrderByDescending(c => c.Total);
                     }
@@ -95,14 +95,14 @@ namespace alveLix.Services.Bid
             {
 
 
-                if (auctionType == AuctionTypeEnum.Forward.ToString())
+                if (auctionType == AuctionTypeEnum.AscendingMultiService.ToString())
                 {
                     bids = itemBids.OrderBy(c => c.SumUnitPrice);
                     //get bidding bid which is related to company
                     bids1 = itemBids.Where(c => c.CompanyCode == companyCode).OrderBy(c => c.SumUnitPrice);
 
                 }
-                else if (auctionType == AuctionTypeEnum.Reverse.ToString())
+                else if (auctionType == AuctionTypeEnum.Ascending.ToString())
                 {
                     bids = itemBids.OrderByDescending(c => c.Total);
                     //get bidding bid which is related to company
@@ -150,7 +150,7 @@ namespace alveLix.Services.Bid
             {
                 var supplierBids = GetBiddingBidsOnLot(auctionId, lotId);
 
-                if (auctionType == AuctionTypeEnum.Forward.ToString())
+                if (auctionType == AuctionTypeEnum.AscendingMultiService.ToString())
                 {
                     //get Best Bid and Bidding bid which is related to company
                     bids = supplierBids.Where(c => c.IsLot).OrderBy(c => c.SumUnitPrice);
@@ -158,7 +158,7 @@ namespace alveLix.Services.Bid
 
 
                 }
-                else if (auctionType == AuctionTypeEnum.Reverse.ToString())
+                else if (auctionType == AuctionTypeEnum.Ascending.ToString())
                 {
                     bids = supplierBids.Where(c => c.IsLot).OrderByDescending(c => c.Total);
                     bids1 = supplierBids.Where(c => c.IsLot == false && c.CompanyCode == companyCode).OrderByDescending(c => c.Total);
@@ -207,12 +207,12 @@ namespace alveLix.Services.Bid
                 listOfBid.AddRange(supplierBids);
             }
 
-            if (auctionType == AuctionTypeEnum.Forward.ToString())
+            if (auctionType == AuctionTypeEnum.AscendingMultiService.ToString())
             {
 
                 return listOfBid.Where(c => c.IsLot == false).OrderBy(c => c.SumUnitPrice).ToList();
             }
-            else if (auctionType == AuctionTypeEnum.Reverse.ToString())
+            else if (auctionType == AuctionTypeEnum.Ascending.ToString())
             {
 
                 return listOfBid.Where(c => c.IsLot == false).OrderByDescending(c => c.Total).ToList();
@@ -241,11 +241,11 @@ namespace alveLix.Services.Bid
                 foreach (var supplier in suppliers)
                 {
 
-                    if (auctionType == AuctionTypeEnum.Forward.ToString())
+                    if (auctionType == AuctionTypeEnum.AscendingMultiService.ToString())
                     {
                         bids = supplierBids.Where(c => c.IsLot == false && c.CompanyCode == supplier).OrderBy(c => c.SumUnitPrice);
                     }
-                    else if (auctionType == AuctionTypeEnum.Reverse.ToString())
+                    else if (auctionType == AuctionTypeEnum.Ascending.ToString())
                     {
                         bids = supplierBids.Where(c => c.IsLot == false && c.CompanyCode == supplier).OrderByDescending(c => c.Total);
 

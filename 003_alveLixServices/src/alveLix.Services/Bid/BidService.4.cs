@@ -15,7 +15,7 @@ namespace alveLix.Services.Bid
         {
             List<BidNotificationRankingModel> rankingModelList = new List<BidNotificationRankingModel>();
 
-            if (auction.AuctionVersionCode == AuctionVersionEnum.Multiple.ToString())
+            if (auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString())
             {
                 #region Bids on Auction
                 // Order last total price and last bid
@@ -40,7 +40,7 @@ namespace alveLix.Services.Bid
                 #endregion
             }
 
-            if (auction.AuctionVersionCode == AuctionVersionEnum.Single.ToString())
+            if (auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString())
             {
                 #region Bids on Lot
                 // Order last total price and last bid
@@ -80,7 +80,7 @@ namespace alveLix.Services.Bid
         {
             List<BidNotificationRankingModel> rankingModelList = new List<BidNotificationRankingModel>();
 
-            if (auction.AuctionVersionCode == AuctionVersionEnum.Multiple.ToString())
+            if (auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString())
             {
                 #region Bids on Auction
                 // Order last total price and last bid
@@ -102,7 +102,7 @@ namespace alveLix.Services.Bid
                 #endregion
             }
 
-            if (auction.AuctionVersionCode == AuctionVersionEnum.Single.ToString())
+            if (auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString())
             {
                 #region Bids on Lot
                 // Order last total price and last bid
@@ -133,7 +133,7 @@ namespace alveLix.Services.Bid
         {
             List<BidNotificationRankingModel> rankingModelList = new List<BidNotificationRankingModel>();
 
-            if (auction.AuctionVersionCode == AuctionVersionEnum.Multiple.ToString())
+            if (auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString())
             {
                 #region Bids on Lot
                 // Order last total price and last bid
@@ -247,23 +247,23 @@ namespace alveLix.Services.Bid
         #region Order Bids
         private List<IGrouping<string, BiddingBid>> GetLastBidsOnAuction(string auctionId, string auctionType)
         {
-            List<BiddingBid> biddingBids = GetBiddingBids(auctionId);
+            List<BiddingBid> biddingBids = GetGlobalBiddingBids(auctionId);
 
             var orderedBidding = (from c in biddingBids
                                   where c.AuctionId == Guid.Parse(auctionId)
                                   select c);
 
-            if (auctionType == AuctionTypeEnum.AscendingIterative.ToString())
+            if (auctionType == AuctionTypeEnum.Ascending.ToString())
             {
                 //Order by total and by bid date
                 orderedBidding = orderedBidding.OrderByDescending(c => c.Total).ThenBy(c => c.Date);
             }
-            else if (auctionType == AuctionTypeEnum.DescendingIterative.ToString())
+            else if (auctionType == AuctionTypeEnum.Descending.ToString())
             {
                 //Order by total and by bid date
                 orderedBidding = orderedBidding.OrderBy(c => c.Total).ThenBy(c => c.Date);
             }
-            else if (auctionType == AuctionTypeEnum.QualitativeRanking.ToString())
+            else if (auctionType == AuctionTypeEnum.AscendingMultiService.ToString())
             {
                 //Order by unit price sum and by bid date
                 orderedBidding = orderedBidding.OrderBy(c => c.SumUnitPrice).ThenBy(c => c.Date);
@@ -280,17 +280,17 @@ namespace alveLix.Services.Bid
                 ? GetBiddingBidsByLot(auctionId, lotInternalId).OrderBy(c => c.Total)
                 : biddingsBidList.Where(c => c.LotInternalId == lotInternalId).OrderBy(c => c.Total);
 
-            if (auctionType == AuctionTypeEnum.AscendingIterative.ToString())
+            if (auctionType == AuctionTypeEnum.Ascending.ToString())
             {
                 //Order by total and by bid date
                 orderedBidding = orderedBidding.OrderByDescending(c => c.Total).ThenBy(c => c.Date);
             }
-            else if (auctionType == AuctionTypeEnum.DescendingIterative.ToString())
+            else if (auctionType == AuctionTypeEnum.Descending.ToString())
             {
                 //Order by total and by bid date
                 orderedBidding = orderedBidding.OrderBy(c => c.Total).ThenBy(c => c.Date);
             }
-            else if (auctionType == AuctionTypeEnum.QualitativeRanking.ToString())
+            else if (auctionType == AuctionTypeEnum.AscendingMultiService.ToString())
             {
                 //Order by unit price sum and by bid date
                 orderedBidding = orderedBidding.OrderBy(c => c.SumUnitPrice).ThenBy(c => c.Date);
@@ -316,17 +316,17 @@ namespace alveLix.Services.Bid
 
             var orderedBidding = biddingBids.OrderBy(c => c.Total);
 
-            if (auctionType == AuctionTypeEnum.AscendingIterative.ToString())
+            if (auctionType == AuctionTypeEnum.Ascending.ToString())
             {
                 //Order by total and by bid date
                 orderedBidding = orderedBidding.OrderByDescending(c => c.Total).ThenBy(c => c.Date);
             }
-            else if (auctionType == AuctionTypeEnum.DescendingIterative.ToString())
+            else if (auctionType == AuctionTypeEnum.Descending.ToString())
             {
                 //Order by total and by bid date
                 orderedBidding = orderedBidding.OrderBy(c => c.Total).ThenBy(c => c.Date);
             }
-            else if (auctionType == AuctionTypeEnum.QualitativeRanking.ToString())
+            else if (auctionType == AuctionTypeEnum.AscendingMultiService.ToString())
             {
                 //Order by unit price sum and by bid date
                 orderedBidding = orderedBidding.OrderBy(c => c.SumUnitPrice).ThenBy(c => c.Date);
@@ -341,17 +341,17 @@ namespace alveLix.Services.Bid
             //Select biddings for specified item
             var orderedBidding = isPriceList ? GetBiddingBidsByPriceList(auctionId, itemId, null).OrderBy(c => c.Total).ThenBy(c => c.Date) : GetBiddingBidsByQuantitativeList(auctionId, itemId, null).OrderBy(c => c.Total).ThenBy(c => c.Date);
 
-            if (auctionType == AuctionTypeEnum.AscendingIterative.ToString())
+            if (auctionType == AuctionTypeEnum.Ascending.ToString())
             {
                 //Order by total and by bid date
                 orderedBidding = orderedBidding.OrderByDescending(c => c.Total).ThenBy(c => c.Date);
             }
-            else if (auctionType == AuctionTypeEnum.DescendingIterative.ToString())
+            else if (auctionType == AuctionTypeEnum.Descending.ToString())
             {
                 //Order by total and by bid date
                 orderedBidding = orderedBidding.OrderBy(c => c.Total).ThenBy(c => c.Date);
             }
-            else if (auctionType == AuctionTypeEnum.QualitativeRanking.ToString())
+            else if (auctionType == AuctionTypeEnum.AscendingMultiService.ToString())
             {
                 //Order by unit price sum and by bid date
                 orderedBidding = orderedBidding.OrderBy(c => c.SumUnitPrice).ThenBy(c => c.Date);

@@ -25,15 +25,15 @@ namespace alveLix.Services.Bid
             else
                 items = itemBids.OrderBy(c => c.Total).ThenBy(c => c.Date);
 
-            if (auctionType == AuctionTypeEnum.Auction.ToString())
+            if (auctionType == AuctionTypeEnum.Ascending.ToString())
             {
                 items = items.OrderByDescending(c => c.Total).ThenBy(c => c.Date);
             }
-            else if (auctionType == AuctionTypeEnum.ReverseAuction.ToString())
+            else if (auctionType == AuctionTypeEnum.Descending.ToString())
             {
                 items = items.OrderBy(c => c.Total).ThenBy(c => c.Date);
             }
-            else if (auctionType == AuctionTypeEnum.ReverseAuctionWithAggregation.ToString())
+            else if (auctionType == AuctionTypeEnum.AscendingMultiService.ToString())
             {
                 items = items.OrderBy(c => c.SumUnitPrice).ThenBy(c => c.Date);
             }
@@ -87,15 +87,15 @@ namespace alveLix.Services.Bid
             else
                 items = itemBids.OrderBy(c => c.Total).ThenBy(c => c.Date);
 
-            if (auctionType == AuctionTypeEnum.Auction.ToString())
+            if (auctionType == AuctionTypeEnum.Ascending.ToString())
             {
                 items = items.OrderByDescending(c => c.Total).ThenBy(c => c.Date);
             }
-            else if (auctionType == AuctionTypeEnum.ReverseAuction.ToString())
+            else if (auctionType == AuctionTypeEnum.Descending.ToString())
             {
                 items = items.OrderBy(c => c.Total).ThenBy(c => c.Date);
             }
-            else if (auctionType == AuctionTypeEnum.ReverseAuctionWithAggregation.ToString())
+            else if (auctionType == AuctionTypeEnum.AscendingMultiService.ToString())
             {
                 items = items.OrderBy(c => c.SumUnitPrice).ThenBy(c => c.Date);
             }
@@ -256,7 +256,7 @@ namespace alveLix.Services.Bid
                 }
             }
 
-            if(!bidAll && auction.AuctionExecutionStateCode == AuctionExecutionStateEnum.Running.ToString())
+            if(!bidAll && auction.AuctionExecutionStateCode == AuctionExecutionStateEnum.Extra.ToString())
             {
                 _auctionService.IncrementBidsInExtraTime(auction);
             }
@@ -294,7 +294,7 @@ namespace alveLix.Services.Bid
                     _biddingBidRepository.Insert(biddingBid);
             }
 
-            if(!bidAll && auction.AuctionExecutionStateCode == AuctionExecutionStateEnum.Running.ToString())
+            if(!bidAll && auction.AuctionExecutionStateCode == AuctionExecutionStateEnum.Extra.ToString())
             {
                 _auctionService.IncrementBidsInExtraTime(auction);
             }
@@ -334,7 +334,7 @@ namespace alveLix.Services.Bid
                     _biddingBidRepository.Insert(biddingBid);
             }
 
-            if(!bidAll && auction.AuctionExecutionStateCode == AuctionExecutionStateEnum.Running.ToString())
+            if(!bidAll && auction.AuctionExecutionStateCode == AuctionExecutionStateEnum.Extra.ToString())
             {
                 _auctionService.IncrementBidsInExtraTime(auction);
             }

@@ -47,14 +47,14 @@ namespace alveLix.Services.Bid
                     var itemInternalId = string.Empty;
                     var lot_id = string.Empty;
 
-                    if (auction.AuctionVersionCode == AuctionVersionEnum.VersaoPorItem.ToString())
+                    if (auction.AuctionVersionCode == AuctionVersionEnum.Item.ToString())
                     {
                         itemInternalId = item.BiddingQuantitativeItemId.ToString();
                         bidData.Date = notification.Date = item.Date;
                         bidData.ItemId = itemInternalId;
                         notification.InternalId = itemInternalId;
                     }
-                    else if (auction.AuctionVersionCode == AuctionVersionEnum.VersaoPorLote.ToString())
+                    else if (auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString())
                     {
                         itemInternalId = item.BiddingQuantitativeItemId.ToString();
                         lot_id = item.LotInternalId.ToString();
@@ -63,7 +63,7 @@ namespace alveLix.Services.Bid
                         notification.InternalId = lot_id;
 
                     }
-                    else if (auction.AuctionVersionCode == AuctionVersionEnum.VersaoGlobal.ToString())
+                    else if (auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString())
                     {
                         itemInternalId = item.BiddingQuantitativeItemId.ToString();
                         bidData.Date = notification.Date = item.Date;
@@ -99,7 +99,7 @@ namespace alveLix.Services.Bid
                     notification.Items.Add(biddingItem);
                 }
 
-                if (auction.AuctionVersionCode != AuctionVersionEnum.VersaoPorItem.ToString())
+                if (auction.AuctionVersionCode != AuctionVersionEnum.Item.ToString())
                 {
                     var distinctLotInternalId = bidData.Items.Select(c => c.LotInternalId).Distinct().ToList();
                     foreach (var lotInternalId in distinctLotInternalId)
@@ -185,14 +185,14 @@ namespace alveLix.Services.Bid
                     var itemInternalId = string.Empty;
                     var lot_id = string.Empty;
 
-                    if (auction.AuctionVersionCode == AuctionVersionEnum.VersaoPorItem.ToString())
+                    if (auction.AuctionVersionCode == AuctionVersionEnum.Item.ToString())
                     {
                         itemInternalId = bidItem.BiddingPriceListItemId.ToString();
                         bidData.Date = notification.Date = bidItem.Date;
                         bidData.ItemId = itemInternalId;
                         notification.InternalId = itemInternalId;
                     }
-                    else if (auction.AuctionVersionCode == AuctionVersionEnum.VersaoPorLote.ToString())
+                    else if (auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString())
                     {
                         itemInternalId = bidItem.BiddingPriceListItemId.ToString();
                         lot_id = bidItem.LotInternalId.ToString();
@@ -200,7 +200,7 @@ namespace alveLix.Services.Bid
                         bidData.LotInternalId = lot_id;
                         notification.InternalId = lot_id;
                     }
-                    else if (auction.AuctionVersionCode == AuctionVersionEnum.VersaoGlobal.ToString())
+                    else if (auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString())
                     {
                         itemInternalId = bidItem.BiddingPriceListItemId.ToString();
                         bidData.Date = notification.Date = bidItem.Date;
@@ -252,7 +252,7 @@ namespace alveLix.Services.Bid
                     notification.Items.Add(biddingItem);
                 }
 
-                if (auction.AuctionVersionCode != AuctionVersionEnum.VersaoPorItem.ToString())
+                if (auction.AuctionVersionCode != AuctionVersionEnum.Item.ToString())
                 {
                     var distinctLotInternalId = bidData.Items.Select(c => c.LotInternalId).Distinct().ToList();
                     foreach (var lotInternalId in distinctLotInternalId)
@@ -302,7 +302,7 @@ namespace alveLix.Services.Bid
         private Dictionary<string, int> GetAuctionBidCountsByBidder(Auction auction, IEnumerable<BidderList> bidders)
         {
             Dictionary<string, int> auctionBidCountsByBidder;
-            if (auction.AuctionVersionCode != AuctionVersionEnum.VersaoPorLote.ToString())
+            if (auction.AuctionVersionCode != AuctionVersionEnum.Lot.ToString())
             {
                 auctionBidCountsByBidder = new Dictionary<string, int>();
 

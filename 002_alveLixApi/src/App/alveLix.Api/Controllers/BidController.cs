@@ -165,7 +165,7 @@ namespace alveLix.Api.Controllers
                 
                 // Auctions with AuctionExecutionState = 2 do not have MaximumBids and TimeInterval
                 int checkLastMinutesStartPeriod = auction.ExtraTimeLastMinutesStartPeriod ?? 2;
-                if ((auction.AuctionExecutionStateCode == AuctionExecutionStateEnum.Leiloa.ToString() ||
+                if ((auction.AuctionExecutionStateCode == AuctionExecutionStateEnum.Extra.ToString() ||
                     ((!auction.ExtraTimeMaximumBids.HasValue || auction.ExtraTimeMaximumBids.Value > 0) && auction.ExtraTimeAutomaticAllow.Value)) &&
                     (auction.EndDate - DateTime.UtcNow).TotalMinutes < checkLastMinutesStartPeriod)
                 {
@@ -179,7 +179,7 @@ namespace alveLix.Api.Controllers
                         if (newAuction.BidsInExtraTime >= newAuction.ExtraTimeMaximumBids)
                         {
                             // finish the auction when reaching the maximum bids
-                            _auctionService.UpdatalveLixtateAndNotifyNext(newAuction, AuctionStateEnum.Pendente, string.Empty, CommonHelper.GetIPAddress(), _auditService);
+                            _auctionService.UpdatalveLixtateAndNotifyNext(newAuction, AuctionStateEnum.Terminated, string.Empty, CommonHelper.GetIPAddress(), _auditService);
                             finishAuction = true;
                         }
 
@@ -244,7 +244,7 @@ namespace alveLix.Api.Controllers
             
             bool isMulticriteria = auction.AuctionTypeCode == AuctionTypeEnum.MultiCriteria.ToString();
 
-            if (auction.AuctionVersionCode == AuctionVersionEnum.ProposalValue.ToString())
+            if (auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString())
             {
                 if (bidData.Items.Count() == bidData.Items.Where(c => c.IsChanged).Count())
                 {
@@ -259,11 +259,11 @@ namespace alveLix.Api.Controllers
                     }
                 }
             }
-            else if (auction.AuctionVersionCode == AuctionVersionEnum.LotValue.ToString())
+            else if (auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString())
             {
                 AuditLot(bidData, bidder.Alias, decimalCases, auction.CurrencyCode);
             }
-            else if (auction.AuctionVersionCode == AuctionVersionEnum.ItemValue.ToString())
+            else if (auction.AuctionVersionCode == AuctionVersionEnum.Item.ToString())
             {
                 foreach (var item in bidData.Items)
                 {

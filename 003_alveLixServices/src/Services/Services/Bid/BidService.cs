@@ -30,11 +30,11 @@ namespace alveLix.Services.Bid
 
             foreach (var companyCode in suppliers)
             {
-                if (auctionType == AuctionTypeEnum.Proposal_Reverse.ToString())
+                if (auctionType == AuctionTypeEnum.AscendingMultiService.ToString())
                 {
                     biddingBidlistEnum = allbidlist.Where(c => c.CompanyCode == companyCode).OrderBy(c => c.SumUnitPrice);
                 }
-                else if (auctionType == AuctionTypeEnum.Proposal.ToString())
+                else if (auctionType == AuctionTypeEnum.Ascending.ToString())
                 {
                     biddingBidlistEnum = allbidlist.Where(c => c.CompanyCode == companyCode).OrderByDescending(c => c.Total);
                 }
@@ -62,12 +62,12 @@ namespace alveLix.Services.Bid
             IOrderedEnumerable<BiddingBid> biddingBidlist, biddingBidlistPrivateOrdered;
             List<BiddingBid> allbidlist = GetBiddingBidsOnProposal(auctionId);
 
-            if (auctionType == AuctionTypeEnum.Proposal_Reverse.ToString())
+            if (auctionType == AuctionTypeEnum.AscendingMultiService.ToString())
             {
                 biddingBidlist = allbidlist.Where(c => c.IsGlobal == true).OrderBy(c => c.SumUnitPrice);
                 biddingBidlistPrivateOrdered = allbidlist.Where(c => c.CompanyCode == companyCode).OrderBy(c => c.SumUnitPrice);
             }
-            else if (auctionType == AuctionTypeEnum.Proposal.ToString())
+            else if (auctionType == AuctionTypeEnum.Ascending.ToString())
             {
                 biddingBidlist = allbidlist.Where(c => c.IsGlobal == true).OrderByDescending(c => c.Total);
                 biddingBidlistPrivateOrdered = allbidlist.Where(c => c.CompanyCode == companyCode).OrderByDescending(c => c.Total);
@@ -101,11 +101,11 @@ namespace alveLix.Services.Bid
         public virtual List<BiddingBid> GetSupplierBiddingBidsOnProposal(string auctionId, string auctionType, string companyCode)
         {
             var allbidlist = GetBiddingBidsOnProposal(auctionId);
-            if (auctionType == AuctionTypeEnum.Proposal_Reverse.ToString())
+            if (auctionType == AuctionTypeEnum.AscendingMultiService.ToString())
             {
                 return allbidlist.Where(c => c.CompanyCode == companyCode).OrderBy(c => c.SumUnitPrice).ToList();
             }
-            else if (auctionType == AuctionTypeEnum.Proposal.ToString())
+            else if (auctionType == AuctionTypeEnum.Ascending.ToString())
             {
                 return allbidlist.Where(c => c.CompanyCode == companyCode).OrderByDescending(c => c.Total).ToList();
             }
@@ -121,16 +121,16 @@ namespace alveLix.Services.Bid
 
             if (bidlist.Count() > 0)
             {
-                if (auctionType == AuctionTypeEnum.Proposal_Reverse.ToString())
+                if (auctionType == AuctionTypeEnum.AscendingMultiService.ToString())
                 {
                     bidlist = bidlist.OrderBy(c => c.SumUnitPrice);
                 }
-                else if (auctionType == AuctionTypeEnum.Proposal.ToString())
+                else if (auctionType == AuctionTypeEnum.Ascending.ToString())
                 {
                     bidlist = bidlist.OrderByDescending(c => c.Total);
                 }
 
-                if (auctionType == AuctionTypeEnum.Proposal_Reverse.ToString())
+                if (auctionType == AuctionTypeEnum.AscendingMultiService.ToString())
                     return Decimal.Round(bidlist.FirstOrDefault().SumUnitPrice, decimalPlaces);
                 else
                     return Decimal.Round(bidlist.FirstOrDefault().Total, decimalPlaces);
@@ -146,11 +146,11 @@ namespace alveLix.Services.Bid
 
             if (bidlist.Count() > 0)
             {
-                if (auctionType == AuctionTypeEnum.Proposal_Reverse.ToString())
+                if (auctionType == AuctionTypeEnum.AscendingMultiService.ToString())
                 {
                     bidlist = bidlist.OrderBy(c => c.SumUnitPrice);
                 }
-                else if (auctionType == AuctionTypeEnum.Proposal.ToString())
+                else if (auctionType == AuctionTypeEnum.Ascending.ToString())
                 {
                     bidlist = bidlist.OrderByDescending(c => c.Total);
                 }
@@ -188,11 +188,11 @@ namespace alveLix.Services.Bid
                 else
                     priceListItem = GetBiddingPriceListItems(bidData.AuctionId, bidDataPriceListItem.ItemId);
 
-                if (auctionVersion == AuctionVersionEnum.UnitPrice.ToString())  //Unit Price
+                if (auctionVersion == AuctionVersionEnum.Item.ToString())  //Unit Price
                 {
                     totalBidSum = totalBidSum + bidDataPriceListItem.BidValue;
                 }                  
-                else if(auctionVersion == AuctionTypeEnum.Proposal_Reverse.ToString())
+                else if(auctionVersion == AuctionTypeEnum.AscendingMultiService.ToString())
                 {
                     totalBidSum = totalBidSum + priceListItem.InitialPrice;
                 }
@@ -236,7 +236,7 @@ namespace alveLix.Services.Bid
                         priceListItem = BiddingPriceListItems?.FirstOrDefault(c => c.LotInternalId == lotInternalId && c.ItemInternalId == bidDataPriceListItem.ItemId);
                     else
                         priceListItem = GetBiddingPriceListItems(bidData.AuctionId, bidDataPriceListItem.ItemId);
-                    if (auction.AuctionTypeCode != AuctionTypeEnum.Proposal_Reverse.ToString())
+                    if (auction.AuctionTypeCode != AuctionTypeEnum.AscendingMultiService.ToString())
                         lotTotal = lotTotal + (priceListItem.Quantity * bidDataPriceListItem.BidValue);
                     else
                         lotTotal = lotTotal + priceListItem.InitialPrice;

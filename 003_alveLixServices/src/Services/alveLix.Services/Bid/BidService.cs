@@ -19,9 +19,9 @@ namespace alveLix.Services.Bid
     {
         private BidNotificationModel CreateQuantitativeBid(Auction auction, BidModel bidData, string companyCode, string userCode, string languageCode, bool StartingBid)
         {
-            var isQuantitative = auction.AuctionVersionCode == AuctionVersionEnum.Quantitative.ToString();
-            var isInvertedQuantitative = auction.AuctionVersionCode == AuctionVersionEnum.Inverted.ToString();
-            var isLotizedPriceList = auction.AuctionVersionCode == AuctionVersionEnum.LotizedPriceList.ToString();
+            var isQuantitative = auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString();
+            var isInvertedQuantitative = auction.AuctionVersionCode == AuctionVersionEnum.Item.ToString();
+            var isLotizedPriceList = auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString();
             var bid = new BidModel();
 
             if (isQuantitative || (isLotizedPriceList && StartingBid))
@@ -150,7 +150,7 @@ namespace alveLix.Services.Bid
                     validation.Items.Add(itemModel);
                 }
 
-                if (isBidInExtraTime && auction.AuctionExecutionStateCode == AuctionExecutionStateEnum.InExecution.ToString())
+                if (isBidInExtraTime && auction.AuctionExecutionStateCode == AuctionExecutionStateEnum.Extra.ToString())
                     _auctionService.IncrementBidsInExtraTime(auction);
 
                 if (!isInvertedQuantitative)

@@ -106,7 +106,7 @@ namespace alveLix.Services.Bid
             {
                 if (isPriceList)
                 {
-                    if (auctionType == (AuctionTypeEnum.sealed_e_auction).ToString())
+                    if (auctionType == (AuctionTypeEnum.AscendingMultiService).ToString())
                         return decimal.Round(myBids.FirstOrDefault().SumUnitPrice, decimalPlaces);
                     else
                         return decimal.Round(myBids.FirstOrDefault().Total, decimalPlaces);
@@ -169,7 +169,7 @@ namespace alveLix.Services.Bid
 
             if (myBids.Count() > 0)
             {
-                if (auctionType == (AuctionTypeEnum.sealed_e_auction).ToString())
+                if (auctionType == (AuctionTypeEnum.AscendingMultiService).ToString())
                     return decimal.Round(myBids.FirstOrDefault().SumUnitPrice, decimalPlaces);
                 else
                     return decimal.Round(myBids.FirstOrDefault().Total, decimalPlaces); 
@@ -183,7 +183,7 @@ namespace alveLix.Services.Bid
 
             if (myBids.Count() > 0)
             {
-                if (auctionType == (AuctionTypeEnum.sealed_e_auction).ToString())
+                if (auctionType == (AuctionTypeEnum.AscendingMultiService).ToString())
                     return decimal.Round(myBids.FirstOrDefault().SumUnitPrice, decimalPlaces);
                 else
                     return decimal.Round(myBids.FirstOrDefault().Total, decimalPlaces); ;
@@ -205,7 +205,7 @@ namespace alveLix.Services.Bid
 
             if (myBids.Count() > 0)
             {
-                if (auctionType == (AuctionTypeEnum.sealed_e_auction).ToString())
+                if (auctionType == (AuctionTypeEnum.AscendingMultiService).ToString())
                     return decimal.Round(myBids.FirstOrDefault().SumUnitPrice, decimalPlaces);
                 else
                     return decimal.Round(myBids.FirstOrDefault().Total, decimalPlaces);
@@ -241,11 +241,11 @@ namespace alveLix.Services.Bid
                 IOrderedEnumerable<BiddingBid> orderBids;
                 IEnumerable<BiddingBid> groupBids;
 
-                if (auctionType == (AuctionTypeEnum.sealed_e_auction).ToString())  // Ascending Order by SumUnitPrice
+                if (auctionType == (AuctionTypeEnum.AscendingMultiService).ToString())  // Ascending Order by SumUnitPrice
                 {
                     orderBids = from c in itemBids orderby c.SumUnitPrice ascending select c;
                 }
-                else if (auctionType == (AuctionTypeEnum.e_auction).ToString()) // Descending Order by Total
+                else if (auctionType == (AuctionTypeEnum.Ascending).ToString()) // Descending Order by Total
                 {
                     orderBids = from c in itemBids orderby c.Total descending select c;
                 }
@@ -280,12 +280,12 @@ namespace alveLix.Services.Bid
                 int? firstBidId = 0;
                 int? secondBidId = 0;
 
-                if (auctionType == (AuctionTypeEnum.sealed_e_auction).ToString())  // Ascending Order by SumUnitPrice
+                if (auctionType == (AuctionTypeEnum.AscendingMultiService).ToString())  // Ascending Order by SumUnitPrice
                 {
                     orderBids = from c in itemBids orderby c.SumUnitPrice ascending select c;
                     orderBids2 = from c in itemBids where c.CompanyCode == companyCode orderby c.SumUnitPrice ascending select c;
                 }
-                else if (auctionType == (AuctionTypeEnum.e_auction).ToString()) // Descending Order by Total
+                else if (auctionType == (AuctionTypeEnum.Ascending).ToString()) // Descending Order by Total
                 {
                     orderBids = from c in itemBids orderby c.Total descending select c;
                     orderBids2 = from c in itemBids where c.CompanyCode == companyCode orderby c.Total descending select c;

@@ -55,14 +55,14 @@ namespace alveLix.Services.Bid
                     var bidItemId = string.Empty;
                     var bidLotId = string.Empty;
 
-                    if (auction.AuctionVersionCode == AuctionVersionEnum.Quantitative.ToString())
+                    if (auction.AuctionVersionCode == AuctionVersionEnum.Item.ToString())
                     {
                         bidItemId = b.BiddingQuantitativeItemId.ToString();
                         notification.Date = bidData.Date = b.Date;
                         bidData.ItemId = bidItemId;
                         notification.InternalId = bidItemId;
                     }
-                    else if (auction.AuctionVersionCode == AuctionVersionEnum.Complete.ToString())
+                    else if (auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString())
                     {
                         bidItemId = b.BiddingQuantitativeItemId.ToString();
                         bidLotId = b.LotInternalId.ToString();
@@ -102,7 +102,7 @@ namespace alveLix.Services.Bid
                     notification.Items.Add(notificationItem);
                 }
 
-                if (auction.AuctionVersionCode != AuctionVersionEnum.Quantitative.ToString())
+                if (auction.AuctionVersionCode != AuctionVersionEnum.Item.ToString())
                 {
                     foreach (var lotInternalId in bidData.Items.Select(c => c.LotInternalId).Distinct().ToList())
                     {
@@ -176,14 +176,14 @@ namespace alveLix.Services.Bid
                     var itemInternalId = string.Empty;
                     var lotInternalId = string.Empty;
 
-                    if (auction.AuctionVersionCode == AuctionVersionEnum.Quantitative.ToString())
+                    if (auction.AuctionVersionCode == AuctionVersionEnum.Item.ToString())
                     {
                         itemInternalId = b.BiddingPriceListItemId.ToString();
                         notification.Date = bidData.Date = b.Date;
                         bidData.ItemId = itemInternalId;
                         notification.InternalId = itemInternalId;
                     }
-                    else if (auction.AuctionVersionCode == AuctionVersionEnum.Complete.ToString())
+                    else if (auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString())
                     {
                         itemInternalId = b.BiddingPriceListItemId.ToString();
                         lotInternalId = b.LotInternalId.ToString();
@@ -224,7 +224,7 @@ namespace alveLix.Services.Bid
                 }
 
 
-                if (auction.AuctionVersionCode != AuctionVersionEnum.Quantitative.ToString())
+                if (auction.AuctionVersionCode != AuctionVersionEnum.Item.ToString())
                 {
                     foreach (var lotInternalId in bidData.Items.Select(c => c.LotInternalId).Distinct().ToList())
                     {
@@ -322,7 +322,7 @@ namespace alveLix.Services.Bid
         {
             var response = new BidNotificationModel();
 
-            if (!(auction.AuctionStateCode == AuctionStateEnum.InProgress.ToString() || auction.AuctionStateCode == AuctionStateEnum.InAuction.ToString())
+            if (!(auction.AuctionStateCode == AuctionStateEnum.Opened.ToString() || auction.AuctionStateCode == AuctionStateEnum.Open.ToString())
                 || auction.EndDate <= DateTime.UtcNow)
             {
                 response.IsValid = false;
@@ -335,7 +335,7 @@ namespace alveLix.Services.Bid
             }
             else
             {
-                if (auction.AuctionExecutionStateCode == AuctionExecutionStateEnum.InExtraTime.ToString()
+                if (auction.AuctionExecutionStateCode == AuctionExecutionStateEnum.Extra.ToString()
                     && auction.ExtraTimeMaximumBids > 0
                     && auction.ExtraTimeMaximumBids != null
                     && auction.BidsInExtraTime != null
@@ -366,7 +366,7 @@ namespace alveLix.Services.Bid
                     var totalValue = CalculateTotal(auction.AuctionVersionCode, bidData, biddingPriceListItems);
                     var totalSumUnitPrice = CalculateUnitPriceTotal(auction, bidData, biddingPriceListItems);
 
-                    if (StartingBid && auction.AuctionStateCode == AuctionStateEnum.InProgress.ToString())
+                    if (StartingBid && auction.AuctionStateCode == AuctionStateEnum.Opened.ToString())
                     {
                         isValid = true;
                     }
@@ -374,7 +374,7 @@ namespace alveLix.Services.Bid
                     {
                         if (errorMessage == string.Empty)
                         {
-                            if (auction.AuctionTypeCode == AuctionTypeEnum.Inverse.ToString())
+                            if (auction.AuctionTypeCode == AuctionTypeEnum.AscendingMultiService.ToString())
                             {
                                 isValid = ValidateRules(auction, bidData, companyCode, totalSumUnitPrice, languageCode, ref errorMessage, ref errorMessageLocal, ref errorType, ref minBid);
                             }
@@ -400,7 +400,7 @@ namespace alveLix.Services.Bid
                     response.ErrorMessageLocale = errorMessageLocal;
                     response.MinBid = minBid;
                     response.ErrorType = errorType;
-                    if (auction.AuctionVersionCode == AuctionVersionEnum.Quantitative.ToString()
+                    if (auction.AuctionVersionCode == AuctionVersionEnum.Item.ToString()
                         && bidData.Items.Count() > 0)
                     {
                         response.Items = new List<BidNotificationItemModel>();
@@ -426,7 +426,7 @@ namespace alveLix.Services.Bid
         private bool ValidateTotals(Auction auction, BidModel bidData, decimal totalValue, string companyCode, string languageCode, ref string errorMessage, ref string errorMessageLocale, ref string errorType)
         {
             var decimalNum = ((int)(auction.DecimalNum ?? 2));
-            if (auction.AuctionVersionCode == AuctionVersionEnum.Complete.ToString())
+            if (auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString())
             {
                 if (decimal.Round(bidData.TotalValue, decimalNum) != decimal.Round(totalValue, decimalNum))
                 {

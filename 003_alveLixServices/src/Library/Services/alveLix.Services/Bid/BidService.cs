@@ -37,7 +37,7 @@ namespace alveLix.Services.Bid
             decimal lastBidValue = 0;
             decimal globalLastBidValue = 0;
 
-            if (auction.AuctionVersionCode == AuctionVersionEnum.Basic.ToString())
+            if (auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString())
             {
                 if (auction.ShowBestBidsForSelfBids)
                 {
@@ -50,7 +50,7 @@ namespace alveLix.Services.Bid
                 }
             }
 
-            if (auction.AuctionVersionCode == AuctionVersionEnum.Lots.ToString())
+            if (auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString())
             {
                 if (auction.ShowBestBidsForSelfBids)
                 {
@@ -62,7 +62,7 @@ namespace alveLix.Services.Bid
                 }
             }
 
-            if (auction.AuctionVersionCode == AuctionVersionEnum.Multiple.ToString())
+            if (auction.AuctionVersionCode == AuctionVersionEnum.Item.ToString())
             {
                 // validar items do priceList e validar items das quantidades
                 if (!ValidatePriceList(auction, bidData, companyCode, lastBidValue, decimalPlaces, languageCode,
@@ -79,7 +79,7 @@ namespace alveLix.Services.Bid
                 return true;
             }
 
-            if (auction.AuctionVersionCode == AuctionVersionEnum.Basic.ToString() || auction.AuctionVersionCode == AuctionVersionEnum.Lots.ToString())
+            if (auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString() || auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString())
             {
                 // validar valores globais(valor total dos itens)
                 if (!GlobalValidation(auction, bidData, totalBidValue, globalLastBidValue, decimalPlaces, companyCode,
@@ -132,7 +132,7 @@ namespace alveLix.Services.Bid
                         }
                         else
                         {
-                            if (auction.AuctionTypeCode == AuctionTypeEnum.OrderingAuction.ToString())
+                            if (auction.AuctionTypeCode == AuctionTypeEnum.AscendingMultiService.ToString())
                             {
                                 globalMinBid += Decimal.Round((priceListItem.Quantity * priceListItem.MinBidDiference.Value) / 100 * priceListItem.Quantity, decimalPlaces, MidpointRounding.AwayFromZero);
                             }
@@ -157,43 +157,45 @@ namespace alveLix.Services.Bid
             string minBidAsString = AuxHelper.FormatCurrency(globalMinBid, auction.CurrencyCode);
 
             // --- VALIDAÇÕES ---
-            if (auction.AuctionTypeCode == AuctionTypeEnum.Silent.ToString())
+            if (auction.AuctionTypeCode == AuctionTypeEnum.Descending.ToString())
             {
                 // todos os valores da licitação devem ser menores que top bid
                 if (firstBid && globalLastBidValue == 0)
                 {
-                    if (auction.AuctionVersionCode == AuctionVersionEnum.Basic.ToString())
+                    if (auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString())
                     {
                         globalLastBidValue = auction.StartPrice;
                     }
-                    else if (auction.AuctionVersionCode == AuctionVersionEnum.Lots.ToString())
+                    else if (auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString())
                     {
                         globalLastBidValue = CalculateGlobalLotInitialPrice(auction, bidData.LotInternalId);
                     }
                 }
 
                 // validar valor nao nulo ou valor TOTAL(item*qtd) da licitação menor que o do participante anterior ou da praça caso seja o primeiro a participar
-                if (!((globalMinBid == 0 && totalBidValue <= globalLastBidValue && !firstBid) ||
+                if (!((totalBidValue <= globalLastBidValue && !firstBid) ||
                       (totalBidValue < globalLastBidValue && firstBid)))
                 {
-                    if (auction.AuctionVersionCode == AuctionVersionEnum.Lots.ToString())
+                    if (auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString())
                     {
                         errorMessage = auction.ShowBestBidsForSelfBids ? _localizationService.GetResource("BidWarn_Lot_Value_Asc", languageCode) : _localizationService.GetResource("BidWarn_Lot_Value_Asc", languageCode);
                         errorMessageLocale = "BidWarn_Lot_Value_Asc";
                         errorType = "BidErr";
                     }
 
-                    if (auction.AuctionVersionCode == AuctionVersionEnum.Basic.ToString())
+                    if (auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString())
                     {
                         errorMessage = auction.ShowBestBidsForSelfBids ? _localizationService.GetResource("BidWarn_Total_Value_Asc", languageCode) : _localizationService.GetResource("BidWarn_Total_Value_Asc", languageCode);
                         errorMessageLocale = "BidWarn_Total_Value_Asc";
                         errorType = "BidErr";
                     }
+
+                    return false;
                 }
 
-                if (globalMinBid > 0 && ((totalBidValue - globalMinBid) < globalLastBidValue && !firstBid))
+                if (globalMinBid > 0 && ((totalBidValue + globalMinBid) > globalLastBidValue && !firstBid))
                 {
-                    if (auction.AuctionVersionCode == AuctionVersionEnum.Lots.ToString())
+                    if (auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString())
                     {
                         minBid = minBidAsString.ToString();
                         errorMessage = auction.ShowBestBidsForSelfBids ? String.Format(_localizationService.GetResource("BidWarn_Lot_Min_Bid_Diff_Asc", languageCode), minBidAsString) : String.Format(_localizationService.GetResource("BidWarn_Lot_Min_Bid_Diff_Asc", languageCode), minBidAsString);
@@ -201,7 +203,7 @@ namespace alveLix.Services.Bid
                         errorType = "BidErrMin";
                     }
 
-                    if (auction.AuctionVersionCode == AuctionVersionEnum.Basic.ToString())
+                    if (auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString())
                     {
                         minBid = minBidAsString.ToString();
                         errorMessage = auction.ShowBestBidsForSelfBids ? String.Format(_localizationService.GetResource("BidWarn_Total_Min_Bid_Diff_Asc", languageCode), minBidAsString) : String.Format(_localizationService.GetResource("BidWarn_Total_Min_Bid_Diff_Asc", languageCode), minBidAsString);
@@ -213,34 +215,34 @@ namespace alveLix.Services.Bid
                 }
 
             }
-            else if (auction.AuctionTypeCode == AuctionTypeEnum.Scending.ToString())
+            else if (auction.AuctionTypeCode == AuctionTypeEnum.Ascending.ToString())
             {
                 // todos os valores da licitação devem ser maiores que top bid O preço da licitação não pode ser diferente para ser válido
                 if (firstBid && globalLastBidValue == 0)
                 {
                     globalMinBid = 0;
 
-                    if (auction.AuctionVersionCode == AuctionVersionEnum.Basic.ToString())
+                    if (auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString())
                     {
                         globalLastBidValue = auction.StartPrice;
                     }
-                    else if (auction.AuctionVersionCode == AuctionVersionEnum.Lots.ToString())
+                    else if (auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString())
                     {
                         globalLastBidValue = CalculateGlobalLotInitialPrice(auction, bidData.LotInternalId);
                     }
                 }
                 
-                if (!((globalMinBid == 0 && totalBidValue >= globalLastBidValue && !firstBid) ||
+                if (!((totalBidValue >= globalLastBidValue && !firstBid) ||
                       (totalBidValue > globalLastBidValue && firstBid)))
                 {
-                    if (auction.AuctionVersionCode == AuctionVersionEnum.Lots.ToString())
+                    if (auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString())
                     {
                         errorMessage = auction.ShowBestBidsForSelfBids ? _localizationService.GetResource("BidWarn_Lot_Value_Desc", languageCode) : _localizationService.GetResource("BidWarn_Lot_Value_Desc", languageCode); 
                         errorMessageLocale = "BidWarn_Lot_Value_Desc";
                         errorType = "BidErr";
                     }
 
-                    if (auction.AuctionVersionCode == AuctionVersionEnum.Basic.ToString())
+                    if (auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString())
                     {
                         errorMessage = auction.ShowBestBidsForSelfBids ? _localizationService.GetResource("BidWarn_Total_Value_Desc", languageCode) : _localizationService.GetResource("BidWarn_Total_Value_Desc", languageCode); 
                         errorMessageLocale = "BidWarn_Total_Value_Desc";
@@ -250,9 +252,9 @@ namespace alveLix.Services.Bid
                     return false;
                 }
 
-                if (globalMinBid > 0 && ((totalBidValue + globalMinBid) > globalLastBidValue && !firstBid))
+                if (globalMinBid > 0 && ((totalBidValue - globalMinBid) < globalLastBidValue && !firstBid))
                 {
-                    if (auction.AuctionVersionCode == AuctionVersionEnum.Lots.ToString())
+                    if (auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString())
                     {
                         minBid = minBidAsString.ToString();
                         errorMessage = auction.ShowBestBidsForSelfBids ? String.Format(_localizationService.GetResource("BidWarn_Lot_Min_Bid_Diff_Desc", languageCode), minBidAsString) : String.Format(_localizationService.GetResource("BidWarn_Lot_Min_Bid_Diff_Desc", languageCode), minBidAsString);
@@ -260,7 +262,7 @@ namespace alveLix.Services.Bid
                         errorType = "BidErrMin";
                     }
 
-                    if (auction.AuctionVersionCode == AuctionVersionEnum.Basic.ToString())
+                    if (auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString())
                     {
                         minBid = minBidAsString.ToString();
                         errorMessage = auction.ShowBestBidsForSelfBids ? String.Format(_localizationService.GetResource("BidWarn_Total_Min_Bid_Diff_Desc", languageCode), minBidAsString) : String.Format(_localizationService.GetResource("BidWarn_Total_Min_Bid_Diff_Desc", languageCode), minBidAsString);
@@ -295,7 +297,7 @@ namespace alveLix.Services.Bid
                 decimal itemBidValue = Decimal.Round(item.BidValue, decimalPlaces);
 
                 // todos os valores da licitação devem ser maiores ou menores que top bid
-                if (auction.AuctionTypeCode == AuctionTypeEnum.Silent.ToString())
+                if (auction.AuctionTypeCode == AuctionTypeEnum.Ascending.ToString())
                 {
                     if (auction.AllowBidsBellowBestBid)
                     {
@@ -418,7 +420,7 @@ namespace alveLix.Services.Bid
                         }
                         else
                         {
-                            if (auction.AuctionTypeCode == AuctionTypeEnum.OrderingAuction.ToString())
+                            if (auction.AuctionTypeCode == AuctionTypeEnum.AscendingMultiService.ToString())
                             {
                                 minBidDifference = Decimal.Round((priceListItem.Quantity * priceListItem.MinBidDiference.Value) / 100, decimalPlaces, MidpointRounding.AwayFromZero);
                             }
@@ -437,7 +439,7 @@ namespace alveLix.Services.Bid
                 var itemBidValue = Decimal.Round(item.BidValue, decimalPlaces); 
 
                 // todos os valores da licitação devem ser maiores que top bid + min bid  ' menores que top bid - min bid(min bid > 0) || sempre menores que top bid(min bid == 0)
-                if (auction.AuctionTypeCode == AuctionTypeEnum.Silent.ToString())
+                if (auction.AuctionTypeCode == AuctionTypeEnum.Ascending.ToString())
                 {
                     if (auction.AllowBidsBellowBestBid)
                     {
@@ -518,7 +520,7 @@ namespace alveLix.Services.Bid
                 }
 
                 // O preço da licitação não pode ser diferente para ser válido
-                else if (auction.AuctionTypeCode == AuctionTypeEnum.OrderingAuction.ToString())
+                else if (auction.AuctionTypeCode == AuctionTypeEnum.AscendingMultiService.ToString())
                 {
                     if (minBidDifference > 0 && lastBidValue > 0 && itemBidValue < lastBidValue + minBidDifference)
                     {
