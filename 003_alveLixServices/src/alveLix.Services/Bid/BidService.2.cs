@@ -245,10 +245,10 @@ namespace alveLix.Services.Bid
 
             #region Build Model
 
-            if (bidOut.Count(c => c.BiddingPriceListItemId.HasValue) > 0)
-                return GetAllPriceListBids(auction, biddersList, bidOut, evaluationRules);
-            else
-                return GetAllQuantitativeBids(auction, biddersList, bidOut, evaluationRules);
+            // an auction with price list and quantitative items holds bids of both kinds
+            var priceListBidIds = bidOut.Where(c => c.BiddingPriceListItemId.HasValue).Select(c => c.BidId).ToList();
+            return GetAllPriceListBids(auction, biddersList, bidOut.Where(c => priceListBidIds.Contains(c.BidId)).ToList(), evaluationRules)
+                .Concat(GetAllQuantitativeBids(auction, biddersList, bidOut.Where(c => !priceListBidIds.Contains(c.BidId)).ToList(), evaluationRules)).ToList();
 
             #endregion
         }
@@ -286,10 +286,10 @@ namespace alveLix.Services.Bid
 
             #region Build Model
 
-            if (bidOut.Count(c => c.BiddingPriceListItemId.HasValue) > 0)
-                return GetSupplierPriceListBids(auction, bider, bidOut, evaluationRules, companyCode);
-            else
-                return GetSupplierQuantitativeBids(auction, bider, bidOut, evaluationRules, companyCode);
+            // an auction with price list and quantitative items holds bids of both kinds
+            var priceListBidIds = bidOut.Where(c => c.BiddingPriceListItemId.HasValue).Select(c => c.BidId).ToList();
+            return GetSupplierPriceListBids(auction, bider, bidOut.Where(c => priceListBidIds.Contains(c.BidId)).ToList(), evaluationRules, companyCode)
+                .Concat(GetSupplierQuantitativeBids(auction, bider, bidOut.Where(c => !priceListBidIds.Contains(c.BidId)).ToList(), evaluationRules, companyCode)).ToList();
 
             #endregion
         }       

@@ -256,9 +256,9 @@ namespace alveLix.Services.Bid
                     }
                     if (bids != null)
                     {
-                        foreach (var bid in bids)
+                        foreach (var bid in bids.GroupBy(c => c.BidId).Select(g => g.First()))
                         {
-                            listOfBid.AddRange(supplierBids.Where(c => c.IsLot && c.LotId == bid.LotId));
+                            listOfBid.AddRange(supplierBids.Where(c => c.BidId == bid.BidId));
                         }
                     }
                 }

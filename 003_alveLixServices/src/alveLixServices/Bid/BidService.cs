@@ -85,7 +85,7 @@ namespace alveLix.Services.Bid
                     biddingItem.ItemId = itemInternalId;
                     biddingItem.ItemRanking = new List<BidNotificationRankingModel>();
 
-                    biddingItem.ItemRanking = CalculateItemRanking(auction.Id.ToString(), auction.AuctionVersionCode, auction.AuctionTypeCode, itemInternalId, true);
+                    biddingItem.ItemRanking = CalculateItemRanking(auction.Id.ToString(), auction.AuctionVersionCode, auction.AuctionTypeCode, itemInternalId, false);
                     biddingItem.LotInternalId = item.LotInternalId.ToString();
                     biddingItem.Value = item.Total;
                     biddingItem.SupplierTotalBids = Helper.AuxHelper.GetBidderItemBidsCount(auction.Id, item.BiddingQuantitativeItemId.Value, companyCode);
@@ -244,7 +244,7 @@ namespace alveLix.Services.Bid
 
                     biddingItem.SupplierTotalBids = companyItemBidsCounters.FirstOrDefault(c => c.Key == companyCode).Value.FirstOrDefault(c => c.Key == bidItem.BiddingPriceListItemId.Value.ToString()).Value;
 
-                    var priceListItem = priceListQuestions.FirstOrDefault(c => c.InternalId == bidItem.BiddingPriceListItemId.Value.ToString());
+                    var priceListItem = priceListQuestions.FirstOrDefault(c => c.ItemId == bidItem.BiddingPriceListItemId.Value.ToString());
 
                     biddingItem.Quantity = priceListItem.Quantity;
                     biddingItem.ItemInitialPrice = priceListItem.InitialPrice;

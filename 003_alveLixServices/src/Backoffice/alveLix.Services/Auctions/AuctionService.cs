@@ -1116,6 +1116,7 @@ namespace alveLix.Services.Auctions
             else
                 auction.BidsInExtraTime = auction.BidsInExtraTime + 1;
 
+            _cacheService.Set<Auction>(auction);
             long returned = _cacheService.PublishMessage("Auction", auction);
 
             if (returned == 0)

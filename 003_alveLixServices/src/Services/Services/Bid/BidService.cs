@@ -45,7 +45,7 @@ namespace alveLix.Services.Bid
 
                 if (biddingBidlistEnum != null)
                 {
-                    foreach (BiddingBid bid in biddingBidlistEnum)
+                    foreach (BiddingBid bid in biddingBidlistEnum.Where(c => c.IsGlobal))
                     {
                         topBid.AddRange(allbidlist.Where(c => c.CompanyCode == companyCode && c.BidId == bid.BidId));
                     }

@@ -148,7 +148,7 @@ namespace alveLix.Services.Bid
             // caso seja uma licitação nova não efectuar as validações
             if (globalLastBidValue == 0)
             {
-                if (AuxHelper.GetBidderBidsCount(auction.Id, companyCode) == 0)
+                if ((auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString() ? AuxHelper.GetBidderLotBidsCount(auction.Id, bidData.LotInternalId, companyCode) : AuxHelper.GetBidderBidsCount(auction.Id, companyCode)) == 0)
                 {
                     firstBid = true;
                 }
