@@ -124,9 +124,9 @@ namespace alveLix.Services.Bid
                     }
                 }
 
-                if (notifications.Count(c => c.Company == notification.Company) > 0)
+                if (notifications.Count(c => c.Company == notification.Company && c.InternalId == notification.InternalId) > 0)
                 {
-                    notification.GlobalRanking = notifications.FirstOrDefault(c => c.Company == notification.Company).GlobalRanking;
+                    notification.GlobalRanking = notifications.FirstOrDefault(c => c.Company == notification.Company && c.InternalId == notification.InternalId).GlobalRanking;
                 }
                 else
                 {
@@ -276,9 +276,9 @@ namespace alveLix.Services.Bid
                     }
                 }
 
-                if (notifications.Count(c => c.Company == notification.Company) > 0)
+                if (notifications.Count(c => c.Company == notification.Company && c.InternalId == notification.InternalId) > 0)
                 {
-                    notification.GlobalRanking = notifications.FirstOrDefault(c => c.Company == notification.Company).GlobalRanking;
+                    notification.GlobalRanking = notifications.FirstOrDefault(c => c.Company == notification.Company && c.InternalId == notification.InternalId).GlobalRanking;
                 }
                 else
                 {
