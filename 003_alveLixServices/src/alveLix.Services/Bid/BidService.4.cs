@@ -133,7 +133,7 @@ namespace alveLix.Services.Bid
         {
             List<BidNotificationRankingModel> rankingModelList = new List<BidNotificationRankingModel>();
 
-            if (auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString())
+            if (auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString() && !string.IsNullOrEmpty(lotId))
             {
                 #region Bids on Lot
                 // Order last total price and last bid

@@ -147,7 +147,7 @@ namespace alveLix.Services.Bid
         public virtual BidNotificationModel CreateBid(Auction auction, BidModel bidData, string companyCode, string userCode, string languageCode, bool StartingBid)
         {
             #region Auction is valid
-            if ((auction.AuctionStateCode != AuctionStateEnum.Opened.ToString() && auction.AuctionStateCode != AuctionStateEnum.Open.ToString()) || auction.EndDate <= DateTime.UtcNow)
+            if ((auction.AuctionStateCode != AuctionStateEnum.Opened.ToString() && auction.AuctionStateCode != AuctionStateEnum.InProgress.ToString()) || auction.EndDate <= DateTime.UtcNow)
             {
                 return new BidNotificationModel
                 {

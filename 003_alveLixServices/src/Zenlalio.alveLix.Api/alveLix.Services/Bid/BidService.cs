@@ -322,7 +322,7 @@ namespace alveLix.Services.Bid
         {
             var response = new BidNotificationModel();
 
-            if (!(auction.AuctionStateCode == AuctionStateEnum.Opened.ToString() || auction.AuctionStateCode == AuctionStateEnum.Open.ToString())
+            if (!(auction.AuctionStateCode == AuctionStateEnum.Opened.ToString() || auction.AuctionStateCode == AuctionStateEnum.InProgress.ToString())
                 || auction.EndDate <= DateTime.UtcNow)
             {
                 response.IsValid = false;
