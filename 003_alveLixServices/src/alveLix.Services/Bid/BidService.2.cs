@@ -29,9 +29,9 @@ namespace alveLix.Services.Bid
         {
             #region Variables
 
-            bool isComercialAuction = auction.AuctionVersionCode == AuctionVersionEnum.Comercial.ToString();
-            bool isTechnicalAuction = auction.AuctionVersionCode == AuctionVersionEnum.Technical.ToString();
-            bool isFinancialAuction = auction.AuctionVersionCode == AuctionVersionEnum.Financial.ToString();
+            bool isComercialAuction = auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString();
+            bool isTechnicalAuction = auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString();
+            bool isFinancialAuction = auction.AuctionVersionCode == AuctionVersionEnum.Item.ToString();
 
             var ModelAux = new BidModel();
 
@@ -225,9 +225,9 @@ namespace alveLix.Services.Bid
             #region Obtain top supplier bids            
 
             List<BiddingBid> bidOut;
-            if (auction.AuctionVersionCode == AuctionVersionEnum.Technical.ToString())
+            if (auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString())
                 bidOut = GetTopBiddingBidOnLot(auctionId, GetBiddingIdsList(auctionId), auction.AuctionTypeCode.ToString(), biders);
-            else if (auction.AuctionVersionCode == AuctionVersionEnum.Comercial.ToString())
+            else if (auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString())
                 bidOut = GetTopBiddingBidOnProposal(auctionId, auction.AuctionTypeCode.ToString(), biders);
             else
                 bidOut = GetTopBiddingBidOnItems(auctionId, auction.AuctionTypeCode.ToString());
@@ -245,10 +245,10 @@ namespace alveLix.Services.Bid
 
             #region Build Model
 
-            if (bidOut.Count(c => c.BiddingPriceListItemId.HasValue) > 0)
-                return GetAllPriceListBids(auction, biddersList, bidOut, evaluationRules);
-            else
-                return GetAllQuantitativeBids(auction, biddersList, bidOut, evaluationRules);
+            // an auction with price list and quantitative items holds bids of both kinds
+            var priceListBidIds = bidOut.Where(c => c.BiddingPriceListItemId.HasValue).Select(c => c.BidId).ToList();
+            return GetAllPriceListBids(auction, biddersList, bidOut.Where(c => priceListBidIds.Contains(c.BidId)).ToList(), evaluationRules)
+                .Concat(GetAllQuantitativeBids(auction, biddersList, bidOut.Where(c => !priceListBidIds.Contains(c.BidId)).ToList(), evaluationRules)).ToList();
 
             #endregion
         }
@@ -266,9 +266,9 @@ namespace alveLix.Services.Bid
             #region Obtain Bids
 
             List<BiddingBid> bidOut;  
-            if (auction.AuctionVersionCode == AuctionVersionEnum.Technical.ToString())
+            if (auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString())
                 bidOut = GetSupplierBiddingBidsOnLot(auctionId, GetBiddingIdsList(auctionId), auction.AuctionTypeCode.ToString(), companyCode);
-            else if (auction.AuctionVersionCode == AuctionVersionEnum.Comercial.ToString())
+            else if (auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString())
                 bidOut = GetSupplierBiddingBidsOnProposal(auctionId, auction.AuctionTypeCode.ToString(), companyCode);
             else
                 bidOut = GetSupplierTopBiddingBidOnItems(auctionId, auction.AuctionTypeCode.ToString(), companyCode);
@@ -286,10 +286,10 @@ namespace alveLix.Services.Bid
 
             #region Build Model
 
-            if (bidOut.Count(c => c.BiddingPriceListItemId.HasValue) > 0)
-                return GetSupplierPriceListBids(auction, bider, bidOut, evaluationRules, companyCode);
-            else
-                return GetSupplierQuantitativeBids(auction, bider, bidOut, evaluationRules, companyCode);
+            // an auction with price list and quantitative items holds bids of both kinds
+            var priceListBidIds = bidOut.Where(c => c.BiddingPriceListItemId.HasValue).Select(c => c.BidId).ToList();
+            return GetSupplierPriceListBids(auction, bider, bidOut.Where(c => priceListBidIds.Contains(c.BidId)).ToList(), evaluationRules, companyCode)
+                .Concat(GetSupplierQuantitativeBids(auction, bider, bidOut.Where(c => !priceListBidIds.Contains(c.BidId)).ToList(), evaluationRules, companyCode)).ToList();
 
             #endregion
         }       
@@ -354,7 +354,7 @@ namespace alveLix.Services.Bid
 
                     if (itemPL.MinBidDiference.HasValue && itemPL.MinBidDiference.Value > 0)
                     {
-                        if (auction.MinimumBidType == MinimumBidTypeEnum.Monetary)
+                        if (auction.MinimumBidType == MinimumBidTypeEnum.Value)
                         {
                             value += decimal.Round(itemPL.MinBidDiference.Value * itemPL.Quantity, decimalPlaces, MidpointRounding.AwayFromZero);
                         }
@@ -368,7 +368,7 @@ namespace alveLix.Services.Bid
                             {
                                 //First Bid is different on Quantitative and Price List kind of Auctions
                                 //On PriceList First Bid, Unit Price is Equal to Quantity
-                                if (auction.AuctionTypeCode == AuctionTypeEnum.PriceList.ToString())
+                                if (auction.AuctionTypeCode == AuctionTypeEnum.AscendingMultiService.ToString())
                                 {
                                     value += decimal.Round(((itemPL.Quantity * itemPL.MinBidDiference.Value / 100) * itemPL.Quantity), decimalPlaces, MidpointRounding.AwayFromZero);
                                 }

@@ -47,14 +47,14 @@ namespace alveLix.Services.Bid
                     var itemInternalId = string.Empty;
                     var lot_id = string.Empty;
 
-                    if (auction.AuctionVersionCode == AuctionVersionEnum.VersaoPorItem.ToString())
+                    if (auction.AuctionVersionCode == AuctionVersionEnum.Item.ToString())
                     {
                         itemInternalId = item.BiddingQuantitativeItemId.ToString();
                         bidData.Date = notification.Date = item.Date;
                         bidData.ItemId = itemInternalId;
                         notification.InternalId = itemInternalId;
                     }
-                    else if (auction.AuctionVersionCode == AuctionVersionEnum.VersaoPorLote.ToString())
+                    else if (auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString())
                     {
                         itemInternalId = item.BiddingQuantitativeItemId.ToString();
                         lot_id = item.LotInternalId.ToString();
@@ -63,7 +63,7 @@ namespace alveLix.Services.Bid
                         notification.InternalId = lot_id;
 
                     }
-                    else if (auction.AuctionVersionCode == AuctionVersionEnum.VersaoGlobal.ToString())
+                    else if (auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString())
                     {
                         itemInternalId = item.BiddingQuantitativeItemId.ToString();
                         bidData.Date = notification.Date = item.Date;
@@ -85,7 +85,7 @@ namespace alveLix.Services.Bid
                     biddingItem.ItemId = itemInternalId;
                     biddingItem.ItemRanking = new List<BidNotificationRankingModel>();
 
-                    biddingItem.ItemRanking = CalculateItemRanking(auction.Id.ToString(), auction.AuctionVersionCode, auction.AuctionTypeCode, itemInternalId, true);
+                    biddingItem.ItemRanking = CalculateItemRanking(auction.Id.ToString(), auction.AuctionVersionCode, auction.AuctionTypeCode, itemInternalId, false);
                     biddingItem.LotInternalId = item.LotInternalId.ToString();
                     biddingItem.Value = item.Total;
                     biddingItem.SupplierTotalBids = Helper.AuxHelper.GetBidderItemBidsCount(auction.Id, item.BiddingQuantitativeItemId.Value, companyCode);
@@ -99,7 +99,7 @@ namespace alveLix.Services.Bid
                     notification.Items.Add(biddingItem);
                 }
 
-                if (auction.AuctionVersionCode != AuctionVersionEnum.VersaoPorItem.ToString())
+                if (auction.AuctionVersionCode != AuctionVersionEnum.Item.ToString())
                 {
                     var distinctLotInternalId = bidData.Items.Select(c => c.LotInternalId).Distinct().ToList();
                     foreach (var lotInternalId in distinctLotInternalId)
@@ -124,9 +124,9 @@ namespace alveLix.Services.Bid
                     }
                 }
 
-                if (notifications.Count(c => c.Company == notification.Company) > 0)
+                if (notifications.Count(c => c.Company == notification.Company && c.InternalId == notification.InternalId) > 0)
                 {
-                    notification.GlobalRanking = notifications.FirstOrDefault(c => c.Company == notification.Company).GlobalRanking;
+                    notification.GlobalRanking = notifications.FirstOrDefault(c => c.Company == notification.Company && c.InternalId == notification.InternalId).GlobalRanking;
                 }
                 else
                 {
@@ -185,14 +185,14 @@ namespace alveLix.Services.Bid
                     var itemInternalId = string.Empty;
                     var lot_id = string.Empty;
 
-                    if (auction.AuctionVersionCode == AuctionVersionEnum.VersaoPorItem.ToString())
+                    if (auction.AuctionVersionCode == AuctionVersionEnum.Item.ToString())
                     {
                         itemInternalId = bidItem.BiddingPriceListItemId.ToString();
                         bidData.Date = notification.Date = bidItem.Date;
                         bidData.ItemId = itemInternalId;
                         notification.InternalId = itemInternalId;
                     }
-                    else if (auction.AuctionVersionCode == AuctionVersionEnum.VersaoPorLote.ToString())
+                    else if (auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString())
                     {
                         itemInternalId = bidItem.BiddingPriceListItemId.ToString();
                         lot_id = bidItem.LotInternalId.ToString();
@@ -200,7 +200,7 @@ namespace alveLix.Services.Bid
                         bidData.LotInternalId = lot_id;
                         notification.InternalId = lot_id;
                     }
-                    else if (auction.AuctionVersionCode == AuctionVersionEnum.VersaoGlobal.ToString())
+                    else if (auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString())
                     {
                         itemInternalId = bidItem.BiddingPriceListItemId.ToString();
                         bidData.Date = notification.Date = bidItem.Date;
@@ -244,7 +244,7 @@ namespace alveLix.Services.Bid
 
                     biddingItem.SupplierTotalBids = companyItemBidsCounters.FirstOrDefault(c => c.Key == companyCode).Value.FirstOrDefault(c => c.Key == bidItem.BiddingPriceListItemId.Value.ToString()).Value;
 
-                    var priceListItem = priceListQuestions.FirstOrDefault(c => c.InternalId == bidItem.BiddingPriceListItemId.Value.ToString());
+                    var priceListItem = priceListQuestions.FirstOrDefault(c => c.ItemId == bidItem.BiddingPriceListItemId.Value.ToString());
 
                     biddingItem.Quantity = priceListItem.Quantity;
                     biddingItem.ItemInitialPrice = priceListItem.InitialPrice;
@@ -252,7 +252,7 @@ namespace alveLix.Services.Bid
                     notification.Items.Add(biddingItem);
                 }
 
-                if (auction.AuctionVersionCode != AuctionVersionEnum.VersaoPorItem.ToString())
+                if (auction.AuctionVersionCode != AuctionVersionEnum.Item.ToString())
                 {
                     var distinctLotInternalId = bidData.Items.Select(c => c.LotInternalId).Distinct().ToList();
                     foreach (var lotInternalId in distinctLotInternalId)
@@ -276,9 +276,9 @@ namespace alveLix.Services.Bid
                     }
                 }
 
-                if (notifications.Count(c => c.Company == notification.Company) > 0)
+                if (notifications.Count(c => c.Company == notification.Company && c.InternalId == notification.InternalId) > 0)
                 {
-                    notification.GlobalRanking = notifications.FirstOrDefault(c => c.Company == notification.Company).GlobalRanking;
+                    notification.GlobalRanking = notifications.FirstOrDefault(c => c.Company == notification.Company && c.InternalId == notification.InternalId).GlobalRanking;
                 }
                 else
                 {
@@ -302,7 +302,7 @@ namespace alveLix.Services.Bid
         private Dictionary<string, int> GetAuctionBidCountsByBidder(Auction auction, IEnumerable<BidderList> bidders)
         {
             Dictionary<string, int> auctionBidCountsByBidder;
-            if (auction.AuctionVersionCode != AuctionVersionEnum.VersaoPorLote.ToString())
+            if (auction.AuctionVersionCode != AuctionVersionEnum.Lot.ToString())
             {
                 auctionBidCountsByBidder = new Dictionary<string, int>();
 
