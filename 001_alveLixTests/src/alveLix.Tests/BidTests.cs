@@ -54,7 +54,8 @@ namespace alveLix.Tests
                 });
             var auction = new JObject
             {
-                ["CustomerId"] = customerId, ["AuctionVersionCode"] = version, ["AuctionTypeCode"] = "Descending", ["AuctionStateCode"] = "Pending",
+                // opened by the test, not by the timer
+                ["CustomerId"] = customerId, ["AuctionVersionCode"] = version, ["AuctionTypeCode"] = "Descending", ["AuctionStateCode"] = "Opened",
                 ["MinimumBidType"] = minimumBidType, ["CurrencyCode"] = "EUR", ["Title"] = "Bids " + version, ["StartPrice"] = "0",
                 ["StartDate"] = DateTime.UtcNow.AddMinutes(-1), ["EndDate"] = DateTime.UtcNow.AddMinutes(endMinutes),
                 ["TestAuction"] = false, ["TestAuctionRealValues"] = false, ["DecimalNum"] = decimals, ["PauseOptions"] = "None",

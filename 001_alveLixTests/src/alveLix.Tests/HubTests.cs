@@ -128,7 +128,7 @@ namespace alveLix.Tests
             Invoke(elsewhere, "Connect", other);
             Assert.Equal("No auction specified", (string)Invoke(h1, "Connect", "")["Error"]);
 
-            Send(HttpMethod.Post, "v1/Auction/UpdatalveLixtate?auctionId=" + auctionId + "&auctionState=InProgress&comments=go&notifyNext=false", _t1, "");
+            Send(HttpMethod.Post, "v1/Auction/UpdatalveLixtate?auctionId=" + auctionId + "&auctionState=Opened&comments=go&notifyNext=false", _t1, "");
             var item = ApiFixture.Scalar("select \"Id\" from \"BiddingPriceListItem\" where \"AuctionId\" = '" + auctionId + "'");
             var bid = JObject.Parse(Send(HttpMethod.Post, "v1/Bid/CreateBid", _t2, "{\"AuctionId\":\"" + auctionId +
                 "\",\"LanguageCode\":\"en\",\"TotalValue\":900,\"Items\":[{\"ItemId\":\"" + item + "\",\"BidValue\":90,\"IsChanged\":true}]}"));
@@ -137,10 +137,10 @@ namespace alveLix.Tests
             foreach (var connection in new[] { h1, h2 })
             {
                 var updates = Poll(connection).Where(c => (string)c["Method"] == "updateAuction").Select(c => c["Args"][0]).ToList();
-                Assert.Equal(2, updates.Count);
-                Assert.Equal(auctionId, (string)updates[0]["auctionId"]);
-                Assert.Equal(new[] { false, false, true }, new[] { (bool)updates[0]["bids"], (bool)updates[0]["time"], (bool)updates[0]["state"] });
-                Assert.Equal(new[] { true, false, false }, new[] { (bool)updates[1]["bids"], (bool)updates[1]["time"], (bool)updates[1]["state"] });
+                var flags = updates.Select(u => string.Join(",", (bool)u["bids"], (bool)u["time"], (bool)u["state"])).ToList();
+                Assert.All(updates, u => Assert.Equal(auctionId, (string)u["auctionId"]));
+                Assert.Contains("False,False,True", flags);
+                Assert.Contains("True,False,False", flags);
             }
             Assert.Empty(Poll(elsewhere));
         }

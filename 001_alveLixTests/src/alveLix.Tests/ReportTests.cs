@@ -61,7 +61,7 @@ namespace alveLix.Tests
                 AuctionVersionCode = version,
                 AuctionTypeCode = "ReverseAuction",
                 AuctionEvaluationTypeCode = "Price",
-                AuctionStateCode = "InProgress",
+                AuctionStateCode = "Opened",
                 RoundTypeCode = "Round",
                 CurrencyCode = "EUR",
                 Title = version + " report auction " + suffix,
