@@ -145,12 +145,28 @@ namespace alveLix.Tests
             Assert.Empty(Poll(elsewhere));
         }
 
-        private string CreateAuction()
+        [Fact]
+        public void TimerOpeningADueAuctionReachesItsConnections()
+        {
+            var auctionId = CreateAuction(0.1);
+            var connection = Open(_t1, "auction");
+            Invoke(connection, "Connect", auctionId);
+
+            var calls = new JArray();
+            for (var i = 0; i < 120 && !calls.Any(c => (bool)c["Args"][0]["state"]); i++)
+            {
+                Thread.Sleep(250);
+                calls.Merge(Poll(connection));
+            }
+            Assert.Contains(calls, c => (string)c["Method"] == "updateAuction" && (bool)c["Args"][0]["state"]);
+        }
+
+        private string CreateAuction(double startMinutes = 30)
         {
             var customerId = Guid.NewGuid();
             Send(HttpMethod.Post, "v1/Common/CreateCustomer", _t1, "{\"Id\":\"" + customerId + "\",\"Name\":\"Hub customer\"}");
             // starts later, so the timer leaves its state to the test
-            var start = DateTime.UtcNow.AddMinutes(30).ToString("o");
+            var start = DateTime.UtcNow.AddMinutes(startMinutes).ToString("o");
             var end = DateTime.UtcNow.AddHours(2).ToString("o");
             return JToken.Parse(Send(HttpMethod.Post, "v1/Auction/CreateAuction", _t1, "{\"CustomerId\":\"" + customerId +
                 "\",\"AuctionVersionCode\":\"Global\",\"AuctionTypeCode\":\"Descending\",\"AuctionEvaluationTypeCode\":\"Price\",\"AuctionStateCode\":\"Pending\"," +
