@@ -55,7 +55,7 @@ namespace alveLix.Tests
             var auction = new JObject
             {
                 // opened by the test, not by the timer
-                ["CustomerId"] = customerId, ["AuctionVersionCode"] = version, ["AuctionTypeCode"] = "Descending", ["AuctionStateCode"] = "Opened",
+                ["CustomerId"] = customerId, ["AuctionVersionCode"] = version, ["AuctionTypeCode"] = "Descending", ["AuctionEvaluationTypeCode"] = "Price", ["AuctionStateCode"] = "Opened",
                 ["MinimumBidType"] = minimumBidType, ["CurrencyCode"] = "EUR", ["Title"] = "Bids " + version, ["StartPrice"] = "0",
                 ["StartDate"] = DateTime.UtcNow.AddMinutes(-1), ["EndDate"] = DateTime.UtcNow.AddMinutes(endMinutes),
                 ["TestAuction"] = false, ["TestAuctionRealValues"] = false, ["DecimalNum"] = decimals, ["PauseOptions"] = "None",
@@ -184,6 +184,27 @@ namespace alveLix.Tests
             Assert.Equal(new[] { "L1:1150", "L1:1098", "L2:38", "L2:11" }, bids.OrderBy(b => b.Value<DateTime>("Date")).Select(b => b.Value<string>("InternalId") + ":" + b.Value<decimal>("TotalValue")).ToArray());
             Assert.Equal(new[] { "bidsb:1:1098", "bidsa:2:1150" }, Ranking(bids.First(b => b.Value<string>("InternalId") == "L1")["GlobalRanking"]));
             Assert.Equal(new[] { "bidsa:1:11", "bidsb:2:38" }, Ranking(bids.First(b => b.Value<string>("InternalId") == "L2")["GlobalRanking"]));
+        }
+
+        [Fact]
+        public void ABidOfPriceListAndQuantitativeItemsIsTakenWhole()
+        {
+            var auctionId = OpenAuction("Global", "Value");
+
+            // the bid form sends the price list and quantitative items of the proposal together
+            var first = Bid(SupplierA, "CreateBid", auctionId, "L1", 1175, "PL1=95", "PL2=50", "Q1=25");
+            Assert.True(first.Value<bool>("IsValid"), first.ToString());
+            var second = Bid(SupplierB, "CreateBid", auctionId, "L1", 1114, "PL1=94", "PL2=37.5", "Q1=24");
+            Assert.True(second.Value<bool>("IsValid"), second.ToString());
+
+            // one bid of both kinds: its items and global total under one bid id, read back by kind
+            Assert.Equal("1114.00:3", ApiFixture.Scalar("select max(\"Total\") filter (where \"IsGlobal\")::text || ':' || count(*) from \"BiddingBid\" where \"AuctionId\" = '" + auctionId +
+                "' and \"CompanyCode\" = 'bidsb' and (\"IsGlobal\" or \"BiddingQuantitativeItemId\" is not null or \"Total\" = 94) group by \"BidId\""));
+            var bids = JArray.Parse(_api.Get("v1/Bid/GetBids/" + auctionId + "/0", Owner));
+            Assert.Equal(new[] { 1150m, 25m, 1090m, 24m }, bids.OrderBy(b => b.Value<DateTime>("Date")).Select(b => b.Value<decimal>("TotalValue")).ToArray());
+            Assert.Equal(1114m, JObject.Parse(_api.Get("v1/Bid/GetBidsTotalInfo/" + auctionId, SupplierB)).Value<decimal>("MyLastBid"));
+            // the auction report lists the bids of both kinds
+            Assert.True(_api.Send(HttpMethod.Get, "v1/Report/GetAuctionPDFReport/" + auctionId + "/en", Owner).IsSuccessStatusCode);
         }
 
         [Fact]

@@ -206,6 +206,8 @@ namespace alveLix.Tests
             Assert.Contains("LotName: Lot 1; Saving: 12.00 EUR; SavingPercentage: 12.00; InitialPrice: 100.00 EUR; BestBid: 88.00 EUR;", text);
             Assert.Contains("LotName: Lot 2; Saving: 20.00 EUR; SavingPercentage: 20.00; InitialPrice: 100.00 EUR; BestBid: 80.00 EUR;", text);
             Assert.Contains("GlobalBestBid: 168.00 EUR; Saving: 32.00 EUR;", text);
+            // the item bids of a lot bid carry its lot and bid id
+            Assert.Contains("Company: " + _alpha + "; LotName: Lot 1; ItemReference: ; StartBid: 90.00 EUR; EndBid: 90.00 EUR;", text);
         }
 
         [Fact]
@@ -233,6 +235,7 @@ namespace alveLix.Tests
             Assert.Contains(global["Excel_Final_Bid"], r => r.StartsWith("Item 1 |") && r.Contains("| 86.00 EUR | " + _alpha + " |"));
             Assert.Equal(3, lot["Excel_Bid_Data"].Count(r => r.StartsWith("Lot 1 |")));
             Assert.Contains(lot["Excel_Bid_Data"], r => r.StartsWith("Lot 2 |") && r.Contains(_beta));
+            Assert.Contains(lot["Excel_Final_Bid"], r => r.StartsWith("Lot 1 |") && r.Contains("| 90.00 EUR | " + _alpha + " | 10.00 EUR |"));
         }
 
         [Fact]

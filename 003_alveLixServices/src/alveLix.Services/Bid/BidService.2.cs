@@ -136,6 +136,10 @@ namespace alveLix.Services.Bid
                 {
                     var itemPL = biddingPriceListItems.FirstOrDefault(p => p.Id == Guid.Parse(bidItem.ItemId));
 
+                    // the quantitative items the bid form sends with the price list items belong to the same bid
+                    if (!bidItem.IsPriceListItem)
+                        this.SetItemBid(auction, bidData, bidItem, companyCode, userCode, biddingId, now, isComercialAuction ? bidItem.LotInternalId : lotID, isGlobalBidClosed);
+
                     if (isComercialAuction)
                     {
                         this.SetPriceListItemBid(auction, bidData, bidItem, companyCode, userCode, biddingId, now, bidItem.LotInternalId, biddingPriceListItems, isGlobalBidClosed);
@@ -155,8 +159,8 @@ namespace alveLix.Services.Bid
                     dataItem.Value = bidItem.BidValue;
                     dataItem.IsPriceListItem = bidItem.IsPriceListItem;
                     dataItem.SupplierTotalBids = AuxHelper.GetBidderItemBidsCount(auction.Id, Guid.Parse(bidItem.ItemId), companyCode);
-                    dataItem.Quantity = itemPL.Quantity;
-                    dataItem.ItemInitialPrice = itemPL.InitialPrice;
+                    dataItem.Quantity = itemPL?.Quantity ?? 0;
+                    dataItem.ItemInitialPrice = itemPL?.InitialPrice ?? GetBiddingQuantitativeItems(bidData.AuctionId, bidItem.ItemId).QuestionValue;
                     dataItem.ItemRanking = new List<BidNotificationRankingModel>();
                     dataItem.ItemRanking = CalculateItemRanking(auction.Id.ToString(), auction.AuctionVersionCode,
                         auction.AuctionTypeCode, bidItem.ItemId, bidItem.IsPriceListItem);
@@ -245,10 +249,10 @@ namespace alveLix.Services.Bid
 
             #region Build Model
 
-            // an auction with price list and quantitative items holds bids of both kinds
+            // an auction with price list and quantitative items holds bids of both kinds, each read by its kind
             var priceListBidIds = bidOut.Where(c => c.BiddingPriceListItemId.HasValue).Select(c => c.BidId).ToList();
-            return GetAllPriceListBids(auction, biddersList, bidOut.Where(c => priceListBidIds.Contains(c.BidId)).ToList(), evaluationRules)
-                .Concat(GetAllQuantitativeBids(auction, biddersList, bidOut.Where(c => !priceListBidIds.Contains(c.BidId)).ToList(), evaluationRules)).ToList();
+            return GetAllPriceListBids(auction, biddersList, bidOut.Where(c => priceListBidIds.Contains(c.BidId) && !c.BiddingQuantitativeItemId.HasValue).ToList(), evaluationRules)
+                .Concat(GetAllQuantitativeBids(auction, biddersList, bidOut.Where(c => !priceListBidIds.Contains(c.BidId) || c.BiddingQuantitativeItemId.HasValue).ToList(), evaluationRules)).ToList();
 
             #endregion
         }
@@ -286,10 +290,10 @@ namespace alveLix.Services.Bid
 
             #region Build Model
 
-            // an auction with price list and quantitative items holds bids of both kinds
+            // an auction with price list and quantitative items holds bids of both kinds, each read by its kind
             var priceListBidIds = bidOut.Where(c => c.BiddingPriceListItemId.HasValue).Select(c => c.BidId).ToList();
-            return GetSupplierPriceListBids(auction, bider, bidOut.Where(c => priceListBidIds.Contains(c.BidId)).ToList(), evaluationRules, companyCode)
-                .Concat(GetSupplierQuantitativeBids(auction, bider, bidOut.Where(c => !priceListBidIds.Contains(c.BidId)).ToList(), evaluationRules, companyCode)).ToList();
+            return GetSupplierPriceListBids(auction, bider, bidOut.Where(c => priceListBidIds.Contains(c.BidId) && !c.BiddingQuantitativeItemId.HasValue).ToList(), evaluationRules, companyCode)
+                .Concat(GetSupplierQuantitativeBids(auction, bider, bidOut.Where(c => !priceListBidIds.Contains(c.BidId) || c.BiddingQuantitativeItemId.HasValue).ToList(), evaluationRules, companyCode)).ToList();
 
             #endregion
         }       

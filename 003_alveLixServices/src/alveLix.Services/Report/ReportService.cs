@@ -413,7 +413,7 @@ namespace alveLix.Services.Report
 
                 if (auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString())
                 {
-                    foreach (var bidding in biddingBids.Where(c => !c.IsGlobal && !c.IsLot))
+                    foreach (var bidding in biddingBids.Where(c => !c.IsGlobal && !c.IsLot && c.BiddingPriceListItemId.HasValue))
                     {
                         var priceItem = _bidService.GetBiddingPriceListItems(auctionId,
                             bidding.BiddingPriceListItemId.ToString());
