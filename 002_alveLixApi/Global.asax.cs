@@ -3,7 +3,6 @@ using alveLix.Api.Hubs;
 using alveLix.Core.Data;
 using alveLix.Core.Domain.Auctions;
 using alveLix.Data;
-using alveLix.Services;
 using alveLix.Services.Auctions;
 using alveLix.Services.Auctions.Subscribers;
 using alveLix.Services.Audit;
@@ -17,7 +16,6 @@ using Autofac;
 using Autofac.Integration.SignalR;
 using Autofac.Integration.WebApi;
 using Microsoft.AspNet.SignalR;
-using Newtonsoft.Json;
 using ServiceStack.Redis;
 using System;
 using System.Configuration;
@@ -49,7 +47,7 @@ namespace alveLix.Api
             new ChatSubscribers().Start();
             new UserSubscribers().Start();
             new LocalizationSubscribers().Start();
-            NotifyAuctionHub();
+            new AuctionHubSubscribers().Start();
 
             _auctionsTimer = new Timer(RunAuctions, null, TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(10));
         }
@@ -86,27 +84,6 @@ namespace alveLix.Api
                 .Where(t => t.Name.EndsWith("Service")).AsImplementedInterfaces().InstancePerLifetimeScope();
 
             return builder.Build();
-        }
-
-        /// <summary>
-        /// Tells the auction hub's clients of each auction change published on the Auction channel (timer, extra time)
-        /// </summary>
-        private static void NotifyAuctionHub()
-        {
-            ThreadPool.QueueUserWorkItem(x =>
-            {
-                using (var redis = new PooledRedisClientManager(ConfigurationManager.AppSettings["RedisUri"]).GetClient())
-                using (var subscription = redis.CreateSubscription())
-                {
-                    subscription.OnMessage = (channel, message) =>
-                    {
-                        var auction = JsonConvert.DeserializeObject<Auction>(message);
-                        using (var scope = GlobalConfiguration.Configuration.DependencyResolver.BeginScope())
-                            ((AuctionHub)scope.GetService(typeof(AuctionHub))).NotifyClients(auction.Id.ToString(), false, true, true);
-                    };
-                    subscription.SubscribeToChannels(SubscribersChannel.AUCTION);
-                }
-            });
         }
 
         private static void RunAuctions(object state)
