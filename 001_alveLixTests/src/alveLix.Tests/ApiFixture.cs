@@ -99,7 +99,15 @@ namespace alveLix.Tests
 
         public string Get(string path, string token)
         {
-            var response = Send(HttpMethod.Get, path, token);
+            return Call(HttpMethod.Get, path, token);
+        }
+
+        /// <summary>
+        /// Calls the API and asserts that it answered a success; gives the answer's body
+        /// </summary>
+        public string Call(HttpMethod method, string path, string token, string json = null)
+        {
+            var response = Send(method, path, token, json);
             var body = response.Content.ReadAsStringAsync().Result;
             Assert.True(response.IsSuccessStatusCode, path + ": " + response.StatusCode + " " + body);
             return body;

@@ -32,10 +32,7 @@ namespace alveLix.Tests
 
         private string Post(string path, string companyCode, object body)
         {
-            var response = _api.Send(HttpMethod.Post, path, ApiFixture.Token(companyCode), body == null ? null : JsonConvert.SerializeObject(body));
-            var text = response.Content.ReadAsStringAsync().Result;
-            Assert.True(response.IsSuccessStatusCode, path + ": " + response.StatusCode + " " + text);
-            return text;
+            return _api.Call(HttpMethod.Post, path, ApiFixture.Token(companyCode), body == null ? null : JsonConvert.SerializeObject(body));
         }
 
         private JToken Get(string path, string companyCode)

@@ -180,10 +180,7 @@ namespace alveLix.Tests
 
         private string Send(HttpMethod method, string path, string token, string json)
         {
-            var response = _api.Send(method, path, token, json);
-            var body = response.Content.ReadAsStringAsync().Result;
-            Assert.True(response.IsSuccessStatusCode, path + ": " + response.StatusCode + " " + body);
-            return body;
+            return _api.Call(method, path, token, json);
         }
 
         private string Open(string token, string hub)

@@ -123,10 +123,7 @@ namespace alveLix.Tests
 
         private string Post(string path, object body, string token)
         {
-            var response = _api.Send(HttpMethod.Post, path, token, JsonConvert.SerializeObject(body));
-            var text = response.Content.ReadAsStringAsync().Result;
-            Assert.True(response.IsSuccessStatusCode, path + ": " + response.StatusCode + " " + text);
-            return text;
+            return _api.Call(HttpMethod.Post, path, token, JsonConvert.SerializeObject(body));
         }
 
         // Sends the request and returns the attachment's bytes
