@@ -243,6 +243,13 @@ namespace alveLix.Tests
 
             Assert.Equal("Logs_Date | Logs_Type | Logs_Event | Logs_Description | Logs_User | Logs_IP", logs[0]);
             Assert.Contains(logs, r => r.Contains("| Logs_Type_Auction | Logs_Event_CreateAuction |"));
+            Assert.Contains(logs, r => r.Contains("| Logs_Event_BidAll |"));
+
+            // filtered by the owner's company: its auction created, none of the bidders' bids
+            var filter = Uri.EscapeDataString("{\"Company\":\"" + _owner + "\"}");
+            var owners = Workbook(File(Request(HttpMethod.Get, "v1/Report/GetEventLogsToExport/" + _global + "/en/" + filter, ApiFixture.Token(_owner), referrer: referrer), "EventLogs_" + _global + ".xlsx"))["Logs"];
+            Assert.Contains(owners, r => r.Contains("| Logs_Event_CreateAuction |"));
+            Assert.DoesNotContain(owners, r => r.Contains("| Logs_Event_BidAll |"));
         }
 
         [Fact]
