@@ -232,8 +232,13 @@ namespace alveLix.Tests
             foreach (var name in new[] { "Logs_Type_Auction", "Logs_Type_Bid", "Logs_Event_CreateAuction", "Logs_Event_StartBidding", "Logs_Event_SubmitBidding", "Logs_Event_BidRefused", "Log_Message_SubmitBidding" })
                 Post("v1/Localization/CreateResource", AOwner, new { CustomerId = customerId, LanguageCode = language, ResourceName = name, ResourceValue = name + " text" });
             Post("v1/Localization/CreateResource", AOwner, new { CustomerId = customerId, LanguageCode = language, ResourceName = "Log_Message_StartBidding", ResourceValue = "Began bidding " + Run });
+            // the description of each logged event: a refused bid's reads its error
+            Post("v1/Localization/CreateResource", AOwner, new { CustomerId = customerId, LanguageCode = language, ResourceName = "Log_Message_NewAuction", ResourceValue = "Created" });
+            Post("v1/Localization/CreateResource", AOwner, new { CustomerId = customerId, LanguageCode = language, ResourceName = "Log_Message_BidError", ResourceValue = "Refused: {0}" });
+            Post("v1/Localization/CreateResource", AOwner, new { CustomerId = customerId, LanguageCode = language, ResourceName = "BidWarn_Auction_Not_In_Progress", ResourceValue = "not in progress" });
             var found = EventLogs(AOwner, true, "{}", Dt(6, "began BIDDING"), language);
             Assert.Equal(new[] { "Began bidding " + Run }, Values(found["data"], "description"));
+            Assert.Equal(new[] { "Refused: not in progress" }, Values(EventLogs(AOwner, true, "{}", Dt(6, "refused"), language)["data"], "description"));
         }
 
         [Fact]

@@ -560,11 +560,11 @@ namespace alveLix.Services.Localization
 
             switch (eventSubtype)
             {
-                case "NewAuction":
+                case "NewAuction": case "CreateAuction":
                     {
                         return GetResource("Log_Message_NewAuction", languageCode);
                     }
-                case "AuctionStart":
+                case "AuctionStart": case "OpenAuction":
                     {
                         return GetResource("Log_Message_AuctionStart", languageCode);
                     }
@@ -572,7 +572,7 @@ namespace alveLix.Services.Localization
                     {
                         return GetResource("Log_Message_AuctionFinished", languageCode);
                     }
-                case "AuctionCanceled":
+                case "AuctionCanceled": case "CancelAuction":
                     {
                         string[] description = parameters.Split(new string[1] { "|||" }, StringSplitOptions.None);
                         if (description.Length == 4)
@@ -585,11 +585,11 @@ namespace alveLix.Services.Localization
                         }
                         return observations;
                     }
-                case "AuctionResumed":
+                case "AuctionResumed": case "ActivateAuction":
                     {
                         return GetResource("Log_Message_AuctionResumed", languageCode);
                     }
-                case "AuctionDeprecated":
+                case "AuctionDeprecated": case "CloseAuction":
                     {
                         string[] description = parameters.Split(new string[1] { "|||" }, StringSplitOptions.None);
                         if (description.Length == 2 && description[0].Equals("Deprecated"))
@@ -600,7 +600,7 @@ namespace alveLix.Services.Localization
                         return observations;
                     }
 
-                case "AuctionSuspense":
+                case "AuctionSuspense": case "PauseAuction":
                     {
                         string[] description = parameters.Split(new string[1] { "|||" }, StringSplitOptions.None);
                         if (description.Length == 3 && description[0].Equals("PauseTime"))
@@ -621,7 +621,7 @@ namespace alveLix.Services.Localization
                         }
                         return observations;
                     }
-                case "AuctionExtended":
+                case "AuctionExtended": case "ExtendAuction": case "AutomaticAuctionExtended":
                     {
                         observations = string.Format(GetResource("Log_Message_AuctionExtended", languageCode), parameters);
                         return observations;
@@ -635,7 +635,7 @@ namespace alveLix.Services.Localization
                     {
                         return GetResource("Log_Message_SubmitBidding", languageCode);
                     }
-                case "NewBid":
+                case "NewBid": case "BidRefused":
                     {
                         string[] description = parameters.Split(new string[1] { "|||" }, StringSplitOptions.None);
                         if (description.Length == 3 && description[0].Equals("Bid"))
@@ -654,16 +654,16 @@ namespace alveLix.Services.Localization
                         }
                         return observations;
                     }
-                case "NewMessage":
+                case "NewMessage": case "CreateChatMessage":
                     {
                         return GetResource("Log_Message_NewMessage", languageCode);
                     }
 
-                case "NewUser":
+                case "NewUser": case "CreateUser":
                     {
                         return GetResource("Log_Message_NewUser", languageCode);
                     }
-                case "Message":
+                case "Message": case "SentChatMessage":
                     {
                         string[] description = parameters.Split(new string[1] { "|||" }, StringSplitOptions.None);
                         if (description.Length > 1 && description[0].Equals("MessageSent"))
@@ -686,20 +686,20 @@ namespace alveLix.Services.Localization
                     {
                         return GetResource("Log_Message_Logout", languageCode);
                     }
-                case "MessengerLogin":
+                case "MessengerLogin": case "JoinChat":
                     {
                         return GetResource("Log_Message_Connected", languageCode);
                     }
-                case "MessengerLogout":
+                case "MessengerLogout": case "LeftChat":
                     {
                         return GetResource("Log_Message_Disconnected", languageCode);
                     }
-                case "NewBidAll":
+                case "NewBidAll": case "BidAll":
                     {
                         string[] description = parameters.Split(new string[1] { "|||" }, StringSplitOptions.None);
                         return string.Format(GetResource("Log_Message_NewBidAll", languageCode), description[1]);
                     }
-                case "NewBidLot":
+                case "NewBidLot": case "BidLot":
                     {
                         string[] description = parameters.Split(new string[1] { "|||" }, StringSplitOptions.None);
                         return string.Format(GetResource("Log_Message_NewBidLot", languageCode), description[1]);
@@ -716,11 +716,11 @@ namespace alveLix.Services.Localization
 
             switch (eventSubtype)
             {
-                case "NewAuction":
+                case "NewAuction": case "CreateAuction":
                     {
                         return languages["Log_Message_NewAuction"];
                     }
-                case "AuctionStart":
+                case "AuctionStart": case "OpenAuction":
                     {
                         return languages["Log_Message_AuctionStart"];
                     }
@@ -728,7 +728,7 @@ namespace alveLix.Services.Localization
                     {
                         return languages["Log_Message_AuctionFinished"];
                     }
-                case "AuctionCanceled":
+                case "AuctionCanceled": case "CancelAuction":
                     {
                         string[] description = parameters.Split(new string[1] { "|||" }, StringSplitOptions.None);
                         if (description.Length == 4)
@@ -741,11 +741,11 @@ namespace alveLix.Services.Localization
                         }
                         return observations;
                     }
-                case "AuctionResumed":
+                case "AuctionResumed": case "ActivateAuction":
                     {
                         return languages["Log_Message_AuctionResumed"];
                     }
-                case "AuctionSuspense":
+                case "AuctionSuspense": case "PauseAuction":
                     {
                         string[] description = parameters.Split(new string[1] { "|||" }, StringSplitOptions.None);
                         if (description.Length == 3 && description[0].Equals("PauseTime"))
@@ -766,7 +766,7 @@ namespace alveLix.Services.Localization
                         }
                         return observations;
                     }
-                case "AuctionExtended":
+                case "AuctionExtended": case "ExtendAuction": case "AutomaticAuctionExtended":
                     {
                         observations = string.Format(languages["Log_Message_AuctionExtended"], parameters);
                         return observations;
@@ -780,7 +780,7 @@ namespace alveLix.Services.Localization
                     {
                         return languages["Log_Message_SubmitBidding"];
                     }
-                case "NewBid":
+                case "NewBid": case "BidRefused":
                     {
                         string[] description = parameters.Split(new string[1] { "|||" }, StringSplitOptions.None);
                         if (description.Length == 3 && description[0].Equals("Bid"))
@@ -799,16 +799,16 @@ namespace alveLix.Services.Localization
                         }
                         return observations;
                     }
-                case "NewMessage":
+                case "NewMessage": case "CreateChatMessage":
                     {
                         return languages["Log_Message_NewMessage"];
                     }
 
-                case "NewUser":
+                case "NewUser": case "CreateUser":
                     {
                         return languages["Log_Message_NewUser"];
                     }
-                case "Message":
+                case "Message": case "SentChatMessage":
                     {
                         string[] description = parameters.Split(new string[1] { "|||" }, StringSplitOptions.None);
                         if (description.Length > 2 && description[0].Equals("MessageSent"))
