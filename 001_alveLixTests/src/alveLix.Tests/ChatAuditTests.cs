@@ -168,6 +168,9 @@ namespace alveLix.Tests
             var last = Get("v1/Chat/GetCompanyLastMessagesAndKeys?auctionId=" + ChatAuction() + "&pageIndex=0&pageSize=10", Owner);
             Assert.Equal(new[] { Key2, Key1 }, Values(last, "Key"));
             Assert.Equal(new[] { "Banana price " + Run, "Question on lot " + Run }, Values(last, "Content"));
+            // pages of conversations, not of messages
+            Assert.Equal(new[] { Key1 }, Values(Get("v1/Chat/GetCompanyLastMessagesAndKeys?auctionId=" + ChatAuction() + "&pageIndex=1&pageSize=1", Owner), "Key"));
+            Assert.Empty(Get("v1/Chat/GetCompanyLastMessagesAndKeys?auctionId=" + ChatAuction() + "&pageIndex=1&pageSize=3", Owner));
         }
 
         [Fact]

@@ -493,11 +493,11 @@ namespace alveLix.Services.Chat
         public virtual List<ChatModel> GetCompanyLastMessagesAndKeys(string auctionId, string companyCode, int pageIndex, int pageSize)
         {
             var chatModelList = new List<ChatModel>();
-            var companyKeys = GetCompanyMessagesKeys(auctionId, companyCode, pageIndex, pageSize);
+            var companyKeys = GetCompanyMessagesKeys(auctionId, companyCode, 0, int.MaxValue);
             if (companyKeys == null)
                 return chatModelList;
 
-            foreach (var key in companyKeys.Distinct())
+            foreach (var key in new PagedList<string>(companyKeys.Distinct(), pageIndex, pageSize))
             {
                 var chat = GetLastMessageByKey(key);
                 if (chat == null)
