@@ -26,7 +26,7 @@ namespace alveLix.Tests
         /// Creates and opens an auction of a lot L1 (price list items PL1: 10 x 100 min. 5, PL2: 4 x 50 min. 2; quantitative Q1: 30)
         /// and, on lot auctions, a lot L2 (PL3: 2 x 20 min. 1; Q2: 12)
         /// </summary>
-        private string OpenAuction(string version, string minimumBidType, double endMinutes = 30, int decimals = 2)
+        private string OpenAuction(string version, string minimumBidType, double endMinutes = 30, int decimals = 2, string type = "Descending")
         {
             var customerId = Guid.NewGuid().ToString();
             Assert.True(_api.Send(HttpMethod.Post, "v1/Common/CreateCustomer", Owner, new JObject { ["Id"] = customerId, ["Name"] = "Bid customer" }.ToString()).IsSuccessStatusCode);
@@ -55,7 +55,7 @@ namespace alveLix.Tests
             var auction = new JObject
             {
                 // opened by the test, not by the timer
-                ["CustomerId"] = customerId, ["AuctionVersionCode"] = version, ["AuctionTypeCode"] = "Descending", ["AuctionEvaluationTypeCode"] = "Price", ["AuctionStateCode"] = "Opened",
+                ["CustomerId"] = customerId, ["AuctionVersionCode"] = version, ["AuctionTypeCode"] = type, ["AuctionEvaluationTypeCode"] = "Price", ["AuctionStateCode"] = "Opened",
                 ["MinimumBidType"] = minimumBidType, ["CurrencyCode"] = "EUR", ["Title"] = "Bids " + version, ["StartPrice"] = "0",
                 ["StartDate"] = DateTime.UtcNow.AddMinutes(-1), ["EndDate"] = DateTime.UtcNow.AddMinutes(endMinutes),
                 ["TestAuction"] = false, ["TestAuctionRealValues"] = false, ["DecimalNum"] = decimals, ["PauseOptions"] = "None",
@@ -161,6 +161,21 @@ namespace alveLix.Tests
             Assert.Equal(24m, totals.Value<decimal>("LastBid"));
             var final = JArray.Parse(_api.Get("v1/Bid/GetFinalBidsTotalInfo/" + auctionId, Owner));
             Assert.Equal(90m, final.First(f => f.Value<string>("BidderId") == "bidsa" && f.Value<string>("BiddingId") == "PL1").Value<decimal>("BiddingBidValue"));
+        }
+
+        [Fact]
+        public void AscendingBidsRankTheHighestFirst()
+        {
+            var auctionId = OpenAuction("Global", "Value", type: "Ascending");
+            Assert.True(Bid(SupplierA, "CreateBid", auctionId, "L1", 1320, "PL1=110", "PL2=55").Value<bool>("IsValid"));
+            Assert.True(Bid(SupplierB, "CreateBid", auctionId, "L1", 1440, "PL1=120", "PL2=60").Value<bool>("IsValid"));
+            Assert.True(Bid(SupplierA, "CreateBid", auctionId, "L1", 1560, "PL1=130", "PL2=65").Value<bool>("IsValid"));
+
+            // each listed bid's position: its own total against the current ranking
+            var bids = JArray.Parse(_api.Get("v1/Bid/GetBids/" + auctionId + "/0", Owner)).OrderBy(b => b.Value<DateTime>("Date")).ToList();
+            Assert.Equal(new[] { 3, 2, 1 }, bids.Select(b => b.Value<int>("CurrentRankingPosition")).ToArray());
+            var steel = bids.SelectMany(b => b["Items"]).First(i => i.Value<string>("ItemId") == Item(auctionId, "PL1"));
+            Assert.Equal(new[] { "bidsa:1:130", "bidsb:2:120" }, Ranking(steel["ItemRanking"]));
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
+using alveLix.Core.Domain.Auctions;
 using alveLix.Core.Domain.Biddings;
 using alveLix.Data;
 using Microsoft.EntityFrameworkCore;
@@ -70,19 +71,19 @@ namespace alveLix.Services.Helper
         }
 
         /// <summary>
-        /// Last bid of each company on a price list item, ordered by total and date
+        /// Last bid of each company on a price list item, ordered as the auction's type ranks them, then by date
         /// </summary>
         public static List<BiddingBid> GetLastBidsOnItemByPriceList(Guid auctionId, Guid itemId)
         {
-            return LastBidOfEachCompany(ReadBids(auctionId, bids => bids.Where(c => c.BiddingPriceListItemId == itemId).ToList()));
+            return LastBidOfEachCompany(auctionId, ReadBids(auctionId, bids => bids.Where(c => c.BiddingPriceListItemId == itemId).ToList()));
         }
 
         /// <summary>
-        /// Last bid of each company on a quantitative item, ordered by total and date
+        /// Last bid of each company on a quantitative item, ordered as the auction's type ranks them, then by date
         /// </summary>
         public static List<BiddingBid> GetLastBidsOnItemByQuantitativeList(Guid auctionId, Guid itemId)
         {
-            return LastBidOfEachCompany(ReadBids(auctionId, bids => bids.Where(c => c.BiddingQuantitativeItemId == itemId).ToList()));
+            return LastBidOfEachCompany(auctionId, ReadBids(auctionId, bids => bids.Where(c => c.BiddingQuantitativeItemId == itemId).ToList()));
         }
 
         /// <summary>
@@ -136,9 +137,20 @@ namespace alveLix.Services.Helper
             }
         }
 
-        private static List<BiddingBid> LastBidOfEachCompany(List<BiddingBid> bids)
+        private static List<BiddingBid> LastBidOfEachCompany(Guid auctionId, List<BiddingBid> bids)
         {
-            return bids.GroupBy(c => c.CompanyCode).Select(g => g.OrderByDescending(c => c.Date).First()).OrderBy(c => c.Total).ThenBy(c => c.Date).ToList();
+            var lastBids = bids.GroupBy(c => c.CompanyCode).Select(g => g.OrderByDescending(c => c.Date).First());
+            string auctionType;
+            using (var context = new AuctionObjectContext(ConfigurationManager.ConnectionStrings["alveLixSqlDatabase"].ConnectionString))
+            {
+                auctionType = context.Set<Auction>().AsNoTracking().Where(c => c.Id == auctionId).Select(c => c.AuctionTypeCode).FirstOrDefault();
+            }
+
+            if (auctionType == AuctionTypeEnum.Ascending.ToString())
+                return lastBids.OrderByDescending(c => c.Total).ThenBy(c => c.Date).ToList();
+            if (auctionType == AuctionTypeEnum.AscendingMultiService.ToString())
+                return lastBids.OrderBy(c => c.SumUnitPrice).ThenBy(c => c.Date).ToList();
+            return lastBids.OrderBy(c => c.Total).ThenBy(c => c.Date).ToList();
         }
     }
 }

@@ -133,6 +133,7 @@ namespace alveLix.Services.Bid
                     notification.GlobalRanking = CalculateGlobalRanking(auction, bidData.LotInternalId, auctionBidCountsByBidder);
                 }
 
+                bidData.TotalValue = CalculateTotal(auction.AuctionVersionCode, bidData);
                 notification.CurrentRankingPosition = CalculateCurrentRanking(auction, notification.GlobalRanking, bidData, companyCode);
 
                 notification.TotalScore = CalculateScore(auction, bidData, evaluationRules, owner);
@@ -285,6 +286,7 @@ namespace alveLix.Services.Bid
                     notification.GlobalRanking = CalculateGlobalRanking(auction, bidData.LotInternalId, auctionBidCountsByBidder);
                 }
 
+                bidData.TotalValue = CalculateTotal(auction.AuctionVersionCode, bidData, priceListQuestions);
                 notification.CurrentRankingPosition = CalculateCurrentRanking(auction, notification.GlobalRanking, bidData, companyCode);
                 notification.TotalScore = CalculateScore(auction, bidData, evaluationRules, owner);
                 notification.TotalValue = CalculateTotal(auction.AuctionVersionCode, bidData, priceListQuestions);

@@ -133,6 +133,7 @@ namespace alveLix.Services.Bid
                 {
                     notification.GlobalRanking = CalculateGlobalRanking(auction, bidData.LotInternalId, null);
                 }
+                bidData.TotalValue = CalculateTotal(auction.AuctionVersionCode, bidData, null);
                 notification.CurrentRankingPosition = CalculateCurrentRanking(auction, notification.GlobalRanking, bidData, companyCode);
                 notification.TotalScore = CalculateScore(auction, bidData, evaluationRules, bidder);
                 notification.TotalValue = CalculateTotal(auction.AuctionVersionCode, bidData, null);
@@ -255,6 +256,7 @@ namespace alveLix.Services.Bid
                     }
                 }
 
+                bidData.TotalValue = CalculateTotal(auction.AuctionVersionCode, bidData, biddingPriceListItems);
                 notification.CurrentRankingPosition = CalculateCurrentRanking(auction, notification.GlobalRanking, bidData, companyCode);
                 notification.TotalScore = CalculateScore(auction, bidData, evaluationRules, bidder);
                 notification.TotalValue = CalculateTotal(auction.AuctionVersionCode, bidData, biddingPriceListItems);
