@@ -137,7 +137,7 @@ namespace alveLix.Services.Bid
                 notification.CurrentRankingPosition = CalculateCurrentRanking(auction, notification.GlobalRanking, bidData, companyCode);
 
                 notification.TotalScore = CalculateScore(auction, bidData, evaluationRules, owner);
-                notification.TotalValue = CalculateTotal(auction.AuctionVersionCode, bidData);
+                notification.TotalValue = bidData.TotalValue;
                 notification.TotalSumUnitPrice = CalculateUnitPriceTotal(auction, bidData);
 
                 notification.AuctionTotalBids = auctionTotalBiddings;
@@ -289,7 +289,7 @@ namespace alveLix.Services.Bid
                 bidData.TotalValue = CalculateTotal(auction.AuctionVersionCode, bidData, priceListQuestions);
                 notification.CurrentRankingPosition = CalculateCurrentRanking(auction, notification.GlobalRanking, bidData, companyCode);
                 notification.TotalScore = CalculateScore(auction, bidData, evaluationRules, owner);
-                notification.TotalValue = CalculateTotal(auction.AuctionVersionCode, bidData, priceListQuestions);
+                notification.TotalValue = bidData.TotalValue;
                 notification.TotalSumUnitPrice = CalculateUnitPriceTotal(auction, bidData, priceListQuestions);
 
                 notification.AuctionTotalBids = auctionTotalBiddings;

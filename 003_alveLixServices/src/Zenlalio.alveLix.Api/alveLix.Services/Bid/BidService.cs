@@ -136,7 +136,7 @@ namespace alveLix.Services.Bid
                 bidData.TotalValue = CalculateTotal(auction.AuctionVersionCode, bidData, null);
                 notification.CurrentRankingPosition = CalculateCurrentRanking(auction, notification.GlobalRanking, bidData, companyCode);
                 notification.TotalScore = CalculateScore(auction, bidData, evaluationRules, bidder);
-                notification.TotalValue = CalculateTotal(auction.AuctionVersionCode, bidData, null);
+                notification.TotalValue = bidData.TotalValue;
                 notification.TotalSumUnitPrice = CalculateUnitPriceTotal(auction, bidData, null);
                 notification.SupplierTotalBids = counter;
                 notifications.Add(notification);
@@ -259,7 +259,7 @@ namespace alveLix.Services.Bid
                 bidData.TotalValue = CalculateTotal(auction.AuctionVersionCode, bidData, biddingPriceListItems);
                 notification.CurrentRankingPosition = CalculateCurrentRanking(auction, notification.GlobalRanking, bidData, companyCode);
                 notification.TotalScore = CalculateScore(auction, bidData, evaluationRules, bidder);
-                notification.TotalValue = CalculateTotal(auction.AuctionVersionCode, bidData, biddingPriceListItems);
+                notification.TotalValue = bidData.TotalValue;
                 notification.TotalSumUnitPrice = CalculateUnitPriceTotal(auction, bidData, biddingPriceListItems);
                 notification.SupplierTotalBids = counter;
                 notifications.Add(notification);
