@@ -24,9 +24,9 @@ namespace alveLix.Services.Bid
             var aId = Guid.Parse(itemId);
             IEnumerable<BiddingBid> bids = null;
             if (isPriceList)
-                bids = AuxHelper.GetLastBidsOnItemByPriceList(Guid.Parse(auctionId), Guid.Parse(itemId));
+                bids = AuxHelper.GetLastBidsOnItemByPriceList(Guid.Parse(auctionId), Guid.Parse(itemId), auctionType);
             else
-                bids = AuxHelper.GetLastBidsOnItemByQuantitativeList(Guid.Parse(auctionId), Guid.Parse(itemId));
+                bids = AuxHelper.GetLastBidsOnItemByQuantitativeList(Guid.Parse(auctionId), Guid.Parse(itemId), auctionType);
 
 
             if (bids.Count() > 0)

@@ -191,11 +191,11 @@ namespace alveLix.Services.Bid
                 List<BiddingBid> orderedBiddingGrouped = null;
                 if (isPriceListItem)
                 {
-                    orderedBiddingGrouped = AuxHelper.GetLastBidsOnItemByPriceList(Guid.Parse(auctionId), Guid.Parse(itemId));
+                    orderedBiddingGrouped = AuxHelper.GetLastBidsOnItemByPriceList(Guid.Parse(auctionId), Guid.Parse(itemId), auctionType);
                 }
                 else
                 {
-                    orderedBiddingGrouped = AuxHelper.GetLastBidsOnItemByQuantitativeList(Guid.Parse(auctionId), Guid.Parse(itemId));
+                    orderedBiddingGrouped = AuxHelper.GetLastBidsOnItemByQuantitativeList(Guid.Parse(auctionId), Guid.Parse(itemId), auctionType);
                 }
 
                 //Compare order, grouping by CompanyCode

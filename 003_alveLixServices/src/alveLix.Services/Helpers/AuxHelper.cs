@@ -73,17 +73,17 @@ namespace alveLix.Services.Helper
         /// <summary>
         /// Last bid of each company on a price list item, ordered as the auction's type ranks them, then by date
         /// </summary>
-        public static List<BiddingBid> GetLastBidsOnItemByPriceList(Guid auctionId, Guid itemId)
+        public static List<BiddingBid> GetLastBidsOnItemByPriceList(Guid auctionId, Guid itemId, string auctionType)
         {
-            return LastBidOfEachCompany(auctionId, ReadBids(auctionId, bids => bids.Where(c => c.BiddingPriceListItemId == itemId).ToList()));
+            return LastBidOfEachCompany(auctionType, ReadBids(auctionId, bids => bids.Where(c => c.BiddingPriceListItemId == itemId).ToList()));
         }
 
         /// <summary>
         /// Last bid of each company on a quantitative item, ordered as the auction's type ranks them, then by date
         /// </summary>
-        public static List<BiddingBid> GetLastBidsOnItemByQuantitativeList(Guid auctionId, Guid itemId)
+        public static List<BiddingBid> GetLastBidsOnItemByQuantitativeList(Guid auctionId, Guid itemId, string auctionType)
         {
-            return LastBidOfEachCompany(auctionId, ReadBids(auctionId, bids => bids.Where(c => c.BiddingQuantitativeItemId == itemId).ToList()));
+            return LastBidOfEachCompany(auctionType, ReadBids(auctionId, bids => bids.Where(c => c.BiddingQuantitativeItemId == itemId).ToList()));
         }
 
         /// <summary>
@@ -137,15 +137,9 @@ namespace alveLix.Services.Helper
             }
         }
 
-        private static List<BiddingBid> LastBidOfEachCompany(Guid auctionId, List<BiddingBid> bids)
+        private static List<BiddingBid> LastBidOfEachCompany(string auctionType, List<BiddingBid> bids)
         {
             var lastBids = bids.GroupBy(c => c.CompanyCode).Select(g => g.OrderByDescending(c => c.Date).First());
-            string auctionType;
-            using (var context = new AuctionObjectContext(ConfigurationManager.ConnectionStrings["alveLixSqlDatabase"].ConnectionString))
-            {
-                auctionType = context.Set<Auction>().AsNoTracking().Where(c => c.Id == auctionId).Select(c => c.AuctionTypeCode).FirstOrDefault();
-            }
-
             if (auctionType == AuctionTypeEnum.Ascending.ToString())
                 return lastBids.OrderByDescending(c => c.Total).ThenBy(c => c.Date).ToList();
             if (auctionType == AuctionTypeEnum.AscendingMultiService.ToString())
