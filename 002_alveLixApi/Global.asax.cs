@@ -88,14 +88,22 @@ namespace alveLix.Api
 
         private static void RunAuctions(object state)
         {
-            using (var scope = GlobalConfiguration.Configuration.DependencyResolver.BeginScope())
+            try
             {
-                var auctionService = (IAuctionService)scope.GetService(typeof(IAuctionService));
-                var auditService = (IAuditService)scope.GetService(typeof(IAuditService));
+                using (var scope = GlobalConfiguration.Configuration.DependencyResolver.BeginScope())
+                {
+                    var auctionService = (IAuctionService)scope.GetService(typeof(IAuctionService));
+                    var auditService = (IAuditService)scope.GetService(typeof(IAuditService));
 
-                auctionService.StartAuctions(AuctionStateEnum.Pending, null, auditService);
-                auctionService.StartAuctions(null, AuctionExecutionStateEnum.Paused, auditService);
-                auctionService.FinishAuctions(auditService);
+                    auctionService.StartAuctions(AuctionStateEnum.Pending, null, auditService);
+                    auctionService.StartAuctions(null, AuctionExecutionStateEnum.Paused, auditService);
+                    auctionService.FinishAuctions(auditService);
+                }
+            }
+            catch (Exception ex)
+            {
+                // an error of one run is logged; the timer runs again
+                Logger.LogError(Guid.Empty, Guid.Empty, ex.Message, ex);
             }
         }
     }

@@ -31,16 +31,17 @@ namespace alveLix.Api.Controllers
         }
 
         [HttpGet]
+        [Authorize]
         [Route("GetAuctionPDFReport/{auctionId}/{languageCode}")]
         public async System.Threading.Tasks.Task<HttpResponseMessage> GetAuctionPDFReport(string auctionId, string languageCode)
         {
             var fileNameToSave = "PDF_" + auctionId + ".pdf";
-            var filePath = HttpContext.Current.Server.MapPath("~/Reports/" + fileNameToSave);
+            var filePath = HttpContext.Current.Server.MapPath("~/Reports/" + Guid.NewGuid() + "_" + fileNameToSave);
 
             await _reportService.GetAuctionPDFReport(auctionId, filePath, languageCode);
 
             var result = Request.CreateResponse(HttpStatusCode.OK);
-            result.Content = new StreamContent(new FileStream(filePath, FileMode.Open));
+            result.Content = new StreamContent(new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose));
             result.Content.Headers.ContentDisposition = new ContentDispositionHeaderValue("attachment");
             result.Content.Headers.ContentDisposition.FileName = fileNameToSave;
             return result;
@@ -55,32 +56,33 @@ namespace alveLix.Api.Controllers
             string languageCode = data.languageCode.Value;
             string reportAdditionalInfo = data.reportAdditionalInfo.Value;
 
-            var fileNameToSave = "Report_PDF_" + auctionId + ".pdf";
-            var filePath = HttpContext.Current.Server.MapPath("~/Reports/" + fileNameToSave);
+            var fileNameToSave = Path.GetFileName("Report_PDF_" + auctionId + ".pdf");
+            var filePath = HttpContext.Current.Server.MapPath("~/Reports/" + Guid.NewGuid() + "_" + fileNameToSave);
 
             await _reportService.GetAuctionAdminPDFReport(auctionId, filePath, languageCode, reportAdditionalInfo);
 
             var result = Request.CreateResponse(HttpStatusCode.OK);
-            result.Content = new StreamContent(new FileStream(filePath, FileMode.Open));
+            result.Content = new StreamContent(new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose));
             result.Content.Headers.ContentDisposition = new ContentDispositionHeaderValue("attachment");
             result.Content.Headers.ContentDisposition.FileName = fileNameToSave;
             return result;
         }
 
         [HttpGet]
+        [Authorize]
         [Route("GetAuctionExcelReport/{auctionId}/{languageCode}")]
         public async System.Threading.Tasks.Task<HttpResponseMessage> GetAuctionExcelReport(string auctionId, string languageCode)
         {
             var fileNameToSave = "XLS_" + auctionId + ".xlsx";
-            var filePath = HttpContext.Current.Server.MapPath("~/Reports/" + fileNameToSave);
+            var filePath = HttpContext.Current.Server.MapPath("~/Reports/" + Guid.NewGuid() + "_" + fileNameToSave);
             
-            var requestParameters = HttpUtility.ParseQueryString(HttpContext.Current.Request.UrlReferrer.OriginalString);
+            var requestParameters = HttpUtility.ParseQueryString(HttpContext.Current.Request.UrlReferrer?.Query ?? string.Empty);
             var marketCode = requestParameters["marketCode"];
 
             await _reportService.GetAuctionExcelReport(auctionId, filePath, languageCode, marketCode);
 
             var result = Request.CreateResponse(HttpStatusCode.OK);
-            result.Content = new StreamContent(new FileStream(filePath, FileMode.Open));
+            result.Content = new StreamContent(new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose));
             result.Content.Headers.ContentDisposition = new ContentDispositionHeaderValue("attachment");
             result.Content.Headers.ContentDisposition.FileName = fileNameToSave;
             return result;
@@ -92,9 +94,9 @@ namespace alveLix.Api.Controllers
         public async System.Threading.Tasks.Task<HttpResponseMessage> GetEventLogsToExport(string auctionId, string languageCode, string advancedFilter)
         {
             var fileNameToSave = "EventLogs_" + auctionId + ".xlsx";
-            var filePath = HttpContext.Current.Server.MapPath("~/Reports/" + fileNameToSave);
+            var filePath = HttpContext.Current.Server.MapPath("~/Reports/" + Guid.NewGuid() + "_" + fileNameToSave);
 
-            var requestParameters = HttpUtility.ParseQueryString(HttpContext.Current.Request.UrlReferrer.OriginalString);
+            var requestParameters = HttpUtility.ParseQueryString(HttpContext.Current.Request.UrlReferrer?.Query ?? string.Empty);
             var marketCode = requestParameters["marketCode"];
             var rightsHolderCode = requestParameters["rightsHolderCode"];
             var sports = JArray.Parse(requestParameters["sports"]);
@@ -103,7 +105,7 @@ namespace alveLix.Api.Controllers
             FilterModel filter = null;
             if (requestParameters.AllKeys.Any(x => x == "filter"))
             {
-                var strJson = requestParameters.ToString().Replace("assetRightCode", "AssetRightCode");
+                var strJson = ("{\"filter\":" + requestParameters["filter"] + "}").Replace("assetRightCode", "AssetRightCode");
                 var filterJson = JsonConvert.DeserializeObject<Dictionary<string, dynamic>>(strJson);
                 filter = new FilterModel
                 {
@@ -118,7 +120,7 @@ namespace alveLix.Api.Controllers
             await _reportService.GetEventLogsToExport(auctionId, filePath, languageCode, marketCode, rightsHolderCode, sports, filter, advancedFilterModel);
 
             var result = Request.CreateResponse(HttpStatusCode.OK);
-            result.Content = new StreamContent(new FileStream(filePath, FileMode.Open));
+            result.Content = new StreamContent(new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose));
             result.Content.Headers.ContentDisposition = new ContentDispositionHeaderValue("attachment");
             result.Content.Headers.ContentDisposition.FileName = fileNameToSave;
             return result;
@@ -131,8 +133,8 @@ namespace alveLix.Api.Controllers
         {
             var auctionId = data.auctionId.Value;
             string bidHtmlStream = data.htmlStream.Value;
-            string pdfFileName = string.Concat("AuctionHtmlTable_" + auctionId, ".pdf");
-            string handlePdfFileName = HttpContext.Current.Server.MapPath("~/Reports/" + pdfFileName);
+            string pdfFileName = Path.GetFileName(string.Concat("AuctionHtmlTable_" + auctionId, ".pdf"));
+            string handlePdfFileName = HttpContext.Current.Server.MapPath("~/Reports/" + Guid.NewGuid() + "_" + pdfFileName);
 
             List<string> stylesPath = new List<string>();
             stylesPath.Add(HttpContext.Current.Server.MapPath("/content/site.css"));
@@ -142,7 +144,7 @@ namespace alveLix.Api.Controllers
             await _reportService.GetAuctionTableReport(auctionId, bidHtmlStream, handlePdfFileName, stylesPath);
 
             var result = Request.CreateResponse(HttpStatusCode.OK);
-            result.Content = new StreamContent(new FileStream(handlePdfFileName, FileMode.Open));
+            result.Content = new StreamContent(new FileStream(handlePdfFileName, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose));
             result.Content.Headers.ContentDisposition = new ContentDispositionHeaderValue("attachment");
             result.Content.Headers.ContentDisposition.FileName = pdfFileName;
             return result;

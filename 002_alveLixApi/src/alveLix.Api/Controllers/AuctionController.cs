@@ -158,6 +158,10 @@ namespace alveLix.Api.Controllers
         public HttpResponseMessage UpdateAuctionExecutionState(string auctionId, AuctionExecutionStateEnum auctionExecutionState, DateTime? startDateTime, DateTime? endDateTime, string comments)
         {
             var model = this._auctionService.GetAuctionById(auctionId);
+            if (model == null)
+            {
+                return Request.CreateResponse(HttpStatusCode.Created, string.Format("{0}|||Wrong Auction", auctionId));
+            }
 
             //Close - Not Closed or Time<end time
             if (model.AuctionStateCode == AuctionStateEnum.Closed.ToString() || model.AuctionStateCode != AuctionStateEnum.Pending.ToString() && model.EndDate <= DateTime.UtcNow)
@@ -199,7 +203,7 @@ namespace alveLix.Api.Controllers
                         }
                         else if (model.PauseOptions == AuctionPauseOptionEnum.Comment.ToString())
                         {
-                            CommunicateWithNext.NotifyNext_Pause(Guid.Parse(auctionId), startDateTime.Value.ToUniversalTime(), endDateTime.Value.ToUniversalTime(), comments, CommonHelper.GetCurrentCompanyCode(Request),
+                            CommunicateWithNext.NotifyNext_Pause(Guid.Parse(auctionId), startDateTime?.ToUniversalTime(), endDateTime?.ToUniversalTime(), comments, CommonHelper.GetCurrentCompanyCode(Request),
                                        CommonHelper.GetCurrentUserCode(Request));
                             _auditService.CreateEventLog(EventHistoryTypeEnum.Auction, EventHistorySubTypeEnum.PauseAuction, Guid.Parse(auctionId), CommonHelper.GetCurrentCompanyCode(Request),
                                        CommonHelper.GetCurrentUserCode(Request), CommonHelper.GetIPAddress(), "PauseCom|||" + comments + "|||" +(startDateTime.HasValue ? startDateTime.Value.ToUniversalTime().ToString() : "") + "|||" + (endDateTime.HasValue ? endDateTime.Value.ToUniversalTime().ToString() : ""));
@@ -211,7 +215,7 @@ namespace alveLix.Api.Controllers
                                        CommonHelper.GetCurrentUserCode(Request));
                             var diff = DateTime.UtcNow; 
                             var time = model.EndDate.Subtract(diff);
-                            string comm = "Pause|||"+time.Minutes.ToString() +"|||"+ time.Seconds.ToString();
+                            string comm = "Pause|||"+((int)time.TotalMinutes).ToString() +"|||"+ time.Seconds.ToString();
                             _auditService.CreateEventLog(EventHistoryTypeEnum.Auction, EventHistorySubTypeEnum.PauseAuction, Guid.Parse(auctionId), CommonHelper.GetCurrentCompanyCode(Request),
                                        CommonHelper.GetCurrentUserCode(Request), CommonHelper.GetIPAddress(), comm);
                         }

@@ -39,6 +39,7 @@ namespace alveLix.Core.Domain.Audit
         ExtendAuction,
         JoinChat,
         LeftChat,
+        NewBid,
         OpenAuction,
         OvertimeChanged,
         PauseAuction,

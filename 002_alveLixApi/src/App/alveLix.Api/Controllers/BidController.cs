@@ -70,6 +70,9 @@ namespace alveLix.Api.Controllers
         [Route("GetSupplierBids/{auctionId}/{companyCode}/{lastBidId}")]
         public System.Net.Http.HttpResponseMessage GetSupplierBids(string auctionId, string companyCode, string lastBidId)
         {
+            if (!companyCode.Equals(this.Request.GetCurrentCompanyCode(), System.StringComparison.InvariantCultureIgnoreCase))
+                return Request.CreateResponse(System.Net.HttpStatusCode.Forbidden);
+
             var bidNotifications = _bidService.GetSupplierBids(auctionId, companyCode, lastBidId).OrderBy(t => t.Date);
 
             return Request.CreateResponse(System.Net.HttpStatusCode.OK, bidNotifications);
@@ -78,7 +81,7 @@ namespace alveLix.Api.Controllers
         #endregion Client
 
         #region Operator
-        [HttpGet]
+        [HttpGet, Authorize]
         [Route("GetFinalBidsTotalInfo/{auctionId}")]
         public System.Net.Http.HttpResponseMessage GetFinalBidsTotalInfo(string auctionId)
         {
@@ -303,7 +306,7 @@ namespace alveLix.Api.Controllers
                 else
                     eventLog += Decimal.Round(item.BidValue, decimalCases).ToString("N" + decimalCases.ToString());
                                 
-                _auditService.CreateEventLog(EventHistoryTypeEnum.Bid, EventHistorySubTypeEnum.BidRefused, Guid.Parse(bidData.AuctionId), this.Request.GetCurrentCompanyCode(), 
+                _auditService.CreateEventLog(EventHistoryTypeEnum.Bid, EventHistorySubTypeEnum.NewBid, Guid.Parse(bidData.AuctionId), this.Request.GetCurrentCompanyCode(), 
                     this.Request.GetCurrentUserCode(), CommonHelper.GetIPAddress(), eventLog);                        
         }
 

@@ -42,6 +42,9 @@ namespace alveLix.Api.Hubs
         private IUserService _userService;
         private Services.Localization.ILocalizationService _localizationService;
 
+        //Guards the shared maps below: hub calls run on separate threads
+        private static readonly object _lock = new object();
+
         //Format: auctionID/companyCode/userConnection
         private static ConcurrentDictionary<string, List<UserHubModel>> _connectedUsers
             = new ConcurrentDictionary<string, List<UserHubModel>>();
@@ -77,6 +80,8 @@ namespace alveLix.Api.Hubs
         #region Events
         protected override void Dispose(bool disposing)
         {
+            if (disposing)
+                _hubLifetimeScope.Dispose();
             base.Dispose(disposing);
         }
 
@@ -110,72 +115,75 @@ namespace alveLix.Api.Hubs
                 newUser = true;
             }
 
-            if (RedisHelper.IsOnline(redisUri))
-                _connectedUsers = _hubService.GetUserConnectionsForChat();
-
-            if (!_connectedUsers.ContainsKey(auctionId))
+            lock (_lock)
             {
-                _connectedUsers.TryAdd(auctionId, new List<UserHubModel>());
-            }
+                if (RedisHelper.IsOnline(redisUri))
+                    _connectedUsers = _hubService.GetUserConnectionsForChat();
 
-            var userConnection = _connectedUsers[auctionId].FirstOrDefault(u => u.CompanyCode == companyCode);
-
-            if (userConnection == null)
-            {
-                userConnection = new UserHubModel
+                if (!_connectedUsers.ContainsKey(auctionId))
                 {
-                    Connections = new Dictionary<string, string>() { { id, CommonHelper.GetIPAddress() } },
-                    AuctionChannel = auctionId,
-                    IsConnected = true,
-                    CompanyCode = companyCode,
-                };
-
-                _connectedUsers[auctionId].Add(userConnection);
-            }
-            else
-            {
-                userConnection.Connections.Add(id, CommonHelper.GetIPAddress());
-                userConnection.IsConnected = true;
-            }
-
-            //Notify others that user has just connected
-            Clients.Caller.onConnected(_connectedUsers[auctionId].Where(c => c.IsConnected).Select(c => new { companyCode = c.CompanyCode }));
-
-            _connectedUsers[auctionId].ToList().ForEach(userItem =>
-            {
-                if (userConnection != null && userConnection.Connections.Count > 0)
-                {
-                    var keys = userItem.Connections.Select(c => c.Key);
-
-                    foreach (var item in keys)
-                    {
-                        dynamic ue = new ExpandoObject();
-                        ue.id = user;
-                        ue.companyCode = companyCode;
-
-                        Clients.Client(item).onNewUserConnected(ue);
-                    }
+                    _connectedUsers.TryAdd(auctionId, new List<UserHubModel>());
                 }
-            });
 
-            if (RedisHelper.IsOnline(redisUri))
-                _mapUserChannel = _hubService.GetUserMappingForChat();
+                var userConnection = _connectedUsers[auctionId].FirstOrDefault(u => u.CompanyCode == companyCode);
 
-            _mapUserChannel.TryAdd(id, auctionId);
+                if (userConnection == null)
+                {
+                    userConnection = new UserHubModel
+                    {
+                        Connections = new Dictionary<string, string>() { { id, CommonHelper.GetIPAddress() } },
+                        AuctionChannel = auctionId,
+                        IsConnected = true,
+                        CompanyCode = companyCode,
+                    };
 
-            if (RedisHelper.IsOnline(redisUri))
-            {
-                _hubService.SaveUserConnectionsForChat(_connectedUsers);
-                _hubService.SaveUserMappingForChat(_mapUserChannel);
+                    _connectedUsers[auctionId].Add(userConnection);
+                }
+                else
+                {
+                    userConnection.Connections[id] = CommonHelper.GetIPAddress();
+                    userConnection.IsConnected = true;
+                }
+
+                //Notify others that user has just connected
+                Clients.Caller.onConnected(_connectedUsers[auctionId].Where(c => c.IsConnected).Select(c => new { companyCode = c.CompanyCode }));
+
+                _connectedUsers[auctionId].ToList().ForEach(userItem =>
+                {
+                    if (userConnection != null && userConnection.Connections.Count > 0)
+                    {
+                        var keys = userItem.Connections.Select(c => c.Key);
+
+                        foreach (var item in keys)
+                        {
+                            dynamic ue = new ExpandoObject();
+                            ue.id = user;
+                            ue.companyCode = companyCode;
+
+                            Clients.Client(item).onNewUserConnected(ue);
+                        }
+                    }
+                });
+
+                if (RedisHelper.IsOnline(redisUri))
+                    _mapUserChannel = _hubService.GetUserMappingForChat();
+
+                _mapUserChannel.TryAdd(id, auctionId);
+
+                if (RedisHelper.IsOnline(redisUri))
+                {
+                    _hubService.SaveUserConnectionsForChat(_connectedUsers);
+                    _hubService.SaveUserMappingForChat(_mapUserChannel);
+                }
+
+                if (newUser)
+                    _auditService.CreateEventLog(EventHistoryTypeEnum.Bidder, EventHistorySubTypeEnum.BidderRegister, Guid.Parse(auctionId),
+                        companyCode, userCode, CommonHelper.GetIPAddress(), string.Empty);
+
+                _auditService.CreateEventLog(EventHistoryTypeEnum.Message, EventHistorySubTypeEnum.JoinChat, Guid.Parse(auctionId),
+                    companyCode, userCode, _connectedUsers[auctionId].FirstOrDefault(c => c.CompanyCode == companyCode)
+                    .Connections.FirstOrDefault(c => c.Key == id).Value,string.Empty);
             }
-
-            if (newUser)
-                _auditService.CreateEventLog(EventHistoryTypeEnum.Bidder, EventHistorySubTypeEnum.BidderRegister, Guid.Parse(auctionId),
-                    companyCode, userCode, CommonHelper.GetIPAddress(), string.Empty);
-
-            _auditService.CreateEventLog(EventHistoryTypeEnum.Message, EventHistorySubTypeEnum.JoinChat, Guid.Parse(auctionId),
-                companyCode, userCode, _connectedUsers[auctionId].FirstOrDefault(c => c.CompanyCode == companyCode)
-                .Connections.FirstOrDefault(c => c.Key == id).Value,string.Empty);
 
         }
 
@@ -197,127 +205,130 @@ namespace alveLix.Api.Hubs
 
             auctionId = auctionId.ToLower();
 
-            if (RedisHelper.IsOnline(redisUri))
-                _connectedUsers = _hubService.GetUserConnectionsForChat();
-
-            if (!_connectedUsers.ContainsKey(auctionId))
+            lock (_lock)
             {
-                throw new HubException("Invalid auction",
-                        new { User = companyName, AuctionId = auctionId });
-            }
+                if (RedisHelper.IsOnline(redisUri))
+                    _connectedUsers = _hubService.GetUserConnectionsForChat();
 
-            foreach (var item in toCompanyCodes)
-            {
-                var user = _connectedUsers[auctionId].FirstOrDefault(cUser => cUser.CompanyCode == item);
-
-                if (user != null)
+                if (!_connectedUsers.ContainsKey(auctionId))
                 {
-                    msgUsrList.Add(user.CompanyCode);
+                    throw new HubException("Invalid auction",
+                            new { User = companyName, AuctionId = auctionId });
+                }
+
+                foreach (var item in toCompanyCodes)
+                {
+                    var user = _connectedUsers[auctionId].FirstOrDefault(cUser => cUser.CompanyCode == item);
+
+                    if (user != null)
+                    {
+                        msgUsrList.Add(user.CompanyCode);
+                    }
+                    else
+                    {
+                        var u = new UserHubModel
+                        {
+                            Connections = new Dictionary<string, string>(),
+                            AuctionChannel = auctionId,
+                            IsConnected = false,
+                            CompanyCode = item
+                        };
+
+                        _connectedUsers[auctionId].Add(u);
+                        msgUsrList.Add(u.CompanyCode);
+                    }
+                }
+
+                var fromUser = _connectedUsers[auctionId].FirstOrDefault(cUser => cUser.CompanyCode == fromCompanyCode);
+
+                if (fromUser != null)
+                {
+                    msgUsrList.Add(fromUser.CompanyCode);
                 }
                 else
                 {
-                    var u = new UserHubModel
-                    {
-                        Connections = new Dictionary<string, string>() { { Context.ConnectionId, CommonHelper.GetIPAddress() } },
-                        AuctionChannel = auctionId,
-                        IsConnected = false,
-                        CompanyCode = item
-                    };
-
-                    _connectedUsers[auctionId].Add(u);
-                    msgUsrList.Add(u.CompanyCode);
+                    throw new HubException("Authenticated user does not exist in current auction",
+                        new { User = companyName, AuctionId = auctionId });
                 }
-            }
 
-            var fromUser = _connectedUsers[auctionId].FirstOrDefault(cUser => cUser.CompanyCode == fromCompanyCode);
+                msgUsrList.Sort();
 
-            if (fromUser != null)
-            {
-                msgUsrList.Add(fromUser.CompanyCode);
-            }
-            else
-            {
-                throw new HubException("Authenticated user does not exist in current auction",
-                    new { User = companyName, AuctionId = auctionId });
-            }
+                //Unique identifier for a group "auctionid;companycode;companycode"
+                string allUserIds = $"{auctionId};{String.Join(";", msgUsrList)}";
 
-            msgUsrList.Sort();
+                if (RedisHelper.IsOnline(redisUri))
+                    _groups = _hubService.GetGroupMappingForChat();
 
-            //Unique identifier for a group "auctionid;companycode;companycode"
-            string allUserIds = $"{auctionId};{String.Join(";", msgUsrList)}";
-
-            if (RedisHelper.IsOnline(redisUri))
-                _groups = _hubService.GetGroupMappingForChat();
-
-            if (!_groups.ContainsKey(auctionId))
-            {
-                _groups.TryAdd(auctionId, new List<string>());
-            }
-
-            var type = _groups[auctionId].FirstOrDefault(gKey => allUserIds == gKey);
-
-            if (type == null)
-            {
-                _groups[auctionId].Add(allUserIds);
-            }
-
-            //To specified users in toCompanyCodes
-            toCompanyCodes.ForEach(companyCode =>
-            {
-                var userRec = _connectedUsers[auctionId].FirstOrDefault(cUser => cUser.CompanyCode == companyCode);
-
-                if (userRec != null)
+                if (!_groups.ContainsKey(auctionId))
                 {
-                    var keys = userRec.Connections.Select(c => c.Key);
+                    _groups.TryAdd(auctionId, new List<string>());
+                }
+
+                var type = _groups[auctionId].FirstOrDefault(gKey => allUserIds == gKey);
+
+                if (type == null)
+                {
+                    _groups[auctionId].Add(allUserIds);
+                }
+
+                //To specified users in toCompanyCodes
+                toCompanyCodes.ForEach(companyCode =>
+                {
+                    var userRec = _connectedUsers[auctionId].FirstOrDefault(cUser => cUser.CompanyCode == companyCode);
+
+                    if (userRec != null)
+                    {
+                        var keys = userRec.Connections.Select(c => c.Key);
+
+                        foreach (var key in keys)
+                        {
+                            Clients.Client(key).messageReceived(allUserIds, fromCompanyCode, toCompanyCodes, message, msgDate);
+                        }
+                    }
+                });
+
+                //To message sender only
+                var fromUserRec = _connectedUsers[auctionId].FirstOrDefault(cUser => cUser.CompanyCode == fromCompanyCode);
+
+                if (fromUserRec != null)
+                {
+                    var keys = fromUserRec.Connections.Select(c => c.Key);
 
                     foreach (var key in keys)
                     {
                         Clients.Client(key).messageReceived(allUserIds, fromCompanyCode, toCompanyCodes, message, msgDate);
                     }
                 }
-            });
 
-            //To message sender only
-            var fromUserRec = _connectedUsers[auctionId].FirstOrDefault(cUser => cUser.CompanyCode == fromCompanyCode);
+                if (RedisHelper.IsOnline(redisUri))
+                    _hubService.SaveGroupMappingForChat(_groups);
 
-            if (fromUserRec != null)
-            {
-                var keys = fromUserRec.Connections.Select(c => c.Key);
+                var sendDetails = "MessageSent|||";
 
-                foreach (var key in keys)
+                foreach (var item in msgUsrList)
                 {
-                    Clients.Client(key).messageReceived(allUserIds, fromCompanyCode, toCompanyCodes, message, msgDate);
+                    if (item != fromCompanyCode)
+                        sendDetails += item + "|||";
                 }
+
+                sendDetails += message;
+
+                //Log message to DB
+                _chatService.SaveMessage(new ChatModel
+                {
+                    AuctionId = auctionId,
+                    RecipientsCode = toCompanyCodes,
+                    Content = message,
+                    Key = allUserIds,
+                    SendDate = msgDate,
+                    CompanyName = companyName,
+                    UserName = userName,
+                    CompanyCode = fromCompanyCode
+                });
+
+                _auditService.CreateEventLog(EventHistoryTypeEnum.Message, EventHistorySubTypeEnum.SentChatMessage, Guid.Parse(auctionId),
+                    fromCompanyCode, userCode, CommonHelper.GetIPAddress(), sendDetails);
             }
-
-            if (RedisHelper.IsOnline(redisUri))
-                _hubService.SaveGroupMappingForChat(_groups);
-
-            var sendDetails = "MessageSent|||";
-
-            foreach (var item in msgUsrList)
-            {
-                if (item != fromCompanyCode)
-                    sendDetails += item + "|||";
-            }
-
-            sendDetails += message;
-
-            //Log message to DB
-            _chatService.SaveMessage(new ChatModel
-            {
-                AuctionId = auctionId,
-                RecipientsCode = toCompanyCodes,
-                Content = message,
-                Key = allUserIds,
-                SendDate = msgDate,
-                CompanyName = companyName,
-                UserName = userName,
-                CompanyCode = fromCompanyCode
-            });
-
-            _auditService.CreateEventLog(EventHistoryTypeEnum.Message, EventHistorySubTypeEnum.SentChatMessage, Guid.Parse(auctionId),
-                fromCompanyCode, userCode, CommonHelper.GetIPAddress(), sendDetails);
         }
 
         public override Task OnDisconnected(bool temp)
@@ -329,59 +340,62 @@ namespace alveLix.Api.Hubs
             string companyCode = identity.Claims.FirstOrDefault(c => c.Type == ClaimLoggedInCompanyCodeAttribute).Value;
             string userCode = identity.Claims.FirstOrDefault(c => c.Type == ClaimLoggedInUserCodeAttribute).Value;
 
-            if (RedisHelper.IsOnline(redisUri))
+            lock (_lock)
             {
-                _mapUserChannel = _hubService.GetUserMappingForChat();
-                _connectedUsers = _hubService.GetUserConnectionsForChat();
-            }
-
-            if (!_mapUserChannel.ContainsKey(id))
-            {
-                throw new HubException("User does not connected previously on this hub",
-                        new { User = user, AuctionId = string.Empty });
-            }
-
-            string auctionId = _mapUserChannel[id];
-
-            var cu = _connectedUsers[auctionId].FirstOrDefault(u => u.Connections.FirstOrDefault(c => c.Key == id).Key != null);
-
-            if (cu == null)
-            {
-                throw new HubException("User does not connected previously on this hub",
-                        new { User = user, AuctionId = string.Empty });
-            }
-
-            string ipAddress = cu.Connections.FirstOrDefault(c => c.Key == id).Value;
-
-            cu.Connections.Remove(id);
-
-            string cID = string.Empty;
-            _mapUserChannel.TryRemove(id, out cID);
-
-            if (!(cu.Connections.Count > 0))
-            {
-                cu.IsConnected = false;
-                _connectedUsers[auctionId].ForEach(userItem =>
+                if (RedisHelper.IsOnline(redisUri))
                 {
-                    var keys = userItem.Connections.Select(c => c.Key);
+                    _mapUserChannel = _hubService.GetUserMappingForChat();
+                    _connectedUsers = _hubService.GetUserConnectionsForChat();
+                }
 
-                    foreach (var item in keys)
+                if (!_mapUserChannel.ContainsKey(id))
+                {
+                    throw new HubException("User does not connected previously on this hub",
+                            new { User = user, AuctionId = string.Empty });
+                }
+
+                string auctionId = _mapUserChannel[id];
+
+                var cu = _connectedUsers[auctionId].FirstOrDefault(u => u.Connections.FirstOrDefault(c => c.Key == id).Key != null);
+
+                if (cu == null)
+                {
+                    throw new HubException("User does not connected previously on this hub",
+                            new { User = user, AuctionId = string.Empty });
+                }
+
+                string ipAddress = cu.Connections.FirstOrDefault(c => c.Key == id).Value;
+
+                cu.Connections.Remove(id);
+
+                string cID = string.Empty;
+                _mapUserChannel.TryRemove(id, out cID);
+
+                if (!(cu.Connections.Count > 0))
+                {
+                    cu.IsConnected = false;
+                    _connectedUsers[auctionId].ForEach(userItem =>
                     {
-                        dynamic ue = new ExpandoObject();
-                        ue.companyCode = cu.CompanyCode;
-                        Clients.Client(item).onUserDisconnected(ue);
-                    }
-                });
-            }
+                        var keys = userItem.Connections.Select(c => c.Key);
 
-            if (RedisHelper.IsOnline(redisUri))
-            {
-                _hubService.SaveUserConnectionsForChat(_connectedUsers);
-                _hubService.SaveUserMappingForChat(_mapUserChannel);
-            }
+                        foreach (var item in keys)
+                        {
+                            dynamic ue = new ExpandoObject();
+                            ue.companyCode = cu.CompanyCode;
+                            Clients.Client(item).onUserDisconnected(ue);
+                        }
+                    });
+                }
 
-            _auditService.CreateEventLog(EventHistoryTypeEnum.Message, EventHistorySubTypeEnum.LeftChat, Guid.Parse(auctionId),
-                companyCode, userCode, ipAddress, string.Empty);
+                if (RedisHelper.IsOnline(redisUri))
+                {
+                    _hubService.SaveUserConnectionsForChat(_connectedUsers);
+                    _hubService.SaveUserMappingForChat(_mapUserChannel);
+                }
+
+                _auditService.CreateEventLog(EventHistoryTypeEnum.Message, EventHistorySubTypeEnum.LeftChat, Guid.Parse(auctionId),
+                    companyCode, userCode, ipAddress, string.Empty);
+            }
 
             return base.OnDisconnected(temp);
         }

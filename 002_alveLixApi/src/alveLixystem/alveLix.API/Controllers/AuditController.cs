@@ -91,7 +91,10 @@ namespace alveLix.Api.Controllers
         [Route("SetStartBiddingAudit")]
         public HttpResponseMessage SetStartBiddingAudit(string auctionId)
         {
-            _auditService.CreateEventLog(EventHistoryTypeEnum.Auction, EventHistorySubTypeEnum.StartBidding, Guid.Parse(auctionId),
+            Guid _auctionId;
+            if (!Guid.TryParse(auctionId, out _auctionId))
+                return Request.CreateResponse(HttpStatusCode.NotAcceptable);
+            _auditService.CreateEventLog(EventHistoryTypeEnum.Auction, EventHistorySubTypeEnum.StartBidding, _auctionId,
                                          CommonHelper.GetCurrentCompanyCode(this.Request), CommonHelper.GetCurrentUserCode(this.Request),
                                          CommonHelper.GetIPAddress(), string.Empty);
             return Request.CreateResponse(HttpStatusCode.OK);
@@ -102,7 +105,10 @@ namespace alveLix.Api.Controllers
         [Route("SetSubmitBiddingAudit")]
         public HttpResponseMessage SetSubmitBiddingAudit(string auctionId)
         {
-            _auditService.CreateEventLog(EventHistoryTypeEnum.Auction, EventHistorySubTypeEnum.SubmitBidding, Guid.Parse(auctionId),
+            Guid _auctionId;
+            if (!Guid.TryParse(auctionId, out _auctionId))
+                return Request.CreateResponse(HttpStatusCode.NotAcceptable);
+            _auditService.CreateEventLog(EventHistoryTypeEnum.Auction, EventHistorySubTypeEnum.SubmitBidding, _auctionId,
                                          CommonHelper.GetCurrentCompanyCode(this.Request), CommonHelper.GetCurrentUserCode(this.Request),
                                          CommonHelper.GetIPAddress(), string.Empty);
             return Request.CreateResponse(HttpStatusCode.OK);

@@ -126,13 +126,13 @@ namespace alveLix.Api.Controllers
         public async Task<HttpResponseMessage> GetResourceExcelReport()
         {
             string fileName = "ResourcesXLS.xls";
-            string filePath = HttpContext.Current.Server.MapPath("~/Reports/" + fileName);
+            string filePath = HttpContext.Current.Server.MapPath("~/Reports/" + Guid.NewGuid() + "_" + fileName);
 
             await _localizationService.GetResourcesExcelReport(filePath);
 
             HttpResponseMessage result = null;
             result = Request.CreateResponse(HttpStatusCode.OK);
-            result.Content = new StreamContent(new FileStream(filePath, FileMode.Open));
+            result.Content = new StreamContent(new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose));
             result.Content.Headers.ContentDisposition = new ContentDispositionHeaderValue("attachment");
             result.Content.Headers.ContentDisposition.FileName = fileName;
             return result;

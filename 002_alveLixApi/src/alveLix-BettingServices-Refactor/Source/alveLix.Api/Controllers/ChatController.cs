@@ -101,7 +101,7 @@ namespace alveLix.Api.Controllers
         [Route("ExportConversation")]
         public HttpResponseMessage ExportConversation(string key, string auctionId, string languageCode)
         {
-            string fileName = "Conversation_" + key.Replace(";", "_") + ".pdf";
+            string fileName = System.IO.Path.GetFileName("Conversation_" + key.Replace(";", "_") + ".pdf");
             string filePath = HttpContext.Current.Server.MapPath("~/Conversations/" + fileName);
             var currentCompany = CommonHelper.GetCurrentCompanyCode(Request);
             _chatService.CreateExportConversationFile(key, filePath, currentCompany, auctionId, languageCode);
