@@ -53,7 +53,13 @@ namespace alveLix.Services
                         subscription.SubscribeToChannels(subscribeToChannelName);
                     }
                 }
-                catch { };
+                catch (Exception ex)
+                {
+                    // reported, then subscribed again: the channel's messages keep arriving
+                    System.Diagnostics.Trace.TraceError("Subscription to " + subscribeToChannelName + " ended: " + ex);
+                    System.Threading.Thread.Sleep(1000);
+                    StartThread(subscribeToChannelName, onMessage);
+                };
             });
         }
     }

@@ -65,7 +65,8 @@ namespace alveLix.Services.Models
 
             totalRecordsDisplay = data.Count();
 
-            data = data.OrderBy(sortForOrderBy);
+            if (sortForOrderBy.Length != 0)
+                data = data.OrderBy(sortForOrderBy);
 
             data = data.Skip(DTParams.iDisplayStart).Take(DTParams.iDisplayLength);
 

@@ -33,6 +33,6 @@ namespace alveLix.Core.Domain.Common
     public class TimesZone : BaseEntity
     {
         public string Code { get; set; }
-        public int Difference { get; set; }
+        public double Difference { get; set; }
     }
 }

@@ -89,9 +89,11 @@ namespace alveLix.Services.Audit
             }
             catch (Exception ex)
             {
-                var eventLog = new EventLog();
-                eventLog.Source = "AuditService";
-                eventLog.WriteEntry(auctionId.ToString() + System.Environment.NewLine + ex.GetAllMessagesAndStackTrace(), EventLogEntryType.Error);
+                using (var eventLog = new EventLog())
+                {
+                    eventLog.Source = "AuditService";
+                    eventLog.WriteEntry(auctionId.ToString() + System.Environment.NewLine + ex.GetAllMessagesAndStackTrace(), EventLogEntryType.Error);
+                }
             }
         }
 
@@ -220,9 +222,11 @@ namespace alveLix.Services.Audit
             }
             catch (Exception ex)
             {
-                var eventLog = new EventLog();
-                eventLog.Source = "AuditService";
-                eventLog.WriteEntry(auctionId.ToString() + System.Environment.NewLine + ex.GetAllMessagesAndStackTrace(), EventLogEntryType.Error);
+                using (var eventLog = new EventLog())
+                {
+                    eventLog.Source = "AuditService";
+                    eventLog.WriteEntry(auctionId.ToString() + System.Environment.NewLine + ex.GetAllMessagesAndStackTrace(), EventLogEntryType.Error);
+                }
             }
         }
 

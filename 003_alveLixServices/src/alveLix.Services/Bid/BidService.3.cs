@@ -178,12 +178,12 @@ namespace alveLix.Services.Bid
                 {
                     bestBidId = bids.Select(c => c.BidId).FirstOrDefault();
                     companyBidId = bids1.Select(c => c.BidId).FirstOrDefault();
-                    listOfBid.AddRange(supplierBids.Where(c => c.IsLot == true));
+                    listOfBid.AddRange(supplierBids.Where(c => c.IsLot == true && c.BidId == bestBidId));
                 }
 
                 if (bids1 != null && bids1.Count() > 0 && companyBidId != bestBidId)
                 {
-                    listOfBid.AddRange(supplierBids.Where(c => c.IsLot == true));
+                    listOfBid.AddRange(supplierBids.Where(c => c.IsLot == true && c.CompanyCode == companyCode && c.BidId == companyBidId));
                 }
             }
             return listOfBid;

@@ -77,7 +77,8 @@ namespace alveLix.Services.Bid
                 SumUnitPrice = currentBidItem.BidValue,
                 IsLot = false,
                 IsGlobal = false,
-                CompanyCode = companyCode
+                CompanyCode = companyCode,
+                Date = DateTime.UtcNow
             });
 
             IOrderedEnumerable<BiddingBid> items;
@@ -176,8 +177,8 @@ namespace alveLix.Services.Bid
             };
 
             _cacheService.Set<BiddingBid>(biddingBidGlobal, "hash:biddingbid:id>auctionid", bidData.AuctionId, "Id");
-            if (!string.IsNullOrEmpty(bidData.LotInternalId))
-                _cacheService.Set<BiddingBid>(biddingBidGlobal, "hash:biddingbid:lotid>auctionid", bidData.LotInternalId, "Id");
+            if (!string.IsNullOrEmpty(lotInternalId))
+                _cacheService.Set<BiddingBid>(biddingBidGlobal, "hash:biddingbid:lotid>auctionid", lotInternalId, "Id");
 
             //Add to Redis queue
             var result = _cacheService.PublishMessage("Bid", biddingBidGlobal);

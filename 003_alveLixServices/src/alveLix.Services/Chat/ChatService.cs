@@ -277,7 +277,8 @@ namespace alveLix.Services.Chat
 				var bidderList = _auctionService.GetBiddersList(auctionId).Where(c => c.CompanyCode != companyCode).Select(c => c.Id).ToList();
 
 				var list = _cacheService.GetAll<ChatHistory>().Where(c => c.AuctionId == lookupGuid &&
-						c.ChatHistoryRecipients.Any(r => bidderList.Contains(r.CompanyId))
+						c.ChatHistoryRecipients.Any(r => bidderList.Contains(r.CompanyId)) &&
+						(c.CompanyCode.Equals(companyCode, StringComparison.InvariantCultureIgnoreCase) || c.ChatHistoryRecipients.Any(r => r.CompanyCode.Equals(companyCode, StringComparison.InvariantCultureIgnoreCase)))
 						).OrderByDescending(c => c.SendDate).
 						Select(c => new ChatModel()
 						{
@@ -299,7 +300,8 @@ namespace alveLix.Services.Chat
 				{
 					//chatList filtered by auction and recipients
 					var listAux = _chatHistoryRepository.TableNoTracking.Include(ch => ch.ChatHistoryRecipients).
-						Where(c => c.AuctionId == lookupGuid && c.ChatHistoryRecipients.Any(r => bidderList.Contains(r.CompanyId))).OrderByDescending(c => c.SendDate).
+						Where(c => c.AuctionId == lookupGuid && c.ChatHistoryRecipients.Any(r => bidderList.Contains(r.CompanyId)) &&
+						(c.CompanyCode.ToLower() == companyCode.ToLower() || c.ChatHistoryRecipients.Any(r => r.CompanyCode.ToLower() == companyCode.ToLower()))).OrderByDescending(c => c.SendDate).
 						Select(c => new ChatModel()
 						{
 							AuctionId = auctionId,
@@ -326,7 +328,8 @@ namespace alveLix.Services.Chat
 				};
 				
 				var list = _cacheService.GetAll<ChatHistory>().Where(c => c.AuctionId == lookupGuid &&
-						(c.Content.Contains(search) || c.ChatHistoryRecipients.Any(r => userSearchData.userSearchList.Contains(r.CompanyId)))
+						(c.Content.Contains(search) || c.ChatHistoryRecipients.Any(r => userSearchData.userSearchList.Contains(r.CompanyId))) &&
+						(c.CompanyCode.Equals(companyCode, StringComparison.InvariantCultureIgnoreCase) || c.ChatHistoryRecipients.Any(r => r.CompanyCode.Equals(companyCode, StringComparison.InvariantCultureIgnoreCase)))
 						).
 						OrderByDescending(c => c.SendDate).
 						Select(c => new ChatModel()
@@ -350,7 +353,8 @@ namespace alveLix.Services.Chat
 					//chatList filtered by auction, content and recipients
 					var listAux = _chatHistoryRepository.TableNoTracking.Include(ch => ch.ChatHistoryRecipients).
 						Where(c => c.AuctionId == lookupGuid &&
-						(c.Content.Contains(search) || c.ChatHistoryRecipients.Any(r => userSearchData.userSearchList.Contains(r.CompanyId)))).
+						(c.Content.Contains(search) || c.ChatHistoryRecipients.Any(r => userSearchData.userSearchList.Contains(r.CompanyId))) &&
+						(c.CompanyCode.ToLower() == companyCode.ToLower() || c.ChatHistoryRecipients.Any(r => r.CompanyCode.ToLower() == companyCode.ToLower()))).
 						OrderByDescending(c => c.SendDate).
 						Select(c => new ChatModel()
 						{
@@ -444,14 +448,14 @@ namespace alveLix.Services.Chat
 			List<ChatModel> ChatModelList = new List<ChatModel>();
 
 			//Gets the list of keys ordered by SendDate desc
-			var companyKeys = GetCompanyMessagesKeys(auctionId, companyCode, pageIndex, pageSize);
+			var companyKeys = GetCompanyMessagesKeys(auctionId, companyCode, 0, int.MaxValue);
 
 			//Build the list
 			if (companyKeys == null)
 				return null;
 			else
 			{
-				companyKeys = companyKeys.Distinct().ToList();
+				companyKeys = new PagedList<string>(companyKeys.Distinct(), pageIndex, pageSize);
 				companyKeys.ForEach(key => {
 					//Gets the messages of the key
 					var queueChatMessagesByKey = GetLastMessagesByKey(key);
@@ -538,7 +542,7 @@ namespace alveLix.Services.Chat
 		private List<string> GetRecipientsFromMessage(Guid messageId)
 		{
 			var companyRecipiensList = _cacheService.GetAll<ChatHistoryRecipient>().
-				Where(c => c.Id == messageId).Select(c => c.CompanyName).ToList();
+				Where(c => c.ChatHistoryId == messageId).Select(c => c.CompanyCode).ToList();
 
 			if (companyRecipiensList.Count == 0)
 			{
@@ -546,7 +550,7 @@ namespace alveLix.Services.Chat
 					.Where(c => c.Id == messageId).FirstOrDefault();
 				if (conversation != null)
 				{
-					companyRecipiensList = conversation.ChatHistoryRecipients.Select(c => c.CompanyName).ToList();
+					companyRecipiensList = conversation.ChatHistoryRecipients.Select(c => c.CompanyCode).ToList();
 				}
 			}
 
@@ -639,7 +643,7 @@ namespace alveLix.Services.Chat
 				}
 				conversationRow += bidders[message.CompanyCode] + " --> " + recipients + "<br />";
 				conversationRow += (timezoneDifferencePerAuction.HasValue ? message.CreatedOnUtc.AddHours(timezoneDifferencePerAuction.Value) : message.CreatedOnUtc) + "<br />";
-				conversationRow += message.Content + "<br />";
+				conversationRow += System.Net.WebUtility.HtmlEncode(message.Content) + "<br />";
 				conversationRow += "---<br /><br />";
 			}
 			conversationRow += "</div>";

@@ -124,7 +124,9 @@ namespace alveLix.Services.Common
             if (String.IsNullOrEmpty(code))
                 throw new ArgumentNullException("Code parameter could not be null");
 
-            _colorRepository.Delete(_colorRepository.GetById(code));
+            var color = _colorRepository.GetById(code);
+            _cacheService.Delete(color);
+            _colorRepository.Delete(color);
         }
         #endregion
 
@@ -270,7 +272,9 @@ namespace alveLix.Services.Common
             if (String.IsNullOrEmpty(code))
                 throw new ArgumentNullException("Code parameter could not be null");
 
-            _customerRepository.Delete(_customerRepository.GetById(code));
+            var customer = _customerRepository.GetById(code);
+            _cacheService.Delete(customer);
+            _customerRepository.Delete(customer);
         }
         #endregion
 

@@ -17,9 +17,9 @@ namespace alveLix.Services.Helpers
 {
     public class ExcelHelper
     {
-        static double _timeZoneDiff;
-        static string _languageCode;
-        static string _marketCode;
+        [ThreadStatic] static double _timeZoneDiff;
+        [ThreadStatic] static string _languageCode;
+        [ThreadStatic] static string _marketCode;
 
         public void GenerateAuctionXLS(string auctionId, Auction auction, List<BiddingBid> biddingBids, List<User> users, Dictionary<string, string> translations, string filePath, double timeZoneDiff, string languageCode, string marketCode)
         {
@@ -609,7 +609,7 @@ namespace alveLix.Services.Helpers
                                 ws2.Cells[line, 5 + senderNumber].Value = AuxHelper.FormatCurrency(bestPriceBid.Total * priceListItem.Quantity, auction.CurrencyCode);
                                 ws2.Cells[line, 6 + senderNumber].Value = bidders.First(c => c.CompanyCode == bestPriceBid.CompanyCode).CompanyName;
                                 ws2.Cells[line, 7 + senderNumber].Value = AuxHelper.FormatCurrency(lotSavings, auction.CurrencyCode);
-                                ws2.Cells[line, 8 + senderNumber].Value = (Math.Abs(lotSavings) / lotInitialPrice).ToString("P");
+                                ws2.Cells[line, 8 + senderNumber].Value = lotInitialPrice == 0 ? lotInitialPrice.ToString("P") : (Math.Abs(lotSavings) / lotInitialPrice).ToString("P");
 
                                 using (var rg = ws2.Cells[line, 1, line, lastcol])
                                 {
@@ -660,7 +660,7 @@ namespace alveLix.Services.Helpers
                                 ws2.Cells[line, 5 + senderNumber].Value = bestQuantitativeBid.Total.ToString("0.00");
                                 ws2.Cells[line, 6 + senderNumber].Value = bidders.First(c => c.CompanyCode == bestQuantitativeBid.CompanyCode).CompanyName;
                                 ws2.Cells[line, 7 + senderNumber].Value = lotSavings.ToString("0.00");
-                                ws2.Cells[line, 8 + senderNumber].Value = (Math.Abs(lotSavings) / lotInitialPrice).ToString("P");
+                                ws2.Cells[line, 8 + senderNumber].Value = lotInitialPrice == 0 ? lotInitialPrice.ToString("P") : (Math.Abs(lotSavings) / lotInitialPrice).ToString("P");
 
                                 using (var rg = ws2.Cells[line, 1, line, lastcol])
                                 {
@@ -936,7 +936,7 @@ namespace alveLix.Services.Helpers
                                 ws3.Cells[line, 10].Value = AuxHelper.FormatCurrency(bestBid_lotSumUnitPrice, auction.CurrencyCode);
                                 ws3.Cells[line, 11].Value = AuxHelper.FormatCurrency(lotSavings, auction.CurrencyCode);
                                 ws3.Cells[line, 12].Value = AuxHelper.FormatCurrency(lotSavings, auction.CurrencyCode);
-                                ws3.Cells[line, 13].Value = (Math.Abs(lotSavings / lotInitialPrice)).ToString("0.00 %");
+                                ws3.Cells[line, 13].Value = lotInitialPrice == 0 ? lotInitialPrice.ToString("0.00 %") : (Math.Abs(lotSavings / lotInitialPrice)).ToString("0.00 %");
                                 ws3.Cells[line, 14].Value = AuxHelper.FormatCurrency(firstBidlot, auction.CurrencyCode);
                                 ws3.Cells[line, 15].Value = AuxHelper.FormatCurrency(lotDelta, auction.CurrencyCode);
                                 ws3.Cells[line, 16].Value = AuxHelper.FormatCurrency(lotDelta, auction.CurrencyCode);
@@ -1037,12 +1037,12 @@ namespace alveLix.Services.Helpers
                     {
                         line++;
                         ws4.Cells[line, 1].Value = priceListItem.InternalReference;
-                        ws4.Cells[line, 2].Value = "";
-                        ws4.Cells[line, 3].Value = "";
-                        ws4.Cells[line, 4].Value = priceListItem.Description;
-                        ws4.Cells[line, 5].Value = priceListItem.Unit;
-                        ws4.Cells[line, 6].Value = priceListItem.Quantity;
-                        ws4.Cells[line, 7].Value = priceListItem.InitialPrice;
+                        ws4.Cells[line, 2].Value = priceListItem.Description;
+                        ws4.Cells[line, 3].Value = priceListItem.Unit;
+                        ws4.Cells[line, 4].Value = priceListItem.Quantity;
+                        ws4.Cells[line, 5].Value = priceListItem.InitialPrice;
+                        ws4.Cells[line, 6].Value = "";
+                        ws4.Cells[line, 7].Value = "";
                         ws4.Cells[line, 8].Value = "";
                         ws4.Cells[line, 9].Value = "";
                         ws4.Cells[line, 10].Value = "";
@@ -1089,7 +1089,7 @@ namespace alveLix.Services.Helpers
                         ws4.Cells[line, 9].Value = AuxHelper.FormatCurrency(lotUnitPrice, auction.CurrencyCode);
                         ws4.Cells[line, 10].Value = AuxHelper.FormatCurrency(lotSavings, auction.CurrencyCode);
                         ws4.Cells[line, 11].Value = AuxHelper.FormatCurrency(lotSavings, auction.CurrencyCode);
-                        ws4.Cells[line, 12].Value = (Math.Abs(lotSavings / lotInitialUnitPrice)).ToString("0.00 %");
+                        ws4.Cells[line, 12].Value = lotInitialUnitPrice == 0 ? lotInitialUnitPrice.ToString("0.00 %") : (Math.Abs(lotSavings / lotInitialUnitPrice)).ToString("0.00 %");
                         ws4.Cells[line, 13].Value = AuxHelper.FormatCurrency(fistBid, auction.CurrencyCode);
                         ws4.Cells[line, 14].Value = AuxHelper.FormatCurrency(lotDelta, auction.CurrencyCode);
                         ws4.Cells[line, 15].Value = AuxHelper.FormatCurrency(lotDelta, auction.CurrencyCode);
@@ -1114,9 +1114,9 @@ namespace alveLix.Services.Helpers
                     {
                         line++;
                         ws4.Cells[line, 1].Value = quantitative.InternalReference;
-                        ws4.Cells[line, 2].Value = "";
-                        ws4.Cells[line, 3].Value = "";
-                        ws4.Cells[line, 4].Value = quantitative.QuestionContent;
+                        ws4.Cells[line, 2].Value = quantitative.QuestionContent;
+                        ws4.Cells[line, 3].Value = quantitative.QuestionValue;
+                        ws4.Cells[line, 4].Value = "";
                         ws4.Cells[line, 5].Value = quantitative.QuestionValue;
                         ws4.Cells[line, 6].Value = "";
                         ws4.Cells[line, 7].Value = "";
@@ -1166,7 +1166,7 @@ namespace alveLix.Services.Helpers
                         ws4.Cells[line, 9].Value = lotUnitPrice.ToString("0.00");
                         ws4.Cells[line, 10].Value = lotSavings.ToString("0.00");
                         ws4.Cells[line, 11].Value = lotSavings.ToString("0.00");
-                        ws4.Cells[line, 12].Value = (Math.Abs(lotSavings / lotInitialUnitPrice)).ToString("0.00 %");
+                        ws4.Cells[line, 12].Value = lotInitialUnitPrice == 0 ? lotInitialUnitPrice.ToString("0.00 %") : (Math.Abs(lotSavings / lotInitialUnitPrice)).ToString("0.00 %");
                         ws4.Cells[line, 13].Value = fistBid.ToString("0.00");
                         ws4.Cells[line, 14].Value = lotDelta.ToString("0.00");
                         ws4.Cells[line, 15].Value = lotDelta.ToString("0.00");
@@ -1268,9 +1268,9 @@ namespace alveLix.Services.Helpers
             var line = 1;
             foreach (var chat in auction.ChatHistories)
             {
-                line++;
                 foreach (var chatRecipient in chat.ChatHistoryRecipients)
                 {
+                    line++;
                     ws5.Cells[line, 1].Value = chat.SendDate.AddHours(_timeZoneDiff).ToString("dd/MM/yyyy HH:mm:ss");
                     ws5.Cells[line, 2].Value = chat.CompanyName + "(" + chat.CreatedBy + ")";
                     ws5.Cells[line, 3].Value = chatRecipient.CompanyName;

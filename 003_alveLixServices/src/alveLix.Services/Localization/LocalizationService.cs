@@ -235,7 +235,7 @@ namespace alveLix.Services.Localization
 
             resources = _cacheService.GetAll<ResourceLocaleString>().Where(c => c.LanguageCode == languageCode && c.ResourceMarketCode == marketCode && c.CustomerId == auction.CustomerId).ToList();
 
-            if (resources.Count() == 0)
+            if (resources.Count() < _resourceLocaleStringRepository.TableNoTracking.Count(c => c.LanguageCode.ToLower() == languageCode.ToLower() && c.ResourceMarketCode.ToLower() == marketCode.ToLower() && c.CustomerId == auction.CustomerId))
             {
                 resources = _resourceLocaleStringRepository.TableNoTracking.Where(c => c.LanguageCode.ToLower() == languageCode.ToLower() && c.ResourceMarketCode.ToLower() == marketCode.ToLower() && c.CustomerId == auction.CustomerId).ToList();
 
@@ -258,7 +258,7 @@ namespace alveLix.Services.Localization
 
             resources = _cacheService.GetAll<ResourceLocaleString>().Where(c => c.LanguageCode == languageCode).ToList();
 
-            if (resources.Count() == 0)
+            if (resources.Count() < _resourceLocaleStringRepository.TableNoTracking.Count(c => c.LanguageCode.ToLower() == languageCode.ToLower()))
             {
                 resources = _resourceLocaleStringRepository.TableNoTracking.Where(c => c.LanguageCode.ToLower() == languageCode.ToLower()).ToList();
 
@@ -268,7 +268,7 @@ namespace alveLix.Services.Localization
                 }
             }
 
-            return resources.Distinct().ToDictionary(c => c.ResourceName, c => c.ResourceValue);
+            return resources.Distinct().GroupBy(c => c.ResourceName).ToDictionary(g => g.Key, g => g.First().ResourceValue);
         }
 
         public virtual Dictionary<string, string> GetResourcesLocaleString(string languageCode, string scope)
@@ -283,7 +283,7 @@ namespace alveLix.Services.Localization
             {
                 resources = _cacheService.GetAll<ResourceLocaleString>().Where(c => c.LanguageCode == languageCode && homeResourceItems.Contains(c.ResourceName)).ToList();
 
-                if (resources.Count() == 0)
+                if (resources.Count() < _resourceLocaleStringRepository.TableNoTracking.Count(c => c.LanguageCode.ToLower() == languageCode.ToLower() && homeResourceItems.Contains(c.ResourceName)))
                 {
                     resources = _resourceLocaleStringRepository.TableNoTracking.Where(c => c.LanguageCode.ToLower() == languageCode.ToLower() && homeResourceItems.Contains(c.ResourceName)).ToList();
 
@@ -293,7 +293,7 @@ namespace alveLix.Services.Localization
                     }
                 }
 
-                return resources.ToDictionary(c => c.ResourceName, c => c.ResourceValue);
+                return resources.GroupBy(c => c.ResourceName).ToDictionary(g => g.Key, g => g.First().ResourceValue);
             }
             else
                 return GetResourcesLocaleString(languageCode);
@@ -340,7 +340,7 @@ namespace alveLix.Services.Localization
 
             var query = _cacheService.GetAll<ResourceLocaleString>();
 
-            if (query.Count() == 0)
+            if (query.Count() < _resourceLocaleStringRepository.TableNoTracking.Count())
             {
                 query = _resourceLocaleStringRepository.TableNoTracking;
             }
@@ -356,7 +356,7 @@ namespace alveLix.Services.Localization
                 result.Add(new ResourceModel
                 {
                     Id = item.Id,
-                    Customer = customerList.FirstOrDefault(c => c.Id == item.CustomerId).Name,
+                    Customer = customerList.FirstOrDefault(c => c.Id == item.CustomerId)?.Name ?? String.Empty,
                     LanguageCode = item.LanguageCode,
                     RegisterDate = item.CreatedOnUtc,
                     ResourceMarketCode = item.ResourceMarketCode != null ? item.ResourceMarketCode : String.Empty,
@@ -405,7 +405,7 @@ namespace alveLix.Services.Localization
 
                 var query = _cacheService.GetAll<ResourceLocaleString>();
 
-                if (query.Count() == 0)
+                if (query.Count() < _resourceLocaleStringRepository.TableNoTracking.Count())
                 {
                     query = _resourceLocaleStringRepository.TableNoTracking;
                 }
@@ -417,7 +417,7 @@ namespace alveLix.Services.Localization
                     result.Add(new ResourceModel
                     {
                         Id = item.Id,
-                        Customer = _commonService.GetCustomers().Where(c => c.Id == item.CustomerId).FirstOrDefault().Name,
+                        Customer = _commonService.GetCustomers().Where(c => c.Id == item.CustomerId).FirstOrDefault()?.Name,
                         LanguageCode = item.LanguageCode,
                         RegisterDate = item.CreatedOnUtc,
                         ResourceMarketCode = item.ResourceMarketCode != null ? item.ResourceMarketCode : String.Empty,
@@ -463,6 +463,7 @@ namespace alveLix.Services.Localization
 
             var result = _resourceLocaleStringRepository.GetById(lookupGuid);
 
+            _cacheService.Delete(result);
             _resourceLocaleStringRepository.Delete(result);
         }
 
@@ -483,7 +484,10 @@ namespace alveLix.Services.Localization
                         {
                             foreach (DataRow dr in dtProcess.Rows)
                             {
-                                var customerId = _commonService.GetCustomers().Where(c => c.Name.Equals(dr[1].ToString(), StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault().Id;
+                                var customer = _commonService.GetCustomers().Where(c => c.Name.Equals(dr[1].ToString(), StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault();
+                                if (customer == null)
+                                    continue;
+                                var customerId = customer.Id;
 
                                 var item = GetResouceLocaleString(c => c.CustomerId == customerId && c.LanguageCode == dr[2].ToString() && c.ResourceMarketCode == (dr[3].ToString() == "" ? null : dr[3].ToString()) && c.ResourceName == dr[5].ToString());
 
@@ -609,7 +613,7 @@ namespace alveLix.Services.Localization
                         }
                         else if (description.Length == 4 && description[0].Equals("PauseCom"))
                         {
-                            observations = string.Format(GetResource("Log_Message_AuctionPause_Time_Comments", languageCode), description[1]);
+                            observations = string.Format(GetResource("Log_Message_AuctionPause_Time_Comments", languageCode), description[1], description[2], description[3]);
                         }
                         else if (description.Length == 3 && description[0].Equals("Pause"))
                         {

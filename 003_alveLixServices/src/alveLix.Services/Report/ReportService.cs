@@ -79,7 +79,7 @@ namespace alveLix.Services.Report
                 var owner = auction.Bidders.FirstOrDefault(bidder => bidder.IsOwner).CompanyCode;
                 var biddingBids = _bidService.GetBiddingBids(auctionId);
                 var timeSpanString = _auctionService.GetTimezoneDifference(auction.Id, auction.TimeZoneCode, auction.StartDate, owner);
-                var timeSpan = (double)timeSpanString;
+                var timeSpan = timeSpanString ?? 0;
 
                 var auctionItems = new List<ReportItemModel>();
                 var myFirstLotBids = new Dictionary<string, decimal>();
@@ -169,7 +169,7 @@ namespace alveLix.Services.Report
                     GlobalBestBid = biddingItemsList.Count > 0 ? AuxHelper.FormatCurrency(auctionBestTotalPrice, auction.CurrencyCode) : auctionBestTotalPrice.ToString("0.00"),
                     InicialPrice = biddingItemsList.Count > 0 ? AuxHelper.FormatCurrency(auctionInicialPrice, auction.CurrencyCode) : auctionInicialPrice.ToString("0.00"),
                     Saving = biddingItemsList.Count > 0 ? AuxHelper.FormatCurrency((Math.Abs(auctionBestTotalPrice - auctionInicialPrice)), auction.CurrencyCode) : Math.Abs(auctionBestTotalPrice - auctionInicialPrice).ToString("0.00"),
-                    SavingPercentage = (Math.Abs((auctionBestTotalPrice - auctionInicialPrice) * 100) / auctionInicialPrice).ToString("#.##"),
+                    SavingPercentage = auctionInicialPrice == 0 ? auctionInicialPrice.ToString("#.##") : (Math.Abs((auctionBestTotalPrice - auctionInicialPrice) * 100) / auctionInicialPrice).ToString("#.##"),
                     StartDate = auction.StartDate.AddHours(startOffset.TotalHours).ToString("dd/MM/yyyy HH:mm:ss") + " (UTC" + (startOffset.TotalHours.ToString().Equals("0") ? "" : (startOffset.TotalHours > 0 ? " +" + startOffset : " " + startOffset)) + ")",
                     Title = auction.Title,
                     TotalItems = auctionItems.Count,
@@ -320,9 +320,9 @@ namespace alveLix.Services.Report
                                     //get saving
                                     var saving = 0.0M;
                                     if (auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString())
-                                        saving = (endBid * 100) / lotCurrentValue[lotId];
+                                        saving = lotCurrentValue[lotId] == 0 ? 0 : (endBid * 100) / lotCurrentValue[lotId];
                                     else
-                                        saving = (endBid * 100) / auctionInicialPrice;
+                                        saving = auctionInicialPrice == 0 ? 0 : (endBid * 100) / auctionInicialPrice;
                                     if(auction.AuctionTypeCode == AuctionTypeEnum.Ascending.ToString()) saving -= 100;
                                     if(auction.AuctionTypeCode == AuctionTypeEnum.Descending.ToString()) saving = 100 - saving;
 
@@ -379,7 +379,7 @@ namespace alveLix.Services.Report
 
                                     //get saving
                                     var saving = 0.0M;
-                                    saving = (endBid * 100) / lotCurrentValue[lotId];
+                                    saving = lotCurrentValue[lotId] == 0 ? 0 : (endBid * 100) / lotCurrentValue[lotId];
                                     if (auction.AuctionTypeCode == AuctionTypeEnum.Ascending.ToString()) saving -= 100;
                                     if (auction.AuctionTypeCode == AuctionTypeEnum.Descending.ToString()) saving = 100 - saving;
 
@@ -469,7 +469,7 @@ namespace alveLix.Services.Report
                 if (auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString())
                 {
                     foreach (var lot in
-                        auction.BiddingList.Where(w => (w.LotName != "" || w.LotInternalId != ""))
+                        auction.BiddingList.Where(w => (w.LotName != "" || w.LotInternalId != "") && lotCurrentValue.ContainsKey(w.InternalId))
                             .OrderBy(c => c.LotInternalId))
                     {
                         var lotStat = new ReportAuctionStatsModel();
@@ -538,7 +538,7 @@ namespace alveLix.Services.Report
                 if (biggerBid != null)
                 {
                     reportBidderBidModel.EndBid = biggerBid.Total.ToString("0.00");
-                    var saving = (biggerBid.Total * 100) / item.QuestionValue;
+                    var saving = item.QuestionValue == 0 ? 0 : (biggerBid.Total * 100) / item.QuestionValue;
                     if (auction.AuctionTypeCode == AuctionTypeEnum.Ascending.ToString()) saving -= 100;
                     if (auction.AuctionTypeCode == AuctionTypeEnum.Descending.ToString()) saving = 100 - saving;
                     reportBidderBidModel.Saving = saving == 0 ? 0.ToString("0.00") : saving.ToString("0.00");
@@ -577,7 +577,7 @@ namespace alveLix.Services.Report
                 if (biggerBid != null)
                 {
                     reportBidderBidModel.EndBid = AuxHelper.FormatCurrency(biggerBid.Total * item.Quantity, auction.CurrencyCode);
-                    var saving = (biggerBid.Total * item.Quantity * 100) / item.InitialPrice;
+                    var saving = item.InitialPrice == 0 ? 0 : (biggerBid.Total * item.Quantity * 100) / item.InitialPrice;
                     if (auction.AuctionTypeCode == AuctionTypeEnum.Ascending.ToString()) saving -= 100;
                     if (auction.AuctionTypeCode == AuctionTypeEnum.Descending.ToString()) saving = 100 - saving;
                     reportBidderBidModel.Saving = saving == 0 ? 0.ToString("0.00") : saving.ToString("0.00");

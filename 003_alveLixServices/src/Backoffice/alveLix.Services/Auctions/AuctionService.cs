@@ -287,7 +287,7 @@ namespace alveLix.Services.Auctions
                     timezone = new TimesZone();
                     var tz = TimeZoneInfo.GetSystemTimeZones().First(inList => inList.DisplayName == bidder.TimesZoneCode || inList.Id == bidder.TimesZoneCode);
                     timezone.Code = bidder.TimesZoneCode;
-                    timezone.Difference = tz.BaseUtcOffset.Hours;
+                    timezone.Difference = tz.BaseUtcOffset.TotalHours;
                     timezone.UpdatedOnUtc = timezone.CreatedOnUtc = DateTime.UtcNow;
                     timezone.UpdatedBy = timezone.CreatedBy = "System";
 
@@ -573,7 +573,7 @@ namespace alveLix.Services.Auctions
             var auctionModel = new AuctionModel();
             auctionModel.AllowBidsBellowBestBid = auction.AllowBidsBellowBestBid;
             auctionModel.AuctionEvaluationTypeCode = auction.AuctionEvaluationTypeCode;
-            auctionModel.AuctionEvaluationTypeDescription = GetAuctionEvaluationType(auction.AuctionEvaluationTypeCode).Description;
+            auctionModel.AuctionEvaluationTypeDescription = string.IsNullOrEmpty(auction.AuctionEvaluationTypeCode) ? null : GetAuctionEvaluationType(auction.AuctionEvaluationTypeCode).Description;
             auctionModel.AuctionStateCode = auction.AuctionStateCode;
             auctionModel.AuctionExecutionStateCode = auction.AuctionExecutionStateCode;
             auctionModel.AuctionTypeCode = auction.AuctionTypeCode;
@@ -994,13 +994,13 @@ namespace alveLix.Services.Auctions
                     var now = DateTime.UtcNow;
                     var diff = endDate.Subtract(now);
 
-                    lastComments = "Pause|||" + comments + "|||" + diff.Minutes + "|||" + diff.Seconds;
+                    lastComments = "Pause|||" + comments + "|||" + (int)diff.TotalMinutes + "|||" + diff.Seconds;
                     break;
                 case AuctionStateEnum.Canceled:
                     eventHistorySubType = EventHistorySubTypeEnum.CancelAuction;
                     var nowc = DateTime.UtcNow;
                     var diffc = endDate.Subtract(nowc);
-                    lastComments = "Cancel|||" + comments + "|||" + diffc.Minutes + "|||" + diffc.Seconds;
+                    lastComments = "Cancel|||" + comments + "|||" + (int)diffc.TotalMinutes + "|||" + diffc.Seconds;
 
                     var principal = (ClaimsPrincipal)Thread.CurrentPrincipal;
                     companyCode = principal.Claims.FirstOrDefault(c => c.Type == "http://www.alnedex.com/AlneDex.STS.Claim/LoggedInCompanyCode").Value;
@@ -1075,14 +1075,14 @@ namespace alveLix.Services.Auctions
             if (auction.AuctionStateCode == "Paused" && auction.StartDate > DateTime.UtcNow)
                 auction.AuctionExecutionStateCode = AuctionStateEnum.Started.ToString();
             else
-                auction.AuctionExecutionStateCode = state.ToString();
+                auction.AuctionExecutionStateCode = executionState.ToString();
 
             if (executionState == AuctionExecutionStateEnum.Paused)
             {
                 if (auction.PauseOptions == AuctionPauseOptionEnum.TimeSet.ToString() || auction.PauseOptions == AuctionPauseOptionEnum.Comment.ToString())
                 {
-                    auction.StartDate = startDateTime.Value.ToUniversalTime();
-                    auction.EndDate = endDateTime.Value.ToUniversalTime();
+                    auction.StartDate = startDateTime?.ToUniversalTime() ?? auction.StartDate;
+                    auction.EndDate = endDateTime?.ToUniversalTime() ?? auction.EndDate;
                 }
             }
 
@@ -1260,12 +1260,14 @@ namespace alveLix.Services.Auctions
         private static void LogError(Auction auction, string message, Exception ex, IAuditService auditService)
         {
             auditService.CreateLog(LogLevelEnum.Error, Guid.Empty, auction.Id, "", message, ex);
-            EventLog log = new EventLog();
-            log.Source = "AuctionService";
-            log.WriteEntry(
-                   (auction != null ? auction.Id.ToString() : "no auction id provided") + Environment.NewLine +
-                   message + Environment.NewLine +
-                   (ex != null ? ExceptionExtensions.GetAllMessagesAndStackTrace(ex) : ""), EventLogEntryType.Error);
+            using (EventLog log = new EventLog())
+            {
+                log.Source = "AuctionService";
+                log.WriteEntry(
+                       (auction != null ? auction.Id.ToString() : "no auction id provided") + Environment.NewLine +
+                       message + Environment.NewLine +
+                       (ex != null ? ExceptionExtensions.GetAllMessagesAndStackTrace(ex) : ""), EventLogEntryType.Error);
+            }
         }
 
         public virtual List<BidderList> GetBiddersList(string auctionId)

@@ -159,7 +159,10 @@ namespace alveLix.Services.Bid
                     bidlist = bidlist.OrderBy(c => c.Total);
                 }
 
-                return Decimal.Round(bidlist.FirstOrDefault().Total, decimalPlaces);
+                if (auctionType == AuctionTypeEnum.AscendingMultiService.ToString())
+                    return Decimal.Round(bidlist.FirstOrDefault().SumUnitPrice, decimalPlaces);
+                else
+                    return Decimal.Round(bidlist.FirstOrDefault().Total, decimalPlaces);
             }
             else
                 return 0;

@@ -110,7 +110,8 @@ namespace alveLix.Services.Helpers
                 StyleAttrCSSResolver cssResolver = new StyleAttrCSSResolver();
                 foreach (string css in cssList)
                 {
-                    cssResolver.AddCss(XMLWorkerHelper.GetCSS(new FileStream(css, FileMode.Open)));
+                    using (var cssStream = new FileStream(css, FileMode.Open))
+                        cssResolver.AddCss(XMLWorkerHelper.GetCSS(cssStream));
                 }
 
                 HtmlPipelineContext hpc = new HtmlPipelineContext(null);
@@ -133,6 +134,7 @@ namespace alveLix.Services.Helpers
             }
             catch (Exception ex)
             {
+                throw;
             }
             finally
             {
@@ -159,6 +161,7 @@ namespace alveLix.Services.Helpers
             }
             catch (Exception ex)
             {
+                throw;
             }
             finally
             {

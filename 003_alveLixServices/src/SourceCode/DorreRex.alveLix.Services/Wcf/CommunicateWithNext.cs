@@ -40,7 +40,7 @@ namespace alveLix.Services.Wcf
 
                         if (resultAuctionState > 0)
                         {
-                            listaException.Add(new Exception(String.Format("{0} Auction Update in NEXT with Error", auctionId)));
+                            throw new Exception(String.Format("{0} Auction Update in NEXT with Error", auctionId));
 
                         }
                     }

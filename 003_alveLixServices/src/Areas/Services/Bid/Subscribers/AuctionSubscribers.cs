@@ -32,7 +32,7 @@ namespace alveLix.Services.Auctions.Subscribers
                     }
                     catch (Exception ex)
                     {
-                        throw new Exception(ex.Message);
+                        throw;
                     }
                 }
             });

@@ -352,8 +352,8 @@ namespace alveLix.Services.Bid
 
                         if (itemBidValue > currentQuestion.QuestionValue && lastBidValue == 0)
                         {
-                            errorMessage = auction.ShowBestBidsForSelfBids ? _localizationService.GetResource("BidWarn_Asc", languageCode) : _localizationService.GetResource("BidWarn_Asc", languageCode);
-                            errorMessageLocale = "BidWarn_Asc";
+                            errorMessage = auction.ShowBestBidsForSelfBids ? _localizationService.GetResource("BidWarn_Desc", languageCode) : _localizationService.GetResource("BidWarn_Desc", languageCode);
+                            errorMessageLocale = "BidWarn_Desc";
                             errorType = "BidErr";
                             return false;
                         }
@@ -370,8 +370,8 @@ namespace alveLix.Services.Bid
 
                         if (itemBidValue > currentQuestion.QuestionValue && lastBidValue == 0)
                         {
-                            errorMessage = auction.ShowBestBidsForSelfBids ? _localizationService.GetResource("BidWarn_Asc", languageCode) : _localizationService.GetResource("BidWarn_Asc", languageCode);
-                            errorMessageLocale = "BidWarn_Asc";
+                            errorMessage = auction.ShowBestBidsForSelfBids ? _localizationService.GetResource("BidWarn_Desc", languageCode) : _localizationService.GetResource("BidWarn_Desc", languageCode);
+                            errorMessageLocale = "BidWarn_Desc";
                             errorType = "BidErr";
                             return false;
                         }
@@ -531,7 +531,7 @@ namespace alveLix.Services.Bid
                     }
                     else if (minBidDifference == 0 && lastBidValue > 0 && itemBidValue <= lastBidValue)
                     {
-                        errorMessage = _localizationService.GetResource("BidWarn_Min_Bid_Diff_Asc", languageCode);
+                        errorMessage = _localizationService.GetResource("BidWarn_Asc", languageCode);
                         errorMessageLocale = "BidWarn_Asc";
                         errorType = "BidErr";
                         return false;
@@ -601,7 +601,7 @@ namespace alveLix.Services.Bid
                         // é o primeiro a licitar e tem um determinado minBid
                         if (minBidDifference > 0 && itemBidValue > (priceListItem.InitialUnitPrice - minBidDifference) && itemBidValue != priceListItem.InitialUnitPrice && lastBidValue == 0)
                         {
-                            errorMessageLocale = "BidWarn_Min_Bid_Diff_Asc";
+                            errorMessageLocale = "BidWarn_Min_Bid_Diff_Desc";
                             errorType = "BidErrMin";
                             GenerateError(auction.MinimumBidType, languageCode, minBidDifference, minBidDifferencePerc, ref errorMessage, ref errorMessageLocale, ref minBid);
                             return false;
@@ -610,8 +610,8 @@ namespace alveLix.Services.Bid
                         // é o primeiro a licitar e minBid = 0
                         if (minBidDifference <= 0 && itemBidValue > priceListItem.InitialUnitPrice && lastBidValue == 0)
                         {
-                            errorMessage = auction.ShowBestBidsForSelfBids ? _localizationService.GetResource("BidWarn_Asc", languageCode) : _localizationService.GetResource("BidWarn_Asc", languageCode);
-                            errorMessageLocale = "BidWarn_Asc";
+                            errorMessage = auction.ShowBestBidsForSelfBids ? _localizationService.GetResource("BidWarn_Desc", languageCode) : _localizationService.GetResource("BidWarn_Desc", languageCode);
+                            errorMessageLocale = "BidWarn_Desc";
                             errorType = "BidErr";
                             return false;
                         }
