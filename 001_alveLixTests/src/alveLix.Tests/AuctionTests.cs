@@ -166,6 +166,11 @@ namespace alveLix.Tests
             Assert.Equal(lot, (string)list["data"].Single()["id"]);
             Assert.Equal("Owner", (string)list["data"].Single()["companyName"]);
             EventLogged(lot, "CreateAuction");
+
+            // an auction created without an evaluation type is read back
+            var plainBody = AuctionBody("Global", "None", Jan2030, Jan2030.AddHours(1));
+            plainBody.Remove("AuctionEvaluationTypeCode");
+            Assert.Null(JObject.Parse(Post("v1/Auction/EditAuction?auctionId=" + Create(plainBody)))["AuctionEvaluationTypeDescription"].Value<string>());
         }
 
         [Fact]
@@ -260,6 +265,12 @@ namespace alveLix.Tests
             NextSaid(comment, "Reason lunch (company " + _owner);
             WaitForState(comment, "Paused");
             EventLogged(comment, "PauseAuction:PauseCom|||lunch|||");
+            // paused again with comments and no dates
+            ExecutionState(comment, "Start", null, DateTime.UtcNow.AddMinutes(10));
+            WaitForState(comment, "Opened");
+            ExecutionState(comment, "Pause", null, null, "coffee");
+            NextSaid(comment, "Reason coffee (company " + _owner);
+            EventLogged(comment, "PauseAuction:PauseCom|||coffee|||");
 
             var plain = Create(AuctionBody("Lot", "None", Jan2030, Jan2030.AddHours(1)));
             // a pending auction is not cancelled

@@ -77,7 +77,8 @@ namespace alveLix.Tests
         }
 
         /// <summary>
-        /// Posts a bid (ValidateBid, CreateBid, GetMinBid) of items given as "InternalId=value" (Q.. items are quantitative) on a lot
+        /// Posts a bid (ValidateBid, CreateBid, GetMinBid) of items given as "InternalId=value", or "InternalId~value" when not changed
+        /// (Q.. items are quantitative), on a lot
         /// </summary>
         private JObject Bid(string token, string action, string auctionId, string lot, decimal total, params string[] items)
         {
@@ -86,17 +87,17 @@ namespace alveLix.Tests
                 ["AuctionId"] = auctionId, ["LanguageCode"] = "en", ["Currency"] = "EUR", ["LotInternalId"] = lot, ["TotalValue"] = total,
                 ["Items"] = new JArray(items.Select(i => new JObject
                 {
-                    ["ItemId"] = Item(auctionId, i.Split('=')[0]), ["IsPriceListItem"] = !i.StartsWith("Q"), ["IsChanged"] = true,
-                    ["BidValue"] = decimal.Parse(i.Split('=')[1], System.Globalization.CultureInfo.InvariantCulture), ["LotInternalId"] = lot
+                    ["ItemId"] = Item(auctionId, i.Split('=', '~')[0]), ["IsPriceListItem"] = !i.StartsWith("Q"), ["IsChanged"] = !i.Contains("~"),
+                    ["BidValue"] = decimal.Parse(i.Split('=', '~')[1], System.Globalization.CultureInfo.InvariantCulture), ["LotInternalId"] = lot
                 }))
             };
             var response = _api.Send(HttpMethod.Post, "v1/Bid/" + action, token, bid.ToString());
             var body = response.Content.ReadAsStringAsync().Result;
             Assert.True(response.IsSuccessStatusCode, action + ": " + body);
             var result = JObject.Parse(body);
-            // the Bid subscriber writes the bid to the database; its last row is the lot one
+            // the Bid subscriber writes the bid to the database; its last row is the lot one, if it has lots
             if (action == "CreateBid" && result.Value<bool>("IsValid"))
-                ApiFixture.Scalar("select count(*) from \"BiddingBid\" where \"AuctionId\" = '" + auctionId + "' and \"IsLot\" and abs(extract(epoch from \"Date\" - timestamp '" +
+                ApiFixture.Scalar("select count(*) from \"BiddingBid\" where \"AuctionId\" = '" + auctionId + "' and " + (result["Lots"].HasValues ? "\"IsLot\"" : "true") + " and abs(extract(epoch from \"Date\" - timestamp '" +
                     result.Value<DateTime>("Date").ToString("yyyy-MM-dd HH:mm:ss.ffffff") + "')) < 0.001");
             return result;
         }
@@ -155,12 +156,14 @@ namespace alveLix.Tests
             Assert.Equal(2, JArray.Parse(_api.Get("v1/Bid/GetBids/" + auctionId + "/" + lastBidId, SupplierA)).Count);
             Assert.Equal(5, JArray.Parse(_api.Get("v1/Bid/GetGraphBids/" + auctionId, Owner)).Count);
             Assert.Equal(new[] { 1090m, 25m }, JArray.Parse(_api.Get("v1/Bid/GetSupplierBids/" + auctionId + "/bidsb/0", SupplierB)).Select(b => b.Value<decimal>("TotalValue")).ToArray());
+            Assert.Equal(System.Net.HttpStatusCode.Forbidden, _api.Send(HttpMethod.Get, "v1/Bid/GetSupplierBids/" + auctionId + "/bidsb/0", SupplierA).StatusCode);
             Assert.Equal(18, int.Parse(_api.Get("v1/Bid/GetTotalBids/" + auctionId, SupplierA)));
             var totals = JObject.Parse(_api.Get("v1/Bid/GetBidsTotalInfo/" + auctionId, SupplierB));
             Assert.Equal(25m, totals.Value<decimal>("MyLastBid"));
             Assert.Equal(24m, totals.Value<decimal>("LastBid"));
             var final = JArray.Parse(_api.Get("v1/Bid/GetFinalBidsTotalInfo/" + auctionId, Owner));
             Assert.Equal(90m, final.First(f => f.Value<string>("BidderId") == "bidsa" && f.Value<string>("BiddingId") == "PL1").Value<decimal>("BiddingBidValue"));
+            Assert.Equal(System.Net.HttpStatusCode.Unauthorized, _api.Send(HttpMethod.Get, "v1/Bid/GetFinalBidsTotalInfo/" + auctionId, null).StatusCode);
         }
 
         [Fact]
@@ -176,6 +179,20 @@ namespace alveLix.Tests
             Assert.Equal(new[] { 3, 2, 1 }, bids.Select(b => b.Value<int>("CurrentRankingPosition")).ToArray());
             var steel = bids.SelectMany(b => b["Items"]).First(i => i.Value<string>("ItemId") == Item(auctionId, "PL1"));
             Assert.Equal(new[] { "bidsa:1:130", "bidsb:2:120" }, Ranking(steel["ItemRanking"]));
+        }
+
+        [Fact]
+        public void ItemTiesRankTheEarlierBidFirstAndAMultiServiceBestBidIsItsUnitPriceSum()
+        {
+            // on an item auction a bid equal to the best one would rank after it
+            var items = OpenAuction("Item", "Value");
+            Assert.True(Bid(SupplierA, "CreateBid", items, "L1", 950, "PL1=95").Value<bool>("IsValid"));
+            Assert.Equal(2, Bid(SupplierB, "ValidateBid", items, "L1", 950, "PL1=95")["Items"][0].Value<int>("CurrentRankingPosition"));
+
+            // the best bid of a multi-service auction is told by the sum of its items' unit prices, as on a lot
+            var multi = OpenAuction("Global", "Value", type: "AscendingMultiService");
+            Assert.Equal(12.73m, Bid(SupplierA, "CreateBid", multi, "L1", 1320, "PL1=110", "PL2=55").Value<decimal>("TotalSumUnitPrice"));
+            Assert.Equal(12.73m, JObject.Parse(_api.Get("v1/Bid/GetBidsTotalInfo/" + multi, SupplierB)).Value<decimal>("LastBid"));
         }
 
         [Fact]
@@ -220,6 +237,11 @@ namespace alveLix.Tests
             Assert.Equal(1114m, JObject.Parse(_api.Get("v1/Bid/GetBidsTotalInfo/" + auctionId, SupplierB)).Value<decimal>("MyLastBid"));
             // the auction report lists the bids of both kinds
             Assert.True(_api.Send(HttpMethod.Get, "v1/Report/GetAuctionPDFReport/" + auctionId + "/en", Owner).IsSuccessStatusCode);
+
+            // a bid changing some of its items is logged item by item as a bid, not as a refusal
+            var some = Bid(SupplierA, "CreateBid", auctionId, "L1", 1025, "PL1=80", "PL2~50", "Q1~25");
+            Assert.True(some.Value<bool>("IsValid"), some.ToString());
+            Assert.Equal("NewBid", ApiFixture.Scalar("select string_agg(\"EventHistorySubTypeCode\", ',') from \"EventHistory\" where \"AuctionId\" = '" + auctionId + "' and \"Description\" like 'Bid|||Steel|||80%'"));
         }
 
         [Fact]

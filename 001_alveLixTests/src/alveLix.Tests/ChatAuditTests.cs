@@ -160,6 +160,9 @@ namespace alveLix.Tests
             var found = Get("v1/Chat/SearchCompanyMessages?auctionId=" + ChatAuction() + "&search=" + Uri.EscapeDataString("Banana price " + Run), Owner);
             Assert.Equal(new[] { Key2 }, Values(found, "Key"));
             Assert.Equal(new[] { Owner }, found[0]["RecipientsCode"].ToObject<string[]>());
+            // a bidder finds only the conversations it takes part in
+            Assert.Empty(Get("v1/Chat/SearchCompanyMessages?auctionId=" + ChatAuction() + "&search=" + Uri.EscapeDataString("Banana price " + Run), Sup1));
+            Assert.DoesNotContain(Key2, Values(Get("v1/Chat/SearchCompanyMessages?auctionId=" + ChatAuction() + "&search=ALL", Sup1), "Key"));
         }
 
         [Fact]
@@ -179,23 +182,36 @@ namespace alveLix.Tests
             var id = ChatAuction();
             Assert.Equal(4, Get("v1/Chat/GetAllMessages?auctionId=" + id + "&pageIndex=0&pageSize=10", Owner).Count());
             Assert.Equal(new[] { "Question on lot " + Run, "Hello one " + Run }, Values(Get("v1/Chat/GetAllMessages?auctionId=" + id + "&pageIndex=0&pageSize=10", Sup1), "Content"));
+            // pages of conversations: the second holds the other conversation's messages
+            Assert.Equal(new[] { Key1, Key1 }, Values(Get("v1/Chat/GetAllMessages?auctionId=" + id + "&pageIndex=1&pageSize=1", Owner), "Key"));
         }
 
         [Fact]
         public async Task ExportConversationAnswersAPdfOfTheConversation()
         {
             var id = ChatAuction();
-            var response = _api.Send(HttpMethod.Get, "v1/Chat/ExportConversation?key=" + Key1 + "&auctionId=" + id + "&languageCode=en", ApiFixture.Token(Sup1));
-            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            var file = Path.GetTempFileName();
-            File.WriteAllBytes(file, await response.Content.ReadAsByteArrayAsync());
-            var pdftotext = Process.Start(new ProcessStartInfo("pdftotext", file + " -") { UseShellExecute = false, RedirectStandardOutput = true });
-            var text = pdftotext.StandardOutput.ReadToEnd();
-            pdftotext.WaitForExit();
-            File.Delete(file);
+            Func<string, string, string, Task<string>> export = async (key, auctionId, companyCode) =>
+            {
+                var response = _api.Send(HttpMethod.Get, "v1/Chat/ExportConversation?key=" + key + "&auctionId=" + auctionId + "&languageCode=en", ApiFixture.Token(companyCode));
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                var file = Path.GetTempFileName();
+                File.WriteAllBytes(file, await response.Content.ReadAsByteArrayAsync());
+                var pdftotext = Process.Start(new ProcessStartInfo("pdftotext", file + " -") { UseShellExecute = false, RedirectStandardOutput = true });
+                var pdf = pdftotext.StandardOutput.ReadToEnd();
+                pdftotext.WaitForExit();
+                File.Delete(file);
+                return pdf;
+            };
+            var text = await export(Key1, id, Sup1);
             Assert.Contains("Hello one " + Run, text);
             Assert.Contains("Question on lot " + Run, text);
             Assert.Equal(HttpStatusCode.InternalServerError, Status(HttpMethod.Get, "v1/Chat/ExportConversation?key=" + Key1 + "&auctionId=" + id + "&languageCode=en", "nobody" + Run));
+
+            // a message's text is exported as it was written, markup signs included
+            var markup = CreateAuction("mo" + Run, "ms" + Run, "mt" + Run);
+            Post("v1/Chat/CreateChatMessage", "ms" + Run, Message(markup, "ms" + Run, "mo" + Run, "mo" + Run + ";ms" + Run, 0, "Price <b>low</b> " + Run));
+            WaitFor("select count(*) from \"ChatHistory\" where \"AuctionId\" = '" + markup + "'", 1);
+            Assert.Contains("Price <b>low</b> " + Run, await export("mo" + Run + ";ms" + Run, markup, "mo" + Run));
         }
 
         [Fact]
@@ -204,7 +220,7 @@ namespace alveLix.Tests
             var id = AuditAuction();
             Assert.Equal(2L, ApiFixture.Scalar("select count(*) from \"EventHistory\" where \"AuctionId\" = '" + id + "' and \"CreatedBy\" = '" + ASup1 +
                 "' and \"EventHistorySubTypeCode\" in ('StartBidding', 'SubmitBidding')"));
-            Assert.Equal(HttpStatusCode.InternalServerError, Status(HttpMethod.Post, "v1/Audit/SetStartBiddingAudit?auctionId=x", ASup1));
+            Assert.Equal(HttpStatusCode.NotAcceptable, Status(HttpMethod.Post, "v1/Audit/SetStartBiddingAudit?auctionId=x", ASup1));
         }
 
         [Fact]

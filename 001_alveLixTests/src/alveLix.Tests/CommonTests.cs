@@ -95,6 +95,8 @@ namespace alveLix.Tests
             Assert.Equal("Renamed " + tag, Now("select \"Name\" from \"Customer\" where \"Id\" = '" + ids[0] + "'"));
             Assert.Equal(HttpStatusCode.OK, Post("v1/Common/DeleteCustomer/" + ids[0], "").StatusCode);
             Assert.Equal(1L, Now("select count(*) from \"Customer\" where \"Name\" like '%" + tag + "'"));
+            // the deleted customer is not read back from the cache
+            Assert.Equal("null", _api.Get("v1/Common/GetCustomer/" + ids[0], _token));
         }
 
         [Fact]
@@ -109,10 +111,14 @@ namespace alveLix.Tests
             var page = JObject.Parse(_api.Get("v1/Common/GetColors" + DataTablesQuery(new[] { "code" }, 0, 1, tag, 0), _token));
             Assert.Equal(2, (int)page["recordsFiltered"]);
             Assert.Equal("blue-" + tag, (string)page["data"].Single()["code"]);
+            // a page asked without sort columns
+            page = JObject.Parse(_api.Get("v1/Common/GetColors" + DataTablesQuery(new[] { "code" }, 0, 10, tag, 0).Replace("iSortingCols=1", "iSortingCols=0"), _token));
+            Assert.Equal(2, page["data"].Count());
 
             Assert.Equal(HttpStatusCode.OK, Post("v1/Common/UpdateColor", "{\"Code\":\"blue-" + tag + "\"}").StatusCode);
             Assert.Equal(HttpStatusCode.OK, Post("v1/Common/DeleteColor/red-" + tag, "").StatusCode);
             Assert.Equal("blue-" + tag, Now("select string_agg(\"Code\", ',') from \"Color\" where \"Code\" like '%" + tag + "'"));
+            Assert.Equal("null", _api.Get("v1/Common/GetColor/red-" + tag, _token));
         }
 
         [Fact]

@@ -65,6 +65,10 @@ namespace alveLix.Tests
                 Assert.Equal("hello hub2", (string)args[3]);
             }
             AssertCount(1, "ChatHistory", auctionId, "\"Content\" = 'hello hub2' and \"CompanyCode\" = 'hub1'");
+
+            // to a company not connected yet: the sender gets the message once
+            Assert.Null(Invoke(c2, "SendMessageTo", "hello owner", auctionId, new[] { "hub0" })["Error"]);
+            Assert.Single(Poll(c2), c => (string)c["Method"] == "messageReceived");
             AssertCount(1, "EventHistory", auctionId, "\"EventHistorySubTypeCode\" = 'SentChatMessage' and \"Description\" = 'MessageSent|||hub2|||hello hub2'");
         }
 

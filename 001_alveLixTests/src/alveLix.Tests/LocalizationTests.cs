@@ -5,6 +5,8 @@ using Autofac;
 using Newtonsoft.Json.Linq;
 using OfficeOpenXml;
 using System;
+using System.Configuration;
+using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -110,6 +112,14 @@ namespace alveLix.Tests
             Assert.Equal("Loc " + customer, (string)read["Customer"]);
             Assert.Equal(1L, ApiFixture.Scalar("select count(*) from \"ResourceLocaleString\" where \"ResourceValue\" = 'new' and \"Id\" = '" + resource["Id"] + "'"));
             Assert.False(_api.Send(HttpMethod.Get, "v1/Localization/GetResourceLocaleStringById/not-a-guid", _token).IsSuccessStatusCode);
+
+            // renamed to the name another customer's resource has in the language: the language's resources are still read
+            var language = Unique("u").Substring(0, 8);
+            var first = JObject.Parse(Body(Create(customer, language, Private, Unique("Shared"), "first")));
+            var second = JObject.Parse(Body(Create(NewCustomer(), language, Private, Unique("Other"), "second")));
+            second["ResourceName"] = first["ResourceName"];
+            Assert.Equal(HttpStatusCode.OK, _api.Send(HttpMethod.Post, "v1/Localization/UpdateResource", _token, second.ToString()).StatusCode);
+            Assert.NotNull(Dictionary("languageCode=" + language)[(string)first["ResourceName"]]);
         }
 
         [Fact]
@@ -162,6 +172,12 @@ namespace alveLix.Tests
             var language = Dictionary("languageCode=en");
             Assert.Equal("Global", (string)language["Gen_Global"]);
             Assert.Equal("other", (string)language[other]);
+
+            // a resource no longer cached (evicted, Redis restarted) is read from the database
+            var evicted = JObject.Parse(Body(Create(customer, "en", Private, Unique("Evicted"), "evicted")));
+            ApiFixture.Scalar("select count(*) from \"ResourceLocaleString\" where \"Id\" = '" + evicted["Id"] + "'");
+            Process.Start("redis-cli", "-p " + ConfigurationManager.AppSettings["RedisUri"].Split(':')[1] + " del urn:ResourceLocaleString:" + evicted["Id"]).WaitForExit();
+            Assert.Equal("evicted", (string)Dictionary("languageCode=en")[(string)evicted["ResourceName"]]);
         }
 
         [Fact]
@@ -169,6 +185,8 @@ namespace alveLix.Tests
         {
             var name = Unique("Listed");
             Create(NewCustomer(), "pt", Gov, name, "listed");
+            // a resource of no customer is listed too
+            Create(Guid.Empty, "pt", Gov, Unique("NoCustomer"), "none");
             var query = "sEcho=7&iDisplayStart=0&iDisplayLength=10&iColumns=7&sSearch=" + name + "&iSortingCols=1&iSortCol_0=5&sSortDir_0=asc";
             for (var i = 0; i < 7; i++)
                 query += "&bSearchable_" + i + "=true&bSortable_" + i + "=true&sSearch_" + i + "=&bEscapeRegex_" + i + "=false";
@@ -245,6 +263,18 @@ namespace alveLix.Tests
             Assert.Equal("kept", (string)Dictionary("languageCode=pt")[name]);
             Assert.Equal(HttpStatusCode.OK, Upload(workbook, "resources.xlsx").StatusCode);
             Assert.Equal("changed", (string)Dictionary("languageCode=pt")[name]);
+
+            // a row of a customer that does not exist is skipped, the rows after it are loaded
+            using (var package = new ExcelPackage(new System.IO.MemoryStream(workbook)))
+            {
+                var sheet = package.Workbook.Worksheets["Resources"];
+                sheet.InsertRow(2, 1);
+                sheet.Cells[2, 1, 2, 7].LoadFromArrays(new[] { new object[] { Guid.Empty, "Nobody " + name, "pt", Gov, "", name, "lost" } });
+                sheet.Cells[3, 7].Value = "again";
+                workbook = package.GetAsByteArray();
+            }
+            Assert.Equal(HttpStatusCode.OK, Upload(workbook, "resources.xlsx").StatusCode);
+            Assert.Equal("again", (string)Dictionary("languageCode=pt")[name]);
         }
     }
 }

@@ -51,7 +51,7 @@ namespace alveLix.Tests
             Bid(_lot, "rb" + suffix, 40, "L2");
         }
 
-        private string CreateAuction(string version, string customerId, string suffix)
+        private string CreateAuction(string version, string customerId, string suffix, string type = "ReverseAuction", object biddingList = null)
         {
             var lot = version == "Lot";
             var now = DateTime.UtcNow;
@@ -59,7 +59,7 @@ namespace alveLix.Tests
             {
                 CustomerId = customerId,
                 AuctionVersionCode = version,
-                AuctionTypeCode = "ReverseAuction",
+                AuctionTypeCode = type,
                 AuctionEvaluationTypeCode = "Price",
                 AuctionStateCode = "Opened",
                 RoundTypeCode = "Round",
@@ -80,7 +80,7 @@ namespace alveLix.Tests
                     new { CompanyCode = "ra" + suffix, CompanyName = _alpha, LanguageCode = "en", IsOwner = false },
                     new { CompanyCode = "rb" + suffix, CompanyName = _beta, LanguageCode = "en", IsOwner = false }
                 },
-                BiddingList = (lot ? new[] { 1, 2 } : new[] { 1 }).Select(i => new
+                BiddingList = biddingList ?? (lot ? new[] { 1, 2 } : new[] { 1 }).Select(i => new
                 {
                     InternalId = "L" + i,
                     Id = "L" + i,
@@ -116,6 +116,29 @@ namespace alveLix.Tests
                 LotName = lotName,
                 TotalValue = value * 2,
                 Items = new[] { new { ItemId = (string)list["BiddingPriceListItems"][0]["Id"], IsPriceListItem = true, IsChanged = true, BidValue = value, LotInternalId = lotId ?? "", LotName = lotName } }
+            };
+            var answer = JObject.Parse(Post("v1/Bid/CreateBid", bid, ApiFixture.Token(companyCode)));
+            Assert.True((bool)answer["IsValid"], answer.ToString());
+        }
+
+        // An item of a bidding list: one unit without initial price
+        private static object Item(string id, string description)
+        {
+            return new { InternalId = id, ItemInternalReference = "REF" + id, ItemDescription = description, ItemUnit = "un", ItemQuantity = 1, ItemInitialUnitPrice = 0, ItemInitialPrice = 0 };
+        }
+
+        // A bid of the company on items given as "InternalId=value": price list items I.., quantitative items Q..
+        private void BidItems(string auctionId, string companyCode, string lotId, decimal total, params string[] items)
+        {
+            var bid = new
+            {
+                AuctionId = auctionId, LanguageCode = "en", Currency = "EUR", LotInternalId = lotId ?? "", TotalValue = total,
+                Items = items.Select(i => new
+                {
+                    ItemId = ApiFixture.Scalar("select \"Id\"::text from \"BiddingPriceListItem\" where \"AuctionId\" = '" + auctionId + "' and \"InternalId\" = '" + i.Split('=')[0] +
+                        "' union all select \"Id\"::text from \"BiddingQuantitativeItem\" where \"AuctionId\" = '" + auctionId + "' and \"InternalId\" = '" + i.Split('=')[0] + "'"),
+                    IsPriceListItem = i.StartsWith("I"), IsChanged = true, BidValue = decimal.Parse(i.Split('=')[1]), LotInternalId = lotId ?? ""
+                })
             };
             var answer = JObject.Parse(Post("v1/Bid/CreateBid", bid, ApiFixture.Token(companyCode)));
             Assert.True((bool)answer["IsValid"], answer.ToString());
@@ -178,7 +201,8 @@ namespace alveLix.Tests
         [Fact]
         public void GlobalAuctionPdfReportHoldsBiddersBidsRankingAndTotals()
         {
-            var text = PdfText(File(Request(HttpMethod.Get, "v1/Report/GetAuctionPDFReport/" + _global + "/en"), "PDF_" + _global + ".pdf"));
+            var text = PdfText(File(Request(HttpMethod.Get, "v1/Report/GetAuctionPDFReport/" + _global + "/en", ApiFixture.Token(_owner)), "PDF_" + _global + ".pdf"));
+            Assert.Equal(HttpStatusCode.Unauthorized, Status(Request(HttpMethod.Get, "v1/Report/GetAuctionPDFReport/" + _global + "/en")));
 
             Assert.Contains("Title: Global report auction", text);
             Assert.Contains("InicialPrice: 100.00 EUR;", text);
@@ -194,7 +218,7 @@ namespace alveLix.Tests
         [Fact]
         public void LotAuctionPdfReportHoldsLotBidsAndLotTotals()
         {
-            var text = PdfText(File(Request(HttpMethod.Get, "v1/Report/GetAuctionPDFReport/" + _lot + "/en"), "PDF_" + _lot + ".pdf"));
+            var text = PdfText(File(Request(HttpMethod.Get, "v1/Report/GetAuctionPDFReport/" + _lot + "/en", ApiFixture.Token(_owner)), "PDF_" + _lot + ".pdf"));
 
             Assert.Contains("Title: Lot report auction", text);
             Assert.Contains("Company: " + _alpha + "; CompanyUser: " + _alpha + "; BidOnItemDescription: ; Currency: EUR; LotName: Lot 1;", text);
@@ -221,10 +245,12 @@ namespace alveLix.Tests
         public void ExcelReportHoldsTheBidsAndTheReferrersMarket()
         {
             var referrer = "http://127.0.0.1/auction?languageCode=en&marketCode=MarketR";
-            var global = Workbook(File(Request(HttpMethod.Get, "v1/Report/GetAuctionExcelReport/" + _global + "/en", referrer: referrer), "XLS_" + _global + ".xlsx"));
-            var lot = Workbook(File(Request(HttpMethod.Get, "v1/Report/GetAuctionExcelReport/" + _lot + "/en", referrer: referrer), "XLS_" + _lot + ".xlsx"));
+            var global = Workbook(File(Request(HttpMethod.Get, "v1/Report/GetAuctionExcelReport/" + _global + "/en", ApiFixture.Token(_owner), referrer: referrer), "XLS_" + _global + ".xlsx"));
+            var lot = Workbook(File(Request(HttpMethod.Get, "v1/Report/GetAuctionExcelReport/" + _lot + "/en", ApiFixture.Token(_owner), referrer: "http://127.0.0.1/auction?marketCode=MarketL&languageCode=en"), "XLS_" + _lot + ".xlsx"));
 
             Assert.Contains("Settings_Market_Code | MarketR", global["Excel_Setup"]);
+            Assert.Contains("Settings_Market_Code | MarketL", lot["Excel_Setup"]);
+            Assert.Equal(HttpStatusCode.Unauthorized, Status(Request(HttpMethod.Get, "v1/Report/GetAuctionExcelReport/" + _global + "/en", referrer: referrer)));
             Assert.Contains(global["Excel_Setup"], r => r.StartsWith("Header_End_Date |") && r.EndsWith(" (UTC)"));
             var bids = global["Excel_Bid_Data_Items"];
             Assert.Contains(bids, r => r.Contains(_alpha) && r.Contains("| 86.00 EUR | 14.00 EUR |"));
@@ -250,6 +276,11 @@ namespace alveLix.Tests
             var owners = Workbook(File(Request(HttpMethod.Get, "v1/Report/GetEventLogsToExport/" + _global + "/en/" + filter, ApiFixture.Token(_owner), referrer: referrer), "EventLogs_" + _global + ".xlsx"))["Logs"];
             Assert.Contains(owners, r => r.Contains("| Logs_Event_CreateAuction |"));
             Assert.DoesNotContain(owners, r => r.Contains("| Logs_Event_BidAll |"));
+
+            // exported from the grid with its filter in the referrer
+            var grid = referrer + "&filter=" + Uri.EscapeDataString("{\"take\":10,\"page\":1,\"sort\":[],\"filters\":[]}");
+            Assert.Contains(Workbook(File(Request(HttpMethod.Get, "v1/Report/GetEventLogsToExport/" + _global + "/en/%7B%7D", ApiFixture.Token(_owner), referrer: grid), "EventLogs_" + _global + ".xlsx"))["Logs"],
+                r => r.Contains("| Logs_Event_BidAll |"));
         }
 
         [Fact]
@@ -263,13 +294,47 @@ namespace alveLix.Tests
         }
 
         [Fact]
+        public void ReportsOfItemsWithoutInitialPriceOrBidsAndOfAMessageToTwoBidders()
+        {
+            var suffix = Guid.NewGuid().ToString("N").Substring(0, 8);
+            var token = ApiFixture.Token(_owner);
+            var customer = (string)JObject.Parse(Post("v1/Common/CreateCustomer", new { Name = "Zero customer " + suffix }, token))["Id"];
+            // ascending auctions starting from zero, with an item of each kind that got no bid
+            var global = CreateAuction("Global", customer, suffix, "Ascending", new[] { new
+            {
+                InternalId = "Z1", Id = "Z1", DisplayOrder = 1, ContaintItems = true, IsChapter = false,
+                BiddingPriceListItems = new[] { Item("I1", "Free item"), Item("I2", "Unbid item") },
+                BiddingQuantitativeItems = new[] { new { InternalId = "Q1", ItemQuestionContent = "Extra hours", ItemQuestionValue = 0 }, new { InternalId = "Q2", ItemQuestionContent = "Unasked", ItemQuestionValue = 0 } }
+            } });
+            BidItems(global, "ra" + suffix, null, 15, "I1=10", "Q1=5");
+            var message = new { AuctionId = global, CompanyCode = _owner, UserName = "owner", Key = "both", SendDate = DateTime.UtcNow, Content = "To both " + suffix, RecipientsCode = new[] { "ra" + suffix, "rb" + suffix } };
+            Post("v1/Chat/CreateChatMessage", message, token);
+            ApiFixture.Scalar("select count(*) / 2 from \"ChatHistoryRecipient\" r join \"ChatHistory\" c on c.\"Id\" = r.\"ChatHistoryId\" where c.\"AuctionId\" = '" + global + "'");
+            // and a lot auction whose list begins with a heading in no lot
+            var lot = CreateAuction("Lot", customer, suffix, "Ascending", new object[]
+            {
+                new { InternalId = "H", Id = "H", DisplayOrder = 0, ContaintItems = false, IsChapter = true, LotInternalId = (string)null, LotName = (string)null, LotDescription = (string)null, BiddingPriceListItems = new object[0] },
+                new { InternalId = "ZL", Id = "ZL", DisplayOrder = 1, ContaintItems = true, IsChapter = false, LotInternalId = "ZL", LotName = "Zero lot", LotDescription = "Zero lot", BiddingPriceListItems = new[] { Item("I3", "Lot item") } }
+            });
+            BidItems(lot, "ra" + suffix, "ZL", 10, "I3=10");
+
+            var referrer = "http://127.0.0.1/auction?languageCode=en&marketCode=MarketR";
+            foreach (var id in new[] { global, lot })
+                Assert.Contains("Title: ", PdfText(File(Request(HttpMethod.Get, "v1/Report/GetAuctionPDFReport/" + id + "/en", token), "PDF_" + id + ".pdf")));
+            Assert.Contains(Workbook(File(Request(HttpMethod.Get, "v1/Report/GetAuctionExcelReport/" + lot + "/en", token, referrer: referrer), "XLS_" + lot + ".xlsx"))["Excel_Bid_Data"], r => r.Contains("| REFI3 | Lot item |"));
+            var book = Workbook(File(Request(HttpMethod.Get, "v1/Report/GetAuctionExcelReport/" + global + "/en", token, referrer: referrer), "XLS_" + global + ".xlsx"));
+            Assert.Contains(book["Excel_Bid_Data_Items"], r => r.StartsWith("REFI2 | Unbid item | un | 1 | 0 |"));
+            Assert.Equal(new[] { _alpha, _beta }, book["Tabs_Messages"].Where(r => r.EndsWith("To both " + suffix)).Select(r => r.Split('|')[2].Trim()).OrderBy(n => n));
+        }
+
+        [Fact]
         public void UnknownOrMalformedAuctionIdAnswersTheErrorThroughTheExceptionFilter()
         {
             var unknown = Guid.NewGuid().ToString();
             var referrer = "http://127.0.0.1/auction?languageCode=en&marketCode=MarketR";
 
-            Assert.Equal(HttpStatusCode.InternalServerError, Status(Request(HttpMethod.Get, "v1/Report/GetAuctionPDFReport/" + unknown + "/en")));
-            Assert.Equal(HttpStatusCode.InternalServerError, Status(Request(HttpMethod.Get, "v1/Report/GetAuctionExcelReport/" + unknown + "/en", referrer: referrer)));
+            Assert.Equal(HttpStatusCode.InternalServerError, Status(Request(HttpMethod.Get, "v1/Report/GetAuctionPDFReport/" + unknown + "/en", ApiFixture.Token(_owner))));
+            Assert.Equal(HttpStatusCode.InternalServerError, Status(Request(HttpMethod.Get, "v1/Report/GetAuctionExcelReport/" + unknown + "/en", ApiFixture.Token(_owner), referrer: referrer)));
             var malformed = new { auctionId = "not-a-guid", htmlStream = "<p>x</p>" };
             Assert.Equal(HttpStatusCode.InternalServerError, Status(Request(HttpMethod.Post, "v1/Report/GetAuctionTableReport", ApiFixture.Token(_owner), malformed)));
             Assert.NotEqual(0L, ApiFixture.Scalar("select count(*) from \"Log\" where \"Message\" like 'Couldn''t parse the guid%' and \"FullMessage\" like '%ReportService.GetAuctionTableReport%'"));
@@ -281,7 +346,7 @@ namespace alveLix.Tests
             Post("v1/Localization/CreateResource", new { LanguageCode = "pt", ResourceName = "Pdf_Auction_Report", ResourceValue = "Relatorio do leilao" }, ApiFixture.Token(_owner));
             Post("v1/Localization/CreateResource", new { LanguageCode = "pt", ResourceName = "Settings_Auction_Version_Global", ResourceValue = "Versao global" }, ApiFixture.Token(_owner));
 
-            var text = PdfText(File(Request(HttpMethod.Get, "v1/Report/GetAuctionPDFReport/" + _global + "/pt"), "PDF_" + _global + ".pdf"));
+            var text = PdfText(File(Request(HttpMethod.Get, "v1/Report/GetAuctionPDFReport/" + _global + "/pt", ApiFixture.Token(_owner)), "PDF_" + _global + ".pdf"));
 
             Assert.Contains("AuctionReport: Relatorio do leilao;", text);
             Assert.Contains("AuctionVersion: Versao global;", text);
