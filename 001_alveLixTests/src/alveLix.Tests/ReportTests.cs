@@ -51,7 +51,7 @@ namespace alveLix.Tests
             Bid(_lot, "rb" + suffix, 40, "L2");
         }
 
-        private string CreateAuction(string version, string customerId, string suffix, string type = "ReverseAuction", object biddingList = null)
+        private string CreateAuction(string version, string customerId, string suffix, string type = "ReverseAuction", object biddingList = null, string timeZone = "Europe/Lisbon")
         {
             var lot = version == "Lot";
             var now = DateTime.UtcNow;
@@ -68,7 +68,7 @@ namespace alveLix.Tests
                 StartDate = now.AddMinutes(-1),
                 EndDate = now.AddHours(1),
                 StartPrice = "200",
-                TimeZoneCode = "Europe/Lisbon",
+                TimeZoneCode = timeZone,
                 DecimalNum = 2,
                 TestAuction = false,
                 TestAuctionRealValues = true,
@@ -310,8 +310,8 @@ namespace alveLix.Tests
             var message = new { AuctionId = global, CompanyCode = _owner, UserName = "owner", Key = "both", SendDate = DateTime.UtcNow, Content = "To both " + suffix, RecipientsCode = new[] { "ra" + suffix, "rb" + suffix } };
             Post("v1/Chat/CreateChatMessage", message, token);
             ApiFixture.Scalar("select count(*) / 2 from \"ChatHistoryRecipient\" r join \"ChatHistory\" c on c.\"Id\" = r.\"ChatHistoryId\" where c.\"AuctionId\" = '" + global + "'");
-            // and a lot auction whose list begins with a heading in no lot
-            var lot = CreateAuction("Lot", customer, suffix, "Ascending", new object[]
+            // and a lot auction in a time zone of none of its bidders, whose list begins with a heading in no lot
+            var lot = CreateAuction("Lot", customer, suffix, "Ascending", timeZone: "Asia/Tokyo", biddingList: new object[]
             {
                 new { InternalId = "H", Id = "H", DisplayOrder = 0, ContaintItems = false, IsChapter = true, LotInternalId = (string)null, LotName = (string)null, LotDescription = (string)null, BiddingPriceListItems = new object[0] },
                 new { InternalId = "ZL", Id = "ZL", DisplayOrder = 1, ContaintItems = true, IsChapter = false, LotInternalId = "ZL", LotName = "Zero lot", LotDescription = "Zero lot", BiddingPriceListItems = new[] { Item("I3", "Lot item") } }
