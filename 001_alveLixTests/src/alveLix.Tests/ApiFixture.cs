@@ -114,6 +114,15 @@ namespace alveLix.Tests
         }
 
         /// <summary>
+        /// Id of an auction's price list or quantitative item given by its internal id
+        /// </summary>
+        public static string ItemId(string auctionId, string internalId)
+        {
+            return ApiFixture.Scalar("select \"Id\"::text from \"BiddingPriceListItem\" where \"AuctionId\" = '" + auctionId + "' and \"InternalId\" = '" + internalId +
+                "' union all select \"Id\"::text from \"BiddingQuantitativeItem\" where \"AuctionId\" = '" + auctionId + "' and \"InternalId\" = '" + internalId + "'").ToString();
+        }
+
+        /// <summary>
         /// Reads one value from the database, waiting for the subscribers to write it
         /// </summary>
         public static object Scalar(string sql)

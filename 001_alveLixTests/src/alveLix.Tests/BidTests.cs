@@ -70,12 +70,6 @@ namespace alveLix.Tests
             return auctionId;
         }
 
-        private static string Item(string auctionId, string internalId)
-        {
-            return ApiFixture.Scalar("select \"Id\"::text from \"BiddingPriceListItem\" where \"AuctionId\" = '" + auctionId + "' and \"InternalId\" = '" + internalId +
-                "' union all select \"Id\"::text from \"BiddingQuantitativeItem\" where \"AuctionId\" = '" + auctionId + "' and \"InternalId\" = '" + internalId + "'").ToString();
-        }
-
         /// <summary>
         /// Posts a bid (ValidateBid, CreateBid, GetMinBid) of items given as "InternalId=value", or "InternalId~value" when not changed
         /// (Q.. items are quantitative), on a lot
@@ -87,7 +81,7 @@ namespace alveLix.Tests
                 ["AuctionId"] = auctionId, ["LanguageCode"] = "en", ["Currency"] = "EUR", ["LotInternalId"] = lot, ["TotalValue"] = total,
                 ["Items"] = new JArray(items.Select(i => new JObject
                 {
-                    ["ItemId"] = Item(auctionId, i.Split('=', '~')[0]), ["IsPriceListItem"] = !i.StartsWith("Q"), ["IsChanged"] = !i.Contains("~"),
+                    ["ItemId"] = ApiFixture.ItemId(auctionId, i.Split('=', '~')[0]), ["IsPriceListItem"] = !i.StartsWith("Q"), ["IsChanged"] = !i.Contains("~"),
                     ["BidValue"] = decimal.Parse(i.Split('=', '~')[1], System.Globalization.CultureInfo.InvariantCulture), ["LotInternalId"] = lot
                 }))
             };
@@ -147,9 +141,9 @@ namespace alveLix.Tests
             var bids = JArray.Parse(_api.Get("v1/Bid/GetBids/" + auctionId + "/0", SupplierA));
             Assert.Equal(new[] { 1150m, 1090m, 1032m, 25m, 24m }, bids.OrderBy(b => b.Value<DateTime>("Date")).Select(b => b.Value<decimal>("TotalValue")).ToArray());
             Assert.Equal(new[] { "bidsa:1:24", "bidsb:2:25" }, Ranking(bids[0]["GlobalRanking"]));
-            var steel = bids.SelectMany(b => b["Items"]).First(i => i.Value<string>("ItemId") == Item(auctionId, "PL1"));
+            var steel = bids.SelectMany(b => b["Items"]).First(i => i.Value<string>("ItemId") == ApiFixture.ItemId(auctionId, "PL1"));
             Assert.Equal(new[] { "bidsa:1:90", "bidsb:2:94" }, Ranking(steel["ItemRanking"]));
-            var days = bids.SelectMany(b => b["Items"]).First(i => i.Value<string>("ItemId") == Item(auctionId, "Q1"));
+            var days = bids.SelectMany(b => b["Items"]).First(i => i.Value<string>("ItemId") == ApiFixture.ItemId(auctionId, "Q1"));
             Assert.Equal(new[] { "bidsa:1:24", "bidsb:2:25" }, Ranking(days["ItemRanking"]));
 
             var lastBidId = ApiFixture.Scalar("select \"BidId\" from \"BiddingBid\" where \"AuctionId\" = '" + auctionId + "' and \"IsGlobal\" and \"Total\" = 1032");
@@ -177,7 +171,7 @@ namespace alveLix.Tests
             // each listed bid's position: its own total against the current ranking
             var bids = JArray.Parse(_api.Get("v1/Bid/GetBids/" + auctionId + "/0", Owner)).OrderBy(b => b.Value<DateTime>("Date")).ToList();
             Assert.Equal(new[] { 3, 2, 1 }, bids.Select(b => b.Value<int>("CurrentRankingPosition")).ToArray());
-            var steel = bids.SelectMany(b => b["Items"]).First(i => i.Value<string>("ItemId") == Item(auctionId, "PL1"));
+            var steel = bids.SelectMany(b => b["Items"]).First(i => i.Value<string>("ItemId") == ApiFixture.ItemId(auctionId, "PL1"));
             Assert.Equal(new[] { "bidsa:1:130", "bidsb:2:120" }, Ranking(steel["ItemRanking"]));
         }
 
@@ -255,7 +249,7 @@ namespace alveLix.Tests
             Assert.True(bid.Value<bool>("IsValid"), bid.ToString());
             Assert.Equal(1150.555m, bid.Value<decimal>("TotalValue"));
             Assert.Equal(1150.555m, JObject.Parse(_api.Get("v1/Bid/GetBidsTotalInfo/" + auctionId, SupplierA)).Value<decimal>("LastBid"));
-            Assert.Equal(95.056m, (decimal)ApiFixture.Scalar("select \"Total\" from \"BiddingBid\" where \"AuctionId\" = '" + auctionId + "' and \"BiddingPriceListItemId\" = '" + Item(auctionId, "PL1") + "'"));
+            Assert.Equal(95.056m, (decimal)ApiFixture.Scalar("select \"Total\" from \"BiddingBid\" where \"AuctionId\" = '" + auctionId + "' and \"BiddingPriceListItemId\" = '" + ApiFixture.ItemId(auctionId, "PL1") + "'"));
         }
 
         [Fact]

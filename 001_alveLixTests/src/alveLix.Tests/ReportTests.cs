@@ -135,8 +135,7 @@ namespace alveLix.Tests
                 AuctionId = auctionId, LanguageCode = "en", Currency = "EUR", LotInternalId = lotId ?? "", TotalValue = total,
                 Items = items.Select(i => new
                 {
-                    ItemId = ApiFixture.Scalar("select \"Id\"::text from \"BiddingPriceListItem\" where \"AuctionId\" = '" + auctionId + "' and \"InternalId\" = '" + i.Split('=')[0] +
-                        "' union all select \"Id\"::text from \"BiddingQuantitativeItem\" where \"AuctionId\" = '" + auctionId + "' and \"InternalId\" = '" + i.Split('=')[0] + "'"),
+                    ItemId = ApiFixture.ItemId(auctionId, i.Split('=')[0]),
                     IsPriceListItem = i.StartsWith("I"), IsChanged = true, BidValue = decimal.Parse(i.Split('=')[1]), LotInternalId = lotId ?? ""
                 })
             };
