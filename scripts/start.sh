@@ -6,4 +6,4 @@ bash scripts/services.sh
 dotnet build alveLix.slnx -nologo -v q
 mono stubs/NextService/bin/Debug/net48/NextService.exe 8090 &
 trap 'kill $! 2>/dev/null' EXIT
-mono stubs/IisHost/bin/IisHost.exe 002_alveLixApi http://127.0.0.1:8080/
+mono stubs/IisHost/bin/IisHost.exe src/alveLix.Api http://127.0.0.1:8080/

@@ -7,7 +7,7 @@ dotnet build alveLix.slnx -nologo -v q
 set +e
 log=$(mktemp)
 mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe \
-    001_alveLixTests/bin/Debug/net48/alveLix.Tests.exe -noshadow | tee "$log"
+    src/alveLix.Tests/bin/Debug/net48/alveLix.Tests.exe -noshadow | tee "$log"
 rc=${PIPESTATUS[0]}
 summary=$(grep -o 'Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*, Skipped: [0-9]*' "$log" | tail -1)
 total=$(echo "$summary" | sed 's/Total: \([0-9]*\).*/\1/'); failed=$(echo "$summary" | sed 's/.*Failed: \([0-9]*\).*/\1/')

@@ -1,6 +1,0 @@
-namespace alveLix.Services.Bid
-{
-    public partial class BidService : IBidService
-    {
-    }
-}
