@@ -239,7 +239,7 @@ namespace alveLix.Services.Bid
                         LotInternalId = !string.IsNullOrEmpty(lotInternalId) ? lotInternalId : "",
                         UserCode = userCode,
                         Total = decimal.Round(bidItem.BidValue , auction.DecimalNum ?? 2),
-                        SumUnitPrice = (decimal)0,
+                        SumUnitPrice = 0,
                         Date = now,
                         BidId = bidId
                     };
@@ -317,7 +317,7 @@ namespace alveLix.Services.Bid
                     LotInternalId = !string.IsNullOrEmpty(lotInternalId) ? lotInternalId : "",
                     UserCode = userCode,
                     Total = decimal.Round(bidItem.BidValue, auction.DecimalNum ?? 2),
-                    SumUnitPrice = (decimal)0,
+                    SumUnitPrice = 0,
                     Date = now,
                     BidId = bidId
                 };

@@ -427,7 +427,7 @@ namespace alveLix.Services.Bid
 
         private bool ValidateTotals(Auction auction, BidModel bidData, decimal totalValue, string companyCode, string languageCode, ref string errorMessage, ref string errorMessageLocale, ref string errorType)
         {
-            var decimalNum = ((int)(auction.DecimalNum ?? 2));
+            var decimalNum = auction.DecimalNum ?? 2;
             if (auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString())
             {
                 if (decimal.Round(bidData.TotalValue, decimalNum) != decimal.Round(totalValue, decimalNum))

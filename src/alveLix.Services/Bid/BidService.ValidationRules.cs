@@ -197,7 +197,7 @@ namespace alveLix.Services.Bid
                 {
                     if (auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString())
                     {
-                        minBid = minBidAsString.ToString();
+                        minBid = minBidAsString;
                         errorMessage = auction.ShowBestBidsForSelfBids ? String.Format(_localizationService.GetResource("BidWarn_Lot_Min_Bid_Diff_Asc", languageCode), minBidAsString) : String.Format(_localizationService.GetResource("BidWarn_Lot_Min_Bid_Diff_Asc", languageCode), minBidAsString);
                         errorMessageLocale = "BidWarn_Lot_Min_Bid_Diff_Asc";
                         errorType = "BidErrMin";
@@ -205,7 +205,7 @@ namespace alveLix.Services.Bid
 
                     if (auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString())
                     {
-                        minBid = minBidAsString.ToString();
+                        minBid = minBidAsString;
                         errorMessage = auction.ShowBestBidsForSelfBids ? String.Format(_localizationService.GetResource("BidWarn_Total_Min_Bid_Diff_Asc", languageCode), minBidAsString) : String.Format(_localizationService.GetResource("BidWarn_Total_Min_Bid_Diff_Asc", languageCode), minBidAsString);
                         errorMessageLocale = "BidWarn_Total_Min_Bid_Diff_Asc";
                         errorType = "BidErrMin";
@@ -256,7 +256,7 @@ namespace alveLix.Services.Bid
                 {
                     if (auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString())
                     {
-                        minBid = minBidAsString.ToString();
+                        minBid = minBidAsString;
                         errorMessage = auction.ShowBestBidsForSelfBids ? String.Format(_localizationService.GetResource("BidWarn_Lot_Min_Bid_Diff_Desc", languageCode), minBidAsString) : String.Format(_localizationService.GetResource("BidWarn_Lot_Min_Bid_Diff_Desc", languageCode), minBidAsString);
                         errorMessageLocale = "BidWarn_Lot_Min_Bid_Diff_Desc";
                         errorType = "BidErrMin";
@@ -264,7 +264,7 @@ namespace alveLix.Services.Bid
 
                     if (auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString())
                     {
-                        minBid = minBidAsString.ToString();
+                        minBid = minBidAsString;
                         errorMessage = auction.ShowBestBidsForSelfBids ? String.Format(_localizationService.GetResource("BidWarn_Total_Min_Bid_Diff_Desc", languageCode), minBidAsString) : String.Format(_localizationService.GetResource("BidWarn_Total_Min_Bid_Diff_Desc", languageCode), minBidAsString);
                         errorMessageLocale = "BidWarn_Total_Min_Bid_Diff_Desc";
                         errorType = "BidErrMin";
