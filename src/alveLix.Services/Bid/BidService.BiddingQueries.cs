@@ -127,8 +127,7 @@ namespace alveLix.Services.Bid
             Guid lookupGuid;
             if (!Guid.TryParse(auctionId, out lookupGuid)) throw new ArgumentException("Couldn't parse the guid", "lookupGuid");
 
-            var entityObject = _biddingListRepository.TableNoTracking.Where(c => c.AuctionId == lookupGuid);
-            return entityObject;
+            return _biddingListRepository.TableNoTracking.Where(c => c.AuctionId == lookupGuid);
            
         }
 
@@ -139,8 +138,7 @@ namespace alveLix.Services.Bid
             Guid lookupGuid;
             if (!Guid.TryParse(auctionId, out lookupGuid)) throw new ArgumentException("Couldn't parse the guid", "lookupGuid");
 
-            var entityObject = _biddingListRepository.TableNoTracking.Where(c => c.AuctionId == lookupGuid).Select(c=>c.Id).Distinct();
-            return entityObject.ToList();
+            return _biddingListRepository.TableNoTracking.Where(c => c.AuctionId == lookupGuid).Select(c=>c.Id).Distinct().ToList();
            
         }
 
@@ -154,8 +152,7 @@ namespace alveLix.Services.Bid
             if (!Guid.TryParse(auctionId, out auctionGuid)) throw new ArgumentException("Couldn't parse the guid", "auctionGuid");
             if (!Guid.TryParse(itemId, out itemGuid)) throw new ArgumentException("Couldn't parse the guid", "itemGuid");
 
-            var entityObject = _biddingPriceListItemRepository.TableNoTracking.Where(c => c.AuctionId == auctionGuid && c.Id==itemGuid).FirstOrDefault();
-            return entityObject;
+            return _biddingPriceListItemRepository.TableNoTracking.Where(c => c.AuctionId == auctionGuid && c.Id==itemGuid).FirstOrDefault();
         }
 
         public virtual List<BiddingPriceListItem> GetBiddingPriceListItems(string auctionId)
@@ -165,8 +162,7 @@ namespace alveLix.Services.Bid
             Guid lockupGuid;
             if (!Guid.TryParse(auctionId, out lockupGuid)) throw new ArgumentException("Couldn't parse the guid", "lockupGuid");
 
-            var entityObject = _biddingPriceListItemRepository.TableNoTracking.Where(c => c.AuctionId == lockupGuid);
-            return entityObject.ToList();
+            return _biddingPriceListItemRepository.TableNoTracking.Where(c => c.AuctionId == lockupGuid).ToList();
         }
 
 
@@ -180,8 +176,7 @@ namespace alveLix.Services.Bid
             if (!Guid.TryParse(auctionId, out auctionGuid)) throw new ArgumentException("Couldn't parse the guid", "auctionGuid");
             if (!Guid.TryParse(itemId, out itemGuid)) throw new ArgumentException("Couldn't parse the guid", "itemGuid");
 
-            var entityObject = _biddingQuantitativeItemRepository.TableNoTracking.Where(c => c.AuctionId == auctionGuid && c.Id == itemGuid).FirstOrDefault();
-            return entityObject;
+            return _biddingQuantitativeItemRepository.TableNoTracking.Where(c => c.AuctionId == auctionGuid && c.Id == itemGuid).FirstOrDefault();
         }
 
         public virtual List<BiddingQuantitativeItem> GetBiddingQuantitativeItems(string auctionId)
@@ -191,8 +186,7 @@ namespace alveLix.Services.Bid
             Guid lockupGuid;
             if (!Guid.TryParse(auctionId, out lockupGuid)) throw new ArgumentException("Couldn't parse the guid", "lockupGuid");
 
-            var entityObject = _biddingQuantitativeItemRepository.TableNoTracking.Where(c => c.AuctionId == lockupGuid);
-            return entityObject.ToList();
+            return _biddingQuantitativeItemRepository.TableNoTracking.Where(c => c.AuctionId == lockupGuid).ToList();
         }
 
         #endregion

@@ -67,15 +67,13 @@ namespace alveLix.Services.Bid
 
         public virtual BidTotalModel GetBidsTotalInfo(string auctionId, string companyCode, string auctionType, int decimalPlaces)
         {
-            var result = new BidTotalModel
+            return new BidTotalModel
             {
                 AuctionId = auctionId,
                 MyLastBid = GetMyLastBidOnAuction(companyCode, auctionId, auctionType, decimalPlaces),
                 LastBid = GetTopBidOnAuction(auctionId, auctionType, decimalPlaces),
                 Score = GetMyLastScoreOnAuction(companyCode, auctionId)
             };
-
-            return result;
         }
 
         public virtual List<BidFinalInfoModel> GetFinalBidsTotalInfo(Auction auction)
