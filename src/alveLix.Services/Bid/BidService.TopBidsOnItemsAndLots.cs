@@ -21,7 +21,6 @@ namespace alveLix.Services.Bid
         /// <returns></returns>
         public virtual decimal GetTopBidOnItem(string auctionId, string itemId, bool isPriceList, string auctionType, int decimalPlaces)
         {
-            var aId = Guid.Parse(itemId);
             IEnumerable<BiddingBid> bids = null;
             if (isPriceList)
                 bids = AuxHelper.GetLastBidsOnItemByPriceList(Guid.Parse(auctionId), Guid.Parse(itemId), auctionType);

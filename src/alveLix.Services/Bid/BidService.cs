@@ -80,7 +80,6 @@ namespace alveLix.Services.Bid
         {
             List<BidFinalInfoModel> result = new List<BidFinalInfoModel>();
             string auctionid = auction.Id.ToString();
-            var list = GetBiddingList(auctionid).Where(x => !string.IsNullOrEmpty(x.LotName));
             var itempricelist = GetBiddingPriceListItems(auctionid);
             var itemquantitative = GetBiddingQuantitativeItems(auctionid);
             int decPlaces = auction.DecimalNum ?? 2;
