@@ -276,34 +276,34 @@ namespace alveLix.Services.Bid
 
             foreach (var itemBids in bidGroup)
             {
-                IOrderedEnumerable<BiddingBid> orderBids, orderBids2;
+                IOrderedEnumerable<BiddingBid> orderBids, companyBids;
                 int? firstBidId = 0;
                 int? secondBidId = 0;
 
                 if (auctionType == (AuctionTypeEnum.AscendingMultiService).ToString())  // Ascending Order by SumUnitPrice
                 {
                     orderBids = from c in itemBids orderby c.SumUnitPrice ascending select c;
-                    orderBids2 = from c in itemBids where c.CompanyCode == companyCode orderby c.SumUnitPrice ascending select c;
+                    companyBids = from c in itemBids where c.CompanyCode == companyCode orderby c.SumUnitPrice ascending select c;
                 }
                 else if (auctionType == (AuctionTypeEnum.Ascending).ToString()) // Descending Order by Total
                 {
                     orderBids = from c in itemBids orderby c.Total descending select c;
-                    orderBids2 = from c in itemBids where c.CompanyCode == companyCode orderby c.Total descending select c;
+                    companyBids = from c in itemBids where c.CompanyCode == companyCode orderby c.Total descending select c;
                 }
                 else // Ascending Order by Total
                 {
                     orderBids = from c in itemBids orderby c.Total ascending select c;
-                    orderBids2 = from c in itemBids where c.CompanyCode == companyCode orderby c.Total ascending select c;
+                    companyBids = from c in itemBids where c.CompanyCode == companyCode orderby c.Total ascending select c;
                 }
                 if (orderBids != null && orderBids.Count() > 0)
                 {
                     firstBidId = orderBids.Select(c => c.BidId).FirstOrDefault();
-                    secondBidId = orderBids2.Select(c => c.BidId).FirstOrDefault();
+                    secondBidId = companyBids.Select(c => c.BidId).FirstOrDefault();
                     bids.Add(orderBids.FirstOrDefault());
                 }
-                if (orderBids2 != null && orderBids2.Count() > 0 && firstBidId != secondBidId)
+                if (companyBids != null && companyBids.Count() > 0 && firstBidId != secondBidId)
                 {
-                    bids.Add((orderBids2.FirstOrDefault()));
+                    bids.Add((companyBids.FirstOrDefault()));
                 }
             }
             return bids;

@@ -159,22 +159,22 @@ namespace alveLix.Services.Bid
                 if (isQuantitative || isLotizedPriceList)
                 {
                     //Lots
-                    foreach (var lotId2 in bidData.Items.Select(c => c.LotInternalId).Distinct().ToList())
+                    foreach (var lotInternalId in bidData.Items.Select(c => c.LotInternalId).Distinct().ToList())
                     {
-                        var lotModel = new BidNotificationLotModel() { InternalId = lotId2 };
-                        lotModel.TotalScore = CalculateGlobalLotScore(auction, lotId2, bidData, companyCode);
-                        lotModel.TotalValue = CalculateGlobalLotTotal(auction, lotId2, bidData, companyCode);
-                        lotModel.TotalSumUnitPrice = CalculateGlobalLotUnitPriceTotal(auction, lotId2, bidData, companyCode);
-                        lotModel.SupplierTotalBids = AuxHelper.GetBidderLotBidsCount(auction.Id, lotId2, companyCode);
-                        lotModel.LotTotalBids = AuxHelper.GetLotBidsCount(auction.Id, lotId2);
+                        var lotModel = new BidNotificationLotModel() { InternalId = lotInternalId };
+                        lotModel.TotalScore = CalculateGlobalLotScore(auction, lotInternalId, bidData, companyCode);
+                        lotModel.TotalValue = CalculateGlobalLotTotal(auction, lotInternalId, bidData, companyCode);
+                        lotModel.TotalSumUnitPrice = CalculateGlobalLotUnitPriceTotal(auction, lotInternalId, bidData, companyCode);
+                        lotModel.SupplierTotalBids = AuxHelper.GetBidderLotBidsCount(auction.Id, lotInternalId, companyCode);
+                        lotModel.LotTotalBids = AuxHelper.GetLotBidsCount(auction.Id, lotInternalId);
 
                         if (isQuantitative)
-                            SetLotBid(auction, bidData, companyCode, userCode, lotModel.TotalScore, lotModel.TotalValue, biddingIdAggregation, bidDate, lotId2);
+                            SetLotBid(auction, bidData, companyCode, userCode, lotModel.TotalScore, lotModel.TotalValue, biddingIdAggregation, bidDate, lotInternalId);
                         lotModel.LotRanking = new List<BidNotificationRankingModel>();
-                        lotModel.LotRanking = CalculateLotRanking(auction, lotId2);
+                        lotModel.LotRanking = CalculateLotRanking(auction, lotInternalId);
 
                         lotModel.Items = new List<BidNotificationItemModel>();
-                        lotModel.Items.AddRange(validation.Items.Where(i => i.LotInternalId.Equals(lotId2)));
+                        lotModel.Items.AddRange(validation.Items.Where(i => i.LotInternalId.Equals(lotInternalId)));
                         validation.Lots.Add(lotModel);
                     }
                 }

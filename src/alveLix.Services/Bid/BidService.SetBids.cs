@@ -358,14 +358,14 @@ namespace alveLix.Services.Bid
                         where c.AuctionId == lookupGuid
                         select c;
 
-            var query2 = query.ToList();
+            var bids = query.ToList();
 
-            if (query2.Count() > 0)
+            if (bids.Count() > 0)
             {
-                _cacheService.SetAll<BiddingBid>(query2, "hash:biddingbid:id>auctionid", auctionId, "Id");
+                _cacheService.SetAll<BiddingBid>(bids, "hash:biddingbid:id>auctionid", auctionId, "Id");
             }
 
-            return query2;
+            return bids;
         }
 
         #endregion

@@ -80,14 +80,14 @@ namespace alveLix.Services.Bid
         public virtual List<BiddingBid> GetTopBidOnItem(string auctionId, string auctionType, string companyCode)
         {
             var listOfBid = new List<BiddingBid>();
-            IOrderedEnumerable<BiddingBid> bids, bids1;
-            var bids2 = GetBiddingBids(auctionId);
+            IOrderedEnumerable<BiddingBid> bids, companyBids;
+            var auctionBids = GetBiddingBids(auctionId);
 
             IEnumerable<IGrouping<Guid?, BiddingBid>> query;
-            if (bids2.Count(c => c.BiddingPriceListItemId != null) > 0)
-                query = bids2.GroupBy(c => c.BiddingPriceListItemId);
+            if (auctionBids.Count(c => c.BiddingPriceListItemId != null) > 0)
+                query = auctionBids.GroupBy(c => c.BiddingPriceListItemId);
             else
-                query = bids2.GroupBy(c => c.BiddingQuantitativeItemId);
+                query = auctionBids.GroupBy(c => c.BiddingQuantitativeItemId);
 
 
             foreach (var itemBids in query)
@@ -98,35 +98,35 @@ namespace alveLix.Services.Bid
                 {
                     bids = itemBids.OrderBy(c => c.SumUnitPrice);
                     //get bidding bid which is related to company
-                    bids1 = itemBids.Where(c => c.CompanyCode == companyCode).OrderBy(c => c.SumUnitPrice);
+                    companyBids = itemBids.Where(c => c.CompanyCode == companyCode).OrderBy(c => c.SumUnitPrice);
 
                 }
                 else if (auctionType == AuctionTypeEnum.Ascending.ToString())
                 {
                     bids = itemBids.OrderByDescending(c => c.Total);
                     //get bidding bid which is related to company
-                    bids1 = itemBids.Where(c => c.CompanyCode == companyCode).OrderByDescending(c => c.Total);
+                    companyBids = itemBids.Where(c => c.CompanyCode == companyCode).OrderByDescending(c => c.Total);
 
                 }
                 else
                 {
                     bids = itemBids.OrderBy(c => c.Total);
                     //get bidding bid which is related to company
-                    bids1 = itemBids.Where(c => c.CompanyCode == companyCode).OrderBy(c => c.Total);
+                    companyBids = itemBids.Where(c => c.CompanyCode == companyCode).OrderBy(c => c.Total);
 
                 }
-                int bId = 0;
-                int cbId = 0;
+                int bestBidId = 0;
+                int companyBidId = 0;
                 if (bids != null && bids.Count() > 0)
                 {
-                    bId = bids.Select(c => c.BidId).FirstOrDefault();
-                    cbId = bids1.Select(c => c.BidId).FirstOrDefault();
+                    bestBidId = bids.Select(c => c.BidId).FirstOrDefault();
+                    companyBidId = companyBids.Select(c => c.BidId).FirstOrDefault();
                     listOfBid.Add(bids.FirstOrDefault());
                 }
 
-                if (bids1 != null && bids1.Count() > 0 && cbId != bId)
+                if (companyBids != null && companyBids.Count() > 0 && companyBidId != bestBidId)
                 {
-                    listOfBid.Add(bids1.FirstOrDefault());
+                    listOfBid.Add(companyBids.FirstOrDefault());
                 }
             }
             return listOfBid;
@@ -144,7 +144,7 @@ namespace alveLix.Services.Bid
         public virtual List<BiddingBid> GetSupplierTopBiddingBidOnLot(string auctionId, List<string> Lots, string auctionType, string companyCode)
         {
             var listOfBid = new List<BiddingBid>();
-            IOrderedEnumerable<BiddingBid> bids, bids1;
+            IOrderedEnumerable<BiddingBid> bids, companyBids;
             foreach (var lotId in Lots)
             {
                 var supplierBids = GetBiddingBidsOnLot(auctionId, lotId);
@@ -153,21 +153,21 @@ namespace alveLix.Services.Bid
                 {
                     //get Best Bid and Bidding bid which is related to company
                     bids = supplierBids.Where(c => c.IsLot).OrderBy(c => c.SumUnitPrice);
-                    bids1 = supplierBids.Where(c => c.IsLot == false && c.CompanyCode == companyCode).OrderBy(c => c.SumUnitPrice);
+                    companyBids = supplierBids.Where(c => c.IsLot == false && c.CompanyCode == companyCode).OrderBy(c => c.SumUnitPrice);
 
 
                 }
                 else if (auctionType == AuctionTypeEnum.Ascending.ToString())
                 {
                     bids = supplierBids.Where(c => c.IsLot).OrderByDescending(c => c.Total);
-                    bids1 = supplierBids.Where(c => c.IsLot == false && c.CompanyCode == companyCode).OrderByDescending(c => c.Total);
+                    companyBids = supplierBids.Where(c => c.IsLot == false && c.CompanyCode == companyCode).OrderByDescending(c => c.Total);
 
 
                 }
                 else
                 {
                     bids = supplierBids.Where(c => c.IsLot).OrderBy(c => c.Total);
-                    bids1 = supplierBids.Where(c => c.IsLot == false && c.CompanyCode == companyCode).OrderBy(c => c.Total);
+                    companyBids = supplierBids.Where(c => c.IsLot == false && c.CompanyCode == companyCode).OrderBy(c => c.Total);
 
                 }
                 //store bidId
@@ -176,11 +176,11 @@ namespace alveLix.Services.Bid
                 if (bids != null && bids.Count() > 0)
                 {
                     bestBidId = bids.Select(c => c.BidId).FirstOrDefault();
-                    companyBidId = bids1.Select(c => c.BidId).FirstOrDefault();
+                    companyBidId = companyBids.Select(c => c.BidId).FirstOrDefault();
                     listOfBid.AddRange(supplierBids.Where(c => c.IsLot == true && c.BidId == bestBidId));
                 }
 
-                if (bids1 != null && bids1.Count() > 0 && companyBidId != bestBidId)
+                if (companyBids != null && companyBids.Count() > 0 && companyBidId != bestBidId)
                 {
                     listOfBid.AddRange(supplierBids.Where(c => c.IsLot == true && c.CompanyCode == companyCode && c.BidId == companyBidId));
                 }
