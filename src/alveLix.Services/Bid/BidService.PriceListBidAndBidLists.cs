@@ -220,7 +220,7 @@ namespace alveLix.Services.Bid
             var auction = this._auctionService.GetAuctionSimpleById(auctionId);
 
             var biddersList = this._auctionService.GetBiddersList(auctionId);
-            var biders = biddersList.Select(c => c.CompanyCode).ToList();
+            var bidderCodes = biddersList.Select(c => c.CompanyCode).ToList();
 
             var evaluationRules = _auctionService.GetEvaluationRulesList(auctionId);
 
@@ -230,9 +230,9 @@ namespace alveLix.Services.Bid
 
             List<BiddingBid> bidOut;
             if (auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString())
-                bidOut = GetTopBiddingBidOnLot(auctionId, GetBiddingIdsList(auctionId), auction.AuctionTypeCode.ToString(), biders);
+                bidOut = GetTopBiddingBidOnLot(auctionId, GetBiddingIdsList(auctionId), auction.AuctionTypeCode.ToString(), bidderCodes);
             else if (auction.AuctionVersionCode == AuctionVersionEnum.Global.ToString())
-                bidOut = GetTopBiddingBidOnProposal(auctionId, auction.AuctionTypeCode.ToString(), biders);
+                bidOut = GetTopBiddingBidOnProposal(auctionId, auction.AuctionTypeCode.ToString(), bidderCodes);
             else
                 bidOut = GetTopBiddingBidOnItems(auctionId, auction.AuctionTypeCode.ToString());
 
@@ -262,7 +262,7 @@ namespace alveLix.Services.Bid
             #region Settings
 
             var auction = this._auctionService.GetAuctionSimpleById(auctionId);
-            var bider = _auctionService.GetBidder(auctionId, companyCode);
+            var bidder = _auctionService.GetBidder(auctionId, companyCode);
             var evaluationRules = _auctionService.GetEvaluationRulesList(auctionId);
 
             #endregion
@@ -292,8 +292,8 @@ namespace alveLix.Services.Bid
 
             // an auction with price list and quantitative items holds bids of both kinds, each read by its kind
             var priceListBidIds = bidOut.Where(c => c.BiddingPriceListItemId.HasValue).Select(c => c.BidId).ToList();
-            return GetSupplierPriceListBids(auction, bider, bidOut.Where(c => priceListBidIds.Contains(c.BidId) && !c.BiddingQuantitativeItemId.HasValue).ToList(), evaluationRules, companyCode)
-                .Concat(GetSupplierQuantitativeBids(auction, bider, bidOut.Where(c => !priceListBidIds.Contains(c.BidId) || c.BiddingQuantitativeItemId.HasValue).ToList(), evaluationRules, companyCode)).ToList();
+            return GetSupplierPriceListBids(auction, bidder, bidOut.Where(c => priceListBidIds.Contains(c.BidId) && !c.BiddingQuantitativeItemId.HasValue).ToList(), evaluationRules, companyCode)
+                .Concat(GetSupplierQuantitativeBids(auction, bidder, bidOut.Where(c => !priceListBidIds.Contains(c.BidId) || c.BiddingQuantitativeItemId.HasValue).ToList(), evaluationRules, companyCode)).ToList();
 
             #endregion
         }       
@@ -342,11 +342,11 @@ namespace alveLix.Services.Bid
             #region Build Model
 
             var bidsCount = alveLix.Services.Helper.AuxHelper.GetBidderBidsCount(auction.Id, companyCode);
-            var isPriceListItem = bidData.Items.Where(c=>c.IsPriceListItem).Count(); 
+            var priceListItemCount = bidData.Items.Where(c=>c.IsPriceListItem).Count(); 
 
-            if (bidsCount > 0 && isPriceListItem > 0)
+            if (bidsCount > 0 && priceListItemCount > 0)
             {
-                var bildigPriceListItems = GetBiddingPriceListItems(auction.Id.ToString());
+                var biddingPriceListItems = GetBiddingPriceListItems(auction.Id.ToString());
 
                 foreach (var item in bidData.Items.Where(c => c.IsPriceListItem && c.IsChanged))
                 {
@@ -354,7 +354,7 @@ namespace alveLix.Services.Bid
                         item.IsPriceListItem, decimalPlaces) : GetTopBidOnItem(auction.Id.ToString(), 
                         item.ItemId, item.IsPriceListItem, auction.AuctionTypeCode, decimalPlaces);
 
-                    var itemPL = bildigPriceListItems.FirstOrDefault(p => p.Id == Guid.Parse(item.ItemId));
+                    var itemPL = biddingPriceListItems.FirstOrDefault(p => p.Id == Guid.Parse(item.ItemId));
 
                     if (itemPL.MinBidDiference.HasValue && itemPL.MinBidDiference.Value > 0)
                     {
