@@ -213,8 +213,7 @@ namespace alveLix.Api.Controllers
                             //notify Clients for pause - Resume is handled by clientside setTimeout
                             CommunicateWithNext.NotifyNext_Pause(Guid.Parse(auctionId), null, null, string.Empty, CommonHelper.GetCurrentCompanyCode(Request),
                                        CommonHelper.GetCurrentUserCode(Request));
-                            var diff = DateTime.UtcNow; 
-                            var time = model.EndDate.Subtract(diff);
+                            var time = model.EndDate.Subtract(DateTime.UtcNow);
                             string comm = "Pause|||"+((int)time.TotalMinutes).ToString() +"|||"+ time.Seconds.ToString();
                             _auditService.CreateEventLog(EventHistoryTypeEnum.Auction, EventHistorySubTypeEnum.PauseAuction, Guid.Parse(auctionId), CommonHelper.GetCurrentCompanyCode(Request),
                                        CommonHelper.GetCurrentUserCode(Request), CommonHelper.GetIPAddress(), comm);
@@ -268,7 +267,7 @@ namespace alveLix.Api.Controllers
             var auctionId = data.auctionId.Value;
             var seconds = data.seconds.Value;
 
-            var result = _auctionService.ManualExtendAuctionTime(auctionId, (int)seconds);
+            _auctionService.ManualExtendAuctionTime(auctionId, (int)seconds);
             _hub.NotifyClients(auctionId, false, true, false);
             _auditService.CreateEventLog(EventHistoryTypeEnum.Auction, EventHistorySubTypeEnum.ExtendAuction, Guid.Parse(auctionId), CommonHelper.GetCurrentCompanyCode(Request),
                        CommonHelper.GetCurrentUserCode(Request), CommonHelper.GetIPAddress(), seconds.ToString());

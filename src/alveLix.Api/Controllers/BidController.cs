@@ -220,8 +220,6 @@ namespace alveLix.Api.Controllers
 
         void AuditError(Core.Domain.Auctions.Auction auction, BidNotificationModel bidNotification)
         {
-            var companyCode = this.Request.GetCurrentCompanyCode();
-            var bidder = auction.Bidders.FirstOrDefault(c => c.CompanyCode.Equals(companyCode, System.StringComparison.InvariantCultureIgnoreCase));
             string eventLog = string.Empty;
 
             if (bidNotification.ErrorType.Equals("BidErr"))

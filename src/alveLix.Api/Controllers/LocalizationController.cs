@@ -73,8 +73,7 @@ namespace alveLix.Api.Controllers
                 dictionary = _localizationService.GetResourcesLocaleString(auctionId, languageCode, "FenlalioGov");
             }
 
-            var jsonResult = new JObject();
-            jsonResult = JObject.Parse(JsonConvert.SerializeObject(dictionary, new KeyValuePairConverter()));
+            var jsonResult = JObject.Parse(JsonConvert.SerializeObject(dictionary, new KeyValuePairConverter()));
             return Request.CreateResponse(HttpStatusCode.OK, jsonResult);
         }
 
@@ -87,8 +86,7 @@ namespace alveLix.Api.Controllers
                 languageCode = ConfigurationManager.AppSettings["DefaultLanguageCode"];
 
             var dictionary = _localizationService.GetResourcesLocaleString(languageCode);
-            var jsonResult = new JObject();
-            jsonResult = JObject.Parse(JsonConvert.SerializeObject(dictionary, new KeyValuePairConverter()));
+            var jsonResult = JObject.Parse(JsonConvert.SerializeObject(dictionary, new KeyValuePairConverter()));
             return Request.CreateResponse(HttpStatusCode.OK, jsonResult);
         }
 
@@ -101,8 +99,7 @@ namespace alveLix.Api.Controllers
                 languageCode = ConfigurationManager.AppSettings["DefaultLanguageCode"];
 
             var dictionary = _localizationService.GetResourcesLocaleString(languageCode, scope);
-            var jsonResult = new JObject();
-            jsonResult = JObject.Parse(JsonConvert.SerializeObject(dictionary, new KeyValuePairConverter()));
+            var jsonResult = JObject.Parse(JsonConvert.SerializeObject(dictionary, new KeyValuePairConverter()));
             return Request.CreateResponse(HttpStatusCode.OK, jsonResult);
         }
 
@@ -130,8 +127,7 @@ namespace alveLix.Api.Controllers
 
             await _localizationService.GetResourcesExcelReport(filePath);
 
-            HttpResponseMessage result = null;
-            result = Request.CreateResponse(HttpStatusCode.OK);
+            var result = Request.CreateResponse(HttpStatusCode.OK);
             result.Content = new StreamContent(new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose));
             result.Content.Headers.ContentDisposition = new ContentDispositionHeaderValue("attachment");
             result.Content.Headers.ContentDisposition.FileName = fileName;

@@ -402,7 +402,6 @@ namespace alveLix.Api.Hubs
 
         public override Task OnReconnected()
         {
-            var user = Context.User.Identity.Name;
             return base.OnReconnected();
         }
 
@@ -412,9 +411,6 @@ namespace alveLix.Api.Hubs
         private string FillMessageReceipients(string auctionId, List<string> userList, bool IsOwner, string fromCompanyCode)
         {
             var auction = _auctionService.GetAuction(auctionId);
-
-            var showNameToBidders = auction.ShowBidderNameForOtherBidders;
-            var showNameToOwner = auction.ShowBidderNameForOwner;
 
             string sendDetails = "MessageSent|||";
 
