@@ -48,8 +48,8 @@ namespace alveLix.Api.Controllers
 
             var bidders = _auctionService.GetBiddersList(model.Id.ToString());
             var owner = bidders.FirstOrDefault(b => b.IsOwner);
-            var CompanyCode = owner != null ? owner.CompanyCode : CommonHelper.GetCurrentCompanyCode(Request);
-            _auditService.CreateEventLog(EventHistoryTypeEnum.Auction, EventHistorySubTypeEnum.CreateAuction, model.Id, CompanyCode, CompanyCode, string.Empty, string.Empty);
+            var companyCode = owner != null ? owner.CompanyCode : CommonHelper.GetCurrentCompanyCode(Request);
+            _auditService.CreateEventLog(EventHistoryTypeEnum.Auction, EventHistorySubTypeEnum.CreateAuction, model.Id, companyCode, companyCode, string.Empty, string.Empty);
 
             return Request.CreateResponse(HttpStatusCode.Created, model.Id);
         }

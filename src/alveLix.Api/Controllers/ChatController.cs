@@ -24,11 +24,11 @@ namespace alveLix.Api.Controllers
         private readonly IChatService _chatService;
         private readonly IUserService _userService;
 
-        public ChatController(IAuctionService auctionService, IAuditService auditService, IChatService chatHistoryService, IUserService userService)
+        public ChatController(IAuctionService auctionService, IAuditService auditService, IChatService chatService, IUserService userService)
         {
             _auctionService = auctionService;
             _auditService = auditService;
-            _chatService = chatHistoryService;
+            _chatService = chatService;
             _userService = userService;
         }
 

@@ -37,10 +37,10 @@ namespace alveLix.Api.Controllers
         [Route("GetCustomers")]
         public HttpResponseMessage GetCustomers(DataTablesParam param)
         {
-            var customer = _commonService.GetCustomers(param);
+            var customers = _commonService.GetCustomers(param);
             var response = new HttpResponseMessage()
             {
-                Content = new StringContent(JsonConvert.SerializeObject(customer))
+                Content = new StringContent(JsonConvert.SerializeObject(customers))
             };
 
             return response;
@@ -96,11 +96,11 @@ namespace alveLix.Api.Controllers
         [Route("GetColors")]
         public HttpResponseMessage GetColors(DataTablesParam param)
         {
-            var color = _commonService.GetColors(param);
+            var colors = _commonService.GetColors(param);
 
             var response = new HttpResponseMessage()
             {
-                Content = new StringContent(JsonConvert.SerializeObject(color))
+                Content = new StringContent(JsonConvert.SerializeObject(colors))
             };
             return response;
         }

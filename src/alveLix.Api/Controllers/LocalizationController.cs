@@ -56,8 +56,8 @@ namespace alveLix.Api.Controllers
         [Route("GetResourceLocaleStringById/{id}")]
         public HttpResponseMessage GetResourceLocaleStringById(string id)
         {
-            var response = _localizationService.GetResourceLocaleStringById(id);
-            return Request.CreateResponse(HttpStatusCode.OK, response);
+            var resource = _localizationService.GetResourceLocaleStringById(id);
+            return Request.CreateResponse(HttpStatusCode.OK, resource);
         }
 
         [HttpGet]
@@ -108,11 +108,11 @@ namespace alveLix.Api.Controllers
         [Route("GetResources")]
         public HttpResponseMessage GetResources(DataTablesParam param)
         {
-           var lang = _localizationService.GetResources(param);
+           var resources = _localizationService.GetResources(param);
 
             var response = new HttpResponseMessage()
             {
-                Content = new StringContent(JsonConvert.SerializeObject(lang))
+                Content = new StringContent(JsonConvert.SerializeObject(resources))
             };
             return response;
         }
@@ -177,8 +177,8 @@ namespace alveLix.Api.Controllers
         [Route("GetLanguages")]
         public HttpResponseMessage GetLanguages()
         {
-            var language = _localizationService.GetLanguages();
-            return Request.CreateResponse(HttpStatusCode.OK, language);
+            var languages = _localizationService.GetLanguages();
+            return Request.CreateResponse(HttpStatusCode.OK, languages);
         }
 
         [HttpGet]
@@ -198,8 +198,8 @@ namespace alveLix.Api.Controllers
         [Route("GetResourceMarkets")]
         public HttpResponseMessage GetResourceMarkets()
         {
-            var market = _localizationService.GetResourceMarkets();
-            return Request.CreateResponse(HttpStatusCode.OK, market);
+            var markets = _localizationService.GetResourceMarkets();
+            return Request.CreateResponse(HttpStatusCode.OK, markets);
         }
     }
 }

@@ -55,9 +55,9 @@ namespace alveLix.Api.Controllers
         [Route("GetAuction/{auctionId}")]
         public System.Net.Http.HttpResponseMessage GetAuction(string auctionId)
         {            
-            var response = _auctionService.GetAuction(auctionId);
+            var auction = _auctionService.GetAuction(auctionId);
             
-            return Request.CreateResponse(System.Net.HttpStatusCode.OK, response);
+            return Request.CreateResponse(System.Net.HttpStatusCode.OK, auction);
         }
                 
         #endregion Web API

@@ -134,17 +134,17 @@ namespace alveLix.Api.Controllers
             var auctionId = data.auctionId.Value;
             string bidHtmlStream = data.htmlStream.Value;
             string pdfFileName = Path.GetFileName(string.Concat("AuctionHtmlTable_" + auctionId, ".pdf"));
-            string handlePdfFileName = HttpContext.Current.Server.MapPath("~/Reports/" + Guid.NewGuid() + "_" + pdfFileName);
+            string filePath = HttpContext.Current.Server.MapPath("~/Reports/" + Guid.NewGuid() + "_" + pdfFileName);
 
             List<string> stylesPath = new List<string>();
             stylesPath.Add(HttpContext.Current.Server.MapPath("/content/site.css"));
             stylesPath.Add(HttpContext.Current.Server.MapPath("/content/bootstrap.css"));
             stylesPath.Add(HttpContext.Current.Server.MapPath("/content/datatables-angular.bootstrap.css"));
 
-            await _reportService.GetAuctionTableReport(auctionId, bidHtmlStream, handlePdfFileName, stylesPath);
+            await _reportService.GetAuctionTableReport(auctionId, bidHtmlStream, filePath, stylesPath);
 
             var result = Request.CreateResponse(HttpStatusCode.OK);
-            result.Content = new StreamContent(new FileStream(handlePdfFileName, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose));
+            result.Content = new StreamContent(new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose));
             result.Content.Headers.ContentDisposition = new ContentDispositionHeaderValue("attachment");
             result.Content.Headers.ContentDisposition.FileName = pdfFileName;
             return result;

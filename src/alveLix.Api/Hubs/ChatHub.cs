@@ -102,16 +102,16 @@ namespace alveLix.Api.Hubs
 
             if (_auctionService.GetUser(auctionId, userCode) == null)
             {
-                var user1 = new User();
+                var auctionUser = new User();
 
-                user1.AuctionId = Guid.Parse(auctionId);
-                user1.UserCode = userCode;
-                user1.CompanyCode = companyCode;
-                user1.Name = identity.Claims.FirstOrDefault(c => c.Type == ClaimTypes.Name).Value;
-                user1.Username = identity.Claims.FirstOrDefault(c => c.Type == ClaimLoggedInUserNameAttribute).Value;
-                user1.CompanyName = identity.Claims.FirstOrDefault(c => c.Type == ClaimLoggedInCompanyNameAttribute).Value;
+                auctionUser.AuctionId = Guid.Parse(auctionId);
+                auctionUser.UserCode = userCode;
+                auctionUser.CompanyCode = companyCode;
+                auctionUser.Name = identity.Claims.FirstOrDefault(c => c.Type == ClaimTypes.Name).Value;
+                auctionUser.Username = identity.Claims.FirstOrDefault(c => c.Type == ClaimLoggedInUserNameAttribute).Value;
+                auctionUser.CompanyName = identity.Claims.FirstOrDefault(c => c.Type == ClaimLoggedInCompanyNameAttribute).Value;
 
-                _userService.CreateUser(user1);
+                _userService.CreateUser(auctionUser);
                 newUser = true;
             }
 
@@ -264,9 +264,9 @@ namespace alveLix.Api.Hubs
                     _groups.TryAdd(auctionId, new List<string>());
                 }
 
-                var type = _groups[auctionId].FirstOrDefault(gKey => allUserIds == gKey);
+                var groupKey = _groups[auctionId].FirstOrDefault(gKey => allUserIds == gKey);
 
-                if (type == null)
+                if (groupKey == null)
                 {
                     _groups[auctionId].Add(allUserIds);
                 }
@@ -331,7 +331,7 @@ namespace alveLix.Api.Hubs
             }
         }
 
-        public override Task OnDisconnected(bool temp)
+        public override Task OnDisconnected(bool stopCalled)
         {
             var id = Context.ConnectionId;
             var user = Context.User.Identity.Name;
@@ -397,7 +397,7 @@ namespace alveLix.Api.Hubs
                     companyCode, userCode, ipAddress, string.Empty);
             }
 
-            return base.OnDisconnected(temp);
+            return base.OnDisconnected(stopCalled);
         }
 
         public override Task OnReconnected()
