@@ -16,7 +16,7 @@ using Xunit;
 namespace alveLix.Tests
 {
     /// <summary>
-    /// Auctions (issue 4): creation, reads, state changes, the timer and what Next is told
+    /// Auctions: creation, reads, state changes, the timer and what Next is told
     /// </summary>
     [Collection("api")]
     public class AuctionTests

@@ -13,7 +13,7 @@ using Xunit;
 namespace alveLix.Tests
 {
     /// <summary>
-    /// Chat history (v1/Chat) and audit (v1/Audit) jobs over HTTP on auctions of three companies made for this run
+    /// Chat history (v1/Chat) and audit (v1/Audit) over HTTP on auctions of three companies made for this run
     /// </summary>
     [Collection("api")]
     public class ChatAuditTests

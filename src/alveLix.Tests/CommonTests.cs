@@ -22,7 +22,7 @@ using Xunit;
 namespace alveLix.Tests
 {
     /// <summary>
-    /// Customers, colours, system health, users and the write path (issue 3)
+    /// Customers, colours, system health, users and the write path
     /// </summary>
     [Collection("api")]
     public class CommonTests
@@ -239,7 +239,7 @@ namespace alveLix.Tests
                 Assert.Equal(1L, ApiFixture.Scalar("select count(*) from \"ResourceLocaleString\" where \"ResourceName\" = '" + tag + "'"));
                 Assert.Equal(1L, ApiFixture.Scalar("select count(*) from \"ChatHistoryRecipient\" r join \"ChatHistory\" c on c.\"Id\" = r.\"ChatHistoryId\" where c.\"Content\" = '" + tag + "'"));
 
-                // These bare rows would break the other jobs' listings of the shared database
+                // These bare rows would break the other tests' listings of the shared database
                 using (var connection = new NpgsqlConnection(ApiFixture.ConnectionString))
                 {
                     connection.Open();

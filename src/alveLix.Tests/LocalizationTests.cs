@@ -15,7 +15,7 @@ using Xunit;
 namespace alveLix.Tests
 {
     /// <summary>
-    /// Localization jobs: resources, the three dictionary forms, DataTables list, languages, markets, Excel export and upload
+    /// Localization: resources, the three dictionary forms, DataTables list, languages, markets, Excel export and upload
     /// </summary>
     [Collection("api")]
     public class LocalizationTests
