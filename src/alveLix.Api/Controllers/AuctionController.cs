@@ -70,7 +70,7 @@ namespace alveLix.Api.Controllers
                     comments = prop.Value.ToString();
             }
 
-            return UpdatalveLixtate(auctionId, AuctionStateEnum.Canceled, comments, false);
+            return UpdateAuctionState(auctionId, AuctionStateEnum.Canceled, comments, false);
         }
 
         [HttpGet]
@@ -126,7 +126,7 @@ namespace alveLix.Api.Controllers
         [HttpPost]
         [Authorize]
         [Route("UpdatalveLixtate")]
-        public HttpResponseMessage UpdatalveLixtate(string auctionId, AuctionStateEnum auctionState, string comments, bool notifyNext)
+        public HttpResponseMessage UpdateAuctionState(string auctionId, AuctionStateEnum auctionState, string comments, bool notifyNext)
         {
             var model = this._auctionService.GetAuctionById(auctionId);
             if (model == null)
@@ -142,9 +142,9 @@ namespace alveLix.Api.Controllers
 
             //Send Notification to Bid Page to refresh
             if (notifyNext)
-                _auctionService.UpdatalveLixtateAndNotifyNext(model, auctionState, comments, CommonHelper.GetIPAddress(), _auditService);
+                _auctionService.UpdateAuctionStateAndNotifyNext(model, auctionState, comments, CommonHelper.GetIPAddress(), _auditService);
             else
-                _auctionService.UpdatalveLixtate(model, auctionState, comments, CommonHelper.GetIPAddress(), _auditService);
+                _auctionService.UpdateAuctionState(model, auctionState, comments, CommonHelper.GetIPAddress(), _auditService);
 
             //chiamare e notificare
             _hub.NotifyClients(auctionId, false, false, true);
@@ -172,7 +172,7 @@ namespace alveLix.Api.Controllers
                     {
                         //user wants to Open(Start) auction, if the old state was pending, it will be replaced with Create, Else stays as it is!
                         var oldState = model.AuctionStateCode;
-                        this._auctionService.UpdatalveLixtateAndExecutionState(model,AuctionStateEnum.Opened, AuctionExecutionStateEnum.Opened, startDateTime, endDateTime, comments);
+                        this._auctionService.UpdateAuctionStateAndExecutionState(model,AuctionStateEnum.Opened, AuctionExecutionStateEnum.Opened, startDateTime, endDateTime, comments);
 
                         if (oldState == AuctionStateEnum.Pending.ToString())
                         {
@@ -190,7 +190,7 @@ namespace alveLix.Api.Controllers
                     {
                         //Notify all Buyers and Bidders to Pause the Auction
                         //Maybe we shouldn't update the auction state to pause!
-                        this._auctionService.UpdatalveLixtateAndExecutionState(model, AuctionStateEnum.Paused, AuctionExecutionStateEnum.Paused, startDateTime, endDateTime, comments);
+                        this._auctionService.UpdateAuctionStateAndExecutionState(model, AuctionStateEnum.Paused, AuctionExecutionStateEnum.Paused, startDateTime, endDateTime, comments);
 
                         if (model.PauseOptions == AuctionPauseOptionEnum.TimeSet.ToString())
                         {

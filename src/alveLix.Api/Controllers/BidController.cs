@@ -182,7 +182,7 @@ namespace alveLix.Api.Controllers
                         if (newAuction.BidsInExtraTime >= newAuction.ExtraTimeMaximumBids)
                         {
                             // finish the auction when reaching the maximum bids
-                            _auctionService.UpdatalveLixtateAndNotifyNext(newAuction, AuctionStateEnum.Terminated, string.Empty, CommonHelper.GetIPAddress(), _auditService);
+                            _auctionService.UpdateAuctionStateAndNotifyNext(newAuction, AuctionStateEnum.Terminated, string.Empty, CommonHelper.GetIPAddress(), _auditService);
                             finishAuction = true;
                         }
 

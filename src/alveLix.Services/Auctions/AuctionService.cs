@@ -849,7 +849,7 @@ namespace alveLix.Services.Auctions
             {
                 try
                 {
-                    UpdatalveLixtateAndNotifyNext(auction, AuctionStateEnum.Opened, null, string.Empty, auditService);
+                    UpdateAuctionStateAndNotifyNext(auction, AuctionStateEnum.Opened, null, string.Empty, auditService);
                 }
                 catch (Exception ex)
                 {
@@ -884,7 +884,7 @@ namespace alveLix.Services.Auctions
             {
                 try
                 {
-                    UpdatalveLixtateAndNotifyNext(auction, AuctionStateEnum.Terminated, string.Empty, string.Empty, auditService);
+                    UpdateAuctionStateAndNotifyNext(auction, AuctionStateEnum.Terminated, string.Empty, string.Empty, auditService);
                 }
                 catch (Exception ex)
                 {
@@ -894,7 +894,7 @@ namespace alveLix.Services.Auctions
         }
 
 
-        public virtual void UpdatalveLixtateAndNotifyNext(Auction auction, AuctionStateEnum state, string comments, string ipAddress, IAuditService auditService)
+        public virtual void UpdateAuctionStateAndNotifyNext(Auction auction, AuctionStateEnum state, string comments, string ipAddress, IAuditService auditService)
         {
             //If we try to start, pause or finish an auction that has been closed, we do nothing.
             if (auction.AuctionStateCode == AuctionStateEnum.Canceled.ToString() ||
@@ -941,7 +941,7 @@ namespace alveLix.Services.Auctions
             auditService.CreateEventLog(EventHistoryTypeEnum.Bidder, EventHistorySubTypeEnum.End, auction.Id, companyCode, string.Empty, ipAddress, comments);
         }
 
-        public virtual void UpdatalveLixtate(Auction auction, AuctionStateEnum state, string comments, string ipAddress, IAuditService auditService)
+        public virtual void UpdateAuctionState(Auction auction, AuctionStateEnum state, string comments, string ipAddress, IAuditService auditService)
         {
             //If we try to start, pause or finish an auction that has been closed, we do nothing.
             if (auction.AuctionStateCode == AuctionStateEnum.Canceled.ToString() ||
@@ -1053,7 +1053,7 @@ namespace alveLix.Services.Auctions
             }
         }
 
-        public virtual void UpdatalveLixtateAndExecutionState(Auction auction, AuctionStateEnum state, AuctionExecutionStateEnum executionState, DateTime? startDateTime, DateTime? endDateTime, string comments)
+        public virtual void UpdateAuctionStateAndExecutionState(Auction auction, AuctionStateEnum state, AuctionExecutionStateEnum executionState, DateTime? startDateTime, DateTime? endDateTime, string comments)
         {
             auction.AuctionStateCode = state.ToString();
             if (state == AuctionStateEnum.Opened)

@@ -25,14 +25,14 @@ namespace alveLix.Services.Auctions
 
         void FinishAuctions(IAuditService auditService);
 
-        void UpdatalveLixtateAndNotifyNext(Auction auction, AuctionStateEnum auctionState, string comments, string ipAddress, IAuditService auditService);
+        void UpdateAuctionStateAndNotifyNext(Auction auction, AuctionStateEnum auctionState, string comments, string ipAddress, IAuditService auditService);
 
         void FinishParticipationAndNotifyBuyer(Auction auction, string companyCode, string comments, string ipAddress, IAuditService auditService);
 
-        void UpdatalveLixtate(Auction auction, AuctionStateEnum auctionState, String comments, String ipAddress, IAuditService auditService);
+        void UpdateAuctionState(Auction auction, AuctionStateEnum auctionState, String comments, String ipAddress, IAuditService auditService);
 
         void UpdateAuctionExecutionState(Auction auction, AuctionExecutionStateEnum state, DateTime? startDateTime, DateTime? endDateTime, string comments);
-        void UpdatalveLixtateAndExecutionState(Auction auction, AuctionStateEnum state, AuctionExecutionStateEnum executionState, DateTime? startDateTime, DateTime? endDateTime, string comments);
+        void UpdateAuctionStateAndExecutionState(Auction auction, AuctionStateEnum state, AuctionExecutionStateEnum executionState, DateTime? startDateTime, DateTime? endDateTime, string comments);
         void IncrementBidsInExtraTime(Auction auction);
 
         Currency GetAuctionCurrency(string auctionId);
