@@ -1149,8 +1149,7 @@ namespace alveLix.Services.Auctions
 
             if (auction != null)
             {
-                var curency = _commonService.GetCurrency(auction.CurrencyCode);
-                return curency;
+                return _commonService.GetCurrency(auction.CurrencyCode);
             }
             return null;
         }
@@ -1215,9 +1214,7 @@ namespace alveLix.Services.Auctions
 
             var timeZoneInfo = TimeZoneInfo.GetSystemTimeZones().First(inList => inList.DisplayName == timezone.Code || inList.Id == timezone.Code);
 
-            double retVal = timezone.Difference + (timeZoneInfo.IsDaylightSavingTime(referenceDate) ? 1 : 0);
-
-            return retVal;
+            return timezone.Difference + (timeZoneInfo.IsDaylightSavingTime(referenceDate) ? 1 : 0);
         }
 
         public double? GetAuctionTimezoneDifference(string auctionId, string companyCode)
@@ -1252,9 +1249,7 @@ namespace alveLix.Services.Auctions
             }
             var timeZoneInfo = TimeZoneInfo.GetSystemTimeZones().First(inList => inList.DisplayName == timezone.Code || inList.Id == timezone.Code);
 
-            double ret = timezone.Difference + (timeZoneInfo.IsDaylightSavingTime(auction.StartDate) ? 1 : 0);
-
-            return ret;
+            return timezone.Difference + (timeZoneInfo.IsDaylightSavingTime(auction.StartDate) ? 1 : 0);
         }
 
         private static void LogError(Auction auction, string message, Exception ex, IAuditService auditService)
