@@ -25,12 +25,11 @@ namespace alveLix.Services
             var connectionString = ConfigurationManager.ConnectionStrings["alveLixSqlDatabase"].ConnectionString;
             var resolver = GlobalConfiguration.Configuration.DependencyResolver as AutofacWebApiDependencyResolver;
             var container = resolver.Container;
-            var childContainer = container.BeginLifetimeScope(cb =>
+            return container.BeginLifetimeScope(cb =>
             {
                 cb.Register(c => new AuctionObjectContext(connectionString)).As<IDbContext>().InstancePerLifetimeScope();
                 cb.RegisterGeneric(typeof(EfRepository<>)).As(typeof(IRepository<>)).InstancePerLifetimeScope();
             });
-            return childContainer;
         }
         protected virtual void StartThread(string subscribeToChannelName, Action<string, string> onMessage)
         {
