@@ -78,7 +78,7 @@ namespace alveLix.Services.Wcf
                         service.ClientCredentials.SupportInteractive = false;
 
 
-                        var result = service.CancelAuctionUpdate(auctionId, new RequestMessageInfo { UserCode = userCode, CompanyCode = companyCode }, comments);
+                        service.CancelAuctionUpdate(auctionId, new RequestMessageInfo { UserCode = userCode, CompanyCode = companyCode }, comments);
 
                     }
                 }
@@ -117,7 +117,7 @@ namespace alveLix.Services.Wcf
                         service.ClientCredentials.SupportInteractive = false;
 
 
-                        var result = service.FinishNotification(auctionId, notificationType, new RequestMessageInfo { UserCode = userCode, CompanyCode = companyCode });
+                        service.FinishNotification(auctionId, notificationType, new RequestMessageInfo { UserCode = userCode, CompanyCode = companyCode });
 
                     }
                 }
@@ -157,7 +157,7 @@ namespace alveLix.Services.Wcf
                         service.ClientCredentials.SupportInteractive = false;
 
 
-                        var result = service.PauseAuctionUpdate(auctionId, endDateTime, new RequestMessageInfo { UserCode = userCode, CompanyCode = companyCode },
+                        service.PauseAuctionUpdate(auctionId, endDateTime, new RequestMessageInfo { UserCode = userCode, CompanyCode = companyCode },
                                       comment, startDateTime);
 
                     }
