@@ -849,7 +849,7 @@ namespace alveLix.Services.Auctions
             {
                 try
                 {
-                    UpdatalveLixtateAndNotifyNext(auction, AuctionStateEnum.Opened, null, string.Empty, auditService);
+                    UpdateAuctionStateAndNotifyNext(auction, AuctionStateEnum.Opened, null, string.Empty, auditService);
                 }
                 catch (Exception ex)
                 {
@@ -884,7 +884,7 @@ namespace alveLix.Services.Auctions
             {
                 try
                 {
-                    UpdatalveLixtateAndNotifyNext(auction, AuctionStateEnum.Terminated, string.Empty, string.Empty, auditService);
+                    UpdateAuctionStateAndNotifyNext(auction, AuctionStateEnum.Terminated, string.Empty, string.Empty, auditService);
                 }
                 catch (Exception ex)
                 {
@@ -894,7 +894,7 @@ namespace alveLix.Services.Auctions
         }
 
 
-        public virtual void UpdatalveLixtateAndNotifyNext(Auction auction, AuctionStateEnum state, string comments, string ipAddress, IAuditService auditService)
+        public virtual void UpdateAuctionStateAndNotifyNext(Auction auction, AuctionStateEnum state, string comments, string ipAddress, IAuditService auditService)
         {
             //If we try to start, pause or finish an auction that has been closed, we do nothing.
             if (auction.AuctionStateCode == AuctionStateEnum.Canceled.ToString() ||
@@ -941,7 +941,7 @@ namespace alveLix.Services.Auctions
             auditService.CreateEventLog(EventHistoryTypeEnum.Bidder, EventHistorySubTypeEnum.End, auction.Id, companyCode, string.Empty, ipAddress, comments);
         }
 
-        public virtual void UpdatalveLixtate(Auction auction, AuctionStateEnum state, string comments, string ipAddress, IAuditService auditService)
+        public virtual void UpdateAuctionState(Auction auction, AuctionStateEnum state, string comments, string ipAddress, IAuditService auditService)
         {
             //If we try to start, pause or finish an auction that has been closed, we do nothing.
             if (auction.AuctionStateCode == AuctionStateEnum.Canceled.ToString() ||
@@ -1053,7 +1053,7 @@ namespace alveLix.Services.Auctions
             }
         }
 
-        public virtual void UpdatalveLixtateAndExecutionState(Auction auction, AuctionStateEnum state, AuctionExecutionStateEnum executionState, DateTime? startDateTime, DateTime? endDateTime, string comments)
+        public virtual void UpdateAuctionStateAndExecutionState(Auction auction, AuctionStateEnum state, AuctionExecutionStateEnum executionState, DateTime? startDateTime, DateTime? endDateTime, string comments)
         {
             auction.AuctionStateCode = state.ToString();
             if (state == AuctionStateEnum.Opened)
@@ -1149,8 +1149,7 @@ namespace alveLix.Services.Auctions
 
             if (auction != null)
             {
-                var curency = _commonService.GetCurrency(auction.CurrencyCode);
-                return curency;
+                return _commonService.GetCurrency(auction.CurrencyCode);
             }
             return null;
         }
@@ -1215,9 +1214,7 @@ namespace alveLix.Services.Auctions
 
             var timeZoneInfo = TimeZoneInfo.GetSystemTimeZones().First(inList => inList.DisplayName == timezone.Code || inList.Id == timezone.Code);
 
-            double retVal = timezone.Difference + (timeZoneInfo.IsDaylightSavingTime(referenceDate) ? 1 : 0);
-
-            return retVal;
+            return timezone.Difference + (timeZoneInfo.IsDaylightSavingTime(referenceDate) ? 1 : 0);
         }
 
         public double? GetAuctionTimezoneDifference(string auctionId, string companyCode)
@@ -1252,9 +1249,7 @@ namespace alveLix.Services.Auctions
             }
             var timeZoneInfo = TimeZoneInfo.GetSystemTimeZones().First(inList => inList.DisplayName == timezone.Code || inList.Id == timezone.Code);
 
-            double ret = timezone.Difference + (timeZoneInfo.IsDaylightSavingTime(auction.StartDate) ? 1 : 0);
-
-            return ret;
+            return timezone.Difference + (timeZoneInfo.IsDaylightSavingTime(auction.StartDate) ? 1 : 0);
         }
 
         private static void LogError(Auction auction, string message, Exception ex, IAuditService auditService)
