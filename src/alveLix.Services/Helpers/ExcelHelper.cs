@@ -584,11 +584,10 @@ namespace alveLix.Services.Helpers
                     {
                         foreach (var bid in bestBid.FirstOrDefault())
                         {
-                            var BidLot = bid;
-                            if (BidLot.BiddingPriceListItemId != null)
+                            if (bid.BiddingPriceListItemId != null)
                             {
                                 line++;
-                                bestBid_lotSumUnitPrice = BidLot.Total * priceListItem.Quantity;
+                                bestBid_lotSumUnitPrice = bid.Total * priceListItem.Quantity;
                                 lotInitialPrice = priceListItem.InitialPrice;
                                 ws2.Cells[line, 1].Value = priceListItem.Description;
                                 ws2.Cells[line, 2].Value = priceListItem.Unit;
@@ -635,11 +634,10 @@ namespace alveLix.Services.Helpers
                     {
                         foreach (var bid in bestBid.FirstOrDefault())
                         {
-                            var BidLot = bid;
-                            if (BidLot.BiddingQuantitativeItemId != null)
+                            if (bid.BiddingQuantitativeItemId != null)
                             {
                                 line++;
-                                bestBid_lotSumUnitPrice = BidLot.Total;
+                                bestBid_lotSumUnitPrice = bid.Total;
                                 lotInitialPrice = quantitativeItems.QuestionValue;
                                 ws2.Cells[line, 1].Value = quantitativeItems.QuestionContent;
                                 ws2.Cells[line, 2].Value = quantitativeItems.QuestionValue;

@@ -295,9 +295,8 @@ namespace alveLix.Services.Report
 
                                     //get Start Bid
                                     var startBid = 0.0M;
-                                    foreach (var firstBidInfo in firstBid)
+                                    foreach (var bidInfo in firstBid)
                                     {
-                                        var bidInfo = firstBidInfo;
                                         if (bidInfo.BiddingPriceListItemId != null)
                                         {
                                             var item = _bidService.GetBiddingPriceListItems(auctionId, bidInfo.BiddingPriceListItemId.ToString());
@@ -308,9 +307,8 @@ namespace alveLix.Services.Report
 
                                     //get End Bid
                                     var endBid = 0.0M;
-                                    foreach (var lastBidInfo in lastBid)
+                                    foreach (var bidInfo in lastBid)
                                     {
-                                        var bidInfo = lastBidInfo;
                                         var item = _bidService.GetBiddingPriceListItems(auctionId, bidInfo.BiddingPriceListItemId.ToString());
                                         endBid += auction.AuctionTypeCode != AuctionTypeEnum.AscendingMultiService.ToString() ? bidInfo.Total*item.Quantity : bidInfo.SumUnitPrice;
                                     }
@@ -356,9 +354,8 @@ namespace alveLix.Services.Report
 
                                     //get Start Bid
                                     var startBid = 0.0M;
-                                    foreach (var firstBidInfo in firstBid)
+                                    foreach (var bidInfo in firstBid)
                                     {
-                                        var bidInfo = firstBidInfo;
                                         if (bidInfo.BiddingQuantitativeItemId != null)
                                         {
                                             var item = _bidService.GetBiddingQuantitativeItems(auctionId, bidInfo.BiddingQuantitativeItemId.ToString());
@@ -369,9 +366,8 @@ namespace alveLix.Services.Report
 
                                     //get End Bid
                                     var endBid = 0.0M;
-                                    foreach (var lastBidInfo in lastBid)
+                                    foreach (var bidInfo in lastBid)
                                     {
-                                        var bidInfo = lastBidInfo;
                                         var item = _bidService.GetBiddingQuantitativeItems(auctionId, bidInfo.BiddingQuantitativeItemId.ToString());
                                         endBid += auction.AuctionTypeCode != AuctionTypeEnum.AscendingMultiService.ToString() ? bidInfo.Total : bidInfo.SumUnitPrice;
                                     }
