@@ -245,12 +245,12 @@ namespace alveLix.Services.Audit
 
             DataType[] arrDataTypeCols = new DataType[] { DataType.tString, DataType.tString, DataType.tString, DataType.tString, DataType.tString, DataType.tString };
             IQueryable<EventHistory> query = null;
-            bool isDutchAuction = _auctionService.GetBiddersList(auctionId).Any(b => b.CompanyCode == companyCode);
+            bool isAuctionBidder = _auctionService.GetBiddersList(auctionId).Any(b => b.CompanyCode == companyCode);
             if (isOwner)
                 query = _eventHistoryRepository.TableNoTracking.Where(c => c.AuctionId.ToString() == auctionId);
             else
             {
-                if (isDutchAuction)
+                if (isAuctionBidder)
                     query = GetSupplierEventHistory(auctionId, companyCode);
                 else
                     query = _eventHistoryRepository.TableNoTracking.Where(c => c.AuctionId.ToString() == auctionId && c.CreatedBy.ToLower() == companyCode.ToLower());
@@ -288,7 +288,7 @@ namespace alveLix.Services.Audit
 
                 eventHistory.description = _localizationService.GetTranslationForLogDescription(objEventHistoryList[i].EventHistorySubTypeCode, languageCode, desc);
                 
-                if (isDutchAuction && IsEventAvailableToSupplier(objEventHistoryList[i].EventHistorySubTypeCode) && !isOwner)
+                if (isAuctionBidder && IsEventAvailableToSupplier(objEventHistoryList[i].EventHistorySubTypeCode) && !isOwner)
                 {
                     eventHistory.ipAddress = string.Empty;
                     eventHistory.userCode = string.Empty;
