@@ -24,7 +24,7 @@ namespace alveLix.Services.Audit
 
         object GetEventLogs(DataTablesParam param);
 
-        object GetEventLogs(string auctionId, bool isOwner, string p, string languageCode, DataTablesParam param, AdvancedFilterModel filters);
+        object GetEventLogs(string auctionId, bool isOwner, string userCode, string languageCode, DataTablesParam param, AdvancedFilterModel filters);
 
         Task GetEventLogsToExport(JArray data, string auctionId, string languageCode, AdvancedFilterModel filters, string filePath);
 
