@@ -78,8 +78,8 @@ namespace alveLix.Services.Report
                 var auction = _auctionService.GetAuction(auctionId);
                 var owner = auction.Bidders.FirstOrDefault(bidder => bidder.IsOwner).CompanyCode;
                 var biddingBids = _bidService.GetBiddingBids(auctionId);
-                var timeSpanString = _auctionService.GetTimezoneDifference(auction.Id, auction.TimeZoneCode, auction.StartDate, owner);
-                var timeSpan = timeSpanString ?? 0;
+                var timezoneDifference = _auctionService.GetTimezoneDifference(auction.Id, auction.TimeZoneCode, auction.StartDate, owner);
+                var timeSpan = timezoneDifference ?? 0;
 
                 var auctionItems = new List<ReportItemModel>();
                 var myFirstLotBids = new Dictionary<string, decimal>();
@@ -151,12 +151,12 @@ namespace alveLix.Services.Report
 
                 var biddingItemsList = _bidService.GetBiddingPriceListItems(auctionId);
                 var biddingQuantitativeItemsList = _bidService.GetBiddingQuantitativeItems(auctionId);
-                var reportCabinetList = new List<ReportModel>();
+                var reportModelList = new List<ReportModel>();
 
                 var endOffset = TimeSpan.FromHours(timeSpan);
                 var startOffset = TimeSpan.FromHours(timeSpan);
                 
-                var reportCabinet = new ReportModel()
+                var reportModel = new ReportModel()
                 {
                     AuctionType = AuxHelper.GetAuctionTypeResource(languages, auction.AuctionTypeCode),
                     AuctionVersion = AuxHelper.GetAuctionVersionResource(languages, auction.AuctionVersionCode),
@@ -178,11 +178,11 @@ namespace alveLix.Services.Report
                     AdditionalInfo = reportAdditionalInfo,
                 };
 
-                reportCabinetList.Add(reportCabinet);
+                reportModelList.Add(reportModel);
 
                 var bidders = auction.Bidders.Where(b => !b.IsOwner).ToList();
-                var bidderReportRegular = new List<ReportBidderModel>();
-                var bidderReportRegulated = new List<ReportBidderModel1>();
+                var reportBidderModelList = new List<ReportBidderModel>();
+                var reportBidderModel1List = new List<ReportBidderModel1>();
                 var reportBidderBidModelList = new List<ReportBidderBidModel>();
 
                 foreach (var bidder in bidders)
@@ -240,7 +240,7 @@ namespace alveLix.Services.Report
                                 reportBidderBidModelList.Add(reportBidderBidModel);
                             }
                         }
-                        bidderReportRegular.Add(reportBidderModel);
+                        reportBidderModelList.Add(reportBidderModel);
                     }
                     else if (auction.AuctionVersionCode == AuctionVersionEnum.Lot.ToString() ||
                              auction.AuctionVersionCode == AuctionVersionEnum.International.ToString())
@@ -395,12 +395,12 @@ namespace alveLix.Services.Report
 
                             reportBidderModel.Currency = auction.CurrencyCode;
 
-                            if(bidderReportRegular.Count(c => c.Company == reportBidderModel.Company && c.LotName == reportBidderModel.LotName) == 0)
-                                bidderReportRegular.Add(reportBidderModel);
+                            if(reportBidderModelList.Count(c => c.Company == reportBidderModel.Company && c.LotName == reportBidderModel.LotName) == 0)
+                                reportBidderModelList.Add(reportBidderModel);
                             reportBidderBidModelList.Add(reportBidderBidModel);
                         }
 
-                        bidderReportRegulated.Add(reportBidderModel1);
+                        reportBidderModel1List.Add(reportBidderModel1);
                     }
 
                 }
@@ -510,7 +510,7 @@ namespace alveLix.Services.Report
                 #endregion
 
                 var helper = new PDFHelper();
-                helper.GenerateAuctionPDF(auction, reportCabinetList, bidderReportRegular, reportBidderBidModelList, bidderReportRegulated, auctionItems, bidModelList, auctionStatsList, languages, filePath);
+                helper.GenerateAuctionPDF(auction, reportModelList, reportBidderModelList, reportBidderBidModelList, reportBidderModel1List, auctionItems, bidModelList, auctionStatsList, languages, filePath);
             });
         }
 
