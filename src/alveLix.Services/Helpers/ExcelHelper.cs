@@ -149,7 +149,7 @@ namespace alveLix.Services.Helpers
 
             using (var package = new ExcelPackage(file))
             {
-                ExcelWorksheet ewBiddings = package.Workbook.Worksheets[1];
+                ExcelWorksheet worksheet = package.Workbook.Worksheets[1];
 
                 var i = 1;
                 var j = 1;
@@ -157,9 +157,9 @@ namespace alveLix.Services.Helpers
 
                 while (bContinue)
                 {
-                    if (ewBiddings.GetValue(j, i) != null && !string.IsNullOrWhiteSpace(ewBiddings.GetValue(j, i).ToString()))
+                    if (worksheet.GetValue(j, i) != null && !string.IsNullOrWhiteSpace(worksheet.GetValue(j, i).ToString()))
                     {
-                        table.Columns.Add(ewBiddings.GetValue(j, i).ToString());
+                        table.Columns.Add(worksheet.GetValue(j, i).ToString());
                         i++;
                     }
                     else
@@ -179,9 +179,9 @@ namespace alveLix.Services.Helpers
 
                     for (var x = 1; x <= i; x++)
                     {
-                        if (ewBiddings.GetValue(j, x) != null && ewBiddings.GetValue(j, x).ToString() != "")
+                        if (worksheet.GetValue(j, x) != null && worksheet.GetValue(j, x).ToString() != "")
                         {
-                            row[x - 1] = ewBiddings.GetValue(j, x).ToString();
+                            row[x - 1] = worksheet.GetValue(j, x).ToString();
                             isEmptyRow = false;
                         }
                     }
@@ -900,16 +900,16 @@ namespace alveLix.Services.Helpers
                         var linePrice = line + 1;
 
 
-                        foreach (var bidks in bid)
+                        foreach (var itemBid in bid)
                         {
-                            if (bidks.BiddingPriceListItemId != null)
+                            if (itemBid.BiddingPriceListItemId != null)
                             {
                                 line++;
-                                var biddingListItem = auction.BiddingsList.Where(c => c.Id == bidks.BiddingListId).FirstOrDefault();
-                                var priceListItem = biddingListItem.BiddingPriceListItems.Where(c => c.Id == bidks.BiddingPriceListItemId).FirstOrDefault();
-                                bestBid_lotSumUnitPrice = bidks.Total * priceListItem.Quantity;
+                                var biddingListItem = auction.BiddingsList.Where(c => c.Id == itemBid.BiddingListId).FirstOrDefault();
+                                var priceListItem = biddingListItem.BiddingPriceListItems.Where(c => c.Id == itemBid.BiddingPriceListItemId).FirstOrDefault();
+                                bestBid_lotSumUnitPrice = itemBid.Total * priceListItem.Quantity;
                                 lotInitialPrice = priceListItem.InitialPrice;
-                                var firstBidlot = biddingBids.Where(c => c.BiddingPriceListItemId == priceListItem.Id && c.CompanyCode == bidks.CompanyCode).OrderBy(c => c.BidId).First().Total * priceListItem.Quantity;
+                                var firstBidlot = biddingBids.Where(c => c.BiddingPriceListItemId == priceListItem.Id && c.CompanyCode == itemBid.CompanyCode).OrderBy(c => c.BidId).First().Total * priceListItem.Quantity;
 
                                 if (auction.AuctionTypeCode.Equals(AuctionTypeEnum.Ascending.ToString()))
                                 {
@@ -928,9 +928,9 @@ namespace alveLix.Services.Helpers
                                 ws3.Cells[line, 4].Value = priceListItem.Unit;
                                 ws3.Cells[line, 5].Value = priceListItem.Quantity;
                                 ws3.Cells[line, 6].Value = AuxHelper.FormatCurrency(lotInitialPrice, auction.CurrencyCode);
-                                ws3.Cells[line, 7].Value = bidders.Where(b => b.CompanyCode == bidks.CompanyCode).First().CompanyName;
-                                ws3.Cells[line, 8].Value = users.Where(c => c.UserCode == bidks.UserCode).FirstOrDefault() == null ? AuxHelper.GetResource(translations, "Excel_InitialBid") : users.Where(c => c.UserCode == bidks.UserCode).FirstOrDefault().Username;
-                                ws3.Cells[line, 9].Value = bidks.Date.AddHours(_timeZoneDiff).ToString("dd/MM/yyyy HH:mm:ss");
+                                ws3.Cells[line, 7].Value = bidders.Where(b => b.CompanyCode == itemBid.CompanyCode).First().CompanyName;
+                                ws3.Cells[line, 8].Value = users.Where(c => c.UserCode == itemBid.UserCode).FirstOrDefault() == null ? AuxHelper.GetResource(translations, "Excel_InitialBid") : users.Where(c => c.UserCode == itemBid.UserCode).FirstOrDefault().Username;
+                                ws3.Cells[line, 9].Value = itemBid.Date.AddHours(_timeZoneDiff).ToString("dd/MM/yyyy HH:mm:ss");
                                 ws3.Cells[line, 10].Value = AuxHelper.FormatCurrency(bestBid_lotSumUnitPrice, auction.CurrencyCode);
                                 ws3.Cells[line, 11].Value = AuxHelper.FormatCurrency(lotSavings, auction.CurrencyCode);
                                 ws3.Cells[line, 12].Value = AuxHelper.FormatCurrency(lotSavings, auction.CurrencyCode);
