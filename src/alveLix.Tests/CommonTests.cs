@@ -97,6 +97,10 @@ namespace alveLix.Tests
             Assert.Equal(1L, Now("select count(*) from \"Customer\" where \"Name\" like '%" + tag + "'"));
             // the deleted customer is not read back from the cache
             Assert.Equal("null", _api.Get("v1/Common/GetCustomer/" + ids[0], _token));
+            // an unknown customer reaches the repository's null check: 400, not the cache's NullReferenceException
+            var unknown = Post("v1/Common/DeleteCustomer/" + Guid.NewGuid(), "");
+            Assert.Equal(HttpStatusCode.BadRequest, unknown.StatusCode);
+            Assert.Contains("entity", unknown.ReasonPhrase);
         }
 
         [Fact]
@@ -119,6 +123,9 @@ namespace alveLix.Tests
             Assert.Equal(HttpStatusCode.OK, Post("v1/Common/DeleteColor/red-" + tag, "").StatusCode);
             Assert.Equal("blue-" + tag, Now("select string_agg(\"Code\", ',') from \"Color\" where \"Code\" like '%" + tag + "'"));
             Assert.Equal("null", _api.Get("v1/Common/GetColor/red-" + tag, _token));
+            var unknown = Post("v1/Common/DeleteColor/none-" + tag, "");
+            Assert.Equal(HttpStatusCode.BadRequest, unknown.StatusCode);
+            Assert.Contains("entity", unknown.ReasonPhrase);
         }
 
         [Fact]

@@ -125,8 +125,8 @@ namespace alveLix.Services.Common
                 throw new ArgumentNullException("Code parameter could not be null");
 
             var color = _colorRepository.GetById(code);
-            _cacheService.Delete(color);
             _colorRepository.Delete(color);
+            _cacheService.Delete(color);
         }
         #endregion
 
@@ -273,8 +273,8 @@ namespace alveLix.Services.Common
                 throw new ArgumentNullException("Code parameter could not be null");
 
             var customer = _customerRepository.GetById(code);
-            _cacheService.Delete(customer);
             _customerRepository.Delete(customer);
+            _cacheService.Delete(customer);
         }
         #endregion
 
